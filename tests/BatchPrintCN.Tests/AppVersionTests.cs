@@ -1,0 +1,5 @@
+namespace BatchPrintCN.Tests;
+
+public class AppVersionTests
+{
+}
