@@ -289,7 +289,7 @@ namespace BatchPrintCN
             try
             {
                 _templates = SqliteStore.LoadTemplates()
-                    .Select(t => new KeyValuePair<string, PrintOptions>(t.name, t.opts)).ToList();
+                    .Select(t => new KeyValuePair<string, PrintOptions>(t.Name, t.Opt)).ToList();
             }
             catch { _templates = new(); }
             // The suppress flag must be raised before the items are cleared. Otherwise clearing

@@ -114,7 +114,7 @@ namespace BatchPrintCN
                     if (r == null || !r.Enabled) continue;
                     if (string.IsNullOrWhiteSpace(r.Folder)) continue;
                     // A folder that fails this check is skipped without a log line.
-                    if (WatchRules.CheckFolder(r.Folder, rules, r.Id) != WatchRules.FolderVerdict.Ok) continue;
+                    if (WatchRules.CheckFolder(r.Folder, rules, r.Id) != WatchRules.FolderProblem.None) continue;
 
                     State st = new State { Rule = r };
                     try

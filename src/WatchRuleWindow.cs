@@ -299,7 +299,7 @@ public sealed class WatchRuleWindow : Window
         // Edit passes the whole list, which may contain this very rule, so its Id goes along with
         // the folder.
         WatchRules.FolderProblem problem = WatchRules.CheckFolder(folder, _others, _rule.Id);
-        if (problem != WatchRules.FolderProblem.Ok)
+        if (problem != WatchRules.FolderProblem.None)
         {
             ShowError(L(WatchRules.ProblemKey(problem)));
             return false;
