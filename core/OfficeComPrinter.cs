@@ -1,0 +1,84 @@
+namespace BatchPrintCN.Core;
+
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Office / WPS 文档经 COM（后期绑定）导出 PDF。只在 Windows 上、在转换子进程 PrintPileWorker 里调用。
+/// </summary>
+public static class OfficeComPrinter
+{
+    private static readonly string[] WordExt = { ".doc", ".docx", ".docm", ".dot", ".dotx", ".dotm", ".rtf", ".wps", ".wpt" };
+    private static readonly string[] ExcelExt = { ".xls", ".xlsx", ".xlsm", ".xlt", ".xltx", ".xltm", ".csv", ".et", ".ett" };
+    private static readonly string[] PptExt = { ".ppt", ".pptx", ".pptm", ".pps", ".ppsx", ".pot", ".potx", ".dps", ".dpt" };
+    private static readonly string[] WpsOwnExt = { ".wps", ".wpt", ".et", ".ett", ".dps", ".dpt" };
+
+    /// <summary>
+    /// 设置（"auto" / "com" / "minipdf"）换成本次实际用的引擎："com" 或 "minipdf"。
+    /// auto：本机装了能打开该文件的 Office/WPS 就走 com，否则走 MiniPdf 替身。
+    /// </summary>
+    public static string ResolveEngine(string setting, string file)
+    {
+        if (setting == "com" || setting == "minipdf") return setting;
+        return CandidatesFor(file).Any(EngineDetector.Has) ? "com" : "minipdf";
+    }
+
+    /// <summary>能打开该文件的 ProgID，按尝试顺序：WPS 自家格式先 WPS，其余先 Microsoft。</summary>
+    private static string[] CandidatesFor(string file)
+    {
+        string ext = Path.GetExtension(file ?? "").ToLowerInvariant();
+        string[] ids = WordExt.Contains(ext) ? new[] { "Word.Application", "KWPS.Application" }
+                     : ExcelExt.Contains(ext) ? new[] { "Excel.Application", "KET.Application" }
+                     : PptExt.Contains(ext) ? new[] { "PowerPoint.Application", "KWPP.Application" }
+                     : Array.Empty<string>();
+        return WpsOwnExt.Contains(ext) ? ids.Reverse().ToArray() : ids;
+    }
+
+    /// <summary>用本机装了的第一个合适引擎把 source 导出为 pdf；失败抛异常。</summary>
+    public static void ConvertToPdf(string source, string pdf)
+    {
+        string ext = Path.GetExtension(source).ToLowerInvariant();
+        string progId = CandidatesFor(source).FirstOrDefault(EngineDetector.Has)
+            ?? throw new InvalidOperationException("本机没有能打开 " + ext + " 的 Office/WPS 引擎");
+        source = Path.GetFullPath(source);
+        pdf = Path.GetFullPath(pdf);
+        dynamic app = Activator.CreateInstance(Type.GetTypeFromProgID(progId));
+        try
+        {
+            if (WordExt.Contains(ext))
+            {
+                app.Visible = false;
+                app.DisplayAlerts = 0;                                   // wdAlertsNone
+                dynamic doc = app.Documents.Open(source, false, true, false); // ConfirmConversions, ReadOnly, AddToRecentFiles
+                try
+                {
+                    try { doc.ExportAsFixedFormat(pdf, 17); }           // wdExportFormatPDF
+                    catch (Exception) { doc.SaveAs(pdf, 17); }          // wdFormatPDF（老版本 WPS 无 ExportAsFixedFormat）
+                }
+                finally { doc.Close(0); }                                // wdDoNotSaveChanges
+            }
+            else if (ExcelExt.Contains(ext))
+            {
+                app.Visible = false;
+                app.DisplayAlerts = false;
+                dynamic book = app.Workbooks.Open(source, 0, true);      // UpdateLinks, ReadOnly
+                try { book.ExportAsFixedFormat(0, pdf); }                // xlTypePDF
+                finally { book.Close(false); }
+            }
+            else
+            {
+                dynamic pres = app.Presentations.Open(source, -1, 0, 0); // ReadOnly, Untitled=否, WithWindow=否
+                try { pres.SaveAs(pdf, 32); }                            // ppSaveAsPDF
+                finally { pres.Close(); }
+            }
+        }
+        finally
+        {
+            try { app.Quit(); } catch { }
+            Marshal.FinalReleaseComObject((object)app);
+        }
+        if (!File.Exists(pdf)) throw new IOException(progId + " 未生成 PDF: " + pdf);
+    }
+}
