@@ -10,9 +10,9 @@ using System.Runtime.InteropServices;
 /// </summary>
 public static class OfficeComPrinter
 {
-    private static readonly string[] WordExt = { ".doc", ".docx", ".docm", ".dot", ".dotx", ".dotm", ".rtf", ".wps", ".wpt" };
-    private static readonly string[] ExcelExt = { ".xls", ".xlsx", ".xlsm", ".xlt", ".xltx", ".xltm", ".csv", ".et", ".ett" };
-    private static readonly string[] PptExt = { ".ppt", ".pptx", ".pptm", ".pps", ".ppsx", ".pot", ".potx", ".dps", ".dpt" };
+    private static readonly string[] WordExt = { ".doc", ".docx", ".docm", ".dot", ".dotx", ".dotm", ".rtf", ".odt", ".wps", ".wpt" };
+    private static readonly string[] ExcelExt = { ".xls", ".xlsx", ".xlsm", ".xlt", ".xltx", ".xltm", ".csv", ".ods", ".et", ".ett" };
+    private static readonly string[] PptExt = { ".ppt", ".pptx", ".pptm", ".pps", ".ppsx", ".pot", ".potx", ".odp", ".dps", ".dpt" };
     private static readonly string[] WpsOwnExt = { ".wps", ".wpt", ".et", ".ett", ".dps", ".dpt" };
 
     /// <summary>

@@ -61,4 +61,24 @@ public class ConversionTests : IDisposable
         if (!OperatingSystem.IsWindows())   // no COM engine off Windows: auto falls back to the stand-in
             Assert.Equal("minipdf", OfficeComPrinter.ResolveEngine("auto", file));
     }
+
+    [Fact]
+    public void PreviewCache_reuses_the_converted_pdf_until_the_source_changes()
+    {
+        var job = new PrintJob { FilePath = Docx("cached.docx", new[] { "x" }) };
+        string key1 = PreviewCache.KeyOf(job);
+        string cached = Path.Combine(PreviewCache.Directory4Test, key1 + ".pdf");
+        Directory.CreateDirectory(PreviewCache.Directory4Test);
+        File.WriteAllText(cached, "%PDF-1.4");
+        try
+        {
+            Assert.Equal(cached, PreviewCache.EnsurePdf(job, null, out bool fromCache, out string error));
+            Assert.True(fromCache);
+            Assert.Null(error);
+
+            File.SetLastWriteTimeUtc(job.FilePath, DateTime.UtcNow.AddSeconds(3));
+            Assert.NotEqual(key1, PreviewCache.KeyOf(job));
+        }
+        finally { File.Delete(cached); }
+    }
 }
