@@ -126,15 +126,16 @@ public sealed class RowVm : INotifyPropertyChanged
                 hint = Fmt("s.RangeTipBadFmt", total);
                 break;
             case RangeMark.OfficeUnknown:
+                // Total not known yet: nothing to weigh an empty range against.
                 pages = "—";
-                hint = Fmt("s.RangeTipUnknownOkFmt", list);
+                hint = string.IsNullOrWhiteSpace(_rangeText) ? L("s.RangeHint") : Fmt("s.RangeTipUnknownOkFmt", list);
                 break;
             default:
-                pages = PageTotal > 0 ? total + " 页" : "—";
-                hint = PageTotal > 0 ? Fmt("s.RangeTipEmptyFmt", total) : L("s.RangeHint");
+                pages = total + " 页";
+                hint = Fmt("s.RangeTipEmptyFmt", total);
                 break;
         }
-        if (BatchPrinter.UsesFullWidthInput(_rangeText)) hint += "\n" + L("s.RangeTipFullWidth");
+        if (RangeVerdict.UsesFullWidth(_rangeText)) hint += "\n" + L("s.RangeTipFullWidth");
         RangeState = v.Mark;
         PagesText = pages;
         RangeHint = hint;
