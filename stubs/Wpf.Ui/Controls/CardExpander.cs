@@ -1,0 +1,9 @@
+// Stand-in for the WPF-UI package (not served here): an expandable card, here WPF's Expander.
+using System.Windows.Controls;
+
+namespace Wpf.Ui.Controls
+{
+    public class CardExpander : Expander
+    {
+    }
+}

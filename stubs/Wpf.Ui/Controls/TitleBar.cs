@@ -1,0 +1,33 @@
+// Stand-in for the WPF-UI package (not served here): a bar that shows its Title.
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Wpf.Ui.Controls
+{
+    public class TitleBar : Control
+    {
+        public static readonly DependencyProperty TitleProperty =
+            DependencyProperty.Register(nameof(Title), typeof(string), typeof(TitleBar), new PropertyMetadata(""));
+
+        private static readonly ControlTemplate s_template;
+
+        static TitleBar()
+        {
+            s_template = Templates.Of(typeof(TitleBar),
+                Templates.Element(typeof(TextBlock))
+                    .Bind(TextBlock.TextProperty, TitleProperty)
+                    .Set(FrameworkElement.MarginProperty, new Thickness(12, 8, 12, 8)));
+        }
+
+        public TitleBar()
+        {
+            Template = s_template;
+        }
+
+        public string Title
+        {
+            get => (string)GetValue(TitleProperty);
+            set => SetValue(TitleProperty, value);
+        }
+    }
+}
