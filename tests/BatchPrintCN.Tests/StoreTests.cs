@@ -1,0 +1,103 @@
+using System.Drawing.Printing;
+using System.Reflection;
+
+namespace BatchPrintCN.Tests;
+
+/// <summary>把程序根目录（data / logs）指到本次测试的临时目录，库文件不落在构建目录里。</summary>
+internal static class TempRoot
+{
+    private static readonly Lazy<string> Dir = new(() =>
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCN-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        typeof(AppPaths).GetProperty(nameof(AppPaths.Root), BindingFlags.Public | BindingFlags.Static)!.SetValue(null, dir);
+        return dir;
+    });
+
+    public static string Ensure() => Dir.Value;
+}
+
+public class StoreTests
+{
+    public StoreTests()
+    {
+        TempRoot.Ensure();
+        SqliteStore.EnsureDb();
+    }
+
+    private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    [Fact]
+    public void Template_save_load_overwrite_delete()
+    {
+        var name = Unique("tpl-");
+        var tpl = new PrintOptions
+        {
+            Duplex = DuplexMode.TumbleLongEdge, Color = ColorMode.BlackAndWhite, Orientation = OrientationMode.Auto,
+            Paper = PaperKind.Legal, PaperDisplayName = "Legal", Scale = ScaleMode.Custom, FitToPage = false, ScalePercent = 150,
+            PagesPerSheet = 9, PageParity = PageParityMode.OddOnly, PaperSourceName = "手动送纸", Booklet = true,
+            PrintoutDirectory = "/tmp/out",
+        };
+        SqliteStore.SaveTemplate(" " + name + " ", tpl);
+        var got = SqliteStore.LoadTemplates().Single(t => t.Name == name).Opt;
+        Assert.Equal(tpl.Summary(), got.Summary());
+        Assert.Equal((tpl.Duplex, tpl.Paper, tpl.EffectiveScale, tpl.FitToPage, tpl.PageParity, tpl.Booklet),
+            (got.Duplex, got.Paper, got.EffectiveScale, got.FitToPage, got.PageParity, got.Booklet));
+        Assert.Null(got.PrintoutDirectory);   // 运行期目录不进模板
+
+        SqliteStore.SaveTemplate(name, new PrintOptions { Duplex = DuplexMode.ShortEdge });
+        Assert.Equal(DuplexMode.ShortEdge, SqliteStore.LoadTemplates().Single(t => t.Name == name).Opt.Duplex);
+
+        SqliteStore.DeleteTemplate(name);
+        Assert.DoesNotContain(SqliteStore.LoadTemplates(), t => t.Name == name);
+    }
+
+    [Fact]
+    public void Builtin_templates_never_overwrite_and_stay_out_of_user_names()
+    {
+        var builtin = Unique("builtin-");
+        var user = Unique("user-");
+        var mono = new PrintOptions { Color = ColorMode.Mono, Duplex = DuplexMode.Duplex };
+        SqliteStore.SaveTemplate(user, new PrintOptions());
+
+        Assert.True(SqliteStore.SaveBuiltinTemplate(builtin, mono));
+        Assert.False(SqliteStore.SaveBuiltinTemplate(builtin, new PrintOptions()));
+        Assert.False(SqliteStore.SaveBuiltinTemplate(user, mono));
+
+        Assert.True(SqliteStore.IsBuiltinTemplate(builtin));
+        Assert.False(SqliteStore.IsBuiltinTemplate(user));
+        var names = SqliteStore.UserTemplateNames();
+        Assert.Contains(user, names);
+        Assert.DoesNotContain(builtin, names);
+        var all = SqliteStore.LoadTemplates();
+        Assert.Equal(DuplexMode.LongEdge, all.Single(t => t.Name == builtin).Opt.Duplex);
+        Assert.Equal(ColorMode.Color, all.Single(t => t.Name == user).Opt.Color);
+        SqliteStore.DeleteTemplate(builtin);
+        SqliteStore.DeleteTemplate(user);
+    }
+
+    [Fact]
+    public void History_insert_query_filters_and_limit()
+    {
+        var printer = Unique("printer-");
+        var now = DateTime.Now;
+        PrintRecord Rec(string name, DateTime t, bool ok) => new()
+        {
+            Name = name, Ext = ".pdf", Printer = printer, Copies = 2, Pages = 3, Success = ok, Time = t, SourceFolder = "/in",
+        };
+        SqliteStore.InsertHistory(Rec("old.pdf", now.AddDays(-20), true));
+        SqliteStore.InsertHistory(Rec("a.pdf", now.AddMinutes(-1), false));
+        SqliteStore.InsertHistory(Rec("b.pdf", now, true));
+
+        var all = SqliteStore.QueryHistory(printer, "all", 0);
+        Assert.Equal(new[] { "b.pdf", "a.pdf", "old.pdf" }, all.Select(r => r.Name));
+        var a = all[1];
+        Assert.Equal((".pdf", 2, 3, false, "-", "/in"), (a.Ext, a.Copies, a.Pages, a.Success, a.Engine, a.Folder));
+        Assert.Equal(now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"), a.Time.ToString("yyyy-MM-dd HH:mm:ss"));
+
+        Assert.Equal(new[] { "b.pdf", "a.pdf" }, SqliteStore.QueryHistory(printer, "all", 2).Select(r => r.Name));
+        Assert.Equal(2, SqliteStore.QueryHistory(printer, "tendays", 0).Count);
+        Assert.Contains(printer, SqliteStore.QueryPrinters());
+        Assert.Empty(SqliteStore.QueryHistory(Unique("none-"), "all", 0));
+    }
+}
