@@ -135,7 +135,7 @@ namespace BatchPrintCN
             else ShowMenu();
         }
 
-        internal static void HandleClickForTest(bool left) => HandleClick(left);
+        internal static void HandleClickForTest(bool leftButton) => HandleClick(leftButton);
 
         private static System.Drawing.Icon LoadIcon()
         {

@@ -40,7 +40,7 @@ namespace BatchPrintCN
         /// Only a SolidColorBrush yields its colour. Null, gradient and image brushes all fall
         /// back, so an assertion can compare against the fallback rather than the real paint.
         /// </summary>
-        private static Color V44Fix3Color(Brush b, Color fallback) { return b is SolidColorBrush s ? s.Color : fallback; }
+        private static Color V44Fix3Color(object b, Color fallback) { return b is SolidColorBrush s ? s.Color : fallback; }
         /// <summary>按给定主题建一份主页，落实行底/单元格/按钮前景与渲染像素。</summary>
         private static Tuple<string, List<string>> V44Fix3Colors(AppTheme th, bool assert)
         {

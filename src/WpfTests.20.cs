@@ -384,12 +384,12 @@ public static partial class WpfTests
 
     #region 临时假 PDF / DOCX 构造（预览叠层 / 状态列 / 转换缓存共用）
 
-    private static void BuildInkPdf(string path, int pages, double inkLeftMm, double inkRightMm)
+    private static void BuildInkPdf(string path, int pages, double inset, double edge)
     {
         // 72 pt per 25.4 mm. For example, 209.5 mm gives about 593.9 pt, while the MediaBox below
         // is 595.3 pt wide (about 210 mm). The ink therefore stops roughly 0.5 mm short of the
         // right edge, which is the near-edge case. 10 mm gives about 28.3 pt.
-        double x0 = inkLeftMm * 72.0 / 25.4, x1 = inkRightMm * 72.0 / 25.4;   // mm → pt
+        double x0 = inset * 72.0 / 25.4, x1 = edge * 72.0 / 25.4;   // mm → pt
         string content = "BT /F1 18 Tf 72 780 Td (V492 sample) Tj ET\n"
                          + "0.15 0.15 0.15 rg " + x0.ToString("0.##") + " 300 "
                          + (x1 - x0).ToString("0.##") + " 120 re f\n";

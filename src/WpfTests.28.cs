@@ -25,7 +25,7 @@ using Button = System.Windows.Controls.Button;
 namespace BatchPrintCN
 {
     /// <summary>枚举 WPF 窗口的所有可视控件 + 操作指引, 输出纯文本 (界面自省, 回归测试用)。</summary>
-    public static class WpfTests
+    public static partial class WpfTests
     {
         /// <summary>
         /// Math.Round rounds halves to even: 2.5 gives 2, 3.5 gives 4.

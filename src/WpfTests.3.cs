@@ -17,10 +17,6 @@ namespace BatchPrintCN;
 /// </summary>
 public static partial class WpfTests
 {
-    /// <summary>硬护栏用到的设计基准。</summary>
-    private const double DesignW = 1260;
-    private const double DesignH = 900;
-
     /// <summary>32 号第二批二：用资源字典解析器对 4 个页面/2 个弹窗逐项核对"界面对当前语言键"。
     ///   1) 全部键中文与英文一一对应；2) 界面 0 处静态 s.键 残留。</summary>
     private static string ResourceKeysCheck()

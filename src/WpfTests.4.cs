@@ -212,7 +212,7 @@ namespace BatchPrintCN
         }
 
         private static int RenderWindow(string logName, string pngName, Window w,
-                                        double width, double height, string[] targets, int minColorful = 150,
+                                        double width, double height, string[] targets = null, int minColorful = 150,
                                         System.Action? afterLayout = null)
         {
             string log = Path.Combine(AppContext.BaseDirectory, logName);
