@@ -79,6 +79,8 @@ public enum HistoryLimit
     Hidden,
     /// <summary>无限保留。</summary>
     Unlimited,
+    /// <summary>同 Unlimited。</summary>
+    All = Unlimited,
 }
 
 /// <summary>
@@ -98,6 +100,8 @@ public enum RowStatusKind
     RangeInvalid,
     /// <summary>内容溢出（超出单页打印范围）。</summary>
     ContentOverflow,
+    /// <summary>警告（黄字），同 ContentOverflow。</summary>
+    Warn = ContentOverflow,
 }
 
 /// <summary>

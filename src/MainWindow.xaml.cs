@@ -73,6 +73,7 @@ namespace BatchPrintCN
             Abort = 0,
             Start = 1,
             ShowSettingsThenPlan = 2,
+            AbortBackToStage = Abort,
         }
 
         public MainWindow()
