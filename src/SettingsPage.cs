@@ -240,8 +240,8 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         // Any index other than 1, including -1 for no selection, becomes 0. The cast ties the XAML
         // item order to AppLanguage's numeric values, so the two must stay in the same order.
         int idx = LangBox.SelectedIndex == 1 ? 1 : 0;
-        SettingsService.SetLanguage((AppLanguage)idx);
         App.ApplyLanguage((AppLanguage)idx);
+        SettingsService.SetLanguage((AppLanguage)idx);
     }
 
     private void OnReportChecked(object sender, System.Windows.RoutedEventArgs e)

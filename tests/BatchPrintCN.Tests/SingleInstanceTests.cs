@@ -1,0 +1,35 @@
+using System.IO;
+
+namespace BatchPrintCN.Tests;
+
+public class SingleInstanceTests
+{
+    [Fact]
+    public void NamesFollowTheFullPathIgnoringCase()
+    {
+        string exe = Path.Combine(Path.GetTempPath(), "Tool", "PrintPile.exe");
+        string sameUpper = Path.Combine(Path.GetTempPath(), "TOOL", "printpile.EXE");
+        string otherDir = Path.Combine(Path.GetTempPath(), "Copy", "PrintPile.exe");
+
+        Assert.Equal(SingleInstance.MutexNameFor(exe), SingleInstance.MutexNameFor(sameUpper));
+        Assert.Equal(SingleInstance.EventNameFor(exe), SingleInstance.EventNameFor(sameUpper));
+        Assert.NotEqual(SingleInstance.MutexNameFor(exe), SingleInstance.MutexNameFor(otherDir));
+        Assert.NotEqual(SingleInstance.MutexNameFor(exe), SingleInstance.EventNameFor(exe));
+        Assert.False(SingleInstance.MutexNameFor(exe).StartsWith(@"Global\", StringComparison.Ordinal));
+        Assert.False(SingleInstance.EventNameFor(exe).StartsWith(@"Global\", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void SecondAcquireFailsUntilReleased()
+    {
+        string exe = Path.Combine(Path.GetTempPath(), "pp-si-" + Guid.NewGuid().ToString("N"), "PrintPile.exe");
+        try
+        {
+            Assert.True(SingleInstance.TryAcquire(exe));
+            Assert.False(SingleInstance.TryAcquire(exe));
+            SingleInstance.Release();
+            Assert.True(SingleInstance.TryAcquire(exe));
+        }
+        finally { SingleInstance.Release(); }
+    }
+}

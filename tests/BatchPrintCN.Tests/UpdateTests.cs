@@ -1,0 +1,124 @@
+using System.IO;
+
+namespace BatchPrintCN.Tests;
+
+public class UpdateTests
+{
+    private static UpdateChecker.Entry Entry(string version, string url)
+        => new UpdateChecker.Entry { Version = version, Url = url, Active = true };
+
+    [Theory]
+    [InlineData("https://update-site.example/a.zip", true)]
+    [InlineData("https://www.update-site.example/a.zip", true)]
+    [InlineData("https://evil.example.com/a.zip", false)]
+    [InlineData("/rel/a.zip", false)]
+    [InlineData(null, false)]
+    public void UrlAllowedFollowsTheCheckerRules(string url, bool allowed)
+        => Assert.Equal(allowed, UpdateDownloader.UrlAllowed(url));
+
+    [Theory]
+    [InlineData("../../win.ini", "unknown")]
+    [InlineData("1.0.1.0-beta", "1.0.1.0")]
+    [InlineData("v2.3", "2.3")]
+    [InlineData(null, "unknown")]
+    public void SafeVersion(string version, string expected)
+        => Assert.Equal(expected, UpdateDownloader.SafeVersion(version));
+
+    [Theory]
+    [InlineData("1.0.1.0", "/dl/PrintPile-v1.0.1.0-portable.zip", "PrintPile-update-1.0.1.0.zip")]
+    [InlineData("1.0.1.0", "/dl/PrintPile-Setup-v1.0.1.exe", "PrintPile-update-1.0.1.0.exe")]
+    [InlineData("1.0.1.0", "/a.zip?x=1", "PrintPile-update-1.0.1.0.zip")]
+    [InlineData("1.0", "/a.exe?f=b.zip", "PrintPile-update-1.0.exe")]
+    [InlineData("..\\..\\x", "/a.zip", "PrintPile-update-unknown.zip")]
+    public void TempPathSitsInTempAndTakesItsExtensionFromTheUrlPath(string version, string path, string file)
+    {
+        string p = UpdateDownloader.TempPathFor(Entry(version, UpdateChecker.ApiBase + path));
+        Assert.Equal(Path.Combine(Path.GetTempPath(), file), p);
+    }
+
+    [Theory]
+    [InlineData(0, 0, 0.0)]
+    [InlineData(50, 100, 50.0)]
+    [InlineData(150, 100, 100.0)]
+    [InlineData(10, -1, 0.0)]
+    public void PercentOf(long received, long total, double expected)
+        => Assert.Equal(expected, UpdateDownloader.PercentOf(received, total));
+
+    [Fact]
+    public async Task RunAsyncRefusesForeignUrlsAndCleansUpAfterFailure()
+    {
+        var saved = UpdateDownloader.FetchOverride;
+        try
+        {
+            bool called = false;
+            UpdateDownloader.FetchOverride = (u, p, c) => { called = true; return Task.FromResult(UpdateDownloader.Outcome.Success("x")); };
+            var refused = await UpdateDownloader.RunAsync(Entry("9.9.9.1", "https://evil.example.com/a.zip"), null, CancellationToken.None);
+            Assert.False(refused.Ok);
+            Assert.Null(refused.Path);
+            Assert.False(called);
+
+            var entry = Entry("9.9.9.2", UpdateChecker.ApiBase + "/a.zip");
+            var ok = await UpdateDownloader.RunAsync(entry, null, CancellationToken.None);
+            Assert.True(called);
+            Assert.True(ok.Ok);
+            Assert.Equal("x", ok.Path);
+
+            // A half-written file from a cancelled fetch must not stay behind.
+            UpdateDownloader.FetchOverride = (u, p, c) =>
+            {
+                File.WriteAllText(UpdateDownloader.TempPathFor(entry), "half");
+                throw new OperationCanceledException();
+            };
+            var cancelled = await UpdateDownloader.RunAsync(entry, null, CancellationToken.None);
+            Assert.False(cancelled.Ok);
+            Assert.Equal(UpdateChecker.FailKind.Timeout, cancelled.Fail);
+            Assert.False(UpdateDownloader.TempExists(entry));
+        }
+        finally { UpdateDownloader.FetchOverride = saved; }
+    }
+
+    [Fact]
+    public void StateShowsTheButtonUntilHandedToTheInstaller()
+    {
+        int raised = 0;
+        Action count = () => raised++;
+        UpdateState.ResetForTest();
+        UpdateState.Changed += count;
+        try
+        {
+            Assert.False(UpdateState.ButtonVisible);
+            UpdateState.ReportFound(Entry("1.0.1.0", "u"));
+            UpdateState.SetDownloading(true);
+            Assert.True(UpdateState.ButtonVisible && UpdateState.Downloading);
+            UpdateState.ClearForInstall();
+            UpdateState.ReportFound(Entry("1.0.2.0", "u"));
+            Assert.False(UpdateState.ButtonVisible);
+            Assert.Null(UpdateState.Pending);
+            Assert.True(UpdateState.Installing);
+            Assert.Equal(3, raised);
+        }
+        finally
+        {
+            UpdateState.Changed -= count;
+            UpdateState.ResetForTest();
+        }
+    }
+
+    [Fact]
+    public void InstalledWhenAnUninstallerSitsInTheFolderOrItsParent()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "pp-upd-" + Guid.NewGuid().ToString("N"));
+        string installed = Path.Combine(root, "installed"), portable = Path.Combine(root, "portable");
+        Directory.CreateDirectory(Path.Combine(installed, "bin"));
+        Directory.CreateDirectory(portable);
+        File.WriteAllText(Path.Combine(installed, "unins000.exe"), "x");
+        try
+        {
+            Assert.True(UpdateInstaller.HasUninstallerFile(installed));
+            Assert.True(UpdateInstaller.HasUninstallerFile(Path.Combine(installed, "bin")));
+            Assert.False(UpdateInstaller.HasUninstallerFile(portable));
+            Assert.False(UpdateInstaller.HasRegistryUninstallEntry());
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
