@@ -33,7 +33,7 @@ namespace BatchPrintCN
             public static Outcome Failed(UpdateChecker.FailKind kind, string error) => new Outcome { Fail = kind, Error = error };
         }
 
-        /// <summary>测试挂点：(地址, 进度, 取消) → 结果；设置后不发真实请求。</summary>
+        /// <summary>测试挂点：(地址, 进度, 取消) → 结果；设置后不发真实请求（结果里的路径不采用）。</summary>
         internal static Func<string, IProgress<Progress>, CancellationToken, Task<Outcome>> FetchOverride;
 
         private static HttpClient _http;
@@ -64,7 +64,9 @@ namespace BatchPrintCN
         public static double PercentOf(long received, long total)
             => total <= 0 ? 0.0 : Math.Min(100.0, received * 100.0 / total);
 
-        /// <summary>下载条目的文件。不抛：拒下、失败、取消都回 Ok=false 的结果。</summary>
+        /// <summary>
+        /// 下载条目的文件。成功时 Path = 本次的临时文件路径；不抛：拒下、失败、取消都回 Ok=false 的结果。
+        /// </summary>
         public static async Task<Outcome> RunAsync(UpdateChecker.Entry entry, IProgress<Progress> progress, CancellationToken ct)
         {
             if (entry == null || !UrlAllowed(entry.Url))
@@ -79,7 +81,8 @@ namespace BatchPrintCN
                 var r = fetch != null
                     ? await fetch(entry.Url, progress, ct).ConfigureAwait(false)
                     : await FetchAsync(entry.Url, dest, progress, ct).ConfigureAwait(false);
-                if (r == null || !r.Ok) TryDelete(dest);
+                if (r != null && r.Ok) return Outcome.Success(dest);
+                TryDelete(dest);
                 return r ?? Outcome.Failed(UpdateChecker.FailKind.Network, null);
             }
             catch (Exception ex)

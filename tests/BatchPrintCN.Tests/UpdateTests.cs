@@ -61,7 +61,7 @@ public class UpdateTests
             var ok = await UpdateDownloader.RunAsync(entry, null, CancellationToken.None);
             Assert.True(called);
             Assert.True(ok.Ok);
-            Assert.Equal("x", ok.Path);
+            Assert.Equal(UpdateDownloader.TempPathFor(entry), ok.Path);
 
             // A half-written file from a cancelled fetch must not stay behind.
             UpdateDownloader.FetchOverride = (u, p, c) =>
