@@ -42,7 +42,7 @@ public enum ScaleMode
     Shrink,
     Stretch,
     Custom,
-    ShrinkToFit = Shrink,
+    ShrinkToFit = Fit,
     CustomPercent = Custom,
 }
 
