@@ -1,0 +1,94 @@
+namespace BatchPrintCN.Tests;
+
+using System.Text;
+
+public class BatchPrinterTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("printer-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    // 带 /Encrypt 的一页 PDF：O/U 是随便填的，空密码对不上，pdfium 就要密码
+    private string EncryptedPdf(string name)
+    {
+        string path = Path.Combine(_dir, name);
+        string hex = new string('A', 64);
+        var objs = new[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] >>",
+            "<< /Filter /Standard /V 1 /R 2 /Length 40 /P -4 /O <" + hex + "> /U <" + hex + "> >>",
+        };
+        var sb = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objs.Length; i++)
+        {
+            offsets.Add(sb.Length);
+            sb.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+        }
+        int xref = sb.Length;
+        sb.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
+        foreach (int o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
+        sb.Append("trailer\n<< /Size ").Append(objs.Length + 1)
+          .Append(" /Root 1 0 R /Encrypt 4 0 R /ID [<0123456789ABCDEF0123456789ABCDEF> <0123456789ABCDEF0123456789ABCDEF>] >>\n")
+          .Append("startxref\n").Append(xref).Append("\n%%EOF\n");
+        File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+        return path;
+    }
+
+    [Fact]
+    public void Run_fails_a_missing_file_and_a_cancelled_password_and_reports_them_in_order()
+    {
+        string missing = Path.Combine(_dir, "gone.pdf");
+        string locked = EncryptedPdf("locked.pdf");
+        var jobs = new List<PrintJob>
+        {
+            new PrintJob { FilePath = missing, Kind = DocKind.Pdf, Copies = 2,
+                           Override = new PerFileOverride { Paper = System.Drawing.Printing.PaperKind.Letter, PaperDisplayName = "Letter" } },
+            new PrintJob { FilePath = locked, Kind = DocKind.Pdf, Copies = 1 },
+        };
+        var progress = new List<PrintProgress>();
+        var done = new List<int>();
+        var asked = new List<string>();
+        var answers = new Queue<string>(new[] { "wrong", null });
+        var log = new List<string>();
+        var global = new PrintOptions();
+        var printer = new BatchPrinter("No Such Printer", global, log.Add, done.Add,
+            file => { asked.Add(file); return answers.Dequeue(); })
+        { Progress = progress.Add };
+
+        var result = printer.Run(jobs);
+
+        Assert.Equal((0, 2), (result.Ok, result.Fail));
+        Assert.Empty(result.Remaining);
+        Assert.Equal(new[] { 1, 2 }, done);
+        Assert.Equal(new[] { locked, locked }, asked);   // 错的密码再问一次，取消就停
+        Assert.Equal(new[] { "gone.pdf", "gone.pdf", "locked.pdf", "locked.pdf" }, progress.Select(p => p.FileName));
+        Assert.Equal(new[] { PrintStage.Processing, PrintStage.Failed, PrintStage.Processing, PrintStage.Failed },
+            progress.Select(p => p.Stage));
+        Assert.All(progress.Where(p => p.Stage == PrintStage.Failed), p => Assert.False(string.IsNullOrEmpty(p.Reason)));
+        var recs = result.Records.ToList();
+        Assert.Equal(new[] { "gone.pdf", "locked.pdf" }, recs.Select(r => r.Name));
+        Assert.All(recs, r => Assert.False(r.Success));
+        // 逐文件日志写的是生效参数（带自定义标记），全局参数不被改
+        var starts = log.Where(l => l.StartsWith("正在打印")).ToList();
+        Assert.True(starts[0].Contains("自定义参数") && starts[0].Contains("Letter") && !starts[1].Contains("自定义参数"), starts[0]);
+        Assert.Equal(System.Drawing.Printing.PaperKind.A4, global.Paper);
+        Assert.Equal((".pdf", "No Such Printer", 2, _dir), (recs[0].Ext, recs[0].Printer, recs[0].Copies, recs[0].SourceFolder));
+    }
+
+    [Fact]
+    public void Run_with_cancel_already_requested_leaves_every_job_remaining()
+    {
+        var jobs = new List<PrintJob> { new PrintJob { FilePath = Path.Combine(_dir, "a.pdf"), Kind = DocKind.Pdf, Copies = 1 } };
+        var progress = new List<PrintProgress>();
+        var printer = new BatchPrinter("p", new PrintOptions(), _ => { }, null, null) { Progress = progress.Add, CancelRequested = true };
+
+        var result = printer.Run(jobs);
+
+        Assert.Equal(jobs, result.Remaining);
+        Assert.Empty(result.Records);
+        Assert.Empty(progress);
+    }
+}
