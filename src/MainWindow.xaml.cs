@@ -1033,6 +1033,8 @@ namespace BatchPrintCN
                         return;
                     }
                     if (prompt.Remember) SettingsService.SetCloseBehavior(prompt.Choice);
+                    // The settings page reads the behaviour only when built; show the remembered one.
+                    if (prompt.Remember && PageSettings != null) PageSettings.RefreshCloseBoxForTest();
                     if (prompt.Choice == CloseBehavior.Minimize)
                     {
                         e.Cancel = true;

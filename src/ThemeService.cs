@@ -35,11 +35,11 @@ namespace BatchPrintCN
             "status.ok", "status.warn", "status.fail",
         };
 
-        /// <summary>令牌 → 应用里的画刷键（主题字典 Themes/*.xaml 里的同名键被覆盖）。</summary>
+        /// <summary>令牌 → 应用里的画刷键（主题字典 Themes/*.xaml 里的同名键被覆盖；窗口/卡片底色也压过 WPF-UI 的同名键）。</summary>
         private static readonly Dictionary<string, string[]> BrushKeys = new Dictionary<string, string[]>
         {
-            ["bg.window"] = new[] { "WindowBgBrush" },
-            ["bg.card"] = new[] { "CardBgBrush" },
+            ["bg.window"] = new[] { "WindowBgBrush", "ApplicationBackgroundBrush" },
+            ["bg.card"] = new[] { "CardBgBrush", "CardBackgroundFillColorDefaultBrush" },
             ["bg.hover"] = new[] { "GridRowHoverBrush" },
             ["bg.selected"] = new[] { "GridRowSelectedBrush" },
             ["text.primary"] = new[] { "TextPrimaryBrush" },

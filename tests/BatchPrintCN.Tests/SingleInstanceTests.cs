@@ -32,4 +32,19 @@ public class SingleInstanceTests
         }
         finally { SingleInstance.Release(); }
     }
+
+    [Fact]
+    public void InstanceProbeAnswersThreeWhileHeldAndZeroWhenFree()
+    {
+        // --instance-probe checks the slot of this very exe, as App.OnStartup takes it.
+        try
+        {
+            Assert.True(SingleInstance.TryAcquire(SingleInstance.CurrentExePath));
+            Assert.Equal(3, SingleInstance.RunProbe());
+            SingleInstance.Release();
+            Assert.Equal(0, SingleInstance.RunProbe());
+            Assert.True(SingleInstance.TryAcquire(SingleInstance.CurrentExePath));
+        }
+        finally { SingleInstance.Release(); }
+    }
 }

@@ -95,4 +95,31 @@ public class ThemeServiceTests
         Assert.Equal(mode == AppTheme.Dark, t.IsDark);
         Assert.All(t.Tokens.Values, v => Assert.NotNull(ThemeService.NormalizeHex(v)));
     }
+
+    [Fact]
+    public void StartFindsTheSavedUserThemeAfterTheScanSkippingBadAndDuplicatePackages()
+    {
+        string dir = Path.Combine(TempRoot.Ensure(), "themes");
+        Directory.CreateDirectory(dir);
+        try
+        {
+            File.WriteAllBytes(Path.Combine(dir, "a.bptheme"), Zip(Theme("dark", "\"accent\":\"#ff8800\"", name: "我的主题")));
+            File.WriteAllBytes(Path.Combine(dir, "b.bptheme"), Zip(Theme("dark", "", name: "浅色")));
+            File.WriteAllBytes(Path.Combine(dir, "c.bptheme"), Encoding.UTF8.GetBytes("坏包"));
+            ThemeService.ScanUserThemes();
+
+            // As App.OnStartup resolves it: the saved name wins over the light/dark mode.
+            var t = ThemeService.Find(SettingsService.ResolveThemeName(" 我的主题 ", AppTheme.Light));
+            Assert.Equal("#FF8800", t.Tokens["accent"]);
+            Assert.True(t.IsDark);
+            Assert.Same(ThemeService.Builtin[0], ThemeService.Find("浅色"));
+            Assert.Equal(ThemeService.Builtin.Count + 1, ThemeService.All().Count());
+            Assert.Null(ThemeService.Find("不存在"));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+            ThemeService.ScanUserThemes();
+        }
+    }
 }
