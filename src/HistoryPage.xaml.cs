@@ -230,18 +230,17 @@ namespace BatchPrintCN
                 // DB 查询跑后台线程。每次刷新带版本号，
                 // 只有最后一次发起的查询才允许回填，避免慢查询结果错覆盖新列表。
                 var printerFilter = FilterPrinter.SelectedItem as string;
-                var rangeFilter = FilterRange.SelectedItem as string;
 
-                // The "all" entry is recognised by its localized text. A null or empty selection
-                // also means no printer filter.
-                var tag = printerFilter == L("s.HistoryAllPrinter") || string.IsNullOrEmpty(printerFilter)
+                // The "all" entry is item 0 (its text stays in the language it was built in). A
+                // null or empty selection also means no printer filter.
+                var tag = FilterPrinter.SelectedIndex <= 0 || string.IsNullOrEmpty(printerFilter)
                     ? null
                     : printerFilter;
                 // The ten-day preset overrides the range dropdown. n is 0 for ten days and
                 // unlimited, meaning no row cap.
-                var range = rangeFilter == L("s.HistoryRangeToday")
+                var range = FilterRange.SelectedIndex == 1
                     ? "today"
-                    : rangeFilter == L("s.HistoryRangeWeek") ? "week" : "all";
+                    : FilterRange.SelectedIndex == 2 ? "week" : "all";
                 // 十天：走时间窗；普通预设走 LimitRows 给出的条数
                 if (SettingsService.HistoryLimit == HistoryLimit.TenDays) range = "tendays";
                 var n = LimitRows(SettingsService.HistoryLimit);
@@ -522,8 +521,7 @@ namespace BatchPrintCN
 
         private static string L(string key)
         {
-            // A missing resource yields the key itself. Label comparisons in Refresh stay
-            // consistent because both sides go through L.
+            // A missing resource yields the key itself.
             try { return MsApplication.Current?.TryFindResource(key) as string ?? key; }
             catch { return key; }
         }

@@ -278,7 +278,7 @@ namespace BatchPrintCN
 
             lock (Sync)
             {
-                // Busy is evaluated once per round, with Sync held.
+                // Busy is evaluated once per round, with Sync held, and set after the first hand-off.
                 bool busy = Busy != null && Busy();
 
                 foreach (State st in States.Values)
@@ -351,6 +351,9 @@ namespace BatchPrintCN
                         // Keys join Id and path with '|'. Windows paths cannot contain '|', so
                         // Split('|')[1] gives the full path.
                         if (st.Rule.MoveAfterPrint) moves.Add(st.Rule.Id + "|" + c.Path);
+                        // The main window prints one file at a time and refuses the next while it
+                        // prints, so the other ready files wait for a later round.
+                        busy = true;
                     }
                 }
 
@@ -379,7 +382,8 @@ namespace BatchPrintCN
             foreach (KeyValuePair<string, string> f in fired)
             {
                 WatchRule r;
-                if (ruleById.TryGetValue(f.Key, out r)) RaiseFire(r, f.Value);
+                // A file the main window did not take (no printer, busy, error) stays where it is.
+                if (ruleById.TryGetValue(f.Key, out r) && !RaiseFire(r, f.Value)) moves.Remove(f.Key + "|" + f.Value);
             }
             foreach (string key in timedOut)
             {
@@ -404,18 +408,19 @@ namespace BatchPrintCN
             }
         }
 
-        /// <summary>在锁外调用打印回调；回调出错只记日志。</summary>
-        private static void RaiseFire(WatchRule r, string path)
+        /// <summary>在锁外调用打印回调；回调出错只记日志。返回回调是否接下了这份文件。</summary>
+        private static bool RaiseFire(WatchRule r, string path)
         {
             Func<WatchRule, string, bool> fire = Fire;
-            if (fire == null) return;
+            if (fire == null) return false;
             try
             {
-                fire(r, path);
+                return fire(r, path);
             }
             catch (Exception ex)
             {
                 FileLogger.Write("监视：交给打印队列失败（" + FileName(path) + "）：" + ex.Message);
+                return false;
             }
         }
 

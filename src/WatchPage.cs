@@ -79,7 +79,8 @@ namespace BatchPrintCN
             }
             else
             {
-                foreach (var row in _rows) row.Reload();
+                // Same Ids in the same order: each row takes the rule just loaded, so edits show.
+                for (int i = 0; i < _rows.Count; i++) { _rows[i].Rule = rules[i]; _rows[i].Reload(); }
             }
             UpdateStates();
 
@@ -179,9 +180,9 @@ namespace BatchPrintCN
         /// </summary>
         private void OnToggleEnabled(object sender, RoutedEventArgs e)
         {
-            // The selected row is preferred. With nothing selected, the clicked checkbox's
-            // DataContext is used.
-            var row = (Grid.SelectedItem as RuleRow) ?? ((sender as FrameworkElement)?.DataContext as RuleRow);
+            // The clicked checkbox's row is used (a click on the box does not select its row);
+            // without one, the selected row.
+            var row = ((sender as FrameworkElement)?.DataContext as RuleRow) ?? (Grid.SelectedItem as RuleRow);
             if (row == null) return;
             row.Enabled = row.Rule.Enabled; // 已经在行对象里了，把它落盘
             var rules = WatchRuleStore.Load();
@@ -321,7 +322,7 @@ namespace BatchPrintCN
                 Rule = rule;
             }
 
-            public WatchRule Rule { get; private set; }
+            public WatchRule Rule { get; internal set; }
 
             public bool Enabled
             {

@@ -73,6 +73,21 @@ public class WatchRulesTests
     }
 
     [Fact]
+    public void Printed_file_moves_into_the_done_folder_without_overwriting()
+    {
+        var dir = NewDir();
+        var rule = WatchRule.New(dir);
+        var done = Path.Combine(dir, DoneFolderName);
+        File.WriteAllText(Path.Combine(dir, "a.pdf"), "first");
+        Assert.Equal(Path.Combine(done, "a.pdf"), WatchEngine.MoveToForTest(rule, Path.Combine(dir, "a.pdf")));
+
+        File.WriteAllText(Path.Combine(dir, "a.pdf"), "second");
+        Assert.Equal(Path.Combine(done, "a (2).pdf"), WatchEngine.MoveToForTest(rule, Path.Combine(dir, "a.pdf")));
+        Assert.Equal(("first", "second"), (File.ReadAllText(Path.Combine(done, "a.pdf")), File.ReadAllText(Path.Combine(done, "a (2).pdf"))));
+        Assert.False(File.Exists(Path.Combine(dir, "a.pdf")));
+    }
+
+    [Fact]
     public void WatchRuleStore_round_trips_and_survives_a_broken_file()
     {
         var path = Path.Combine(NewDir(), "watch-rules.json");
