@@ -36,19 +36,20 @@ public static class PrintPlan
     }
 
     /// <summary>
-    /// 骑马钉页序：补齐到 n（4 的倍数）后，第 k 个排版页左为第 (2k-1) mod n 个、右为第 (n-2k) mod n 个；
-    /// 8 页即 (8,1)(2,7)(4,5)(6,3)。
+    /// 骑马钉页序：补齐到 n（4 的倍数）后，第 s 张纸外侧为 (n-2s, 2s+1)、内侧为 (2s+2, n-2s-1)，
+    /// 双数张先外侧、单数张先内侧；8 页即 (8,1)(2,7)(4,5)(6,3)。
     /// </summary>
     private static int[] Booklet(List<int> pages)
     {
         int n = (pages.Count + 3) / 4 * 4;
-        var seq = new int[n];
-        for (int k = 0; k < n / 2; k++)
+        var seq = new List<int>(n);
+        for (int s = 0; s < n / 4; s++)
         {
-            int left = (2 * k - 1 + n) % n, right = (n - 2 * k) % n;
-            seq[2 * k] = left < pages.Count ? pages[left] : -1;
-            seq[2 * k + 1] = right < pages.Count ? pages[right] : -1;
+            var outer = new[] { n - 2 * s - 1, 2 * s };
+            var inner = new[] { 2 * s + 1, n - 2 * s - 2 };
+            foreach (int i in s % 2 == 0 ? outer.Concat(inner) : inner.Concat(outer))
+                seq.Add(i < pages.Count ? pages[i] : -1);
         }
-        return seq;
+        return seq.ToArray();
     }
 }
