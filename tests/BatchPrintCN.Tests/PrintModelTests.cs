@@ -57,6 +57,23 @@ public class PrintModelTests
     }
 
     [Fact]
+    public void Every_row_setting_that_prints_differently_gives_its_own_plan_summary()
+    {
+        // 任务规划按 Resolve(全局, 覆盖).Summary() 分组：印法不同的行不得落进同一组
+        var g = new PrintOptions();
+        var overrides = new[]
+        {
+            new PerFileOverride { Duplex = DuplexMode.ShortEdge }, new PerFileOverride { Color = ColorMode.Mono },
+            new PerFileOverride { Paper = PaperKind.A3 }, new PerFileOverride { Orientation = OrientationMode.Auto },
+            new PerFileOverride { Scale = ScaleMode.Stretch }, new PerFileOverride { Scale = ScaleMode.Custom, ScalePercent = 80 },
+            new PerFileOverride { PagesPerSheet = 4 }, new PerFileOverride { Booklet = true },
+            new PerFileOverride { PageParity = PageParityMode.Even }, new PerFileOverride { PaperSourceOverride = "Tray 2" },
+        };
+        var keys = overrides.Select(ov => EffectiveOptions.Resolve(g, ov).Summary()).Append(g.Summary()).ToList();
+        Assert.Equal(keys.Count, keys.Distinct().Count());
+    }
+
+    [Fact]
     public void Summary_and_effective_scale()
     {
         Assert.Equal("单面 / 竖版 / 彩色 / A4 / 缩放到合适页面", new PrintOptions().Summary());

@@ -77,6 +77,33 @@ public class StoreTests
     }
 
     [Fact]
+    public void LoadTemplates_returns_empty_shells_as_null_drops_broken_json_and_reads_legacy_scale()
+    {
+        string shell = Unique("shell-"), broken = Unique("broken-"), legacy = Unique("legacy-");
+        using (var c = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(AppPaths.DataDir, "history.db")))
+        {
+            c.Open();
+            foreach (var (n, j) in new[] { (shell, " { } "), (broken, "{not json"), (legacy, "{\"FitToPage\":false,\"ScalePercent\":80}") })
+            {
+                using var cmd = c.CreateCommand();
+                cmd.CommandText = "INSERT INTO print_templates(name, options_json, created_at) VALUES($n,$j,$t)";
+                cmd.Parameters.AddWithValue("$n", n);
+                cmd.Parameters.AddWithValue("$j", j);
+                cmd.Parameters.AddWithValue("$t", "2000-01-01 00:00:00");
+                cmd.ExecuteNonQuery();
+            }
+        }
+        var all = SqliteStore.LoadTemplates();
+        // 空壳 → Opt 为 null（设置弹窗据此提示「模板为空」）；坏 JSON 不进列表；只有 FitToPage=false 的老模板按百分比缩放
+        Assert.Null(all.Single(t => t.Name == shell).Opt);
+        Assert.True(SqliteStore.EmptyTemplateCount >= 1);
+        Assert.DoesNotContain(all, t => t.Name == broken);
+        var old = all.Single(t => t.Name == legacy).Opt;
+        Assert.Equal((ScaleMode.Custom, "80%"), (old.EffectiveScale, old.Summary().Split(" / ")[4]));
+        foreach (var n in new[] { shell, broken, legacy }) SqliteStore.DeleteTemplate(n);
+    }
+
+    [Fact]
     public void History_insert_query_filters_and_limit()
     {
         var printer = Unique("printer-");
