@@ -92,9 +92,9 @@ public sealed partial class BatchPrinter
             switch (job.Kind)
             {
                 case DocKind.Pdf:
-                    using (var pdf = OpenPdf(path))
+                    using (var pdf = OpenPdf(path, out string password))
                     {
-                        var scan = Diagnose(job, path, path);
+                        var scan = Diagnose(job, path, path, password);
                         _log?.Invoke(JobLog.LayoutProbe(name, scan));
                         LogWarnings(job, name, scan);
                         total = PrintPdf(job, pdf, path, eff, copies, range, out int printed);
@@ -148,9 +148,9 @@ public sealed partial class BatchPrinter
         return pdf.PageCount;
     }
 
-    private PdfiumFile OpenPdf(string path)
+    private PdfiumFile OpenPdf(string path, out string password)
     {
-        string password = null;
+        password = null;
         while (true)
         {
             try
@@ -195,9 +195,9 @@ public sealed partial class BatchPrinter
     }
 
     /// <summary>版面体检：PDF 扫越界，Word 另探源文件版面；结果记到 job.Diag。</summary>
-    private OverflowScan Diagnose(PrintJob job, string source, string pdf)
+    private OverflowScan Diagnose(PrintJob job, string source, string pdf, string password = null)
     {
-        var scan = PageOverflowScanner.Scan(pdf);
+        var scan = PageOverflowScanner.Scan(pdf, password);
         job.Diag = new PrintDiagnostics
         {
             Overflow = scan,

@@ -8,17 +8,21 @@ public class BatchPrinterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // 带 /Encrypt 的一页 PDF：O/U 是随便填的，空密码对不上，pdfium 就要密码
+    // 带 /Encrypt 的一页空白 PDF（R2，40 位 RC4）：U 按用户密码 secret 算，O 随便填
     private string EncryptedPdf(string name)
     {
         string path = Path.Combine(_dir, name);
-        string hex = new string('A', 64);
+        byte[] pad = Convert.FromHexString("28BF4E5E4E758A4164004E56FFFA01082E2E00B6D0683E802F0CA9FE6453697A");
+        byte[] owner = Enumerable.Repeat((byte)0xAA, 32).ToArray();
+        byte[] seed = Encoding.ASCII.GetBytes("secret").Concat(pad).Take(32).Concat(owner)
+            .Concat(BitConverter.GetBytes(-4)).Concat(Convert.FromHexString("0123456789ABCDEF0123456789ABCDEF")).ToArray();
+        byte[] u = Rc4(System.Security.Cryptography.MD5.HashData(seed).Take(5).ToArray(), pad);
         var objs = new[]
         {
             "<< /Type /Catalog /Pages 2 0 R >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] >>",
-            "<< /Filter /Standard /V 1 /R 2 /Length 40 /P -4 /O <" + hex + "> /U <" + hex + "> >>",
+            "<< /Filter /Standard /V 1 /R 2 /Length 40 /P -4 /O <" + Convert.ToHexString(owner) + "> /U <" + Convert.ToHexString(u) + "> >>",
         };
         var sb = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
@@ -35,6 +39,25 @@ public class BatchPrinterTests : IDisposable
           .Append("startxref\n").Append(xref).Append("\n%%EOF\n");
         File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
         return path;
+    }
+
+    private static byte[] Rc4(byte[] key, byte[] data)
+    {
+        byte[] st = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        for (int i = 0, j = 0; i < 256; i++)
+        {
+            j = (j + st[i] + key[i % key.Length]) & 255;
+            (st[i], st[j]) = (st[j], st[i]);
+        }
+        var outp = new byte[data.Length];
+        for (int k = 0, i = 0, j = 0; k < data.Length; k++)
+        {
+            i = (i + 1) & 255;
+            j = (j + st[i]) & 255;
+            (st[i], st[j]) = (st[j], st[i]);
+            outp[k] = (byte)(data[k] ^ st[(st[i] + st[j]) & 255]);
+        }
+        return outp;
     }
 
     [Fact]
@@ -90,5 +113,19 @@ public class BatchPrinterTests : IDisposable
         Assert.Equal(jobs, result.Remaining);
         Assert.Empty(result.Records);
         Assert.Empty(progress);
+    }
+
+    [Fact]
+    public void Run_opens_a_locked_pdf_with_the_answered_password_and_scans_its_layout_with_it()
+    {
+        var job = new PrintJob { FilePath = EncryptedPdf("locked.pdf"), Kind = DocKind.Pdf, Copies = 1 };
+        int asked = 0;
+        var printer = new BatchPrinter("No Such Printer", new PrintOptions(), _ => { }, null, _ => { asked++; return "secret"; });
+
+        printer.Run(new List<PrintJob> { job });   // 这里没有打印机，出纸那步失败；体检在出纸之前
+
+        Assert.Equal(1, asked);
+        Assert.True(job.Diag.Overflow.Scanned, job.Diag.Overflow.Error);
+        Assert.Equal(1, job.Diag.Pages);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the WPF-UI package (not served here): a message bar with Icon and Content, coloured
 // by Appearance, shown in its SnackbarPresenter for Timeout and then removed (or at once by its
-// close button when IsCloseButtonEnabled).
+// close button when IsCloseButtonEnabled); a bar shown while another is up waits its turn.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -68,9 +68,10 @@ namespace Wpf.Ui.Controls
             set => SetValue(IsCloseButtonEnabledProperty, value);
         }
 
-        /// <summary>Shows the bar in its presenter (in place of any other) until Timeout ends.</summary>
+        /// <summary>Shows the bar in its presenter until Timeout ends; while another bar is up, after it.</summary>
         public void Show()
         {
+            if (_presenter.Content is Snackbar other && other != this) { _presenter.Waiting.Enqueue(this); return; }
             Background = new SolidColorBrush(Appearance switch
             {
                 ControlAppearance.Success => Color.FromRgb(0xDF, 0xF6, 0xDD),
@@ -92,7 +93,9 @@ namespace Wpf.Ui.Controls
         private void Remove()
         {
             _timer?.Stop();
-            if (_presenter.Content == this) _presenter.Content = null;
+            if (_presenter.Content != this) return;
+            _presenter.Content = null;
+            if (_presenter.Waiting.Count > 0) _presenter.Waiting.Dequeue().Show();
         }
     }
 }
