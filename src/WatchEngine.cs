@@ -241,6 +241,8 @@ namespace BatchPrintCN
             {
                 // File.Exists is false for directories, so newly created folders are ignored.
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return;
+                // 「已完成」子目录里是打完移走的文件（含子目录监视时也会报上来），不再入队
+                if (string.Equals(Path.GetDirectoryName(path), Path.Combine(st.Rule.Folder, WatchRules.DoneFolderName), StringComparison.OrdinalIgnoreCase)) return;
                 // Watcher events arrive on thread-pool threads while Pump runs on the timer's
                 // thread, and both touch Pending.
                 lock (Sync)
