@@ -186,8 +186,8 @@ namespace BatchPrintCN
         public static ApplyResult Apply(string name) => Apply(Find(name));
 
         /// <summary>
-        /// 换上主题：按 IsDark 换浅/深基座字典（与 App.ApplyTheme 同一位置），令牌覆盖进这本新字典，
-        /// 再同步 WPF-UI 的明暗。成功后 Current = theme。
+        /// 换上主题：按 IsDark 经 App.ApplyTheme 换浅/深基座字典与 WPF-UI 明暗，令牌覆盖进这本新字典。
+        /// 成功后 Current = theme。
         /// </summary>
         public static ApplyResult Apply(ThemeDef theme)
         {
@@ -196,12 +196,12 @@ namespace BatchPrintCN
             if (app == null) return ApplyResult.Failed;
             try
             {
-                var dict = new ResourceDictionary
-                {
-                    Source = new Uri(theme.IsDark ? "Themes/DarkTheme.xaml" : "Themes/LightTheme.xaml", UriKind.Relative)
-                };
-                // The tokens live in the base dictionary itself, so a later App.ApplyTheme swap
-                // drops them together with the base.
+                // 浅/深基座与 WPF-UI 明暗走 App.ApplyTheme；令牌再写进换上的这本基座字典，
+                // 之后再换基座时令牌随之一起卸下。
+                App.ApplyTheme(theme.IsDark ? AppTheme.Dark : AppTheme.Light);
+                string file = theme.IsDark ? "DarkTheme.xaml" : "LightTheme.xaml";
+                var dict = app.Resources.MergedDictionaries.First(d =>
+                    d.Source != null && d.Source.OriginalString.EndsWith(file, StringComparison.OrdinalIgnoreCase));
                 foreach (var kv in BrushKeys)
                 {
                     var c = ToColor(theme.Tokens.TryGetValue(kv.Key, out string v) ? v : null);
@@ -210,27 +210,6 @@ namespace BatchPrintCN
                     brush.Freeze();
                     foreach (string key in kv.Value) dict[key] = brush;
                 }
-                var merged = app.Resources.MergedDictionaries;
-                int idx = -1;
-                for (int i = 0; i < merged.Count; i++)
-                {
-                    var src = merged[i].Source;
-                    if (src != null &&
-                        (src.OriginalString.EndsWith("LightTheme.xaml", StringComparison.OrdinalIgnoreCase) ||
-                         src.OriginalString.EndsWith("DarkTheme.xaml", StringComparison.OrdinalIgnoreCase)))
-                    { idx = i; break; }
-                }
-                if (idx >= 0) { merged.RemoveAt(idx); merged.Insert(idx, dict); }
-                else merged.Add(dict);
-
-                try
-                {
-                    Wpf.Ui.Appearance.ApplicationThemeManager.Apply(
-                        theme.IsDark ? Wpf.Ui.Appearance.ApplicationTheme.Dark : Wpf.Ui.Appearance.ApplicationTheme.Light,
-                        Wpf.Ui.Controls.WindowBackdropType.None,
-                        updateAccent: false);
-                }
-                catch { /* WPF-UI 明暗没跟上不影响应用自己的画刷 */ }
 
                 Current = theme;
                 return ApplyResult.Ok;

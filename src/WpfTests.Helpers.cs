@@ -322,8 +322,8 @@ public static partial class WpfTests
     // 渲染批次总入口
     // =====================================================================
 
-    /// <summary>主窗口带三行样张，深/浅各出一张。</summary>
-    private static int RenderMainRows(string log, string pngPrefix, Func<MainWindow, string, int> seed)
+    /// <summary>按 make 造好的主窗口（参数为临时目录），深/浅各出一张。</summary>
+    private static int RenderMainRows(string log, string pngPrefix, Func<string, MainWindow> make, double height = DesignH)
     {
         int fail = 0;
         string dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNRender-" + Guid.NewGuid().ToString("N"));
@@ -333,10 +333,9 @@ public static partial class WpfTests
             foreach (var th in new[] { AppTheme.Light, AppTheme.Dark })
             {
                 App.ApplyTheme(th);
-                var w = new MainWindow();
-                fail |= seed(w, dir);
-                w.UpdateLayoutForTest();
-                fail |= RenderWindow(log, pngPrefix + (th == AppTheme.Dark ? "-深色.png" : "-浅色.png"), w, DesignW, DesignH);
+                var w = make(dir);
+                w.UpdateLayoutForTest(DesignW, height);
+                fail |= RenderWindow(log, pngPrefix + (th == AppTheme.Dark ? "-深色.png" : "-浅色.png"), w, DesignW, height);
             }
         }
         catch (Exception ex)
@@ -350,6 +349,14 @@ public static partial class WpfTests
             try { Directory.Delete(dir, true); } catch { }
         }
         return fail;
+    }
+
+    /// <summary>主窗口加上 names 各一行样张。</summary>
+    private static MainWindow MainWithRows(string dir, params string[] names)
+    {
+        var w = new MainWindow();
+        foreach (var n in names) NewRow(w, dir, n);
+        return w;
     }
 
     internal static int V44RowCardRender(string png, string log, AppLanguage lang)
@@ -357,51 +364,16 @@ public static partial class WpfTests
         App.ApplyLanguage(lang);
         try
         {
-            return RenderMainRows(log, Path.GetFileNameWithoutExtension(png), (w, dir) =>
-            {
-                NewRow(w, dir, "甲-合同.pdf"); NewRow(w, dir, "乙-报价单.pdf"); NewRow(w, dir, "丙-附件.pdf");
-                return 0;
-            });
+            return RenderMainRows(log, Path.GetFileNameWithoutExtension(png),
+                dir => MainWithRows(dir, "甲-合同.pdf", "乙-报价单.pdf", "丙-附件.pdf"));
         }
         finally { App.ApplyLanguage(AppLanguage.ZhCN); }
     }
 
-    internal static int V44FixRender(string log) => RenderMainRows(log, "V44修整主页", (w, dir) =>
-    {
-        NewRow(w, dir, "甲.pdf"); NewRow(w, dir, "乙.pdf"); NewRow(w, dir, "丙.pdf");
-        return 0;
-    });
+    internal static int V44FixRender(string log) => RenderMainRows(log, "V44修整主页", dir => MainWithRows(dir, "甲.pdf", "乙.pdf", "丙.pdf"));
 
-    internal static int V47Render(string log) => RenderMainRows(log, "V47全页回归", (w, dir) =>
-    {
-        NewRow(w, dir, "甲.pdf");
-        return 0;
-    });
+    internal static int V47Render(string log) => RenderMainRows(log, "V47全页回归", dir => MainWithRows(dir, "甲.pdf"));
 
-    internal static int V49RangeRender(string log)
-    {
-        int fail = 0;
-        string dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV49RR-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        try
-        {
-            foreach (var th in new[] { AppTheme.Light, AppTheme.Dark })
-            {
-                App.ApplyTheme(th);
-                var w = SeedRangeRows(dir, out _, out _, out _, out _, out _, out _);
-                fail |= RenderWindow(log, "V49范围反馈" + (th == AppTheme.Dark ? "-深色.png" : "-浅色.png"), w, DesignW, 820);
-            }
-        }
-        catch (Exception ex)
-        {
-            try { File.AppendAllText(Path.Combine(AppContext.BaseDirectory, log), "渲染异常：" + ex + Environment.NewLine); } catch { }
-            fail |= 1;
-        }
-        finally
-        {
-            App.ApplyTheme(AppTheme.Light);
-            try { Directory.Delete(dir, true); } catch { }
-        }
-        return fail;
-    }
+    internal static int V49RangeRender(string log) => RenderMainRows(log, "V49范围反馈",
+        dir => SeedRangeRows(dir, out _, out _, out _, out _, out _, out _), 820);
 }
