@@ -5,7 +5,8 @@ public class AboutLinksTests
     [Fact]
     public void Folder_links_create_a_missing_folder_once_and_refuse_a_blank_or_absent_one()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "pp-about-" + Guid.NewGuid().ToString("N"), "logs");
+        var root = Path.Combine(Path.GetTempPath(), "pp-about-" + Guid.NewGuid().ToString("N"));
+        var dir = Path.Combine(root, "logs");
         var opened = new List<string>();
         AboutLinks.OpenFolderOverride = opened.Add;
         try
@@ -18,6 +19,10 @@ public class AboutLinksTests
             Assert.False(AboutLinks.OpenFolder(dir + "-gone", false).Ok);
             Assert.False(AboutLinks.OpenFolder(" ", true).Ok);
         }
-        finally { AboutLinks.OpenFolderOverride = null; }
+        finally
+        {
+            AboutLinks.OpenFolderOverride = null;
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
     }
 }

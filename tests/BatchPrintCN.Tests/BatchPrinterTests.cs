@@ -1,63 +1,17 @@
 namespace BatchPrintCN.Tests;
 
-using System.Text;
-
 public class BatchPrinterTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("printer-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // 带 /Encrypt 的一页空白 PDF（R2，40 位 RC4）：U 按用户密码 secret 算，O 随便填
+    // 一页空白 A4，用户密码 secret
     private string EncryptedPdf(string name)
     {
         string path = Path.Combine(_dir, name);
-        byte[] pad = Convert.FromHexString("28BF4E5E4E758A4164004E56FFFA01082E2E00B6D0683E802F0CA9FE6453697A");
-        byte[] owner = Enumerable.Repeat((byte)0xAA, 32).ToArray();
-        byte[] seed = Encoding.ASCII.GetBytes("secret").Concat(pad).Take(32).Concat(owner)
-            .Concat(BitConverter.GetBytes(-4)).Concat(Convert.FromHexString("0123456789ABCDEF0123456789ABCDEF")).ToArray();
-        byte[] u = Rc4(System.Security.Cryptography.MD5.HashData(seed).Take(5).ToArray(), pad);
-        var objs = new[]
-        {
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] >>",
-            "<< /Filter /Standard /V 1 /R 2 /Length 40 /P -4 /O <" + Convert.ToHexString(owner) + "> /U <" + Convert.ToHexString(u) + "> >>",
-        };
-        var sb = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objs.Length; i++)
-        {
-            offsets.Add(sb.Length);
-            sb.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
-        }
-        int xref = sb.Length;
-        sb.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
-        foreach (int o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
-        sb.Append("trailer\n<< /Size ").Append(objs.Length + 1)
-          .Append(" /Root 1 0 R /Encrypt 4 0 R /ID [<0123456789ABCDEF0123456789ABCDEF> <0123456789ABCDEF0123456789ABCDEF>] >>\n")
-          .Append("startxref\n").Append(xref).Append("\n%%EOF\n");
-        File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+        PdfiumFileTests.WritePdf(path, new[] { (595.0, 842.0, "") }, userPassword: "secret");
         return path;
-    }
-
-    private static byte[] Rc4(byte[] key, byte[] data)
-    {
-        byte[] st = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
-        for (int i = 0, j = 0; i < 256; i++)
-        {
-            j = (j + st[i] + key[i % key.Length]) & 255;
-            (st[i], st[j]) = (st[j], st[i]);
-        }
-        var outp = new byte[data.Length];
-        for (int k = 0, i = 0, j = 0; k < data.Length; k++)
-        {
-            i = (i + 1) & 255;
-            j = (j + st[i]) & 255;
-            (st[i], st[j]) = (st[j], st[i]);
-            outp[k] = (byte)(data[k] ^ st[(st[i] + st[j]) & 255]);
-        }
-        return outp;
     }
 
     [Fact]

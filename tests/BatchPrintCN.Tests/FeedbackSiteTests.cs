@@ -5,68 +5,40 @@ namespace BatchPrintCN.Tests;
 public class FeedbackSiteTests
 {
     [Fact]
-    public void UrlIsTheSiteFeedbackPageWithSourceAndVersion()
-    {
-        Assert.Equal(AboutLinks.SiteBase + "/feedback.html", FeedbackSite.UrlBase);
-        Assert.Equal(FeedbackSite.UrlBase + "?from=app&v=" + Uri.EscapeDataString(AppVersion.Full), FeedbackSite.Url());
-    }
-
-    [Fact]
     public void OpenAttachesTheUploadedLogKeyOrFallsBackToThePlainUrl()
     {
         string dir = Path.Combine(Path.GetTempPath(), "pp-fb-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "app.log"), "line");
         string opened = null;
+        int uploads = 0;
         FeedbackSite.OpenOverride = u => { opened = u; return true; };
         LogPackager.DirectoryOverride = () => dir;
         try
         {
-            LogPackager.UploadOverride = z => "k/1 2.zip";
+            const string plainUrl = AboutLinks.SiteBase + "/feedback.html?from=app&v=1.2.1.0";
+            LogPackager.UploadOverride = z => { uploads++; return "k/1 2.zip"; };
             var sent = FeedbackSite.Open(true);
             Assert.True(sent.AutoLogAttempted && sent.BrowserLaunched);
             Assert.Equal("k/1 2.zip", sent.LogPackageKey);
-            Assert.Equal(FeedbackSite.Url() + "&logpkg=" + Uri.EscapeDataString("k/1 2.zip"), sent.Url);
+            Assert.Equal(plainUrl + "&logpkg=k%2F1%202.zip", sent.Url);
             Assert.Equal(sent.Url, opened);
 
             LogPackager.UploadOverride = z => throw new IOException("HTTP 503");
             var failed = FeedbackSite.Open(true);
-            Assert.Null(failed.LogPackageKey);
-            Assert.Equal("HTTP 503", failed.UploadError);
-            Assert.Equal(FeedbackSite.Url(), failed.Url);
-            Assert.True(failed.BrowserLaunched);
+            Assert.Equal((null, "HTTP 503", plainUrl, true), (failed.LogPackageKey, failed.UploadError, failed.Url, failed.BrowserLaunched));
             // Copying the log folder is the fallback: it either worked or says why not.
             Assert.True(failed.LogPathCopied || failed.Error != null);
 
             var plain = FeedbackSite.Open(false);
-            Assert.False(plain.AutoLogAttempted);
-            Assert.Null(plain.UploadError);
-            Assert.Equal(FeedbackSite.Url(), plain.Url);
-        }
-        finally
-        {
-            FeedbackSite.OpenOverride = null;
-            LogPackager.DirectoryOverride = null;
-            LogPackager.UploadOverride = null;
-            Directory.Delete(dir, true);
-        }
-    }
+            Assert.Equal((false, null, plainUrl), (plain.AutoLogAttempted, plain.UploadError, plain.Url));
 
-    [Fact]
-    public void EmptyLogFolderIsReportedWithoutUploading()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "pp-fb-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        bool uploaded = false;
-        FeedbackSite.OpenOverride = u => false;
-        LogPackager.DirectoryOverride = () => dir;
-        LogPackager.UploadOverride = z => { uploaded = true; return "k"; };
-        try
-        {
-            var j = FeedbackSite.Open(true);
-            Assert.False(uploaded);
-            Assert.False(j.BrowserLaunched);
-            Assert.False(string.IsNullOrEmpty(j.UploadError));
+            // An empty log folder is reported without uploading.
+            File.Delete(Path.Combine(dir, "app.log"));
+            LogPackager.UploadOverride = z => { uploads++; return "k"; };
+            var empty = FeedbackSite.Open(true);
+            Assert.Equal(1, uploads);
+            Assert.False(string.IsNullOrEmpty(empty.UploadError));
         }
         finally
         {

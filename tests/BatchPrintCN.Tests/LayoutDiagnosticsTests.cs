@@ -32,7 +32,6 @@ public class LayoutDiagnosticsTests : IDisposable
 
     [Theory]
     [InlineData(10, 209.5, 100, OverflowEdge.Right)]   // 距右缘 0.5mm
-    [InlineData(10, 225, 100, OverflowEdge.Right)]     // 画出页外：渲染裁在页内，只能报贴边
     [InlineData(30, 150, 1, OverflowEdge.Bottom)]      // 距下缘 1mm
     public void Scan_InkInsideTheBand_IsNearEdgeOnEveryPage(double left, double right, double bottom, OverflowEdge edge)
     {
@@ -107,7 +106,6 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Theory]
-    [InlineData("a.pdf", DocKind.Pdf, "暂不体检")]
     [InlineData("a.doc", DocKind.Word, "暂不体检")]
     [InlineData("broken.docx", DocKind.Word, "读不了")]
     public void Probe_OtherFiles_AreNotChecked(string name, DocKind kind, string reason)

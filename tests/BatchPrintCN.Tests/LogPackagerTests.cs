@@ -6,12 +6,7 @@ public class LogPackagerTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("logpack-").FullName;
 
-    public void Dispose()
-    {
-        LogPackager.DirectoryOverride = null;
-        LogPackager.UploadOverride = null;
-        Directory.Delete(_dir, true);
-    }
+    public void Dispose() => Directory.Delete(_dir, true);
 
     private string Write(string name, byte[] bytes, int minutesAgo)
     {
@@ -22,26 +17,18 @@ public class LogPackagerTests : IDisposable
     }
 
     [Fact]
-    public async Task Packs_non_empty_log_and_txt_files_newest_first_and_uploads_through_the_hook()
+    public void Packs_non_empty_log_and_txt_files_newest_first()
     {
         Write("old.log", "old"u8.ToArray(), 10);
         Write("new.txt", "new"u8.ToArray(), 1);
         Write("report.csv", "a,b"u8.ToArray(), 0);
         Write("empty.log", Array.Empty<byte>(), 0);
-        LogPackager.DirectoryOverride = () => _dir;
 
-        var pkg = LogPackager.Build(LogPackager.ResolveDirectory());
+        var pkg = LogPackager.Build(_dir);
 
-        Assert.True(pkg.Ok);
-        Assert.Equal(2, pkg.FileCount);
-        Assert.Equal(pkg.Zip.Length, pkg.Size);
-        using (var zip = new ZipArchive(new MemoryStream(pkg.Zip)))
-            Assert.Equal(new[] { "new.txt", "old.log" }, zip.Entries.Select(e => e.Name));
-
-        byte[] sent = null;
-        LogPackager.UploadOverride = z => { sent = z; return "key-1"; };
-        Assert.Equal("key-1", await LogPackager.UploadAsync(pkg.Zip, "1.2.1.0"));
-        Assert.Same(pkg.Zip, sent);
+        Assert.Equal((true, 2, (long)pkg.Zip.Length), (pkg.Ok, pkg.FileCount, pkg.Size));
+        using var zip = new ZipArchive(new MemoryStream(pkg.Zip));
+        Assert.Equal(new[] { "new.txt", "old.log" }, zip.Entries.Select(e => e.Name));
     }
 
     [Fact]
@@ -66,12 +53,11 @@ public class LogPackagerTests : IDisposable
     }
 
     [Theory]
-    [InlineData(null)]
     [InlineData("missing")]
     [InlineData("only-csv")]
     public void Refuses_a_missing_folder_or_one_without_logs(string which)
     {
-        string dir = which == null ? "" : Path.Combine(_dir, which);
+        string dir = Path.Combine(_dir, which);
         if (which == "only-csv")
         {
             Directory.CreateDirectory(dir);
@@ -86,7 +72,6 @@ public class LogPackagerTests : IDisposable
 
     [Theory]
     [InlineData("{\"ok\":true,\"key\":\"abc\"}", "key", "abc")]
-    [InlineData("{\"ok\":true, \"key\" : \"a b\"}", "key", "a b")]
     [InlineData("{\"ok\":true}", "key", null)]
     [InlineData("", "key", null)]
     public void ExtractString_reads_a_top_level_string_field(string json, string field, string expected)

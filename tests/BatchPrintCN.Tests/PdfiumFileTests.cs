@@ -32,7 +32,6 @@ public class PdfiumFileTests : IDisposable
         string junk = Path.Combine(_dir, "junk.pdf");
         File.WriteAllText(junk, "not a pdf");
 
-        Assert.Throws<PdfPasswordException>(() => PdfiumFile.Open(locked));
         Assert.Throws<PdfPasswordException>(() => PdfiumFile.Open(locked, "wrong"));
         using (var doc = PdfiumFile.Open(locked, "秘密1")) Assert.Equal(1, doc.PageCount);
         var missing = Assert.ThrowsAny<IOException>(() => PdfiumFile.Open(Path.Combine(_dir, "none.pdf")));

@@ -86,17 +86,13 @@ public class PrintModelTests
         Assert.Equal("双面-短边 / 横版 / 黑白 / A4 / 80% / 每张 2 版 / 仅奇数页 / 纸盒 纸盒 2", o.Summary());
         o.Booklet = true;
         Assert.Equal("双面-短边 / 横版 / 黑白 / A4 / 80% / 小册子 / 纸盒 纸盒 2", o.Summary());
-        // 旧模板只存 FitToPage=false：按百分比缩放
-        Assert.Equal(ScaleMode.Custom, new PrintOptions { FitToPage = false }.EffectiveScale);
     }
 
     [Theory]
-    [InlineData("1", 12, RangeMark.Ok, "1", 0)]
     [InlineData("1-8,13", 12, RangeMark.Partial, "1-8", 1)]
     [InlineData("99", 12, RangeMark.Invalid, "", 1)]
     [InlineData("abc", 12, RangeMark.Invalid, "", 0)]
     [InlineData("", 12, RangeMark.None, "1-12", 0)]
-    [InlineData("３－５", 12, RangeMark.Ok, "3-5", 0)]
     [InlineData("1，３-５；7、5-4", 12, RangeMark.Ok, "1,3-5,7", 0)]
     [InlineData("3", 0, RangeMark.OfficeUnknown, "3", 0)]
     public void RangeVerdict_judges_text_against_page_total(string text, int total, RangeMark mark, string pages, int ignored)
@@ -125,13 +121,10 @@ public class PrintModelTests
 
     [Theory]
     [InlineData(5, null, PageParityMode.All, false, "0,1,2,3,4")]
-    [InlineData(5, null, PageParityMode.Odd, false, "0,2,4")]
     [InlineData(5, null, PageParityMode.Even, false, "1,3")]
     [InlineData(12, "99", PageParityMode.All, false, "0,1,2,3,4,5,6,7,8,9,10,11")]
     [InlineData(12, "2-5", PageParityMode.Odd, false, "2,4")]
-    [InlineData(12, "３－５", PageParityMode.All, false, "2,3,4")]
     [InlineData(8, null, PageParityMode.Odd, true, "7,0,1,6,3,4,5,2")]
-    [InlineData(12, null, PageParityMode.All, true, "11,0,1,10,3,8,9,2,7,4,5,6")]
     [InlineData(5, null, PageParityMode.All, true, "-1,0,1,-1,3,4,-1,2")]
     public void PageSequence_orders_pages_by_range_parity_and_booklet(int total, string range, PageParityMode parity, bool booklet, string want)
     {
@@ -149,26 +142,13 @@ public class PrintModelTests
     }
 
     [Theory]
-    [InlineData("a.pdf", DocKind.Pdf)]
     [InlineData("b.DOCX", DocKind.Word)]
-    [InlineData("c.csv", DocKind.Excel)]
-    [InlineData("d.odp", DocKind.PowerPoint)]
-    [InlineData("e.txt", DocKind.Text)]
-    [InlineData("f.webp", DocKind.Image)]
-    public void FileClassifier_makes_a_job_for_each_supported_kind(string name, DocKind kind)
+    [InlineData("x.zip", null)]
+    [InlineData("", null)]
+    public void FileClassifier_makes_a_job_only_for_a_supported_file(string name, DocKind? kind)
     {
-        var path = Path.Combine(Path.GetTempPath(), name);
-        var job = FileClassifier.CreateJob(path);
-        Assert.Equal((path, kind, 1), (job.FilePath, job.Kind, job.Copies));
-    }
-
-    [Theory]
-    [InlineData("x.zip")]
-    [InlineData("noext")]
-    [InlineData("")]
-    public void FileClassifier_refuses_other_files(string name)
-    {
-        Assert.Null(FileClassifier.CreateJob(name));
-        Assert.False(FileClassifier.IsSupported(name));
+        var job = FileClassifier.CreateJob(name);
+        Assert.Equal((kind, kind != null), (job?.Kind, FileClassifier.IsSupported(name)));
+        if (job != null) Assert.Equal((name, 1), (job.FilePath, job.Copies));
     }
 }

@@ -1,7 +1,7 @@
 namespace BatchPrintCN.Tests;
 
-// SettingsService is static and writes AppPaths.SettingsPath (the test bin folder's data\):
-// tests touching it share this collection; the file is restored afterwards.
+// SettingsService (with ThemeService's user themes and the update check's stamp) is static and
+// writes AppPaths.SettingsPath under the run's temp root: tests touching it share this collection.
 [Collection("Settings")]
 public class SettingsServiceTests : IDisposable
 {
@@ -96,30 +96,6 @@ public class SettingsServiceTests : IDisposable
         Assert.Contains("\"Theme\":\"light\"", json);
         foreach (var retired in new[] { "Engine", "ReportDirectory", "KeepConvertedPdf", "ConvertOutputDirectory", "PrintoutDirectory" })
             Assert.DoesNotContain("\"" + retired + "\"", json);
-    }
-
-    [Fact]
-    public void A_user_theme_picked_on_the_settings_page_is_found_again_at_the_next_start()
-    {
-        TempRoot.Ensure();
-        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(AppPaths.Root, "themes")).FullName, "mine.bptheme");
-        using (var zip = System.IO.Compression.ZipFile.Open(file, System.IO.Compression.ZipArchiveMode.Create))
-        using (var w = new StreamWriter(zip.CreateEntry("theme.json").Open()))
-            w.Write("{\"format\":\"bptheme/0.1\",\"name\":\"我的蓝\",\"mode\":\"dark\",\"tokens\":{\"accent\":\"#1f6fb2\"}}");
-        try
-        {
-            ThemeService.ScanUserThemes();
-            SettingsService.SetThemeName(ThemeService.All().Last().Name);   // the theme card's click
-            SettingsService.Load();                                          // App.OnStartup from here on
-            var t = ThemeService.Find(SettingsService.ResolveThemeName(SettingsService.ThemeName, SettingsService.Theme));
-            Assert.Equal(("我的蓝", true, "#1F6FB2"), (t.Name, t.IsDark, t.Tokens["accent"]));
-        }
-        finally
-        {
-            File.Delete(file);
-            ThemeService.ScanUserThemes();
-            SettingsService.SetThemeName(null);
-        }
     }
 
     [Fact]

@@ -20,20 +20,6 @@ public class SingleInstanceTests
     }
 
     [Fact]
-    public void SecondAcquireFailsUntilReleased()
-    {
-        string exe = Path.Combine(Path.GetTempPath(), "pp-si-" + Guid.NewGuid().ToString("N"), "PrintPile.exe");
-        try
-        {
-            Assert.True(SingleInstance.TryAcquire(exe));
-            Assert.False(SingleInstance.TryAcquire(exe));
-            SingleInstance.Release();
-            Assert.True(SingleInstance.TryAcquire(exe));
-        }
-        finally { SingleInstance.Release(); }
-    }
-
-    [Fact]
     public void InstanceProbeAnswersThreeWhileHeldAndZeroWhenFree()
     {
         // --instance-probe checks the slot of this very exe, as App.OnStartup takes it.

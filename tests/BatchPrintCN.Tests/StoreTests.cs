@@ -3,27 +3,24 @@ using System.Reflection;
 
 namespace BatchPrintCN.Tests;
 
-/// <summary>把程序根目录（data / logs）指到本次测试的临时目录，库文件不落在构建目录里。</summary>
+/// <summary>
+/// 程序根目录（data / logs / tmp / themes）在任何测试之前一次指到临时目录，整轮不变，进程退出时删掉；
+/// 库文件、日志、设置都不落在构建目录里，也不会中途换根。
+/// </summary>
 internal static class TempRoot
 {
-    private static readonly Lazy<string> Dir = new(() =>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCN-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
+        var dir = Directory.CreateTempSubdirectory("BatchPrintCN-tests-").FullName;
         typeof(AppPaths).GetProperty(nameof(AppPaths.Root), BindingFlags.Public | BindingFlags.Static)!.SetValue(null, dir);
-        return dir;
-    });
-
-    public static string Ensure() => Dir.Value;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch { } };
+    }
 }
 
 public class StoreTests
 {
-    public StoreTests()
-    {
-        TempRoot.Ensure();
-        SqliteStore.EnsureDb();
-    }
+    public StoreTests() => SqliteStore.EnsureDb();
 
     private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 

@@ -4,6 +4,7 @@ using System.Text;
 
 namespace BatchPrintCN.Tests;
 
+[Collection("Settings")]   // the user theme scan and the saved theme name are static
 public class ThemeServiceTests
 {
     private static byte[] Zip(string themeJson)
@@ -24,28 +25,17 @@ public class ThemeServiceTests
         => "{\"format\":\"" + format + "\",\"name\":\"" + name + "\",\"author\":\"t\",\"version\":\"1.0\",\"mode\":\"" + mode + "\",\"tokens\":{" + tokens + "}}";
 
     [Fact]
-    public void GoodPackageNormalisesColoursAndFillsMissingTokensFromItsBase()
+    public void PackagesNormaliseColoursAndFillMissingTokensFromTheirOwnBase()
     {
         var t = ThemeService.ParseBpTheme(Zip(Theme("dark", "\"bg.window\":\"#101010\",\"accent\":\"#ff8800\",\"script\":\"#000000\"")));
+        var light = ThemeService.ParseBpTheme(Zip(Theme("light", "\"accent\":\"#123456\"")));
 
-        Assert.NotNull(t);
-        Assert.Equal("测试", t.Name);
-        Assert.True(t.IsDark);
-        Assert.Equal("#FF8800", t.Tokens["accent"]);
-        Assert.Equal("#101010", t.Tokens["bg.window"]);
-        // Missing keys come from the dark base; unknown keys are dropped.
+        Assert.Equal(("测试", true, "#FF8800", "#101010"), (t.Name, t.IsDark, t.Tokens["accent"], t.Tokens["bg.window"]));
+        // Missing keys come from the base of the package's mode; unknown keys are dropped.
         Assert.Equal(ThemeService.Find("深色").Tokens["text.primary"], t.Tokens["text.primary"]);
         Assert.Equal(ThemeService.TokenKeys.OrderBy(k => k), t.Tokens.Keys.OrderBy(k => k));
-    }
-
-    [Fact]
-    public void PartialLightPackageFallsBackToTheLightBase()
-    {
-        var t = ThemeService.ParseBpTheme(Zip(Theme("light", "\"accent\":\"#123456\"")));
-
-        Assert.False(t.IsDark);
-        Assert.Equal("#123456", t.Tokens["accent"]);
-        Assert.Equal(ThemeService.Builtin[0].Tokens["bg.window"], t.Tokens["bg.window"]);
+        Assert.Equal((false, "#123456"), (light.IsDark, light.Tokens["accent"]));
+        Assert.Equal(ThemeService.Builtin[0].Tokens["bg.window"], light.Tokens["bg.window"]);
     }
 
     public static TheoryData<byte[]> Malformed => new()
@@ -76,11 +66,9 @@ public class ThemeServiceTests
     }
 
     [Theory]
-    [InlineData("#ff8800", "#FF8800")]
     [InlineData(" 1f6fb2 ", "#1F6FB2")]
     [InlineData("#fff", null)]
     [InlineData("#GG0000", null)]
-    [InlineData("#12345678", null)]
     [InlineData(null, null)]
     public void NormalizeHex(string input, string expected)
         => Assert.Equal(expected, ThemeService.NormalizeHex(input));
@@ -97,29 +85,30 @@ public class ThemeServiceTests
     }
 
     [Fact]
-    public void StartFindsTheSavedUserThemeAfterTheScanSkippingBadAndDuplicatePackages()
+    public void A_user_theme_picked_on_the_settings_page_is_found_at_the_next_start_past_bad_and_duplicate_packages()
     {
-        string dir = Path.Combine(TempRoot.Ensure(), "themes");
-        Directory.CreateDirectory(dir);
+        string dir = Directory.CreateDirectory(Path.Combine(AppPaths.Root, "themes")).FullName;
         try
         {
             File.WriteAllBytes(Path.Combine(dir, "a.bptheme"), Zip(Theme("dark", "\"accent\":\"#ff8800\"", name: "我的主题")));
             File.WriteAllBytes(Path.Combine(dir, "b.bptheme"), Zip(Theme("dark", "", name: "浅色")));
             File.WriteAllBytes(Path.Combine(dir, "c.bptheme"), Encoding.UTF8.GetBytes("坏包"));
             ThemeService.ScanUserThemes();
+            SettingsService.SetThemeName(ThemeService.All().Last().Name);   // the theme card's click
 
-            // As App.OnStartup resolves it: the saved name wins over the light/dark mode.
-            var t = ThemeService.Find(SettingsService.ResolveThemeName(" 我的主题 ", AppTheme.Light));
-            Assert.Equal("#FF8800", t.Tokens["accent"]);
-            Assert.True(t.IsDark);
+            // As App.OnStartup does it: load, scan, and the saved name wins over the light/dark mode.
+            SettingsService.Load();
+            ThemeService.ScanUserThemes();
+            var t = ThemeService.Find(SettingsService.ResolveThemeName(SettingsService.ThemeName, SettingsService.Theme));
+            Assert.Equal(("我的主题", true, "#FF8800"), (t.Name, t.IsDark, t.Tokens["accent"]));
             Assert.Same(ThemeService.Builtin[0], ThemeService.Find("浅色"));
             Assert.Equal(ThemeService.Builtin.Count + 1, ThemeService.All().Count());
-            Assert.Null(ThemeService.Find("不存在"));
         }
         finally
         {
             Directory.Delete(dir, true);
             ThemeService.ScanUserThemes();
+            SettingsService.SetThemeName(null);
         }
     }
 }

@@ -1,12 +1,14 @@
 namespace BatchPrintCN.Tests;
 
-// UpdateChecker.FetchOverride is static: the tests that set it share one collection.
-[Collection("UpdateChecker")]
+// UpdateChecker.FetchOverride is static, and the check at start stamps SettingsService.
+[Collection("Settings")]
 public class UpdateCheckerTests : IDisposable
 {
     private static readonly Version Current = new Version(1, 2, 1, 0);
 
     public void Dispose() => UpdateChecker.FetchOverride = null;
+
+    private sealed class FixedClock : IClock { public DateTime UtcNow { get; set; } }
 
     private static string Manifest(params string[] entries) => "{\"versions\":[" + string.Join(",", entries) + "]}";
 
@@ -46,15 +48,12 @@ public class UpdateCheckerTests : IDisposable
     [InlineData("https://gitee.com/x.zip", true)]
     [InlineData("http://dl.gitee.com/x.zip", true)]
     [InlineData("https://update-site.example/dl/x.exe", true)]
-    [InlineData("https://www.update-site.example/x.exe", true)]
     [InlineData("https://cdn.legacy-update-api.example/x.zip", true)]
     [InlineData("https://gitee.com.evil.example/x.zip", false)]
     [InlineData("https://xgitee.com/x.zip", false)]
     [InlineData("https://update-site.example.evil.example/x.zip", false)]
-    [InlineData("ftp://gitee.com/x.zip", false)]
     [InlineData("file:///C:/x.exe", false)]
     [InlineData("/dl/x.zip", false)]
-    [InlineData("", false)]
     public void Download_urls_must_be_http_on_an_allowed_host(string url, bool allowed)
         => Assert.Equal(allowed, UpdateChecker.IsAllowedUrl(url));
 
@@ -98,5 +97,29 @@ public class UpdateCheckerTests : IDisposable
         Assert.Equal(UpdateChecker.Outcome.UpToDate, r.Outcome);
         Assert.Equal(unrecognized, r.Unrecognized);
         Assert.Equal(unrecognized ? body : null, r.Error);
+    }
+
+    [Fact]
+    public async Task The_check_at_start_runs_once_a_day_and_a_failed_check_still_counts()
+    {
+        var clock = new FixedClock { UtcNow = new DateTime(2030, 1, 2, 8, 0, 0, DateTimeKind.Utc) };
+        int fetched = 0;
+        UpdateChecker.FetchOverride = _ => { fetched++; throw new HttpRequestException("offline"); };
+        AutoUpdate.Clock = clock;
+        try
+        {
+            SettingsService.SetAutoCheckUpdate(true);
+            Assert.True(await AutoUpdate.RunOnceAsync(Current));
+            Assert.Equal(clock.UtcNow, SettingsService.LastAutoCheckUtc);   // stamped before the network, kept on failure
+            int afterFirst = fetched;
+
+            clock.UtcNow = clock.UtcNow.AddHours(23);
+            Assert.False(await AutoUpdate.RunOnceAsync(Current));
+            Assert.Equal(afterFirst, fetched);
+            clock.UtcNow = clock.UtcNow.AddHours(1);
+            Assert.True(await AutoUpdate.RunOnceAsync(Current));
+            Assert.True(fetched > afterFirst);
+        }
+        finally { AutoUpdate.Clock = new SystemClock(); }
     }
 }

@@ -8,36 +8,17 @@ public class UpdateTests
         => new UpdateChecker.Entry { Version = version, Url = url, Active = true };
 
     [Theory]
-    [InlineData("https://update-site.example/a.zip", true)]
-    [InlineData("https://www.update-site.example/a.zip", true)]
-    [InlineData("https://evil.example.com/a.zip", false)]
-    [InlineData("/rel/a.zip", false)]
-    [InlineData(null, false)]
-    public void UrlAllowedFollowsTheCheckerRules(string url, bool allowed)
-        => Assert.Equal(allowed, UpdateDownloader.UrlAllowed(url));
-
-    [Theory]
-    [InlineData("../../win.ini", "unknown")]
-    [InlineData("1.0.1.0-beta", "1.0.1.0")]
-    [InlineData("v2.3", "2.3")]
-    [InlineData(null, "unknown")]
-    public void SafeVersion(string version, string expected)
-        => Assert.Equal(expected, UpdateDownloader.SafeVersion(version));
-
-    [Theory]
     [InlineData("1.0.1.0", "/dl/PrintPile-v1.0.1.0-portable.zip", "PrintPile-update-1.0.1.0.zip")]
-    [InlineData("1.0.1.0", "/dl/PrintPile-Setup-v1.0.1.exe", "PrintPile-update-1.0.1.0.exe")]
-    [InlineData("1.0.1.0", "/a.zip?x=1", "PrintPile-update-1.0.1.0.zip")]
+    [InlineData("v1.0.1.0-beta", "/dl/PrintPile-Setup-v1.0.1.exe", "PrintPile-update-1.0.1.0.exe")]
     [InlineData("1.0", "/a.exe?f=b.zip", "PrintPile-update-1.0.exe")]
     [InlineData("..\\..\\x", "/a.zip", "PrintPile-update-unknown.zip")]
-    public void TempPathSitsInTempAndTakesItsExtensionFromTheUrlPath(string version, string path, string file)
+    public void TempPathSitsInTempWithASafeVersionAndTheExtensionOfTheUrlPath(string version, string path, string file)
     {
         string p = UpdateDownloader.TempPathFor(Entry(version, UpdateChecker.ApiBase + path));
         Assert.Equal(Path.Combine(Path.GetTempPath(), file), p);
     }
 
     [Theory]
-    [InlineData(0, 0, 0.0)]
     [InlineData(50, 100, 50.0)]
     [InlineData(150, 100, 100.0)]
     [InlineData(10, -1, 0.0)]

@@ -2,16 +2,13 @@ using static BatchPrintCN.WatchRules;
 
 namespace BatchPrintCN.Tests;
 
-public class WatchRulesTests
+public class WatchRulesTests : IDisposable
 {
-    public WatchRulesTests() => TempRoot.Ensure();
+    private readonly string _root = Directory.CreateTempSubdirectory("watch-").FullName;
 
-    private static string NewDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCN-watch-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private string NewDir() => Directory.CreateDirectory(Path.Combine(_root, Guid.NewGuid().ToString("N"))).FullName;
 
     [Fact]
     public void CheckFolder_reports_each_problem()
