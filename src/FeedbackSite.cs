@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace BatchPrintCN
 {
@@ -59,7 +58,7 @@ namespace BatchPrintCN
             // With the package uploaded there is nothing for the user to attach by hand.
             if (j.LogPackageKey == null)
             {
-                try { j.LogPathCopied = CopyText(j.LogDirectory, out j.Error); }
+                try { CopyText(j.LogDirectory); j.LogPathCopied = true; }
                 catch (Exception ex) { j.Error = ex.Message; }
             }
             var over = OpenOverride;
@@ -67,24 +66,7 @@ namespace BatchPrintCN
             return j;
         }
 
-        /// <summary>写剪贴板：被别的程序占着时隔一下再试，最多 3 次。</summary>
-        private static bool CopyText(string text, out string error)
-        {
-            error = null;
-            for (int i = 0; i < 3; i++)
-            {
-                try
-                {
-                    System.Windows.Clipboard.SetText(text ?? "");
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    error = ex.Message;
-                    Thread.Sleep(50);
-                }
-            }
-            return false;
-        }
+        // A method of its own: where WPF is missing the call fails here and Open goes on.
+        private static void CopyText(string text) => System.Windows.Clipboard.SetText(text);
     }
 }

@@ -20,7 +20,7 @@ public sealed class RowVm : INotifyPropertyChanged
     public RowVm(PrintJob job)
     {
         Job = job;
-        Name = Path.GetFileName(job?.FilePath ?? "");
+        Name = Path.GetFileName(job.FilePath);
         PageTotal = CountPages(job);
         Recompute();
     }
@@ -82,15 +82,12 @@ public sealed class RowVm : INotifyPropertyChanged
 
     public string Status { get; private set; } = "";
     public RowStatusKind StatusKind { get; private set; } = RowStatusKind.Plain;
-    public bool IsError { get; private set; }
 
     public void SetStatus(string text, bool isError, RowStatusKind kind)
     {
         Status = text ?? "";
-        IsError = isError;
         StatusKind = kind;
         Raise(nameof(Status));
-        Raise(nameof(IsError));
         Raise(nameof(StatusKind));
     }
 
@@ -99,7 +96,6 @@ public sealed class RowVm : INotifyPropertyChanged
     {
         if (pages <= 0 || pages == PageTotal) return;
         PageTotal = pages;
-        Raise(nameof(PageTotal));
         Recompute();
     }
 
@@ -148,7 +144,6 @@ public sealed class RowVm : INotifyPropertyChanged
     private static int CountPages(PrintJob job)
     {
         // PDFs are counted at once; Office files stay unknown until printing reports the count.
-        if (job == null) return 0;
         if (job.Kind == DocKind.Image) return 1;
         if (job.Kind != DocKind.Pdf) return 0;
         try

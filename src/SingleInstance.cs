@@ -70,7 +70,7 @@ namespace BatchPrintCN
         {
             var dispatcher = Dispatcher.CurrentDispatcher;
             StopWatch();
-            _event = new EventWaitHandle(false, EventResetMode.AutoReset, EventNameFor(_exe ?? CurrentExePath));
+            _event = new EventWaitHandle(false, EventResetMode.AutoReset, EventNameFor(_exe));
             // The wait runs on a thread-pool wait thread and re-arms itself after every signal.
             _wait = ThreadPool.RegisterWaitForSingleObject(_event,
                 (state, timedOut) => dispatcher.BeginInvoke(onSignal), null, Timeout.Infinite, false);

@@ -12,7 +12,7 @@ namespace BatchPrintCN
     /// <summary>
     /// 配色主题：8 套内置 + 程序目录 themes\ 下的 .bptheme 用户主题。
     /// 一套主题 = 12 枚颜色令牌（#RRGGBB）+ 深/浅基座；Apply 换基座字典并把令牌写进应用画刷。
-    /// .bptheme = zip，内含 theme.json：{"format":"bptheme/0.1","name":…,"author":…,"version":…,"mode":"light|dark","tokens":{…}}。
+    /// .bptheme = zip，内含 theme.json：{"format":"bptheme/…","name":…,"mode":"light|dark","tokens":{…}}。
     /// </summary>
     public static class ThemeService
     {
@@ -24,7 +24,7 @@ namespace BatchPrintCN
             public Dictionary<string, string> Tokens;
         }
 
-        public enum ApplyResult { Ok, NotFound, Failed }
+        public enum ApplyResult { Ok, Failed }
 
         /// <summary>主题数据只认这 12 枚颜色令牌，其余键一律丢弃。</summary>
         public static readonly IReadOnlyList<string> TokenKeys = new[]
@@ -191,13 +191,10 @@ namespace BatchPrintCN
         /// </summary>
         public static ApplyResult Apply(ThemeDef theme)
         {
-            if (theme == null) return ApplyResult.NotFound;
             var app = Application.Current;
-            if (app == null) return ApplyResult.Failed;
             try
             {
-                // 浅/深基座与 WPF-UI 明暗走 App.ApplyTheme；令牌再写进换上的这本基座字典，
-                // 之后再换基座时令牌随之一起卸下。
+                // 令牌随这本基座字典一起在下次换基座时卸下。
                 App.ApplyTheme(theme.IsDark ? AppTheme.Dark : AppTheme.Light);
                 string file = theme.IsDark ? "DarkTheme.xaml" : "LightTheme.xaml";
                 var dict = app.Resources.MergedDictionaries.First(d =>

@@ -49,15 +49,15 @@ namespace BatchPrintCN
             var stack = new StackPanel { Margin = new Thickness(18, 16, 18, 16) };
             stack.Children.Add(new TextBlock
             {
-                Text = L("s.UpFoundFmt").Replace("{0}", pending?.Version ?? ""),
+                Text = L("s.UpFoundFmt").Replace("{0}", pending.Version),
                 Foreground = fg, FontSize = 16, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap
             });
             stack.Children.Add(new TextBlock
             {
-                Text = L("s.UpCurrentFmt").Replace("{0}", current?.ToString() ?? ""),
+                Text = L("s.UpCurrentFmt").Replace("{0}", current.ToString()),
                 Foreground = sub, FontSize = 12.5, Margin = new Thickness(0, 4, 0, 0)
             });
-            if (!string.IsNullOrWhiteSpace(pending?.Notes))
+            if (!string.IsNullOrWhiteSpace(pending.Notes))
             {
                 stack.Children.Add(new TextBlock
                 {

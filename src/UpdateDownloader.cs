@@ -52,10 +52,10 @@ namespace BatchPrintCN
         public static string TempPathFor(UpdateChecker.Entry entry)
         {
             string ext = ".exe";
-            if (entry != null && Uri.TryCreate(entry.Url, UriKind.Absolute, out Uri u)
+            if (Uri.TryCreate(entry.Url, UriKind.Absolute, out Uri u)
                 && u.AbsolutePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) ext = ".zip";
             return System.IO.Path.Combine(System.IO.Path.GetTempPath(),
-                "PrintPile-update-" + SafeVersion(entry?.Version) + ext);
+                "PrintPile-update-" + SafeVersion(entry.Version) + ext);
         }
 
         public static bool TempExists(UpdateChecker.Entry entry) => File.Exists(TempPathFor(entry));
@@ -69,7 +69,7 @@ namespace BatchPrintCN
         /// </summary>
         public static async Task<Outcome> RunAsync(UpdateChecker.Entry entry, IProgress<Progress> progress, CancellationToken ct)
         {
-            if (entry == null || !UrlAllowed(entry.Url))
+            if (!UrlAllowed(entry.Url))
             {
                 FileLogger.Write("更新下载：地址不在放行范围，拒绝下载");
                 return Outcome.Failed(UpdateChecker.FailKind.Network, "url not allowed");
@@ -81,9 +81,9 @@ namespace BatchPrintCN
                 var r = fetch != null
                     ? await fetch(entry.Url, progress, ct).ConfigureAwait(false)
                     : await FetchAsync(entry.Url, dest, progress, ct).ConfigureAwait(false);
-                if (r != null && r.Ok) return Outcome.Success(dest);
+                if (r.Ok) return Outcome.Success(dest);
                 TryDelete(dest);
-                return r ?? Outcome.Failed(UpdateChecker.FailKind.Network, null);
+                return r;
             }
             catch (Exception ex)
             {
