@@ -12,7 +12,6 @@ namespace BatchPrintCN
         /// <summary>按作业名找 docName 的作业；找不到或队列打不开返回 null。</summary>
         public static QueueJobStatus PollJobStatus(string printer, string docName)
         {
-            if (string.IsNullOrEmpty(docName)) return null;
             try
             {
                 using (var server = PrinterQueue.OpenServer(printer, out string name))

@@ -123,7 +123,6 @@ namespace BatchPrintCN
         /// </summary>
         public static ThemeDef ParseBpTheme(byte[] package)
         {
-            if (package == null) return null;
             try
             {
                 string json;
@@ -136,7 +135,6 @@ namespace BatchPrintCN
                 using (var doc = JsonDocument.Parse(json))
                 {
                     var root = doc.RootElement;
-                    if (root.ValueKind != JsonValueKind.Object) return null;
                     if (!(Text(root, "format") ?? "").StartsWith("bptheme/", StringComparison.Ordinal)) return null;
                     string name = (Text(root, "name") ?? "").Trim();
                     if (name.Length == 0) return null;

@@ -43,13 +43,9 @@ namespace BatchPrintCN
         /// <summary>dir 或它的上一级目录里有 unins000.exe。</summary>
         public static bool HasUninstallerFile(string dir)
         {
-            try
-            {
-                var d = new DirectoryInfo(dir);
-                return File.Exists(Path.Combine(d.FullName, "unins000.exe"))
-                    || (d.Parent != null && File.Exists(Path.Combine(d.Parent.FullName, "unins000.exe")));
-            }
-            catch { return false; }
+            var d = new DirectoryInfo(dir);
+            return File.Exists(Path.Combine(d.FullName, "unins000.exe"))
+                || (d.Parent != null && File.Exists(Path.Combine(d.Parent.FullName, "unins000.exe")));
         }
 
         /// <summary>起安装程序。</summary>
