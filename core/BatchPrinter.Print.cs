@@ -55,12 +55,12 @@ public sealed partial class BatchPrinter
         if (FrameCount(img) > 1) img.SelectActiveFrame(FrameDimension.Page, i);
     }
 
-    /// <summary>按页序出纸：booklet 一面两页，否则一面 PagesPerSheet 页；序号小于 0 是空白位。返回打出的面数。</summary>
-    private int PrintSheets(PageSet set, int[] seq, PrintOptions eff, int copies, string sourcePath)
+    /// <summary>按页序出纸：booklet 一面两页，否则一面 PagesPerSheet 页；序号小于 0 是空白位。</summary>
+    private void PrintSheets(PageSet set, int[] seq, PrintOptions eff, int copies, string sourcePath)
     {
         int perSheet = eff.Booklet ? 2 : Math.Max(1, eff.PagesPerSheet);
         int sides = (seq.Length + perSheet - 1) / perSheet;
-        if (sides == 0) return 0;
+        if (sides == 0) return;
         using var doc = NewDocument(eff, copies, sourcePath);
         int side = 0;
         doc.QueryPageSettings += (s, e) => e.PageSettings.Landscape = SideLandscape(set, seq, side * perSheet, perSheet, eff);
@@ -71,7 +71,6 @@ public sealed partial class BatchPrinter
             e.HasMorePages = side < sides;
         };
         doc.Print();
-        return sides;
     }
 
     // 方向：指定了就照办；小册子横放；自动时看这一面第一页的宽高，2/6 版把竖页拼到横纸上

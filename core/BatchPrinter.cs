@@ -23,7 +23,7 @@ public sealed partial class BatchPrinter
     public BatchPrinter(string printer, PrintOptions options, Action<string> log, Action<int> filesDone, Func<string, string> askPassword)
     {
         _printer = printer;
-        _options = options ?? new PrintOptions();
+        _options = options;
         _log = log;
         _filesDone = filesDone;
         _askPassword = askPassword;

@@ -44,6 +44,4 @@ public static class EngineDetector
     }
 
     internal static bool Has(string progId) => (_found ?? Detect()).Contains(progId, StringComparer.OrdinalIgnoreCase);
-
-    internal static string NameOf(string progId) => Engines.First(e => e.ProgId == progId).Name;
 }

@@ -17,8 +17,7 @@ public static class FileClassifier
         [".emf"] = DocKind.Image, [".wmf"] = DocKind.Image,
     };
 
-    public static bool IsSupported(string path) =>
-        !string.IsNullOrWhiteSpace(path) && Kinds.ContainsKey(Path.GetExtension(path) ?? "");
+    public static bool IsSupported(string path) => Kinds.ContainsKey(Path.GetExtension(path));
 
     /// <summary>支持的文件 → 一份 1 份、全部页的任务；其余返回 null。</summary>
     public static PrintJob CreateJob(string path)

@@ -7,11 +7,11 @@ using System.Globalization;
 /// </summary>
 public static class JobLog
 {
-    /// <summary>一份文件打完（或失败）后的摘要行。engine 为 "-" 或空表示不涉及转换，printer 为空表示系统默认打印机。</summary>
+    /// <summary>一份文件打完（或失败）后的摘要行。engine 为 "-" 表示不涉及转换，printer 为空表示系统默认打印机。</summary>
     public static string Summary(string name, string type, string engine, int pages, PrintOptions opts,
                                  int copies, string printer, string result)
     {
-        string conv = string.IsNullOrEmpty(engine) || engine == "-" ? "不涉及转换" : engine;
+        string conv = engine == "-" ? "不涉及转换" : engine;
         string paper = string.IsNullOrEmpty(opts.PaperDisplayName) ? opts.Paper.ToString() : opts.PaperDisplayName;
         string to = string.IsNullOrEmpty(printer) ? "系统默认打印机" : printer;
         return "完成：" + name + "｜" + type + "｜" + conv + "｜" + pages + " 页｜" + paper + " " + OrientationText(opts.Orientation)

@@ -10,10 +10,10 @@ using System.Runtime.InteropServices;
 /// </summary>
 public static class OfficeComPrinter
 {
-    private static readonly string[] WordExt = { ".doc", ".docx", ".docm", ".dot", ".dotx", ".dotm", ".rtf", ".odt", ".wps", ".wpt" };
-    private static readonly string[] ExcelExt = { ".xls", ".xlsx", ".xlsm", ".xlt", ".xltx", ".xltm", ".csv", ".ods", ".et", ".ett" };
-    private static readonly string[] PptExt = { ".ppt", ".pptx", ".pptm", ".pps", ".ppsx", ".pot", ".potx", ".odp", ".dps", ".dpt" };
-    private static readonly string[] WpsOwnExt = { ".wps", ".wpt", ".et", ".ett", ".dps", ".dpt" };
+    // FileClassifier 收的 Office 格式
+    private static readonly string[] WordExt = { ".doc", ".docx", ".rtf", ".odt" };
+    private static readonly string[] ExcelExt = { ".xls", ".xlsx", ".csv", ".ods" };
+    private static readonly string[] PptExt = { ".ppt", ".pptx", ".odp" };
 
     /// <summary>
     /// 设置（"auto" / "com" / "minipdf"）换成本次实际用的引擎："com" 或 "minipdf"。
@@ -25,15 +25,14 @@ public static class OfficeComPrinter
         return CandidatesFor(file).Any(EngineDetector.Has) ? "com" : "minipdf";
     }
 
-    /// <summary>能打开该文件的 ProgID，按尝试顺序：WPS 自家格式先 WPS，其余先 Microsoft。</summary>
+    /// <summary>能打开该文件的 ProgID，按尝试顺序：先 Microsoft，后 WPS。</summary>
     private static string[] CandidatesFor(string file)
     {
-        string ext = Path.GetExtension(file ?? "").ToLowerInvariant();
-        string[] ids = WordExt.Contains(ext) ? new[] { "Word.Application", "KWPS.Application" }
-                     : ExcelExt.Contains(ext) ? new[] { "Excel.Application", "KET.Application" }
-                     : PptExt.Contains(ext) ? new[] { "PowerPoint.Application", "KWPP.Application" }
-                     : Array.Empty<string>();
-        return WpsOwnExt.Contains(ext) ? ids.Reverse().ToArray() : ids;
+        string ext = Path.GetExtension(file).ToLowerInvariant();
+        return WordExt.Contains(ext) ? new[] { "Word.Application", "KWPS.Application" }
+             : ExcelExt.Contains(ext) ? new[] { "Excel.Application", "KET.Application" }
+             : PptExt.Contains(ext) ? new[] { "PowerPoint.Application", "KWPP.Application" }
+             : Array.Empty<string>();
     }
 
     /// <summary>用本机装了的第一个合适引擎把 source 导出为 pdf；失败抛异常。</summary>

@@ -6,7 +6,6 @@ using System.IO;
 
 /// <summary>
 /// Office 文档转 PDF 的客户端：转换在程序旁的子进程 PrintPileWorker.exe 里跑，不占界面进程。
-/// <code>string pdf = OfficeConverter.Convert(string sourcePath, string engine /* "auto"|"com"|"minipdf" */, string outputPdf, out string error);</code>
 /// 成功返回 outputPdf（error 为 null）；失败或超时返回 null，error 说明原因。
 /// 子进程参数：PrintPileWorker &lt;com|minipdf&gt; &lt;源文件&gt; &lt;输出PDF&gt;；退出码 0 成功、2 参数不对、1 转换失败（原因写 stderr）。
 /// </summary>
@@ -25,7 +24,7 @@ public static class OfficeConverter
             return null;
         }
         var psi = new ProcessStartInfo(exe) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardError = true };
-        psi.ArgumentList.Add(OfficeComPrinter.ResolveEngine(engine ?? "auto", sourcePath));
+        psi.ArgumentList.Add(OfficeComPrinter.ResolveEngine(engine, sourcePath));
         psi.ArgumentList.Add(sourcePath);
         psi.ArgumentList.Add(outputPdf);
         try

@@ -30,10 +30,7 @@ public sealed class PageBoundsReport
     public double IntoRightMm { get; set; }
     public double IntoBottomMm { get; set; }
 
-    public double OverLeftMm { get; set; }
-    public double OverTopMm { get; set; }
     public double OverRightMm { get; set; }
-    public double OverBottomMm { get; set; }
 
     /// <summary>有超出页边的算越界，否则进入不可打印带的算贴边。</summary>
     public PageOverflowKind Kind =>
@@ -70,7 +67,8 @@ public sealed class PageBoundsReport
 
     // 按 OverflowEdge 的顺序：左、上、右、下
     private double[] Into => new[] { IntoLeftMm, IntoTopMm, IntoRightMm, IntoBottomMm };
-    private double[] Over => new[] { OverLeftMm, OverTopMm, OverRightMm, OverBottomMm };
+    // 越界只记右缘（扫描只报贴边，渲染裁在页内）
+    private double[] Over => new[] { 0, 0, OverRightMm, 0 };
 }
 
 /// <summary>一份 PDF 的版面扫描结果；Pages 只列有问题的页。</summary>

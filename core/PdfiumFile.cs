@@ -129,7 +129,6 @@ public sealed class PdfiumFile : IDisposable
 
     private IntPtr LoadPage(int index)
     {
-        if (index < 0 || index >= PageCount) throw new ArgumentOutOfRangeException(nameof(index));
         IntPtr page = Native.FPDF_LoadPage(Handle, index);
         if (page == IntPtr.Zero) throw new IOException("第 " + (index + 1) + " 页读取失败");
         return page;
@@ -178,7 +177,7 @@ public sealed class PdfiumFile : IDisposable
 }
 
 /// <summary>PDF 需要密码，或给的密码不对（pdfium FPDF_ERR_PASSWORD）。</summary>
-public sealed class PdfPasswordException : IOException
+internal sealed class PdfPasswordException : IOException
 {
     public PdfPasswordException(string message) : base(message) { }
 }

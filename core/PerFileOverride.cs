@@ -39,7 +39,7 @@ public class PerFileOverride
         if (!string.IsNullOrEmpty(PaperSourceOverride)) keys.Add("s.PsPaperSource");
         if (Copies.HasValue) keys.Add("s.ColCopies");
         if (!string.IsNullOrEmpty(PageRange)) keys.Add("s.ColRange");
-        return keys.Select(k => L == null ? k : L(k)).ToList();
+        return keys.Select(L).ToList();
     }
 }
 
@@ -50,7 +50,7 @@ public static class EffectiveOptions
     public static PrintOptions Resolve(PrintOptions global, PerFileOverride ov)
     {
         if (ov == null || !ov.HasAny) return global;
-        var o = (global ?? new PrintOptions()).Clone();
+        var o = global.Clone();
         if (ov.Duplex.HasValue) o.Duplex = ov.Duplex.Value;
         if (ov.Color.HasValue) o.Color = ov.Color.Value;
         if (ov.Paper.HasValue)

@@ -7,7 +7,6 @@ using System.Text;
 
 /// <summary>
 /// 预览用的转换缓存：tmp\preview\&lt;键&gt;.pdf，键由源文件路径、大小与修改时间算出，文件一改就换键、不复用旧产物。
-/// <code>string pdf = PreviewCache.EnsurePdf(PrintJob job, string engine /* null=auto */, out bool fromCache, out string error);</code>
 /// </summary>
 public static class PreviewCache
 {
@@ -34,7 +33,7 @@ public static class PreviewCache
                 return pdf;
             }
             Directory.CreateDirectory(Directory4Test);
-            return OfficeConverter.Convert(job.FilePath, engine ?? "auto", pdf, out error);
+            return OfficeConverter.Convert(job.FilePath, engine, pdf, out error);
         }
         catch (Exception ex)
         {

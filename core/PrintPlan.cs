@@ -12,7 +12,6 @@ public static class PrintPlan
     /// </summary>
     public static int[] PageSequence(int pageCount, string rangeText, int[] pageIndexes, PrintOptions opt)
     {
-        opt ??= new PrintOptions();
         List<int> pages;
         if (pageIndexes != null) pages = pageIndexes.Where(i => i >= 0 && i < pageCount).ToList();
         else
@@ -29,7 +28,6 @@ public static class PrintPlan
     /// <summary>输出的排版页数：送打页数按每张版数（小册子为 2）向上取整。</summary>
     public static int OutputPageCount(int pageCount, PrintOptions opt)
     {
-        opt ??= new PrintOptions();
         int perSheet = opt.Booklet ? 2 : Math.Max(1, opt.PagesPerSheet);
         int n = PageSequence(pageCount, null, null, opt).Length;
         return (n + perSheet - 1) / perSheet;

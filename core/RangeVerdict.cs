@@ -25,7 +25,7 @@ public enum RangeMark
 public sealed class RangeVerdict
 {
     /// <summary>解析出的页码个数上限（防「1-999999999」这类输入）。</summary>
-    public const int MaxPages = 100000;
+    private const int MaxPages = 100000;
 
     public RangeMark Mark { get; private set; }
     /// <summary>超出总页数而忽略的页数（总页数未知时为 0）。</summary>
@@ -89,7 +89,7 @@ public sealed class RangeVerdict
     public static string PageList(List<int> pages, string sep, int maxSegments)
     {
         var segs = new List<string>();
-        if (pages == null || pages.Count == 0) return "";
+        if (pages.Count == 0) return "";
         int start = pages[0], prev = pages[0];
         for (int i = 1; i <= pages.Count; i++)
         {
@@ -97,7 +97,7 @@ public sealed class RangeVerdict
             segs.Add(start == prev ? start.ToString() : start + "-" + prev);
             if (i < pages.Count) start = prev = pages[i];
         }
-        if (maxSegments > 0 && segs.Count > maxSegments)
+        if (segs.Count > maxSegments)
             return string.Join(sep, segs.Take(maxSegments)) + sep + "…";
         return string.Join(sep, segs);
     }

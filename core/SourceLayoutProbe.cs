@@ -33,8 +33,7 @@ public sealed class SourceLayoutProbe
 
     public static SourceLayoutProbe Probe(string path, DocKind kind)
     {
-        string ext = Path.GetExtension(path ?? "").ToLowerInvariant();
-        if (kind != DocKind.Word || (ext != ".docx" && ext != ".docm"))
+        if (kind != DocKind.Word || Path.GetExtension(path).ToLowerInvariant() != ".docx")
             return new SourceLayoutProbe { Error = "暂不体检（只查 .docx 的表格宽度）" };
         try
         {

@@ -25,9 +25,9 @@ internal static class TextExtractor
         if (!File.Exists(path)) throw new FileNotFoundException("源文件不存在: " + path, path);
         switch (Path.GetExtension(path).ToLowerInvariant())
         {
-            case ".docx": case ".docm": case ".dotx": return Docx(path);
-            case ".xlsx": case ".xlsm": case ".xltx": return Xlsx(path);
-            case ".pptx": case ".pptm": case ".ppsx": return Pptx(path);
+            case ".docx": return Docx(path);
+            case ".xlsx": return Xlsx(path);
+            case ".pptx": return Pptx(path);
             case ".txt": return File.ReadAllLines(path).ToList();
             default:
                 throw new NotSupportedException("MiniPdf 只能转换 .docx/.xlsx/.pptx/.txt，不支持 " + Path.GetExtension(path));

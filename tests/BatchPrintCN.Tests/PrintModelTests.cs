@@ -108,7 +108,7 @@ public class PrintModelTests
     [Fact]
     public void Range_parsing_caps_huge_ranges_and_spots_full_width_input()
     {
-        Assert.Equal(RangeVerdict.MaxPages, RangeVerdict.ParsePages("1-999999999").Count);
+        Assert.Equal(100000, RangeVerdict.ParsePages("1-999999999").Count);
         Assert.Equal(12, RangeVerdict.Build("1-999999999", 12).Pages.Count);
         Assert.True(RangeVerdict.UsesFullWidth("３－５"));
         Assert.False(RangeVerdict.UsesFullWidth("1，3-5"));

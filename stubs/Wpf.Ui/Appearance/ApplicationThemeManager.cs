@@ -11,7 +11,7 @@ namespace Wpf.Ui.Appearance
 
         /// <summary>Puts the theme's dictionary in place of the current one (or adds it first).
         /// The stand-in draws no backdrop and keeps the accent as it is.</summary>
-        public static void Apply(ApplicationTheme theme, WindowBackdropType backgroundEffect = WindowBackdropType.None, bool updateAccent = true)
+        public static void Apply(ApplicationTheme theme, WindowBackdropType backgroundEffect, bool updateAccent)
         {
             var merged = Application.Current?.Resources.MergedDictionaries;
             if (merged == null) return;

@@ -1,12 +1,10 @@
 // Stand-in for the WPF-UI package (not served here): a dialog drawn over its ContentDialogHost,
 // with Title above Content on a dimmed overlay. ShowAsync completes with the result given to Hide,
-// or None when the dialog is closed otherwise (Escape, or its window goes away). The stand-in draws
-// no footer buttons.
+// or None when its window goes away. The stand-in draws no footer buttons.
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace Wpf.Ui.Controls
@@ -55,7 +53,6 @@ namespace Wpf.Ui.Controls
             Template = s_template;
             _host = host;
             SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
-            KeyDown += (s, e) => { if (e.Key == Key.Escape) { e.Handled = true; Hide(ContentDialogResult.None); } };
             Unloaded += (s, e) => _shown?.TrySetResult(ContentDialogResult.None);
         }
 

@@ -69,7 +69,6 @@ namespace Wpf.Ui.Controls
         private void OnItemClick(object sender, RoutedEventArgs e)
         {
             if (e.OriginalSource is not NavigationViewItem item || item == SelectedItem) return;
-            if (!MenuItems.Contains(item) && !FooterMenuItems.Contains(item)) return;
             SelectedItem = item;
             SelectionChanged?.Invoke(this, new RoutedEventArgs());
         }
