@@ -69,7 +69,7 @@ public sealed partial class BatchPrinter
 
     private PrintRecord PrintOne(PrintJob job)
     {
-        string path = job.FilePath ?? "";
+        string path = job.FilePath;
         string name = Path.GetFileName(path);
         var eff = EffectiveOptions.Resolve(_options, job.Override);
         int copies = Math.Max(1, EffectiveOptions.Copies(job.Override, job.Copies));

@@ -66,7 +66,7 @@ internal static class TextPdfWriter
                 pages.Add(new List<string>());
                 continue;
             }
-            foreach (var part in (line ?? "").Replace("\r", "").Split('\n'))
+            foreach (var part in line.Replace("\r", "").Split('\n'))
             {
                 string text = part.Replace("\t", "    ");
                 do
