@@ -10,7 +10,7 @@ using System.Linq;
 /// </summary>
 public static class EngineDetector
 {
-    internal const string MiniPdfId = "minipdf";
+    private const string MiniPdfId = "minipdf";
 
     private static readonly (string ProgId, string Name)[] Engines =
     {

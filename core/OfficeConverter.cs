@@ -9,7 +9,7 @@ using System.IO;
 /// 成功返回 outputPdf（error 为 null）；失败或超时返回 null，error 说明原因。
 /// 子进程参数：PrintPileWorker &lt;com|minipdf&gt; &lt;源文件&gt; &lt;输出PDF&gt;；退出码 0 成功、2 参数不对、1 转换失败（原因写 stderr）。
 /// </summary>
-public static class OfficeConverter
+internal static class OfficeConverter
 {
     private const int TimeoutMs = 180_000;
 

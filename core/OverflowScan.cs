@@ -20,10 +20,10 @@ public sealed class PageBoundsReport
     public double WidthMm { get; set; }
     public double HeightMm { get; set; }
 
-    public double GapLeftMm { get; set; }
-    public double GapTopMm { get; set; }
+    internal double GapLeftMm { get; set; }
+    internal double GapTopMm { get; set; }
     public double GapRightMm { get; set; }
-    public double GapBottomMm { get; set; }
+    internal double GapBottomMm { get; set; }
 
     public double IntoLeftMm { get; set; }
     public double IntoTopMm { get; set; }

@@ -59,7 +59,7 @@ public sealed class RangeVerdict
     }
 
     /// <summary>解析范围文本 → 1 基页码（升序、去重，最多 MaxPages 个），不看总页数。</summary>
-    public static List<int> ParsePages(string rangeText)
+    internal static List<int> ParsePages(string rangeText)
     {
         var set = new SortedSet<int>();
         if (string.IsNullOrWhiteSpace(rangeText)) return set.ToList();
