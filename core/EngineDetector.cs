@@ -10,7 +10,7 @@ using System.Linq;
 /// </summary>
 public static class EngineDetector
 {
-    internal const string MiniPdfId = "minipdf";
+    private const string MiniPdfId = "minipdf";
 
     private static readonly (string ProgId, string Name)[] Engines =
     {
@@ -44,6 +44,4 @@ public static class EngineDetector
     }
 
     internal static bool Has(string progId) => (_found ?? Detect()).Contains(progId, StringComparer.OrdinalIgnoreCase);
-
-    internal static string NameOf(string progId) => Engines.First(e => e.ProgId == progId).Name;
 }
