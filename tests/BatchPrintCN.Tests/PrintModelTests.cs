@@ -126,6 +126,7 @@ public class PrintModelTests
     [InlineData(12, "2-5", PageParityMode.Odd, false, "2,4")]
     [InlineData(8, null, PageParityMode.Odd, true, "7,0,1,6,3,4,5,2")]
     [InlineData(5, null, PageParityMode.All, true, "-1,0,1,-1,3,4,-1,2")]
+    [InlineData(12, null, PageParityMode.All, true, "11,0,1,10,3,8,9,2,7,4,5,6")]
     public void PageSequence_orders_pages_by_range_parity_and_booklet(int total, string range, PageParityMode parity, bool booklet, string want)
     {
         var opt = new PrintOptions { PageParity = parity, Booklet = booklet };
