@@ -75,7 +75,8 @@ public static class OfficeComPrinter
         }
         finally
         {
-            try { app.Quit(); } catch { }
+            // PowerPoint 是单实例，WPS/Word 也可能接到用户开着的程序：还有别的文档开着就不退出
+            try { if ((WordExt.Contains(ext) ? app.Documents : ExcelExt.Contains(ext) ? app.Workbooks : app.Presentations).Count == 0) app.Quit(); } catch { }
             Marshal.FinalReleaseComObject((object)app);
         }
         if (!File.Exists(pdf)) throw new IOException(progId + " 未生成 PDF: " + pdf);

@@ -23,7 +23,8 @@ internal static class OfficeConverter
             error = "找不到转换子进程 PrintPileWorker.exe";
             return null;
         }
-        var psi = new ProcessStartInfo(exe) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardError = true };
+        // 子进程的 stderr 是 UTF-8（控制台代码页 936 在未注册 CodePages 时不可用，.NET 退回 UTF-8）
+        var psi = new ProcessStartInfo(exe) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardError = true, StandardErrorEncoding = System.Text.Encoding.UTF8 };
         psi.ArgumentList.Add(OfficeComPrinter.ResolveEngine(engine, sourcePath));
         psi.ArgumentList.Add(sourcePath);
         psi.ArgumentList.Add(outputPdf);

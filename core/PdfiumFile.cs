@@ -152,27 +152,28 @@ public sealed class PdfiumFile : IDisposable
 
     private static class Native
     {
+        // pdfium 导出函数是 cdecl（FPDF_CALLCONV 在 x86 上也不是 __stdcall）
         private const string Lib = "pdfium";
 
         [StructLayout(LayoutKind.Sequential)]
         internal struct FsSizeF { public float Width; public float Height; }
 
-        [DllImport(Lib)] internal static extern void FPDF_InitLibrary();
-        [DllImport(Lib)] internal static extern IntPtr FPDF_LoadDocument([MarshalAs(UnmanagedType.LPUTF8Str)] string path, [MarshalAs(UnmanagedType.LPUTF8Str)] string password);
-        [DllImport(Lib)] internal static extern void FPDF_CloseDocument(IntPtr doc);
-        [DllImport(Lib)] internal static extern uint FPDF_GetLastError();
-        [DllImport(Lib)] internal static extern int FPDF_GetPageCount(IntPtr doc);
-        [DllImport(Lib)] internal static extern int FPDF_GetPageSizeByIndexF(IntPtr doc, int index, out FsSizeF size);
-        [DllImport(Lib)] internal static extern IntPtr FPDF_LoadPage(IntPtr doc, int index);
-        [DllImport(Lib)] internal static extern void FPDF_ClosePage(IntPtr page);
-        [DllImport(Lib)] internal static extern float FPDF_GetPageWidthF(IntPtr page);
-        [DllImport(Lib)] internal static extern float FPDF_GetPageHeightF(IntPtr page);
-        [DllImport(Lib)] internal static extern IntPtr FPDFBitmap_CreateEx(int width, int height, int format, IntPtr firstScan, int stride);
-        [DllImport(Lib)] internal static extern int FPDFBitmap_FillRect(IntPtr bitmap, int left, int top, int width, int height, uint color);
-        [DllImport(Lib)] internal static extern IntPtr FPDFBitmap_GetBuffer(IntPtr bitmap);
-        [DllImport(Lib)] internal static extern int FPDFBitmap_GetStride(IntPtr bitmap);
-        [DllImport(Lib)] internal static extern void FPDFBitmap_Destroy(IntPtr bitmap);
-        [DllImport(Lib)] internal static extern void FPDF_RenderPageBitmap(IntPtr bitmap, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern void FPDF_InitLibrary();
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern IntPtr FPDF_LoadDocument([MarshalAs(UnmanagedType.LPUTF8Str)] string path, [MarshalAs(UnmanagedType.LPUTF8Str)] string password);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern void FPDF_CloseDocument(IntPtr doc);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern uint FPDF_GetLastError();
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDF_GetPageCount(IntPtr doc);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDF_GetPageSizeByIndexF(IntPtr doc, int index, out FsSizeF size);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern IntPtr FPDF_LoadPage(IntPtr doc, int index);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern void FPDF_ClosePage(IntPtr page);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern float FPDF_GetPageWidthF(IntPtr page);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern float FPDF_GetPageHeightF(IntPtr page);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern IntPtr FPDFBitmap_CreateEx(int width, int height, int format, IntPtr firstScan, int stride);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDFBitmap_FillRect(IntPtr bitmap, int left, int top, int width, int height, uint color);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern IntPtr FPDFBitmap_GetBuffer(IntPtr bitmap);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern int FPDFBitmap_GetStride(IntPtr bitmap);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern void FPDFBitmap_Destroy(IntPtr bitmap);
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)] internal static extern void FPDF_RenderPageBitmap(IntPtr bitmap, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
     }
 }
 

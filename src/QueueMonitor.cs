@@ -24,7 +24,7 @@ namespace BatchPrintCN
                         foreach (var job in jobs)
                         {
                             // 有的驱动在作业名前面加程序名，所以认结尾
-                            if ((job.Name ?? "").EndsWith(docName, StringComparison.OrdinalIgnoreCase))
+                            if ((job.JobName ?? "").EndsWith(docName, StringComparison.OrdinalIgnoreCase))
                                 return Map(job.JobStatus, queue.QueueStatus);
                         }
                     }
