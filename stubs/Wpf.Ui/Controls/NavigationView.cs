@@ -19,6 +19,7 @@ namespace Wpf.Ui.Controls
         private readonly ItemsControl _menu = new ItemsControl();
         private readonly ItemsControl _footerMenu = new ItemsControl();
         private readonly ContentControl _paneFooter = new ContentControl();
+        private readonly DockPanel _pane = new DockPanel { Margin = new Thickness(4) };
 
         private static readonly ControlTemplate s_template;
 
@@ -33,7 +34,7 @@ namespace Wpf.Ui.Controls
         public NavigationView()
         {
             Template = s_template;
-            var root = new DockPanel { Margin = new Thickness(4) };
+            var root = _pane;
             DockPanel.SetDock(_footerMenu, Dock.Bottom);
             DockPanel.SetDock(_paneFooter, Dock.Bottom);
             root.Children.Add(_footerMenu);
@@ -42,6 +43,19 @@ namespace Wpf.Ui.Controls
             AddLogicalChild(root);
             SetValue(PaneProperty, root);
             AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnItemClick));
+        }
+
+        /// <summary>The pane is listed beside Content, so inherited values (the window's text brush)
+        /// reach the items.</summary>
+        protected override IEnumerator LogicalChildren
+        {
+            get
+            {
+                var list = new ArrayList { _pane };
+                var rest = base.LogicalChildren;
+                while (rest != null && rest.MoveNext()) list.Add(rest.Current);
+                return list.GetEnumerator();
+            }
         }
 
         public IList MenuItems => _menu.Items;
