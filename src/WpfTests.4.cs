@@ -218,6 +218,7 @@ namespace BatchPrintCN
             string log = Path.Combine(AppContext.BaseDirectory, logName);
             string png = Path.Combine(AppContext.BaseDirectory, pngName);
             StringBuilder sb = new StringBuilder();
+            targets ??= Array.Empty<string>();
             try
             {
                 // 先量排窗口内容，再把内容挂进带 WindowBgBrush 背景的画布里截图。

@@ -322,7 +322,7 @@ public static partial class WpfTests
     // 渲染批次总入口
     // =====================================================================
 
-    /// <summary>按 make 造好的主窗口（参数为临时目录），深/浅各出一张。</summary>
+    /// <summary>按 make 造好的主窗口（参数为临时目录），深/浅各出一张，各写一份报告。</summary>
     private static int RenderMainRows(string log, string pngPrefix, Func<string, MainWindow> make, double height = DesignH)
     {
         int fail = 0;
@@ -335,7 +335,8 @@ public static partial class WpfTests
                 App.ApplyTheme(th);
                 var w = make(dir);
                 w.UpdateLayoutForTest(DesignW, height);
-                fail |= RenderWindow(log, pngPrefix + (th == AppTheme.Dark ? "-深色.png" : "-浅色.png"), w, DesignW, height);
+                string tag = th == AppTheme.Dark ? "-深色" : "-浅色";
+                fail |= RenderWindow(Path.GetFileNameWithoutExtension(log) + tag + ".txt", pngPrefix + tag + ".png", w, DesignW, height);
             }
         }
         catch (Exception ex)
