@@ -1428,8 +1428,8 @@ namespace BatchPrintCN
         /// </remarks>
         internal static void FillStarColumn(DataGrid grid, DataGridColumn star)
         {
-            // Example: with a viewport of 900 and the other columns at 44, 70, 140, 90 and 90, the
-            // name column gets 466. It never gets less than its MinWidth of 160.
+            // Example: with a viewport of 900 and the other columns at 44, 70, 140, 72, 76, 90 and
+            // 90, the name column gets 318. It never gets less than its MinWidth of 160.
             if (grid == null || star == null || grid.ActualWidth <= 0) return;
             double avail = InnerScroller(grid)?.ViewportWidth ?? (grid.ActualWidth - 2);
             if (avail < 80) avail = grid.ActualWidth - 2;   // 没取到滚动区（模板没出来）就用窗口内宽
