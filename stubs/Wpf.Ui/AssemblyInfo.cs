@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): maps the library's XAML namespace to the
+// Stand-in for the WPF-UI package: maps the library's XAML namespace to the
 // stand-in's control namespace.
 using System.Windows.Markup;
 

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here).
+// Stand-in for the WPF-UI package.
 namespace Wpf.Ui.Appearance
 {
     /// <summary>Light or dark application theme.</summary>

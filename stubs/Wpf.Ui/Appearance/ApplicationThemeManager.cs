@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): swaps the stand-in theme dictionary
+// Stand-in for the WPF-UI package: swaps the stand-in theme dictionary
 // (Themes/Light.xaml or Themes/Dark.xaml of this assembly) in the application's resources.
 using System.Windows;
 using Wpf.Ui.Controls;

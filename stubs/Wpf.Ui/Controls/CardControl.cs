@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a bordered card with its Header on the left
+// Stand-in for the WPF-UI package: a bordered card with its Header on the left
 // and its Content on the right.
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): an expandable card, here WPF's Expander.
+// Stand-in for the WPF-UI package: an expandable card, here WPF's Expander.
 using System.Windows.Controls;
 
 namespace Wpf.Ui.Controls

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a dialog drawn over its ContentDialogHost,
+// Stand-in for the WPF-UI package: a dialog drawn over its ContentDialogHost,
 // with Title above Content on a dimmed overlay. ShowAsync completes with the result given to Hide,
 // or None when its window goes away. The stand-in draws no footer buttons.
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): the place a ContentDialog shows itself in
+// Stand-in for the WPF-UI package: the place a ContentDialog shows itself in
 // (the dialog becomes its Content while it is open).
 using System.Windows.Controls;
 

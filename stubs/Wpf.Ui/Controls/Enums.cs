@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): the enum values this program uses.
+// Stand-in for the WPF-UI package: the enum values this program uses.
 namespace Wpf.Ui.Controls
 {
     public enum WindowBackdropType

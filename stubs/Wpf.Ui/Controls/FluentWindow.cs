@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a plain WPF Window that takes the theme's
+// Stand-in for the WPF-UI package: a plain WPF Window that takes the theme's
 // background and text brushes. The system title bar stays; ExtendsContentIntoTitleBar is only kept.
 using System.Windows;
 

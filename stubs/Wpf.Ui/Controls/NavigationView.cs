@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a left pane listing MenuItems at the top and
+// Stand-in for the WPF-UI package: a left pane listing MenuItems at the top and
 // PaneFooter plus FooterMenuItems at the bottom, with the view's Content beside it. A click on a
 // NavigationViewItem makes it the SelectedItem and raises SelectionChanged. The back button and
 // pane toggle are never drawn.

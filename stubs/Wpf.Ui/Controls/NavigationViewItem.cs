@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a clickable navigation entry showing its
+// Stand-in for the WPF-UI package: a clickable navigation entry showing its
 // Icon and Content; IsActive highlights it.
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a TextBox whose Value is its text read as a
+// Stand-in for the WPF-UI package: a TextBox whose Value is its text read as a
 // number (null when the text is not one).
 using System.Globalization;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a message bar with Icon and Content, coloured
+// Stand-in for the WPF-UI package: a message bar with Icon and Content, coloured
 // by Appearance, shown in its SnackbarPresenter for Timeout and then removed (or at once by its
 // close button when IsCloseButtonEnabled); a bar shown while another is up waits its turn.
 using System.Windows;

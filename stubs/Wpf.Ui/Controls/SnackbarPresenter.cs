@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): the place a Snackbar shows itself in (the
+// Stand-in for the WPF-UI package: the place a Snackbar shows itself in (the
 // snackbar becomes its Content while it is shown; later ones wait in turn).
 using System.Collections.Generic;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): shows a plain Unicode sign for its Symbol
+// Stand-in for the WPF-UI package: shows a plain Unicode sign for its Symbol
 // instead of the library's icon font.
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): small helpers that build the stand-in
+// Stand-in for the WPF-UI package: small helpers that build the stand-in
 // controls' templates in code.
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): a bar that shows its Title.
+// Stand-in for the WPF-UI package: a bar that shows its Title.
 using System.Windows;
 using System.Windows.Controls;
 

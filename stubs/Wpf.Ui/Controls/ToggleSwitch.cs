@@ -1,4 +1,4 @@
-// Stand-in for the WPF-UI package (not served here): an on/off switch, here WPF's ToggleButton.
+// Stand-in for the WPF-UI package: an on/off switch, here WPF's ToggleButton.
 using System.Windows;
 using System.Windows.Controls.Primitives;
 
