@@ -149,30 +149,51 @@ public sealed partial class BatchPrinter
         set.Draw(g, page, dest, dpi);
     }
 
-    /// <summary>文本文件：按纸张可打印区（再留 15mm）逐页排字。返回页数。</summary>
-    private int PrintText(string path, PrintOptions eff, int copies)
+    /// <summary>
+    /// 文本文件：先按纸张可打印区（再留 15mm）逐页排字，再和其他类型一样按计划页序出纸。
+    /// 返回排出的页数，printed 为打出的页数。
+    /// </summary>
+    private int PrintText(PrintJob job, string path, PrintOptions eff, int copies, string range, out int printed)
     {
         string text = ReadText(path).Replace("\r\n", "\n").Replace("\t", "    ");
-        using var doc = NewDocument(eff, copies, path);
         using var font = new Font("SimSun", 10.5f, GraphicsUnit.Point);
-        int pos = 0, pages = 0;
-        doc.QueryPageSettings += (s, e) => e.PageSettings.Landscape = eff.Orientation == OrientationMode.Landscape;
-        doc.PrintPage += (s, e) =>
+        using var fmt = new StringFormat(StringFormatFlags.LineLimit);
+        var pages = new List<string>();
+        SizeF size;
+        RectangleF box;
+        using (var probe = NewDocument(eff, copies, path))
         {
-            var ps = e.PageSettings;
-            e.Graphics.TranslateTransform(-ps.HardMarginX, -ps.HardMarginY);
-            var box = RectangleF.Inflate(new RectangleF(0, 0, e.PageBounds.Width, e.PageBounds.Height),
-                -(ps.HardMarginX + 59f), -(ps.HardMarginY + 59f));
-            using var fmt = new StringFormat(StringFormatFlags.LineLimit);
-            string rest = text.Substring(pos);
-            e.Graphics.MeasureString(rest, font, box.Size, fmt, out int fitted, out _);
-            e.Graphics.DrawString(rest.Substring(0, fitted), font, Brushes.Black, box, fmt);
-            pos += Math.Max(1, fitted);
-            pages++;
-            e.HasMorePages = pos < text.Length;
+            // 一页文本＝纸张可打印区，正文框再往里收 15mm（59 个 1/100 英寸）
+            var ps = probe.DefaultPageSettings;
+            ps.Landscape = eff.Orientation == OrientationMode.Landscape;
+            size = RectangleF.Inflate(ps.Bounds, -ps.HardMarginX, -ps.HardMarginY).Size;
+            box = RectangleF.Inflate(new RectangleF(PointF.Empty, size), -59f, -59f);
+            using var g = probe.PrinterSettings.CreateMeasurementGraphics(ps);
+            int pos = 0;
+            do
+            {
+                string rest = text.Substring(pos);
+                g.MeasureString(rest, font, box.Size, fmt, out int fitted, out _);
+                pages.Add(rest.Substring(0, fitted));
+                pos += Math.Max(1, fitted);
+            } while (pos < text.Length);
+        }
+        var set = new PageSet
+        {
+            SizeIn = i => new SizeF(size.Width / 100f, size.Height / 100f),
+            Draw = (g, i, dest, dpi) =>
+            {
+                var state = g.Save();
+                g.TranslateTransform(dest.X, dest.Y);
+                g.ScaleTransform(dest.Width / size.Width, dest.Height / size.Height);
+                g.DrawString(pages[i], font, Brushes.Black, box, fmt);
+                g.Restore(state);
+            }
         };
-        doc.Print();
-        return pages;
+        var seq = PrintPlan.PageSequence(pages.Count, range, job.PageIndexes, eff);
+        PrintSheets(set, seq, eff, copies, path);
+        printed = seq.Count(p => p >= 0);
+        return pages.Count;
     }
 
     // UTF-8（含 BOM）优先，不是合法 UTF-8 就按 GB18030 读

@@ -111,8 +111,8 @@ public sealed partial class BatchPrinter
                     }
                     break;
                 case DocKind.Text:
-                    total = PrintText(path, eff, copies);
-                    rec.Pages = total;
+                    total = PrintText(job, path, eff, copies, range, out int printedText);
+                    rec.Pages = printedText;
                     break;
                 default:
                     rec.Engine = EngineText(path);

@@ -74,7 +74,9 @@ namespace BatchPrintCN
             var accent = _color == ColorMode.Mono ? Brushes.DimGray : Brush("AccentBrush", Brushes.SteelBlue);
 
             var mm = PaperMm(_paper);
-            bool landscape = _orientation == OrientationMode.Landscape;
+            // 与出纸同一口径：自动方向时 2/6 版把竖页拼到横纸上
+            bool landscape = _orientation == OrientationMode.Landscape
+                || _orientation == OrientationMode.Auto && (_pagesPerSheet == 2 || _pagesPerSheet == 6);
             if (landscape) mm = new Size(mm.Height, mm.Width);
 
             // The sheet fits the box above a two-line caption, leaving room for the back sheet.
