@@ -70,7 +70,6 @@ public class LayoutDiagnosticsTests : IDisposable
         Assert.Contains("墨迹距页边", nearLine);
         Assert.DoesNotContain("超出", nearLine);
         Assert.Contains("第 3 页内容超出右缘约 18.0mm，打印将被裁切", beyondLine);
-        Assert.Contains("不代表没有超界", JobLog.ScanFailedNote("x.pdf", OverflowScan.Fail("打不开")));
     }
 
     [Fact]

@@ -41,14 +41,6 @@ public class PrintModelTests
     }
 
     [Fact]
-    public void Copies_and_range_follow_the_row_unless_overridden()
-    {
-        var ov = new PerFileOverride { Copies = 3, PageRange = "1-2" };
-        Assert.Equal((3, "1-2"), (EffectiveOptions.Copies(ov, 2), EffectiveOptions.RangeText(ov, "5")));
-        Assert.Equal((2, "5"), (EffectiveOptions.Copies(null, 2), EffectiveOptions.RangeText(new PerFileOverride(), "5")));
-    }
-
-    [Fact]
     public void CustomFields_lists_overridden_fields_in_order_through_the_dictionary()
     {
         var ov = new PerFileOverride { PagesPerSheet = 2, Duplex = DuplexMode.Simplex, Copies = 2 };

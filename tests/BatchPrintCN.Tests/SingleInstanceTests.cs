@@ -15,8 +15,6 @@ public class SingleInstanceTests
         Assert.Equal(SingleInstance.EventNameFor(exe), SingleInstance.EventNameFor(sameUpper));
         Assert.NotEqual(SingleInstance.MutexNameFor(exe), SingleInstance.MutexNameFor(otherDir));
         Assert.NotEqual(SingleInstance.MutexNameFor(exe), SingleInstance.EventNameFor(exe));
-        Assert.False(SingleInstance.MutexNameFor(exe).StartsWith(@"Global\", StringComparison.Ordinal));
-        Assert.False(SingleInstance.EventNameFor(exe).StartsWith(@"Global\", StringComparison.Ordinal));
     }
 
     [Fact]

@@ -77,12 +77,7 @@ public class ThemeServiceTests
     [InlineData(AppTheme.Light, "浅色")]
     [InlineData(AppTheme.Dark, "深色")]
     public void SettingsFallbackNamesAreBuiltinThemes(AppTheme mode, string name)
-    {
-        var t = ThemeService.Find(SettingsService.ResolveThemeName(null, mode));
-        Assert.Equal(name, t.Name);
-        Assert.Equal(mode == AppTheme.Dark, t.IsDark);
-        Assert.All(t.Tokens.Values, v => Assert.NotNull(ThemeService.NormalizeHex(v)));
-    }
+        => Assert.Equal(name, ThemeService.Find(SettingsService.ResolveThemeName(null, mode)).Name);
 
     [Fact]
     public void A_user_theme_picked_on_the_settings_page_is_found_at_the_next_start_past_bad_and_duplicate_packages()

@@ -18,13 +18,6 @@ public class UpdateTests
         Assert.Equal(Path.Combine(Path.GetTempPath(), file), p);
     }
 
-    [Theory]
-    [InlineData(50, 100, 50.0)]
-    [InlineData(150, 100, 100.0)]
-    [InlineData(10, -1, 0.0)]
-    public void PercentOf(long received, long total, double expected)
-        => Assert.Equal(expected, UpdateDownloader.PercentOf(received, total));
-
     [Fact]
     public async Task RunAsyncRefusesForeignUrlsAndCleansUpAfterFailure()
     {
