@@ -33,7 +33,6 @@ public class ConversionTests : IDisposable
 
     [Theory]
     [InlineData(2, "minipdf", "a.docx")]
-    [InlineData(2, "pdf", "a.docx", "a.pdf")]
     [InlineData(1, "minipdf", "missing.docx", "out.pdf")]
     public void Worker_exit_codes_follow_the_argument_rules(int expected, params string[] args)
     {

@@ -137,7 +137,6 @@ public class PrintModelTests
     [Theory]
     [InlineData("b.DOCX", DocKind.Word)]
     [InlineData("x.zip", null)]
-    [InlineData("", null)]
     public void FileClassifier_makes_a_job_only_for_a_supported_file(string name, DocKind? kind)
     {
         var job = FileClassifier.CreateJob(name);

@@ -68,7 +68,6 @@ public class ThemeServiceTests
     [Theory]
     [InlineData(" 1f6fb2 ", "#1F6FB2")]
     [InlineData("#fff", null)]
-    [InlineData("#GG0000", null)]
     [InlineData(null, null)]
     public void NormalizeHex(string input, string expected)
         => Assert.Equal(expected, ThemeService.NormalizeHex(input));

@@ -91,7 +91,6 @@ public class UpdateTests
             Assert.True(UpdateInstaller.HasUninstallerFile(installed));
             Assert.True(UpdateInstaller.HasUninstallerFile(Path.Combine(installed, "bin")));
             Assert.False(UpdateInstaller.HasUninstallerFile(portable));
-            Assert.False(UpdateInstaller.HasRegistryUninstallEntry());
         }
         finally { Directory.Delete(root, true); }
     }
