@@ -1,51 +1,67 @@
-using System.IO;
-
 namespace BatchPrintCN.Tests;
 
-public class FeedbackSiteTests
+public class FeedbackSiteTests : IDisposable
 {
-    [Fact]
-    public void OpenAttachesTheUploadedLogKeyOrFallsBackToThePlainUrl()
+    private const string PlainUrl = AboutLinks.SiteBase + "/feedback.html?from=app&v=1.2.1.0";
+    private readonly string _dir = Directory.CreateTempSubdirectory("feedback-").FullName;
+    private string _opened;
+    private int _uploads;
+
+    public FeedbackSiteTests()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "pp-fb-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "app.log"), "line");
-        string opened = null;
-        int uploads = 0;
-        FeedbackSite.OpenOverride = u => { opened = u; return true; };
-        LogPackager.DirectoryOverride = () => dir;
-        try
-        {
-            const string plainUrl = AboutLinks.SiteBase + "/feedback.html?from=app&v=1.2.1.0";
-            LogPackager.UploadOverride = z => { uploads++; return "k/1 2.zip"; };
-            var sent = FeedbackSite.Open(true);
-            Assert.True(sent.AutoLogAttempted && sent.BrowserLaunched);
-            Assert.Equal("k/1 2.zip", sent.LogPackageKey);
-            Assert.Equal(plainUrl + "&logpkg=k%2F1%202.zip", sent.Url);
-            Assert.Equal(sent.Url, opened);
+        File.WriteAllText(Path.Combine(_dir, "app.log"), "line");
+        FeedbackSite.OpenOverride = u => { _opened = u; return true; };
+        LogPackager.DirectoryOverride = () => _dir;
+        LogPackager.UploadOverride = z => { _uploads++; return "k/1 2.zip"; };
+    }
 
-            LogPackager.UploadOverride = z => throw new IOException("HTTP 503");
-            var failed = FeedbackSite.Open(true);
-            Assert.Equal((null, "HTTP 503", plainUrl, true), (failed.LogPackageKey, failed.UploadError, failed.Url, failed.BrowserLaunched));
-            // Copying the log folder is the fallback: it either worked or says why not.
-            Assert.True(failed.LogPathCopied || failed.Error != null);
+    public void Dispose()
+    {
+        FeedbackSite.OpenOverride = null;
+        LogPackager.DirectoryOverride = null;
+        LogPackager.UploadOverride = null;
+        Directory.Delete(_dir, true);
+    }
 
-            var plain = FeedbackSite.Open(false);
-            Assert.Equal((false, null, plainUrl), (plain.AutoLogAttempted, plain.UploadError, plain.Url));
+    [Fact]
+    public void Open_attaches_the_uploaded_log_key_to_the_url()
+    {
+        var sent = FeedbackSite.Open(true);
 
-            // An empty log folder is reported without uploading.
-            File.Delete(Path.Combine(dir, "app.log"));
-            LogPackager.UploadOverride = z => { uploads++; return "k"; };
-            var empty = FeedbackSite.Open(true);
-            Assert.Equal(1, uploads);
-            Assert.False(string.IsNullOrEmpty(empty.UploadError));
-        }
-        finally
-        {
-            FeedbackSite.OpenOverride = null;
-            LogPackager.DirectoryOverride = null;
-            LogPackager.UploadOverride = null;
-            Directory.Delete(dir, true);
-        }
+        Assert.True(sent.AutoLogAttempted && sent.BrowserLaunched);
+        Assert.Equal("k/1 2.zip", sent.LogPackageKey);
+        Assert.Equal(PlainUrl + "&logpkg=k%2F1%202.zip", sent.Url);
+        Assert.Equal(sent.Url, _opened);
+    }
+
+    [Fact]
+    public void A_failed_upload_falls_back_to_the_plain_url()
+    {
+        LogPackager.UploadOverride = z => throw new IOException("HTTP 503");
+
+        var failed = FeedbackSite.Open(true);
+
+        Assert.Equal((null, "HTTP 503", PlainUrl, true), (failed.LogPackageKey, failed.UploadError, failed.Url, failed.BrowserLaunched));
+        // Copying the log folder is the fallback: it either worked or says why not.
+        Assert.True(failed.LogPathCopied || failed.Error != null);
+    }
+
+    [Fact]
+    public void Without_logs_the_plain_url_opens_and_nothing_is_uploaded()
+    {
+        var plain = FeedbackSite.Open(false);
+
+        Assert.Equal((false, null, PlainUrl, 0), (plain.AutoLogAttempted, plain.UploadError, plain.Url, _uploads));
+    }
+
+    [Fact]
+    public void An_empty_log_folder_is_reported_without_uploading()
+    {
+        File.Delete(Path.Combine(_dir, "app.log"));
+
+        var empty = FeedbackSite.Open(true);
+
+        Assert.Equal(0, _uploads);
+        Assert.False(string.IsNullOrEmpty(empty.UploadError));
     }
 }
