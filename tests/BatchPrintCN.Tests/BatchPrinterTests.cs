@@ -6,7 +6,7 @@ public class BatchPrinterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // 一页空白 A4，用户密码 secret
+    // One blank A4 page, user password "secret".
     private string EncryptedPdf(string name)
     {
         string path = Path.Combine(_dir, name);
@@ -40,7 +40,7 @@ public class BatchPrinterTests : IDisposable
         Assert.Equal((0, 2), (result.Ok, result.Fail));
         Assert.Empty(result.Remaining);
         Assert.Equal(new[] { 1, 2 }, done);
-        Assert.Equal(new[] { locked, locked }, asked);   // 错的密码再问一次，取消就停
+        Assert.Equal(new[] { locked, locked }, asked);   // a wrong password is asked again, a cancel stops
         Assert.Equal(new[] { "gone.pdf", "gone.pdf", "locked.pdf", "locked.pdf" }, progress.Select(p => p.FileName));
         Assert.Equal(new[] { PrintStage.Processing, PrintStage.Failed, PrintStage.Processing, PrintStage.Failed },
             progress.Select(p => p.Stage));
@@ -48,7 +48,7 @@ public class BatchPrinterTests : IDisposable
         var recs = result.Records.ToList();
         Assert.Equal(new[] { "gone.pdf", "locked.pdf" }, recs.Select(r => r.Name));
         Assert.All(recs, r => Assert.False(r.Success));
-        // 逐文件日志写的是生效参数（带自定义标记），全局参数不被改
+        // The per-file log line shows the effective options (marked custom); the global ones stay unchanged.
         var starts = log.Where(l => l.StartsWith("正在打印")).ToList();
         Assert.True(starts[0].Contains("自定义参数") && starts[0].Contains("Letter") && !starts[1].Contains("自定义参数"), starts[0]);
         Assert.Equal(System.Drawing.Printing.PaperKind.A4, global.Paper);
@@ -76,7 +76,7 @@ public class BatchPrinterTests : IDisposable
         int asked = 0;
         var printer = new BatchPrinter("No Such Printer", new PrintOptions(), _ => { }, null, _ => { asked++; return "secret"; });
 
-        printer.Run(new List<PrintJob> { job });   // 这里没有打印机，出纸那步失败；体检在出纸之前
+        printer.Run(new List<PrintJob> { job });   // no printer here: printing fails, after the layout scan
 
         Assert.Equal(1, asked);
         Assert.True(job.Diag.Overflow.Scanned, job.Diag.Overflow.Error);

@@ -9,7 +9,7 @@ public class LayoutDiagnosticsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // A4 页面上画一块灰色矩形，横向 left..right mm，纵向 bottom..bottom+40 mm（PDF 坐标自下而上）
+    // A grey rectangle on A4 pages, left..right mm across, bottom..bottom+40 mm up (PDF y runs upwards).
     private string InkPdf(string name, int pages, double leftMm, double rightMm, double bottomMm = 100)
     {
         string Pt(double mm) => (mm * 72 / 25.4).ToString("0.##", CultureInfo.InvariantCulture);
@@ -20,7 +20,7 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public void Scan_CleanPage_ReportsNothingAndNamesThePaper()
+    public void Scan_of_a_clean_page_reports_nothing_and_names_the_paper()
     {
         var scan = PageOverflowScanner.Scan(InkPdf("ok.pdf", 1, 20, 80));
 
@@ -31,9 +31,9 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Theory]
-    [InlineData(10, 209.5, 100, OverflowEdge.Right)]   // 距右缘 0.5mm
-    [InlineData(30, 150, 1, OverflowEdge.Bottom)]      // 距下缘 1mm
-    public void Scan_InkInsideTheBand_IsNearEdgeOnEveryPage(double left, double right, double bottom, OverflowEdge edge)
+    [InlineData(10, 209.5, 100, OverflowEdge.Right)]   // 0.5 mm from the right edge
+    [InlineData(30, 150, 1, OverflowEdge.Bottom)]      // 1 mm from the bottom edge
+    public void Scan_finds_ink_inside_the_band_near_the_edge_on_every_page(double left, double right, double bottom, OverflowEdge edge)
     {
         var scan = PageOverflowScanner.Scan(InkPdf("near.pdf", 2, left, right, bottom));
 
@@ -49,7 +49,7 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public void Scan_MissingFile_FailsWithReason()
+    public void Scan_of_a_missing_file_fails_with_a_reason()
     {
         var scan = PageOverflowScanner.Scan(Path.Combine(_dir, "没有.pdf"));
 
@@ -59,7 +59,7 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public void OverflowWarning_NearEdgeAndBeyondReadDifferently()
+    public void OverflowWarning_reads_differently_near_the_edge_and_beyond()
     {
         var near = PageOverflowScanner.Scan(InkPdf("near.pdf", 1, 10, 209.5)).Pages[0];
 
@@ -73,7 +73,7 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public void Summary_FillsEveryFieldAndNamesTheDefaults()
+    public void Summary_fills_every_field_and_names_the_defaults()
     {
         var opts = new PrintOptions { Color = ColorMode.Mono, Orientation = OrientationMode.Landscape, Scale = ScaleMode.Custom, ScalePercent = 85 };
 
@@ -82,9 +82,9 @@ public class LayoutDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public void Probe_WideTable_IsMeasuredAgainstItsOwnSection()
+    public void Probe_measures_a_wide_table_against_its_own_section()
     {
-        // A4 宽 11906，页边 720/720 → 版心 10466；表格栅格 10750，宽出 284 DXA ≈ 5.0mm
+        // A4 is 11906 wide, margins 720/720 → text width 10466; a table grid of 10750 is 284 DXA ≈ 5.0 mm wider
         string wide = Docx("wide.docx", (new[] { 3000, 3000, 2375, 2375 }, 720), (null, 1800));
         string fits = Docx("fits.docx", (new[] { 2600, 2600, 2633, 2633 }, 720));
 
@@ -107,7 +107,7 @@ public class LayoutDiagnosticsTests : IDisposable
     [Theory]
     [InlineData("a.doc", DocKind.Word, "暂不体检")]
     [InlineData("broken.docx", DocKind.Word, "读不了")]
-    public void Probe_OtherFiles_AreNotChecked(string name, DocKind kind, string reason)
+    public void Probe_leaves_other_files_unchecked(string name, DocKind kind, string reason)
     {
         string path = Path.Combine(_dir, name);
         File.WriteAllText(path, "x");
@@ -119,7 +119,7 @@ public class LayoutDiagnosticsTests : IDisposable
         Assert.Contains(reason, probe.Error);
     }
 
-    // 每节：(节内表格的栅格，null 为无表格；左右页边距 DXA)，A4 竖版
+    // Per section: (its table grid, null for no table; left/right margin in DXA), A4 portrait.
     private string Docx(string name, params (int[] Grid, int Margin)[] sections)
     {
         const string ns = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";

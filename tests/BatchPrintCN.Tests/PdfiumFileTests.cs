@@ -10,7 +10,7 @@ public class PdfiumFileTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public void Open_ReadsPageCountAndSizes_FromUtf8Path()
+    public void Open_reads_page_count_and_sizes_from_a_utf8_path()
     {
         string pdf = Path.Combine(_dir, "样张.pdf");
         WritePdf(pdf, new[] { (595.3, 841.9, ""), (792.0, 612.0, "") });
@@ -25,7 +25,7 @@ public class PdfiumFileTests : IDisposable
     }
 
     [Fact]
-    public void Open_TellsPasswordErrorsApartFromOtherFailures()
+    public void Open_tells_password_errors_apart_from_other_failures()
     {
         string locked = Path.Combine(_dir, "locked.pdf");
         WritePdf(locked, new[] { (595.3, 841.9, "") }, userPassword: "秘密1");
@@ -41,8 +41,8 @@ public class PdfiumFileTests : IDisposable
     }
 
     /// <summary>
-    /// 手写一份最小 PDF：每页 (宽pt, 高pt, 内容流)，字体 F1 为 Helvetica。
-    /// 给了 userPassword 时加标准 RC4 40 位加密（R2）；页面内容须为空，因为流不加密。
+    /// Writes a minimal PDF by hand: per page (width pt, height pt, content stream), font F1 is Helvetica.
+    /// With a userPassword it adds standard RC4 40-bit encryption (R2); page content must then be empty, as streams are not encrypted.
     /// </summary>
     internal static void WritePdf(string path, (double W, double H, string Content)[] pages, string userPassword = null)
     {

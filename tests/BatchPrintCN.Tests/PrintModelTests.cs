@@ -36,7 +36,7 @@ public class PrintModelTests
         Assert.Equal((ScaleMode.None, false, 80, 4, true, PageParityMode.Even, "纸盒 2"),
             (o.EffectiveScale, o.FitToPage, o.ScalePercent, o.PagesPerSheet, o.Booklet, o.PageParity, o.PaperSourceName));
         Assert.Equal((DuplexMode.LongEdge, PaperKind.A4, true, null), (g.Duplex, g.Paper, g.FitToPage, g.PaperSourceName));
-        // 只给纸型不给显示名：显示名随纸型，不留全局的 "A4"
+        // A paper without a display name: the name follows the paper, not the global "A4"
         Assert.Equal("Letter", EffectiveOptions.Resolve(g, new PerFileOverride { Paper = PaperKind.Letter }).PaperDisplayName);
     }
 
@@ -51,7 +51,7 @@ public class PrintModelTests
     [Fact]
     public void Every_row_setting_that_prints_differently_gives_its_own_plan_summary()
     {
-        // 任务规划按 Resolve(全局, 覆盖).Summary() 分组：印法不同的行不得落进同一组
+        // The task plan groups rows by Resolve(global, override).Summary(): rows that print differently must not share a group
         var g = new PrintOptions();
         var overrides = new[]
         {

@@ -5,7 +5,7 @@ namespace BatchPrintCN.Tests;
 public class SingleInstanceTests
 {
     [Fact]
-    public void NamesFollowTheFullPathIgnoringCase()
+    public void Names_follow_the_full_path_ignoring_case()
     {
         string exe = Path.Combine(Path.GetTempPath(), "Tool", "PrintPile.exe");
         string sameUpper = Path.Combine(Path.GetTempPath(), "TOOL", "printpile.EXE");
@@ -18,7 +18,7 @@ public class SingleInstanceTests
     }
 
     [Fact]
-    public void InstanceProbeAnswersThreeWhileHeldAndZeroWhenFree()
+    public void Instance_probe_answers_three_while_held_and_zero_when_free()
     {
         // --instance-probe checks the slot of this very exe, as App.OnStartup takes it.
         try

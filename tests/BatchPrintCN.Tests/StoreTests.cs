@@ -4,8 +4,8 @@ using System.Reflection;
 namespace BatchPrintCN.Tests;
 
 /// <summary>
-/// 程序根目录（data / logs / tmp / themes）在任何测试之前一次指到临时目录，整轮不变，进程退出时删掉；
-/// 库文件、日志、设置都不落在构建目录里，也不会中途换根。
+/// The program root (data / logs / tmp / themes) is pointed at a temp folder once, before any test, kept for the
+/// whole run and deleted at exit: database, logs and settings never land in the build folder, and the root never changes midway.
 /// </summary>
 internal static class TempRoot
 {
@@ -40,7 +40,7 @@ public class StoreTests
         Assert.Equal(tpl.Summary(), got.Summary());
         Assert.Equal((tpl.Duplex, tpl.Paper, tpl.EffectiveScale, tpl.FitToPage, tpl.PageParity, tpl.Booklet),
             (got.Duplex, got.Paper, got.EffectiveScale, got.FitToPage, got.PageParity, got.Booklet));
-        Assert.Null(got.PrintoutDirectory);   // 运行期目录不进模板
+        Assert.Null(got.PrintoutDirectory);   // the run-time folder stays out of templates
 
         SqliteStore.SaveTemplate(name, new PrintOptions { Duplex = DuplexMode.ShortEdge });
         Assert.Equal(DuplexMode.ShortEdge, SqliteStore.LoadTemplates().Single(t => t.Name == name).Opt.Duplex);
@@ -91,7 +91,7 @@ public class StoreTests
             }
         }
         var all = SqliteStore.LoadTemplates();
-        // 空壳 → Opt 为 null（设置弹窗据此提示「模板为空」）；坏 JSON 不进列表；只有 FitToPage=false 的老模板按百分比缩放
+        // An empty shell → Opt null (the settings dialog then says the template is empty); broken JSON is left out; only an old template with FitToPage=false scales by percent
         Assert.Null(all.Single(t => t.Name == shell).Opt);
         Assert.True(SqliteStore.EmptyTemplateCount >= 1);
         Assert.DoesNotContain(all, t => t.Name == broken);

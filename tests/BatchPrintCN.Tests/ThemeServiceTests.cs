@@ -25,7 +25,7 @@ public class ThemeServiceTests
         => "{\"format\":\"" + format + "\",\"name\":\"" + name + "\",\"author\":\"t\",\"version\":\"1.0\",\"mode\":\"" + mode + "\",\"tokens\":{" + tokens + "}}";
 
     [Fact]
-    public void PackagesNormaliseColoursAndFillMissingTokensFromTheirOwnBase()
+    public void Packages_normalise_colours_and_fill_missing_tokens_from_their_own_base()
     {
         var t = ThemeService.ParseBpTheme(Zip(Theme("dark", "\"bg.window\":\"#101010\",\"accent\":\"#ff8800\",\"script\":\"#000000\"")));
         var light = ThemeService.ParseBpTheme(Zip(Theme("light", "\"accent\":\"#123456\"")));
@@ -48,11 +48,11 @@ public class ThemeServiceTests
     };
 
     [Theory, MemberData(nameof(Malformed))]
-    public void MalformedPackagesAreRejected(byte[] package)
+    public void Malformed_packages_are_rejected(byte[] package)
         => Assert.Null(ThemeService.ParseBpTheme(package));
 
     [Fact]
-    public void BadColourRejectsOnlyInStrictMode()
+    public void A_bad_colour_is_rejected_only_in_strict_mode()
     {
         var pkg = Zip(Theme("light", "\"accent\":\"red\""));
         try
@@ -69,13 +69,13 @@ public class ThemeServiceTests
     [InlineData(" 1f6fb2 ", "#1F6FB2")]
     [InlineData("#fff", null)]
     [InlineData(null, null)]
-    public void NormalizeHex(string input, string expected)
+    public void NormalizeHex_takes_six_hex_digits_only(string input, string expected)
         => Assert.Equal(expected, ThemeService.NormalizeHex(input));
 
     [Theory]
     [InlineData(AppTheme.Light, "浅色")]
     [InlineData(AppTheme.Dark, "深色")]
-    public void SettingsFallbackNamesAreBuiltinThemes(AppTheme mode, string name)
+    public void Settings_fallback_names_are_builtin_themes(AppTheme mode, string name)
         => Assert.Equal(name, ThemeService.Find(SettingsService.ResolveThemeName(null, mode)).Name);
 
     [Fact]

@@ -12,14 +12,14 @@ public class UpdateTests
     [InlineData("v1.0.1.0-beta", "/dl/PrintPile-Setup-v1.0.1.exe", "PrintPile-update-1.0.1.0.exe")]
     [InlineData("1.0", "/a.exe?f=b.zip", "PrintPile-update-1.0.exe")]
     [InlineData("..\\..\\x", "/a.zip", "PrintPile-update-unknown.zip")]
-    public void TempPathSitsInTempWithASafeVersionAndTheExtensionOfTheUrlPath(string version, string path, string file)
+    public void TempPathFor_sits_in_temp_with_a_safe_version_and_the_extension_of_the_url_path(string version, string path, string file)
     {
         string p = UpdateDownloader.TempPathFor(Entry(version, UpdateChecker.ApiBase + path));
         Assert.Equal(Path.Combine(Path.GetTempPath(), file), p);
     }
 
     [Fact]
-    public async Task RunAsyncRefusesForeignUrlsAndCleansUpAfterFailure()
+    public async Task RunAsync_refuses_foreign_urls_and_cleans_up_after_failure()
     {
         var saved = UpdateDownloader.FetchOverride;
         try
@@ -52,7 +52,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void StateShowsTheButtonUntilHandedToTheInstaller()
+    public void State_shows_the_button_until_handed_to_the_installer()
     {
         int raised = 0;
         Action count = () => raised++;
@@ -79,7 +79,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void InstalledWhenAnUninstallerSitsInTheFolderOrItsParent()
+    public void Installed_when_an_uninstaller_sits_in_the_folder_or_its_parent()
     {
         string root = Path.Combine(Path.GetTempPath(), "pp-upd-" + Guid.NewGuid().ToString("N"));
         string installed = Path.Combine(root, "installed"), portable = Path.Combine(root, "portable");

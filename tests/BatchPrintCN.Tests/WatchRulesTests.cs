@@ -24,7 +24,7 @@ public class WatchRulesTests : IDisposable
         Assert.Equal(FolderProblem.InsideSelf, CheckFolder(AppPaths.Root, others, "x"));
         Assert.Equal(FolderProblem.Nested, CheckFolder(child, others, "x"));
         Assert.Equal(FolderProblem.Nested, CheckFolder(parent + "/", others, "x"));
-        Assert.Equal(FolderProblem.None, CheckFolder(parent, others, "r1"));   // 改自己那条不算重叠
+        Assert.Equal(FolderProblem.None, CheckFolder(parent, others, "r1"));   // editing the rule itself is no overlap
         Assert.Equal(FolderProblem.None, CheckFolder(sibling, others, "x"));
     }
 
@@ -97,7 +97,7 @@ public class WatchRulesTests : IDisposable
             a.Types = "pdf"; a.AllDay = false; a.StartTime = "22:00"; a.EndTime = "06:00"; a.MoveAfterPrint = true;
             var blank = WatchRule.New(" ");
             Assert.True(WatchRuleStore.Save(new List<WatchRule> { a, blank }));
-            Assert.True(WatchRuleStore.Save(new List<WatchRule> { a, blank }));   // 第二次走替换
+            Assert.True(WatchRuleStore.Save(new List<WatchRule> { a, blank }));   // the second save replaces the file
             var back = Assert.Single(WatchRuleStore.Load());
             Assert.Equal((a.Id, "/in/a", "pdf", false, "22:00", "06:00", true, true),
                 (back.Id, back.Folder, back.Types, back.AllDay, back.StartTime, back.EndTime, back.MoveAfterPrint, back.Enabled));
