@@ -1,9 +1,11 @@
-using System.IO;
-
 namespace BatchPrintCN.Tests;
 
-public class UpdateTests
+public class UpdateTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("update-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
     private static UpdateChecker.Entry Entry(string version, string url)
         => new UpdateChecker.Entry { Version = version, Url = url, Active = true };
 
@@ -81,17 +83,13 @@ public class UpdateTests
     [Fact]
     public void Installed_when_an_uninstaller_sits_in_the_folder_or_its_parent()
     {
-        string root = Path.Combine(Path.GetTempPath(), "pp-upd-" + Guid.NewGuid().ToString("N"));
-        string installed = Path.Combine(root, "installed"), portable = Path.Combine(root, "portable");
+        string installed = Path.Combine(_dir, "installed"), portable = Path.Combine(_dir, "portable");
         Directory.CreateDirectory(Path.Combine(installed, "bin"));
         Directory.CreateDirectory(portable);
         File.WriteAllText(Path.Combine(installed, "unins000.exe"), "x");
-        try
-        {
-            Assert.True(UpdateInstaller.HasUninstallerFile(installed));
-            Assert.True(UpdateInstaller.HasUninstallerFile(Path.Combine(installed, "bin")));
-            Assert.False(UpdateInstaller.HasUninstallerFile(portable));
-        }
-        finally { Directory.Delete(root, true); }
+
+        Assert.True(UpdateInstaller.HasUninstallerFile(installed));
+        Assert.True(UpdateInstaller.HasUninstallerFile(Path.Combine(installed, "bin")));
+        Assert.False(UpdateInstaller.HasUninstallerFile(portable));
     }
 }
