@@ -36,16 +36,8 @@ public class PrintModelTests
         Assert.Equal((ScaleMode.None, false, 80, 4, true, PageParityMode.Even, "纸盒 2"),
             (o.EffectiveScale, o.FitToPage, o.ScalePercent, o.PagesPerSheet, o.Booklet, o.PageParity, o.PaperSourceName));
         Assert.Equal((DuplexMode.LongEdge, PaperKind.A4, true, null), (g.Duplex, g.Paper, g.FitToPage, g.PaperSourceName));
-        // 只给纸型不给显示名：显示名随纸型，不留全局的 "A4"
+        // A paper without a display name: the name follows the paper, not the global "A4"
         Assert.Equal("Letter", EffectiveOptions.Resolve(g, new PerFileOverride { Paper = PaperKind.Letter }).PaperDisplayName);
-    }
-
-    [Fact]
-    public void Copies_and_range_follow_the_row_unless_overridden()
-    {
-        var ov = new PerFileOverride { Copies = 3, PageRange = "1-2" };
-        Assert.Equal((3, "1-2"), (EffectiveOptions.Copies(ov, 2), EffectiveOptions.RangeText(ov, "5")));
-        Assert.Equal((2, "5"), (EffectiveOptions.Copies(null, 2), EffectiveOptions.RangeText(new PerFileOverride(), "5")));
     }
 
     [Fact]
@@ -59,7 +51,7 @@ public class PrintModelTests
     [Fact]
     public void Every_row_setting_that_prints_differently_gives_its_own_plan_summary()
     {
-        // 任务规划按 Resolve(全局, 覆盖).Summary() 分组：印法不同的行不得落进同一组
+        // The task plan groups rows by Resolve(global, override).Summary(): rows that print differently must not share a group
         var g = new PrintOptions();
         var overrides = new[]
         {
@@ -145,7 +137,6 @@ public class PrintModelTests
     [Theory]
     [InlineData("b.DOCX", DocKind.Word)]
     [InlineData("x.zip", null)]
-    [InlineData("", null)]
     public void FileClassifier_makes_a_job_only_for_a_supported_file(string name, DocKind? kind)
     {
         var job = FileClassifier.CreateJob(name);

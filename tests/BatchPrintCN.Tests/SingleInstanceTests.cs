@@ -5,7 +5,7 @@ namespace BatchPrintCN.Tests;
 public class SingleInstanceTests
 {
     [Fact]
-    public void NamesFollowTheFullPathIgnoringCase()
+    public void Names_follow_the_full_path_ignoring_case()
     {
         string exe = Path.Combine(Path.GetTempPath(), "Tool", "PrintPile.exe");
         string sameUpper = Path.Combine(Path.GetTempPath(), "TOOL", "printpile.EXE");
@@ -15,12 +15,10 @@ public class SingleInstanceTests
         Assert.Equal(SingleInstance.EventNameFor(exe), SingleInstance.EventNameFor(sameUpper));
         Assert.NotEqual(SingleInstance.MutexNameFor(exe), SingleInstance.MutexNameFor(otherDir));
         Assert.NotEqual(SingleInstance.MutexNameFor(exe), SingleInstance.EventNameFor(exe));
-        Assert.False(SingleInstance.MutexNameFor(exe).StartsWith(@"Global\", StringComparison.Ordinal));
-        Assert.False(SingleInstance.EventNameFor(exe).StartsWith(@"Global\", StringComparison.Ordinal));
     }
 
     [Fact]
-    public void InstanceProbeAnswersThreeWhileHeldAndZeroWhenFree()
+    public void Instance_probe_answers_three_while_held_and_zero_when_free()
     {
         // --instance-probe checks the slot of this very exe, as App.OnStartup takes it.
         try

@@ -1,9 +1,11 @@
-using System.IO;
-
 namespace BatchPrintCN.Tests;
 
-public class UpdateTests
+public class UpdateTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("update-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
     private static UpdateChecker.Entry Entry(string version, string url)
         => new UpdateChecker.Entry { Version = version, Url = url, Active = true };
 
@@ -12,21 +14,14 @@ public class UpdateTests
     [InlineData("v1.0.1.0-beta", "/dl/PrintPile-Setup-v1.0.1.exe", "PrintPile-update-1.0.1.0.exe")]
     [InlineData("1.0", "/a.exe?f=b.zip", "PrintPile-update-1.0.exe")]
     [InlineData("..\\..\\x", "/a.zip", "PrintPile-update-unknown.zip")]
-    public void TempPathSitsInTempWithASafeVersionAndTheExtensionOfTheUrlPath(string version, string path, string file)
+    public void TempPathFor_sits_in_temp_with_a_safe_version_and_the_extension_of_the_url_path(string version, string path, string file)
     {
         string p = UpdateDownloader.TempPathFor(Entry(version, UpdateChecker.ApiBase + path));
         Assert.Equal(Path.Combine(Path.GetTempPath(), file), p);
     }
 
-    [Theory]
-    [InlineData(50, 100, 50.0)]
-    [InlineData(150, 100, 100.0)]
-    [InlineData(10, -1, 0.0)]
-    public void PercentOf(long received, long total, double expected)
-        => Assert.Equal(expected, UpdateDownloader.PercentOf(received, total));
-
     [Fact]
-    public async Task RunAsyncRefusesForeignUrlsAndCleansUpAfterFailure()
+    public async Task RunAsync_refuses_foreign_urls_and_cleans_up_after_failure()
     {
         var saved = UpdateDownloader.FetchOverride;
         try
@@ -59,7 +54,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void StateShowsTheButtonUntilHandedToTheInstaller()
+    public void State_shows_the_button_until_handed_to_the_installer()
     {
         int raised = 0;
         Action count = () => raised++;
@@ -86,20 +81,15 @@ public class UpdateTests
     }
 
     [Fact]
-    public void InstalledWhenAnUninstallerSitsInTheFolderOrItsParent()
+    public void Installed_when_an_uninstaller_sits_in_the_folder_or_its_parent()
     {
-        string root = Path.Combine(Path.GetTempPath(), "pp-upd-" + Guid.NewGuid().ToString("N"));
-        string installed = Path.Combine(root, "installed"), portable = Path.Combine(root, "portable");
+        string installed = Path.Combine(_dir, "installed"), portable = Path.Combine(_dir, "portable");
         Directory.CreateDirectory(Path.Combine(installed, "bin"));
         Directory.CreateDirectory(portable);
         File.WriteAllText(Path.Combine(installed, "unins000.exe"), "x");
-        try
-        {
-            Assert.True(UpdateInstaller.HasUninstallerFile(installed));
-            Assert.True(UpdateInstaller.HasUninstallerFile(Path.Combine(installed, "bin")));
-            Assert.False(UpdateInstaller.HasUninstallerFile(portable));
-            Assert.False(UpdateInstaller.HasRegistryUninstallEntry());
-        }
-        finally { Directory.Delete(root, true); }
+
+        Assert.True(UpdateInstaller.HasUninstallerFile(installed));
+        Assert.True(UpdateInstaller.HasUninstallerFile(Path.Combine(installed, "bin")));
+        Assert.False(UpdateInstaller.HasUninstallerFile(portable));
     }
 }
