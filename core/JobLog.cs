@@ -15,7 +15,7 @@ public static class JobLog
         string paper = string.IsNullOrEmpty(opts.PaperDisplayName) ? opts.Paper.ToString() : opts.PaperDisplayName;
         string to = string.IsNullOrEmpty(printer) ? "系统默认打印机" : printer;
         return "完成：" + name + "｜" + type + "｜" + conv + "｜" + pages + " 页｜" + paper + " " + OrientationText(opts.Orientation)
-            + "｜缩放 " + ScaleText(opts) + "｜" + (opts.Color == ColorMode.Mono ? "黑白" : "彩色")
+            + "｜缩放 " + opts.ScaleText + "｜" + (opts.Color == ColorMode.Mono ? "黑白" : "彩色")
             + "｜" + copies + " 份 → " + to + "：" + result;
     }
 
@@ -56,15 +56,5 @@ public static class JobLog
         OrientationMode.Portrait => "竖版",
         OrientationMode.Landscape => "横版",
         _ => "自动方向",
-    };
-
-    // 与打印设置面板的缩放名称同一套
-    private static string ScaleText(PrintOptions opts) => opts.EffectiveScale switch
-    {
-        ScaleMode.None => "不缩放",
-        ScaleMode.Shrink => "缩小适配",
-        ScaleMode.Stretch => "拉伸适配",
-        ScaleMode.Custom => opts.ScalePercent + "%",
-        _ => "缩放到合适页面",
     };
 }

@@ -10,11 +10,6 @@ using System.Runtime.InteropServices;
 /// </summary>
 public static class OfficeComPrinter
 {
-    // FileClassifier 收的 Office 格式
-    private static readonly string[] WordExt = { ".doc", ".docx", ".rtf", ".odt" };
-    private static readonly string[] ExcelExt = { ".xls", ".xlsx", ".csv", ".ods" };
-    private static readonly string[] PptExt = { ".ppt", ".pptx", ".odp" };
-
     /// <summary>
     /// 设置（"auto" / "com" / "minipdf"）换成本次实际用的引擎："com" 或 "minipdf"。
     /// auto：本机装了能打开该文件的 Office/WPS 就走 com，否则走 MiniPdf 替身。
@@ -22,31 +17,31 @@ public static class OfficeComPrinter
     public static string ResolveEngine(string setting, string file)
     {
         if (setting == "com" || setting == "minipdf") return setting;
-        return CandidatesFor(file).Any(EngineDetector.Has) ? "com" : "minipdf";
+        return CandidatesFor(FileClassifier.CreateJob(file)?.Kind).Any(EngineDetector.Has) ? "com" : "minipdf";
     }
 
-    /// <summary>能打开该文件的 ProgID，按尝试顺序：先 Microsoft，后 WPS。</summary>
-    private static string[] CandidatesFor(string file)
+    /// <summary>能打开该种文件（FileClassifier 所认）的 ProgID，按尝试顺序：先 Microsoft，后 WPS。</summary>
+    private static string[] CandidatesFor(DocKind? kind) => kind switch
     {
-        string ext = Path.GetExtension(file).ToLowerInvariant();
-        return WordExt.Contains(ext) ? new[] { "Word.Application", "KWPS.Application" }
-             : ExcelExt.Contains(ext) ? new[] { "Excel.Application", "KET.Application" }
-             : PptExt.Contains(ext) ? new[] { "PowerPoint.Application", "KWPP.Application" }
-             : Array.Empty<string>();
-    }
+        DocKind.Word => new[] { "Word.Application", "KWPS.Application" },
+        DocKind.Excel => new[] { "Excel.Application", "KET.Application" },
+        DocKind.PowerPoint => new[] { "PowerPoint.Application", "KWPP.Application" },
+        _ => Array.Empty<string>()
+    };
 
     /// <summary>用本机装了的第一个合适引擎把 source 导出为 pdf；失败抛异常。</summary>
     public static void ConvertToPdf(string source, string pdf)
     {
         string ext = Path.GetExtension(source).ToLowerInvariant();
-        string progId = CandidatesFor(source).FirstOrDefault(EngineDetector.Has)
+        var kind = FileClassifier.CreateJob(source)?.Kind;
+        string progId = CandidatesFor(kind).FirstOrDefault(EngineDetector.Has)
             ?? throw new InvalidOperationException("本机没有能打开 " + ext + " 的 Office/WPS 引擎");
         source = Path.GetFullPath(source);
         pdf = Path.GetFullPath(pdf);
         dynamic app = Activator.CreateInstance(Type.GetTypeFromProgID(progId));
         try
         {
-            if (WordExt.Contains(ext))
+            if (kind == DocKind.Word)
             {
                 app.Visible = false;
                 app.DisplayAlerts = 0;                                   // wdAlertsNone
@@ -58,7 +53,7 @@ public static class OfficeComPrinter
                 }
                 finally { doc.Close(0); }                                // wdDoNotSaveChanges
             }
-            else if (ExcelExt.Contains(ext))
+            else if (kind == DocKind.Excel)
             {
                 app.Visible = false;
                 app.DisplayAlerts = false;
@@ -76,7 +71,7 @@ public static class OfficeComPrinter
         finally
         {
             // PowerPoint 是单实例，WPS/Word 也可能接到用户开着的程序：还有别的文档开着就不退出
-            try { if ((WordExt.Contains(ext) ? app.Documents : ExcelExt.Contains(ext) ? app.Workbooks : app.Presentations).Count == 0) app.Quit(); } catch { }
+            try { if ((kind == DocKind.Word ? app.Documents : kind == DocKind.Excel ? app.Workbooks : app.Presentations).Count == 0) app.Quit(); } catch { }
             Marshal.FinalReleaseComObject((object)app);
         }
         if (!File.Exists(pdf)) throw new IOException(progId + " 未生成 PDF: " + pdf);

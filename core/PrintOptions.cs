@@ -92,6 +92,16 @@ public class PrintOptions
     [JsonIgnore]
     public ScaleMode EffectiveScale => Scale == ScaleMode.Fit && !FitToPage ? ScaleMode.Custom : Scale;
 
+    /// <summary>缩放方式的名称，与打印设置面板同一套。</summary>
+    internal string ScaleText => EffectiveScale switch
+    {
+        ScaleMode.None => "不缩放",
+        ScaleMode.Shrink => "缩小适配",
+        ScaleMode.Stretch => "拉伸适配",
+        ScaleMode.Custom => ScalePercent + "%",
+        _ => "缩放到合适页面"
+    };
+
     /// <summary>一行摘要：双面 / 方向 / 色彩 / 纸张 / 缩放，其后只列偏离缺省的项。</summary>
     public string Summary()
     {
@@ -101,14 +111,7 @@ public class PrintOptions
             Orientation == OrientationMode.Portrait ? "竖版" : Orientation == OrientationMode.Landscape ? "横版" : "自动",
             Color == ColorMode.Mono ? "黑白" : "彩色",
             string.IsNullOrWhiteSpace(PaperDisplayName) ? Paper.ToString() : PaperDisplayName,
-            EffectiveScale switch
-            {
-                ScaleMode.None => "不缩放",
-                ScaleMode.Shrink => "缩小适配",
-                ScaleMode.Stretch => "拉伸适配",
-                ScaleMode.Custom => ScalePercent + "%",
-                _ => "缩放到合适页面"
-            }
+            ScaleText
         };
         if (Booklet) parts.Add("小册子");
         else

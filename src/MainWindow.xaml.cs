@@ -680,8 +680,7 @@ namespace BatchPrintCN
                         UpdateProgressText();
                     })),
                     askPassword);
-                printer.ConverterEngine = SettingsService.ConverterEngine == ConverterEngine.MiniPdf ? "minipdf"
-                    : SettingsService.ConverterEngine == ConverterEngine.Com ? "com" : "auto";
+                printer.ConverterEngine = ConverterEngineName;
                 printer.Progress = OnPrintProgress;
                 _activePrinter = printer;
                 PrintRunResult result = null;
@@ -1384,6 +1383,9 @@ namespace BatchPrintCN
         // 当前生效的默认参数（行里没改的格位用这个）+ 当前打印机名
         internal PrintOptions ActiveOptions => _options;
         internal string ActivePrinterName => (PrinterBox != null ? PrinterBox.Text ?? "" : "").Trim();
+        // 转换引擎设置 → 引擎与预览缓存认的名字
+        internal static string ConverterEngineName => SettingsService.ConverterEngine == ConverterEngine.MiniPdf ? "minipdf"
+            : SettingsService.ConverterEngine == ConverterEngine.Com ? "com" : "auto";
 
         private async void OnEditParams(object sender, RoutedEventArgs e)
         {

@@ -26,14 +26,14 @@ namespace BatchPrintCN
         /// PaperNames and PaperKinds are parallel arrays, and PaperBox items are filled from
         /// PaperNames, so all three must keep the same length and order.
         /// </summary>
-        private static readonly string[] PaperNames = { "A4", "A3", "A5", "B5", "Letter", "Legal" };
-        private static readonly PaperKind[] PaperKinds =
+        internal static readonly string[] PaperNames = { "A4", "A3", "A5", "B5", "Letter", "Legal" };
+        internal static readonly PaperKind[] PaperKinds =
             { PaperKind.A4, PaperKind.A3, PaperKind.A5, PaperKind.B5, PaperKind.Letter, PaperKind.Legal };
         /// <summary>
         /// The position in this array is the PagesBox item index used by LoadState, ApplyToControls
         /// and the PagesPerSheet getter.
         /// </summary>
-        private static readonly int[] PagesValues = { 1, 2, 4, 6, 9, 16 };
+        internal static readonly int[] PagesValues = { 1, 2, 4, 6, 9, 16 };
 
         /// <summary>加载/应用的模板名；用户手改参数后清除（null）。</summary>
         public string? AppliedTemplateName { get; private set; }
