@@ -210,12 +210,12 @@ public sealed partial class BatchPrinter
                     ?? ps.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => !string.IsNullOrEmpty(eff.PaperDisplayName)
                         && string.Equals(p.PaperName, eff.PaperDisplayName, StringComparison.OrdinalIgnoreCase));
         if (paper != null) page.PaperSize = paper;
-        else _log?.Invoke("打印机没有纸张「" + (eff.PaperDisplayName ?? eff.Paper.ToString()) + "」，用打印机默认纸张");
+        else _log("打印机没有纸张「" + (eff.PaperDisplayName ?? eff.Paper.ToString()) + "」，用打印机默认纸张");
         if (!string.IsNullOrEmpty(eff.PaperSourceName))
         {
             var source = ps.PaperSources.Cast<PaperSource>().FirstOrDefault(s => s.SourceName == eff.PaperSourceName);
             if (source != null) page.PaperSource = source;
-            else _log?.Invoke("打印机没有纸盒「" + eff.PaperSourceName + "」，改用自动选择");
+            else _log("打印机没有纸盒「" + eff.PaperSourceName + "」，改用自动选择");
         }
         if (!string.IsNullOrEmpty(eff.PrintoutDirectory) && IsFilePrinter(ps.PrinterName))
         {

@@ -84,7 +84,7 @@ public sealed partial class BatchPrinter
         };
         Report(PrintStage.Processing, name, 0, null);
         bool custom = job.Override != null && job.Override.HasAny;
-        _log?.Invoke("正在打印：" + name + "（" + (custom ? "自定义参数：" : "") + eff.Summary() + "）");
+        _log("正在打印：" + name + "（" + (custom ? "自定义参数：" : "") + eff.Summary() + "）");
         int total = 0;
         try
         {
@@ -95,7 +95,7 @@ public sealed partial class BatchPrinter
                     using (var pdf = OpenPdf(path, out string password))
                     {
                         var scan = Diagnose(job, path, path, password);
-                        _log?.Invoke(JobLog.LayoutProbe(name, scan));
+                        _log(JobLog.LayoutProbe(name, scan));
                         LogWarnings(job, name, scan);
                         total = PrintPdf(job, pdf, path, eff, copies, range, out int printed);
                         rec.Pages = printed;
@@ -126,11 +126,11 @@ public sealed partial class BatchPrinter
         {
             // 打印机、文件与 pdfium 的异常都落到这一行失败，批次照常往下走
             string reason = ex.Message;
-            _log?.Invoke("失败：" + name + " → " + reason);
+            _log("失败：" + name + " → " + reason);
             Report(PrintStage.Failed, name, 0, reason);
         }
         rec.Time = DateTime.Now;
-        _log?.Invoke(JobLog.Summary(name, KindText(job.Kind), rec.Engine ?? "-", rec.Pages, eff, copies, _printer,
+        _log(JobLog.Summary(name, KindText(job.Kind), rec.Engine ?? "-", rec.Pages, eff, copies, _printer,
             rec.Success ? "成功" : "失败"));
         if (rec.Success) Report(PrintStage.Completed, name, total, null);
         return rec;
@@ -159,7 +159,7 @@ public sealed partial class BatchPrinter
             }
             catch (PdfPasswordException ex)
             {
-                _log?.Invoke(ex.Message + "：" + Path.GetFileName(path));
+                _log(ex.Message + "：" + Path.GetFileName(path));
                 password = _askPassword?.Invoke(path);
                 if (password == null) throw new PrintFailure("PDF 需要密码，已取消输入");
             }
@@ -178,7 +178,7 @@ public sealed partial class BatchPrinter
             if (OfficeConverter.Convert(path, ConverterEngine, pdf, out string error) == null)
                 throw new PrintFailure("转换失败：" + error);
             var scan = Diagnose(job, path, pdf);
-            _log?.Invoke(JobLog.ConversionDone(name, engineText, watch.Elapsed.TotalSeconds, scan));
+            _log(JobLog.ConversionDone(name, engineText, watch.Elapsed.TotalSeconds, scan));
             LogWarnings(job, name, scan);
             if (eff.KeepConvertedPdf && !string.IsNullOrEmpty(eff.ConvertOutputDirectory))
             {
@@ -209,10 +209,10 @@ public sealed partial class BatchPrinter
 
     private void LogWarnings(PrintJob job, string name, OverflowScan scan)
     {
-        if (!scan.Scanned) _log?.Invoke(JobLog.ScanFailedNote(name, scan));
-        foreach (var page in scan.Pages) _log?.Invoke(JobLog.OverflowWarning(page));
+        if (!scan.Scanned) _log(JobLog.ScanFailedNote(name, scan));
+        foreach (var page in scan.Pages) _log(JobLog.OverflowWarning(page));
         var layout = job.Diag?.SourceLayout;
-        if (layout != null && layout.Found) _log?.Invoke(JobLog.SourceLayoutWarning(layout));
+        if (layout != null && layout.Found) _log(JobLog.SourceLayoutWarning(layout));
     }
 
     private string EngineText(string path) =>

@@ -46,11 +46,7 @@ public static class OfficeComPrinter
                 app.Visible = false;
                 app.DisplayAlerts = 0;                                   // wdAlertsNone
                 dynamic doc = app.Documents.Open(source, false, true, false); // ConfirmConversions, ReadOnly, AddToRecentFiles
-                try
-                {
-                    try { doc.ExportAsFixedFormat(pdf, 17); }           // wdExportFormatPDF
-                    catch (Exception) { doc.SaveAs(pdf, 17); }          // wdFormatPDF（老版本 WPS 无 ExportAsFixedFormat）
-                }
+                try { doc.ExportAsFixedFormat(pdf, 17); }               // wdExportFormatPDF
                 finally { doc.Close(0); }                                // wdDoNotSaveChanges
             }
             else if (kind == DocKind.Excel)

@@ -30,10 +30,10 @@ namespace BatchPrintCN
             _duplex = duplex;
             _orientation = orientation;
             _color = color;
-            _paperName = paperName ?? "";
+            _paperName = paperName;
             _paper = paper;
-            _scaleText = scaleText ?? "";
-            _pagesPerSheet = pagesPerSheet < 1 ? 1 : pagesPerSheet;
+            _scaleText = scaleText;
+            _pagesPerSheet = pagesPerSheet;
             InvalidateVisual();
         }
 

@@ -15,11 +15,11 @@ namespace BatchPrintCN
         public PdfPasswordWindow(string fileName, string hint)
         {
             var app = Application.Current;
-            var fg = (Brush)(app?.TryFindResource("TextPrimaryBrush") ?? Brushes.Black);
-            var sub = (Brush)(app?.TryFindResource("TextSecondaryBrush") ?? Brushes.Gray);
-            var bg = (Brush)(app?.TryFindResource("WindowBgBrush") ?? Brushes.White);
+            var fg = (Brush)(app.TryFindResource("TextPrimaryBrush") ?? Brushes.Black);
+            var sub = (Brush)(app.TryFindResource("TextSecondaryBrush") ?? Brushes.Gray);
+            var bg = (Brush)(app.TryFindResource("WindowBgBrush") ?? Brushes.White);
 
-            Title = fileName ?? "";
+            Title = fileName;
             Width = 420;
             SizeToContent = SizeToContent.Height;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -30,12 +30,12 @@ namespace BatchPrintCN
             var stack = new StackPanel { Margin = new Thickness(16) };
             stack.Children.Add(new TextBlock
             {
-                Text = fileName ?? "", Foreground = fg, FontSize = 14, FontWeight = FontWeights.SemiBold,
+                Text = fileName, Foreground = fg, FontSize = 14, FontWeight = FontWeights.SemiBold,
                 TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 6)
             });
             stack.Children.Add(new TextBlock
             {
-                Text = hint ?? "", Foreground = sub, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10)
+                Text = hint, Foreground = sub, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10)
             });
             _box = new PasswordBox { Height = 30, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 14) };
             stack.Children.Add(_box);
@@ -44,8 +44,8 @@ namespace BatchPrintCN
             // IsDefault maps Enter to OK, IsCancel maps Esc to cancel.
             var ok = new Button { Content = L("s.Ok"), Width = 84, Height = 30, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
             var cancel = new Button { Content = L("s.Cancel"), Width = 84, Height = 30, IsCancel = true };
-            ok.Style = (Style)app?.TryFindResource("BtnPrimary");
-            cancel.Style = (Style)app?.TryFindResource("BtnOutline");
+            ok.Style = (Style)app.TryFindResource("BtnPrimary");
+            cancel.Style = (Style)app.TryFindResource("BtnOutline");
             ok.Click += (s, e) => DialogResult = true;
             cancel.Click += (s, e) => DialogResult = false;
             rowBtns.Children.Add(ok);

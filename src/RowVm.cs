@@ -47,7 +47,6 @@ public sealed class RowVm : INotifyPropertyChanged
         get => _rangeText;
         set
         {
-            value ??= "";
             if (_rangeText == value) return;
             _rangeText = value;
             Raise(nameof(RangeText));
@@ -85,7 +84,7 @@ public sealed class RowVm : INotifyPropertyChanged
 
     public void SetStatus(string text, bool isError, RowStatusKind kind)
     {
-        Status = text ?? "";
+        Status = text;
         StatusKind = kind;
         Raise(nameof(Status));
         Raise(nameof(StatusKind));

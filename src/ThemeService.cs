@@ -86,7 +86,7 @@ namespace BatchPrintCN
         public static ThemeDef DefaultTheme => Builtin[0];
 
         /// <summary>用户主题目录：程序目录下的 themes\。</summary>
-        private static string UserThemeDir => Path.Combine(AppPaths.Root ?? "", "themes");
+        private static string UserThemeDir => Path.Combine(AppPaths.Root, "themes");
 
         /// <summary>内置在前，用户主题在后。</summary>
         public static IEnumerable<ThemeDef> All() => Builtin.Concat(_user);

@@ -34,9 +34,9 @@ namespace BatchPrintCN
             _installed = isInstalled;
             var app = Application.Current;
             // Each missing brush falls back to a fixed colour, a missing style leaves the default.
-            var fg = (Brush)(app?.TryFindResource("TextPrimaryBrush") ?? Brushes.Black);
-            var sub = (Brush)(app?.TryFindResource("TextSecondaryBrush") ?? Brushes.Gray);
-            var bg = (Brush)(app?.TryFindResource("WindowBgBrush") ?? Brushes.White);
+            var fg = (Brush)(app.TryFindResource("TextPrimaryBrush") ?? Brushes.Black);
+            var sub = (Brush)(app.TryFindResource("TextSecondaryBrush") ?? Brushes.Gray);
+            var bg = (Brush)(app.TryFindResource("WindowBgBrush") ?? Brushes.White);
 
             Title = L("s.UpTitle");
             Width = 460;
@@ -76,8 +76,8 @@ namespace BatchPrintCN
                 HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
             _primary = new Button { MinWidth = 118, Height = 30, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
             _secondary = new Button { Content = L("s.UpBtnLater"), MinWidth = 84, Height = 30, IsCancel = true };
-            _primary.Style = (Style)app?.TryFindResource("BtnPrimary");
-            _secondary.Style = (Style)app?.TryFindResource("BtnOutline");
+            _primary.Style = (Style)app.TryFindResource("BtnPrimary");
+            _secondary.Style = (Style)app.TryFindResource("BtnOutline");
             _primary.Click += (s, e) => OnPrimary();
             _secondary.Click += (s, e) => Close();
             rowBtns.Children.Add(_primary);
