@@ -23,7 +23,7 @@ public static class AppPaths
         foreach (var dir in new[] { LogsDir, DataDir, TmpDir })
         {
             try { Directory.CreateDirectory(dir); }
-            catch (Exception ex) { FileLogger.Write("AppPaths.Init " + dir + ": " + ex.Message); }
+            catch (Exception ex) { FileLogger.Write("AppPaths.Init " + dir + " 失败：" + ex.Message); }
         }
     }
 

@@ -27,7 +27,7 @@ public static class EngineDetector
         _found = OperatingSystem.IsWindows()
             ? Engines.Where(e => Type.GetTypeFromProgID(e.ProgId) != null).Select(e => e.ProgId).ToArray()
             : Array.Empty<string>();
-        FileLogger.Write("引擎探测: " + Describe());
+        FileLogger.Write("引擎探测：" + Describe());
         return _found;
     }
 

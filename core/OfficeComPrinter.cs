@@ -70,6 +70,6 @@ public static class OfficeComPrinter
             try { if ((kind == DocKind.Word ? app.Documents : kind == DocKind.Excel ? app.Workbooks : app.Presentations).Count == 0) app.Quit(); } catch { }
             Marshal.FinalReleaseComObject((object)app);
         }
-        if (!File.Exists(pdf)) throw new IOException(progId + " 未生成 PDF: " + pdf);
+        if (!File.Exists(pdf)) throw new IOException(progId + " 未生成 PDF：" + pdf);
     }
 }

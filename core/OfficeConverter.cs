@@ -35,7 +35,7 @@ internal static class OfficeConverter
             if (!p.WaitForExit(TimeoutMs))
             {
                 try { p.Kill(true); } catch { }
-                error = "转换超时（" + TimeoutMs / 1000 + " 秒）: " + Path.GetFileName(sourcePath);
+                error = "转换超时（" + TimeoutMs / 1000 + " 秒）：" + Path.GetFileName(sourcePath);
                 return null;
             }
             string reason = stderr.Result.Trim();
@@ -45,7 +45,7 @@ internal static class OfficeConverter
         }
         catch (Exception ex)
         {
-            error = "转换子进程启动失败: " + ex.Message;
+            error = "转换子进程启动失败：" + ex.Message;
             return null;
         }
     }

@@ -61,10 +61,7 @@ namespace BatchPrintCN
 
         private static string L(string key)
         {
-            try
-            {
-                return (Application.Current == null ? null : Application.Current.TryFindResource(key)) as string ?? key;
-            }
+            try { return (Application.Current?.TryFindResource(key) as string) ?? key; }
             catch { return key; }
         }
     }

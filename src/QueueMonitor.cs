@@ -1,9 +1,9 @@
+using System;
+using System.Printing;
+using BatchPrintCN.Core.Queue;
+
 namespace BatchPrintCN
 {
-    using System;
-    using System.Printing;
-    using BatchPrintCN.Core.Queue;
-
     /// <summary>
     /// 轮询打印机队列里某个文档的作业状态（System.Printing，仅 Windows）。
     /// </summary>
@@ -52,21 +52,5 @@ namespace BatchPrintCN
                 return new QueueJobStatus(QueueState.Printing, QueueReason.None);
             return new QueueJobStatus(QueueState.Queued, QueueReason.None);
         }
-    }
-}
-
-namespace BatchPrintCN.Core.Queue
-{
-    /// <summary>队列里一条作业的状态与卡住的原因。</summary>
-    public sealed class QueueJobStatus
-    {
-        public QueueJobStatus(QueueState state, QueueReason reason)
-        {
-            State = state;
-            Reason = reason;
-        }
-
-        public QueueState State { get; }
-        public QueueReason Reason { get; }
     }
 }

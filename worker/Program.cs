@@ -15,7 +15,7 @@ internal static class Program
     {
         if (args.Length != 3 || (args[0] != "com" && args[0] != "minipdf"))
         {
-            Console.Error.WriteLine("用法: PrintPileWorker <com|minipdf> <源文件> <输出PDF>");
+            Console.Error.WriteLine("用法：PrintPileWorker <com|minipdf> <源文件> <输出PDF>");
             return 2;
         }
         try
@@ -26,7 +26,7 @@ internal static class Program
         }
         catch (Exception ex)
         {
-            Console.Error.WriteLine(args[0] + " 转换失败: " + ex.Message);
+            Console.Error.WriteLine(args[0] + " 转换失败：" + ex.Message);
             return 1;
         }
     }

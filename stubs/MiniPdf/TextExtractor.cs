@@ -22,7 +22,7 @@ internal static class TextExtractor
 
     public static List<string> Extract(string path)
     {
-        if (!File.Exists(path)) throw new FileNotFoundException("源文件不存在: " + path, path);
+        if (!File.Exists(path)) throw new FileNotFoundException("源文件不存在：" + path, path);
         switch (Path.GetExtension(path).ToLowerInvariant())
         {
             case ".docx": return Docx(path);

@@ -10,7 +10,7 @@ namespace Wpf.Ui.Controls
         public static readonly DependencyProperty HeaderProperty =
             DependencyProperty.Register(nameof(Header), typeof(object), typeof(CardControl));
 
-        private static readonly ControlTemplate s_template;
+        private static readonly ControlTemplate _template;
 
         static CardControl()
         {
@@ -23,12 +23,12 @@ namespace Wpf.Ui.Controls
                 .Set(Border.CornerRadiusProperty, new CornerRadius(6));
             border.SetResourceReference(Border.BackgroundProperty, "CardBackgroundFillColorDefaultBrush");
             border.SetResourceReference(Border.BorderBrushProperty, "ControlElevationBorderBrush");
-            s_template = Templates.Of(typeof(CardControl), border);
+            _template = Templates.Of(typeof(CardControl), border);
         }
 
         public CardControl()
         {
-            Template = s_template;
+            Template = _template;
         }
 
         public object Header

@@ -23,7 +23,7 @@ namespace Wpf.Ui.Controls
         private readonly ContentDialogHost _host;
         private TaskCompletionSource<ContentDialogResult> _shown;
 
-        private static readonly ControlTemplate s_template;
+        private static readonly ControlTemplate _template;
 
         static ContentDialog()
         {
@@ -45,12 +45,12 @@ namespace Wpf.Ui.Controls
             var dim = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0));
             dim.Freeze();
             var overlay = Templates.Element(typeof(Grid), box).Set(Panel.BackgroundProperty, dim);
-            s_template = Templates.Of(typeof(ContentDialog), overlay);
+            _template = Templates.Of(typeof(ContentDialog), overlay);
         }
 
         public ContentDialog(ContentDialogHost host)
         {
-            Template = s_template;
+            Template = _template;
             _host = host;
             SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
             Unloaded += (s, e) => _shown?.TrySetResult(ContentDialogResult.None);

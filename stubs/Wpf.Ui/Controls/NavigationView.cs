@@ -21,19 +21,19 @@ namespace Wpf.Ui.Controls
         private readonly ContentControl _paneFooter = new ContentControl();
         private readonly DockPanel _pane = new DockPanel { Margin = new Thickness(4) };
 
-        private static readonly ControlTemplate s_template;
+        private static readonly ControlTemplate _template;
 
         static NavigationView()
         {
             var pane = Templates.Presenter(PaneProperty).Bind(FrameworkElement.WidthProperty, OpenPaneLengthProperty);
             pane.SetValue(DockPanel.DockProperty, Dock.Left);
-            s_template = Templates.Of(typeof(NavigationView),
+            _template = Templates.Of(typeof(NavigationView),
                 Templates.Element(typeof(DockPanel), pane, Templates.Presenter(ContentProperty)));
         }
 
         public NavigationView()
         {
-            Template = s_template;
+            Template = _template;
             var root = _pane;
             DockPanel.SetDock(_footerMenu, Dock.Bottom);
             DockPanel.SetDock(_paneFooter, Dock.Bottom);

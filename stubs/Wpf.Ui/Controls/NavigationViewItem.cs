@@ -13,7 +13,7 @@ namespace Wpf.Ui.Controls
         public static readonly DependencyProperty IconProperty =
             DependencyProperty.Register(nameof(Icon), typeof(object), typeof(NavigationViewItem));
 
-        private static readonly ControlTemplate s_template;
+        private static readonly ControlTemplate _template;
 
         static NavigationViewItem()
         {
@@ -30,14 +30,14 @@ namespace Wpf.Ui.Controls
             active.Setters.Add(new Setter(BackgroundProperty, new DynamicResourceExtension("ControlFillColorDefaultBrush")));
             active.Setters.Add(new Setter(FontWeightProperty, FontWeights.SemiBold));
             template.Triggers.Add(active);
-            s_template = template;
+            _template = template;
             BackgroundProperty.OverrideMetadata(typeof(NavigationViewItem), new FrameworkPropertyMetadata(System.Windows.Media.Brushes.Transparent));
             PaddingProperty.OverrideMetadata(typeof(NavigationViewItem), new FrameworkPropertyMetadata(new Thickness(12, 8, 12, 8)));
         }
 
         public NavigationViewItem()
         {
-            Template = s_template;
+            Template = _template;
         }
 
         public bool IsActive

@@ -20,7 +20,7 @@ namespace Wpf.Ui.Controls
         private readonly SnackbarPresenter _presenter;
         private DispatcherTimer _timer;
 
-        private static readonly ControlTemplate s_template;
+        private static readonly ControlTemplate _template;
 
         static Snackbar()
         {
@@ -43,12 +43,12 @@ namespace Wpf.Ui.Controls
                 .Set(FrameworkElement.MarginProperty, new Thickness(16))
                 .Set(FrameworkElement.MaxWidthProperty, 640.0)
                 .Set(Border.CornerRadiusProperty, new CornerRadius(6));
-            s_template = Templates.Of(typeof(Snackbar), bar);
+            _template = Templates.Of(typeof(Snackbar), bar);
         }
 
         public Snackbar(SnackbarPresenter presenter)
         {
-            Template = s_template;
+            Template = _template;
             _presenter = presenter;
         }
 

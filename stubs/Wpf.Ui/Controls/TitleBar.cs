@@ -9,11 +9,11 @@ namespace Wpf.Ui.Controls
         public static readonly DependencyProperty TitleProperty =
             DependencyProperty.Register(nameof(Title), typeof(string), typeof(TitleBar), new PropertyMetadata(""));
 
-        private static readonly ControlTemplate s_template;
+        private static readonly ControlTemplate _template;
 
         static TitleBar()
         {
-            s_template = Templates.Of(typeof(TitleBar),
+            _template = Templates.Of(typeof(TitleBar),
                 Templates.Element(typeof(TextBlock))
                     .Bind(TextBlock.TextProperty, TitleProperty)
                     .Set(FrameworkElement.MarginProperty, new Thickness(12, 8, 12, 8)));
@@ -21,7 +21,7 @@ namespace Wpf.Ui.Controls
 
         public TitleBar()
         {
-            Template = s_template;
+            Template = _template;
         }
 
         public string Title
