@@ -116,7 +116,7 @@ namespace BatchPrintCN
             {
                 // The stream is closed at once. Opening with FileShare.None fails while any other
                 // handle is open on the file.
-                using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) { }
                 return true;
             }
             catch (IOException) { return false; }           // 被别的进程独占 / 正在传输 / 杀毒实时扫描
