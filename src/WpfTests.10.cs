@@ -403,9 +403,9 @@ namespace BatchPrintCN
                 for (int x = Math.Max(0, x0); x <= Math.Min(pw - 1, x1); x++)
                 {
                     int o = (y * pw + x) * 4, a = buf[o + 3];
-                    int b = buf[o]     + bg.R * (255 - a) / 255;
+                    int b = buf[o]     + bg.B * (255 - a) / 255;
                     int g = buf[o + 1] + bg.G * (255 - a) / 255;
-                    int r = buf[o + 2] + bg.B * (255 - a) / 255;
+                    int r = buf[o + 2] + bg.R * (255 - a) / 255;
                     if (a == 255) opaque++;
                     n++;
                     // Channels are clamped to 255 and packed blue-high, so the printed hex reads
