@@ -295,7 +295,8 @@ public static partial class WpfTests
                 System.Windows.Controls.ToolTipService.GetBetweenShowDelay(probe) == 0);
             Check(f, "修整21b 气泡内容绑自身 Text（一份样式管所有列）",
                 textStyle!.Setters.Cast<System.Windows.Setter>().Any(x =>
-                    x.Property == System.Windows.Controls.TextBlock.TextProperty));
+                    x.Property == System.Windows.Controls.TextBlock.ToolTipProperty &&
+                    x.Value is System.Windows.Data.Binding b && b.Path?.Path == "Text"));
 
             var nameStyle = System.Windows.Application.Current.TryFindResource("CellTextName") as System.Windows.Style;
             var nameToolTip = nameStyle == null ? null :
