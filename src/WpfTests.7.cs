@@ -65,16 +65,17 @@ public static partial class WpfTests
             string settingsPath = AppPaths.SettingsPath;
             // Snapshot the user's settings before the sample overwrites them. It stays null when
             // there was no file or the read failed.
-            try { if (File.Exists(settingsPath)) settingsJson = File.ReadAllText(settingsPath); }
+            bool snapshotOk = false;
+            try { if (File.Exists(settingsPath)) settingsJson = File.ReadAllText(settingsPath); snapshotOk = true; }
             catch { }
             const string sample = @"{""Theme"":""dark"",""Language"":""en"",""LicenseCode"":""OLD-CODE-1234"",""TrialStart"":""2026-10-01T00:00:00.0000000Z"",""ApiBase"":""https://legacy.example"",""HistoryLimit"":""unlimited""}";
             bool loaded = true;
-            try { File.WriteAllText(settingsPath, sample); SettingsService.Load(); }
+            try { if (!snapshotOk) throw new IOException("settings snapshot unavailable"); File.WriteAllText(settingsPath, sample); SettingsService.Load(); }
             catch (Exception ex) { loaded = false; log.AppendLine("— ② 读老配置异常：" + ex.Message); }
             string back = "";
             // Save writes from the in-process state, so the legacy keys can only reappear if Load
             // kept them. The checks below read what Save actually wrote.
-            try { SettingsService.Save(); back = File.ReadAllText(settingsPath); }
+            try { if (snapshotOk) { SettingsService.Save(); back = File.ReadAllText(settingsPath); } }
             catch (Exception ex) { log.AppendLine("— ② 回写异常：" + ex.Message); }
             // 回写不再带遗留键，且读回后进程内 Theme／Language／HistoryLimit 照样本的值。
             bool legacyOk = loaded && !back.Contains("LicenseCode") && !back.Contains("TrialStart")
@@ -87,12 +88,13 @@ public static partial class WpfTests
             Check(failures, "73 号 数据兼容：老用户 settings.json 里的解锁遗留键＝读取忽略、回写不再带、"
                 + "不报错也不崩（用户数据不主动清理，只是不再认识这两枚）", legacyOk);
             // Put the user's settings back right away, so the later checks run on real settings
-            // rather than the sample. A null snapshot means no file existed before, so the sample
-            // file is deleted. Load then resyncs the in-process state.
+            // rather than the sample. A null snapshot from a successful read means no file
+            // existed before, so the sample file is deleted. Load then resyncs the in-process
+            // state.
             try
             {
                 if (settingsJson != null) File.WriteAllText(settingsPath, settingsJson);
-                else if (File.Exists(settingsPath)) File.Delete(settingsPath);
+                else if (snapshotOk && File.Exists(settingsPath)) File.Delete(settingsPath);
                 SettingsService.Load();
             }
             catch { }
