@@ -320,7 +320,7 @@ public static partial class WpfTests
             diag.AppendLine(gridLines);
             // Both checks rely on verdict text inside the 120 DPI probe report.
             Check(errs, "修整14 二批口径横线连贯（覆盖≥0.97 / 跳变≤3 / 起伏≤45）",
-                  gridLines.Contains("判定：连贯"));
+                  gridLines.Replace("竖线判定：连贯", "").Contains("判定：连贯"));
             Check(errs, "修整14 竖线连贯（列分隔线在行带内连续，覆盖≥0.9）",
                   gridLines.Contains("竖线判定：连贯"));
 
