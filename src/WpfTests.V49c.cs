@@ -130,7 +130,9 @@ public static partial class WpfTests
                 // sentinel and from real exit codes. Kill runs so the child does not outlive the
                 // check, and its exception is swallowed because the process may already have
                 // exited.
-                if (p.WaitForExit(60_000)) { exit = p.ExitCode; stdout = p.StandardOutput.ReadToEnd(); stderr = p.StandardError.ReadToEnd(); }
+                var outTask = p.StandardOutput.ReadToEndAsync();
+                var errTask = p.StandardError.ReadToEndAsync();
+                if (p.WaitForExit(60_000)) { exit = p.ExitCode; stdout = outTask.Result; stderr = errTask.Result; }
                 else { exit = -2; try { p.Kill(); } catch { } }
             }
         }
