@@ -194,7 +194,7 @@ namespace BatchPrintCN
                     // Each pixel is flattened by adding the background weighted by the missing
                     // alpha, clamped at 255, and packed into one key so identical colours count
                     // together.
-                    uint k = (uint)(Math.Min(255, buf[o + 0] + bg.R * (255 - al) / 255) << 16 | Math.Min(255, buf[o + 1] + bg.G * (255 - al) / 255) << 8 | Math.Min(255, buf[o + 2] + bg.B * (255 - al) / 255));
+                    uint k = (uint)(Math.Min(255, buf[o + 2] + bg.R * (255 - al) / 255) << 16 | Math.Min(255, buf[o + 1] + bg.G * (255 - al) / 255) << 8 | Math.Min(255, buf[o + 0] + bg.B * (255 - al) / 255));
                     cnt.TryGetValue(k, out int c); cnt[k] = c + 1;
                 }
             // This happens when the region lies wholly outside the buffer. Callers then get a
