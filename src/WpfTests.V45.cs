@@ -289,18 +289,23 @@ namespace BatchPrintCN
             return fail;
         }
 
+        private static bool _cfgUnreadable;
+
         /// <summary>
-        /// Returns null both when the file is missing and when it cannot be read.
+        /// Returns null both when the file is missing and when it cannot be read; a failed read
+        /// sets _cfgUnreadable, so the sample is not written and the user's file is not deleted.
         /// </summary>
         private static string? SnapshotCfg()
         {
             string path = AppPaths.SettingsPath;
+            _cfgUnreadable = false;
             try
             {
                 return File.Exists(path) ? File.ReadAllText(path) : null;
             }
             catch
             {
+                _cfgUnreadable = true;
                 return null;
             }
         }
@@ -313,8 +318,8 @@ namespace BatchPrintCN
         }
 
         /// <summary>
-        /// A null snapshot deletes whatever settings file exists now. In both branches the settings
-        /// are reloaded so memory matches the file. Errors are swallowed.
+        /// A null snapshot of a missing file deletes whatever settings file exists now. In both
+        /// branches the settings are reloaded so memory matches the file. Errors are swallowed.
         /// </summary>
         private static void RestoreCfg(string? old)
         {
@@ -322,17 +327,19 @@ namespace BatchPrintCN
             try
             {
                 if (old != null) File.WriteAllText(path, old);
-                else if (File.Exists(path)) File.Delete(path);
+                else if (!_cfgUnreadable && File.Exists(path)) File.Delete(path);
             }
             catch { }
             try { SettingsService.Load(); } catch { }
         }
 
         /// <summary>
-        /// Writes and reloads; failures of either step are swallowed.
+        /// Writes and reloads, or does nothing after a failed snapshot; failures of either step
+        /// are swallowed.
         /// </summary>
         private static void WriteCfg(string json)
         {
+            if (_cfgUnreadable) return;
             try { File.WriteAllText(AppPaths.SettingsPath, json); } catch { }
             try { SettingsService.Load(); } catch { }
         }
@@ -398,7 +405,7 @@ namespace BatchPrintCN
             var old = SnapshotCfg();
             try
             {
-                File.WriteAllText(AppPaths.SettingsPath,
+                if (!_cfgUnreadable) File.WriteAllText(AppPaths.SettingsPath,
                     "{\"Theme\":\"light\",\"MonitorEnabled\":true,\"MonitorEntries\":[{\"Path\":\"C:/tmp\",\"Enabled\":true}]}");
             }
             catch { }
