@@ -36,6 +36,7 @@ public static partial class WpfTests
         StringBuilder diag = new();
         List<string> bad = new();
         string? origSettings = null;
+        bool snapshotOk = false;
         string? origRun = null;
         try
         {
@@ -54,6 +55,7 @@ public static partial class WpfTests
                 {
                     origSettings = File.ReadAllText(AppPaths.SettingsPath);
                 }
+                snapshotOk = true;
             }
             catch { }
 
@@ -103,6 +105,7 @@ public static partial class WpfTests
             {
                 // This overwrites the settings file with an old-format file that has no AutoStart
                 // key. The finally block puts back the text saved at the start.
+                if (!snapshotOk) throw new IOException("settings snapshot unavailable");
                 File.WriteAllText(AppPaths.SettingsPath,
                     "{\"Theme\":\"light\",\"Language\":\"zh\"}");
                 SettingsService.Load();
