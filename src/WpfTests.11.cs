@@ -115,7 +115,7 @@ namespace BatchPrintCN
             }
             foreach (var nm in new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" })
                 V44Fix3Btn(w.FindName(nm) as Button, nm, tag, assert, sb, bad);
-            // 修复3 第二半：历史页按钮与两页共用的行/单元格样式对象
+            // 历史页按钮与两页共用的行/单元格样式对象
             w.ShowPanelForTest("history");
             w.UpdateLayoutForTest(DesignW, 820);
             var hist = FindByType(content, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();

@@ -16,7 +16,7 @@ namespace BatchPrintCN;
 /// </summary>
 public static partial class WpfTests
 {
-    /// <summary>V4.4＋修整3 自检：深色、浅色两种主题下渲染带数据行的主列表，
+    /// <summary>自检：深色、浅色两种主题下渲染带数据行的主列表，
     /// 输出按钮区/工具栏按钮 3 倍特写与表格边框特写，判定结果写入 log。</summary>
     internal static int V44Fix3Render(string log)
     {
@@ -77,7 +77,7 @@ public static partial class WpfTests
         catch (Exception ex) { return FailWith(log, ex); }
     }
 
-    /// <summary>V4.4＋修整16/17 布局自检（浅色、中文，16 行假机数据，首行为失败行）：
+    /// <summary>布局自检（浅色、中文，16 行假机数据，首行为失败行）：
     /// (1) 状态/份数列声明宽；
     /// (2)(4) 1260/1120/960 三档视口下横向滚动、「修改」按钮可见性与状态列宽；
     /// (3) 失败行状态文字截断与「重试」按钮在位、行高一致；
@@ -208,7 +208,7 @@ public static partial class WpfTests
             rowHeights.Count > 0 && rowHeights.All(h => Math.Abs(h - rowHeights[0]) < 0.2)
             && rowHeights[0] >= 36 && rowHeights[0] <= 37.6);
 
-        // (5)(6) 修整17 份数输入框：打字区铺满单元格、不撑开单元格
+        // (5)(6) 份数输入框：打字区铺满单元格、不撑开单元格
         var cellC = CellOf(layout, rows[0], grid, Res("s.ColCopies"));
         var boxC = cellC == null ? null : FindByType(cellC, typeof(TextBox)).Cast<TextBox>().FirstOrDefault();
         // contentW holds only the left plus right padding, and 0 when no cell was found. The width
@@ -222,25 +222,25 @@ public static partial class WpfTests
             + "（单元格左右内边距 " + contentW.ToString("0.#")
             + "，格内样式=" + (cellC == null || cellC.Style == null ? "—"
             : (cellC.Style == grid.CellStyle ? "GridCellLine" : "GridCellLineFill")) + "）");
-        // 修整17a 水平铺满：实占宽 ≥ 列宽 − 内边距 − 1px 容差
+        // 水平铺满：实占宽 ≥ 列宽 − 内边距 − 1px 容差
         Check(checks, "修整17a 份数输入框水平铺满（实占宽 ≥ 列宽-内边距-1）",
             boxC != null && cellC != null && boxC.HorizontalAlignment == HorizontalAlignment.Stretch
             && boxC.ActualWidth >= cellC.ActualWidth - contentW - 1);
-        // 修整17a 垂直铺满：实占高 ≥ 单元格实占高 − 1.5
+        // 垂直铺满：实占高 ≥ 单元格实占高 − 1.5
         Check(checks, "修整17a 份数输入框垂直铺满（实占高 ≥ 单元格高-1.5，修整12 只做了水平）",
             boxC != null && cellC != null && boxC.VerticalAlignment == VerticalAlignment.Stretch
             && boxC.ActualHeight >= cellC.ActualHeight - 1.5);
-        // 修整17c 份数链路零改动
+        // 份数链路零改动
         Check(checks, "修整17c 份数链路零改动（VM 仍 string、转换器仍 TwoWay/PropertyChanged）",
             boxC != null && boxC.Text == rows[0].Copies
             && boxC.GetBindingExpression(TextBox.TextProperty) != null
             && boxC.GetBindingExpression(TextBox.TextProperty).ParentBinding.Mode == BindingMode.TwoWay
             && boxC.GetBindingExpression(TextBox.TextProperty).ParentBinding.UpdateSourceTrigger == UpdateSourceTrigger.PropertyChanged);
-        // 修整17d 份数输入框不写死底色（透明底＝随行底，天然随主题）
+        // 份数输入框不写死底色（透明底＝随行底，天然随主题）
         Check(checks, "修整17d 份数输入框不写死底色（透明底＝随行底，天然随主题）",
             boxC != null && (boxC.Background == null
                 || V44Fix3Color(boxC.Background, Colors.Black).A == 0));
-        // 修整17a 份数输入框走极简模板（CellBoxFill：0 边框）
+        // 份数输入框走极简模板（CellBoxFill：0 边框）
         Check(checks, "修整17a 份数输入框走极简模板（CellBoxFill，铺满后不再露库模板那圈圆角内框）",
             boxC != null && Equals(boxC.Style, Application.Current.TryFindResource("CellBoxFill"))
             && boxC.Template != null && boxC.BorderThickness.Left == 0

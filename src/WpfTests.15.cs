@@ -38,7 +38,7 @@ public static partial class WpfTests {
     /// <summary>按探针传进来的字体测量单行文字渲染宽度。</summary>
     private static double V44Fix5TextWidth(System.Windows.Controls.Control fontSource, string text, bool bold = false)
         => new System.Windows.Media.FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(fontSource.FontFamily, fontSource.FontStyle, bold ? System.Windows.FontWeights.Bold : fontSource.FontWeight, fontSource.FontStretch), fontSource.FontSize, System.Windows.Media.Brushes.Black, 1.25).WidthIncludingTrailingWhitespace;
-    /// <summary>修整22/23 设置页与日志位置：目录三行退役后默认值仍解析为绝对路径；关于页是唯一位置入口。</summary>
+    /// <summary>设置页与日志位置：目录三行退役后默认值仍解析为绝对路径；关于页是唯一位置入口。</summary>
     private static List<string> V44Fix5Settings(System.Text.StringBuilder sb) {
         var errs = new List<string>();
         var sp = new SettingsPage();

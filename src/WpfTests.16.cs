@@ -14,7 +14,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    // ---------- V4.5-1 原生按钮的内容字样色（读真引擎予 TextBlock.Foreground）----------
+    // ---------- 原生按钮的内容字样色（读真引擎予 TextBlock.Foreground）----------
 
     private static TextBlock? V45BtnText(Button b)
     {
@@ -70,7 +70,7 @@ public static partial class WpfTests
                   V44Fix3Color(tb?.Foreground ?? b.Foreground, Colors.Black) is { R: >= 250, G: >= 250, B: >= 250 });
     }
 
-    // V4.5-1 按钮样式：主页与历史页工具栏的原生按钮字色＋悬停态，浅色/深色两主题各走一遍。
+    // 按钮样式：主页与历史页工具栏的原生按钮字色＋悬停态，浅色/深色两主题各走一遍。
     private static List<string> V45BtnColors(StringBuilder sb)
     {
         var bad = new List<string>();
@@ -102,7 +102,7 @@ public static partial class WpfTests
             foreach (var bn in new[] { "BtnRefresh", "BtnExport" })
                 V45Btn(hp?.FindName(bn) as Button, "历史页 " + bn, th, true, sb, bad);
 
-            // V4.5-1 悬停态：样式 IsMouseOver 触发器改前景，解析值＝键值
+            // 悬停态：样式 IsMouseOver 触发器改前景，解析值＝键值
             var addf = w.FindName("BtnAddFolder") as Button;
             string hoverShown = "(未取到)";
             if (addf?.Style != null)
@@ -138,7 +138,7 @@ public static partial class WpfTests
         return key == null ? null : System.Windows.Application.Current.TryFindResource(key) as System.Windows.Media.Brush;
     }
 
-    // ---------- V4.5-2 历史页状态列：文案取自资源键，上色与主页同键 ----------
+    // ---------- 历史页状态列：文案取自资源键，上色与主页同键 ----------
     private static List<DataGridCell> V45Cells(DataGridRow row) =>
         FindDerived(row, typeof(DataGridCell)).Cast<DataGridCell>().ToList();
 
@@ -226,7 +226,7 @@ public static partial class WpfTests
         return bad;
     }
 
-    // ---------- V4.5-3 打印中滚动仍可用：行内控件禁用，表格本体仍可滚 ----------
+    // ---------- 打印中滚动仍可用：行内控件禁用，表格本体仍可滚 ----------
     // 直采 DataGrid→内层 ScrollViewer→ScrollableHeight→ScrollToVerticalOffset→VerticalOffset。
     private static List<string> V45ScrollLock(StringBuilder sb)
     {

@@ -23,7 +23,7 @@ public static partial class WpfTests {
         } catch { return -1; }
     }
 
-    /// <summary>V4.7-2（73 号令后改判）：模板数量不限——第 6、7 枚照常存进库；主界面照常枚举并套用已有模板。</summary>
+    /// <summary>模板数量不限——第 6、7 枚照常存进库；主界面照常枚举并套用已有模板。</summary>
     private static List<string> V47Templates(StringBuilder sb) {
         var fails = new List<string>();
         var added = new List<string>();
@@ -47,7 +47,7 @@ public static partial class WpfTests {
                     secondSaved = false;
                 }
             }
-            // 73 号改判兜底：CanSaveTemplate / FreeMaxTemplates 已彻底删除——反射守护不回退。
+            // 兜底：CanSaveTemplate / FreeMaxTemplates 已彻底删除——反射守护不回退。
             var plsType = typeof(PrintSettingsPanel);
             var gateGone = plsType.GetField("FreeMaxTemplates", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static) == null
                 && plsType.GetMethod("CanSaveTemplate", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static) == null;
@@ -92,7 +92,7 @@ public static partial class WpfTests {
         return fails;
     }
 
-    /// <summary>V4.7-3 + V1.0.0（73 号令改判）：历史下拉五项含「无限制」，老设置读回 Unlimited 仍生效且不封顶。</summary>
+    /// <summary>历史下拉五项含「无限制」，老设置读回 Unlimited 仍生效且不封顶。</summary>
     private static List<string> V47History(StringBuilder sb) {
         var fails = new List<string>();
         var saved = SnapshotCfg();
@@ -130,7 +130,7 @@ public static partial class WpfTests {
         return fails;
     }
 
-    /// <summary>V4.7 / 73 号令合规：GPLv3 许可全文与 NOTICE 随包、旧 PolyForm 文本不再随包、程序集描述口径。</summary>
+    /// <summary>合规：GPLv3 许可全文与 NOTICE 随包、旧 PolyForm 文本不再随包、程序集描述口径。</summary>
     private static List<string> V47License(StringBuilder sb) {
         var fails = new List<string>();
         // The app root is tried before the licenses subfolder; the first existing file wins.
@@ -173,7 +173,7 @@ public static partial class WpfTests {
         return fails;
     }
 
-    /// <summary>V4.7 修整1：求元素在指定祖先坐标系里的 [x0,y0,x1,y1]。</summary>
+    /// <summary>求元素在指定祖先坐标系里的 [x0,y0,x1,y1]。</summary>
     private static double[] V47Box(FrameworkElement e, FrameworkElement root) {
         // root must be a visual ancestor of e, or TransformToAncestor throws. At (10,20) with size
         // 100×30 the box is [10,20,110,50].
@@ -181,7 +181,7 @@ public static partial class WpfTests {
         return [p.X, p.Y, p.X + e.ActualWidth, p.Y + e.ActualHeight];
     }
 
-    /// <summary>V4.7 修整1：向上找最近的指定类型祖先（含自身）。</summary>
+    /// <summary>向上找最近的指定类型祖先（含自身）。</summary>
     private static FrameworkElement? V47Ancestor(DependencyObject? d, Type t) {
         // The start node itself counts. Returns null when nothing matches or the match isn't a
         // FrameworkElement.
@@ -191,7 +191,7 @@ public static partial class WpfTests {
         return d as FrameworkElement;
     }
 
-    /// <summary>V4.7 修整1：打开「设置」页，量按钮与所在行容器、卡片右缘及同行文字的几何关系，写进自检记录。</summary>
+    /// <summary>打开「设置」页，量按钮与所在行容器、卡片右缘及同行文字的几何关系，写进自检记录。</summary>
     private static List<string> V47SettingsButtons(StringBuilder sb) {
         var fails = new List<string>();
         var panel = new MainWindow();

@@ -17,7 +17,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    // ════════════════════════ V4.7 更新 ↔ 48 号修1～修2（54 号改判） ════════════════════════
+    // ════════════════════════ 更新 ════════════════════════
     private static List<string> V47Update(StringBuilder sb)
     {
         var b = new List<string>();
@@ -41,7 +41,7 @@ public static partial class WpfTests
         Check(b, "V1.0.0·54 号新增：基址一个出处（AboutLinks.SiteBase）——四枚派生地址全部同源；64 号改判：site.example 上线（主路/兜底=同站双域），兜底常量字面值改钉 www.site.example",
             !String.IsNullOrEmpty(AboutLinks.SiteBase) && IsHttpAbsolute(AboutLinks.SiteBase) && !AboutLinks.SiteBase.EndsWith("/") &&
             AboutLinks.HomeUrl == AboutLinks.SiteBase && FeedbackSite.UrlBase == AboutLinks.SiteBase + "/feedback.html");
-        // 64 号新增：旧域名两个都不能再出现在检查更新地址与白名单里（有则被删为零）。
+        // 旧域名两个都不能再出现在检查更新地址与白名单里（有则被删为零）。
         const string oldPages = "https://legacy-pages.example", oldWorkers = "https://www.galmelor.work";
         // The bare galmelor.work host must be rejected too, not only the www form.
         Check(b, "V1.0.0·64 号新增：旧域 0 残留（主路/兜底/清单地址不再指向旧 Workers 域与旧 Pages 域，白名单同步剔除）",
@@ -63,7 +63,7 @@ public static partial class WpfTests
             loadedUrl == apiSave + UpdateChecker.ManifestPath && !resaved.Contains("ApiBase"));
         RestoreCfg(cfgSave);
 
-        // 修1：版本比较逐例钉死
+        // 版本比较逐例钉死
         var vCases = new[] { "5.0.0.0", "4.8.0.0", "4.6.9.9", "v5.1", "5.0-beta", "", "abc", "4.7", "0.9.9" };
         var vLines = new List<string>();
         foreach (var v in vCases)
@@ -84,7 +84,7 @@ public static partial class WpfTests
             !UpdateChecker.TryVersion("5.0-beta", out _) && !UpdateChecker.TryVersion("", out _) &&
             !UpdateChecker.TryVersion("abc", out _));
 
-        // 修1：下载白名单＝主路 + 兜底 + 旧 Workers 域名 + Gitee + 各自同源子域，其余拒。
+        // 下载白名单＝主路 + 兜底 + 旧 Workers 域名 + Gitee + 各自同源子域，其余拒。
         var apiHost = new Uri(AboutLinks.SiteBase).Host;
         var urlCases = new[]
         {
@@ -116,7 +116,7 @@ public static partial class WpfTests
         sb.AppendLine("— ③ 下载白名单：" + String.Join(" ", lines));
         Check(b, "48 号修1 白名单（54 号扩到九例）＝主路域✓／Cloudflare 兜底域✓（下载仍走 CF）／Workers 旧域✓／gitee.com✓／子域✓；仿冒域（含仿冒主路）与 ftp 一律拒", allOk);
 
-        // 修2：解析——active 过滤 + 单条脏数据不整体作废
+        // 解析——active 过滤 + 单条脏数据不整体作废
         var json = "{\"versions\":[" +
             "{\"version\":\"5.0.0.0\",\"date\":\"2026-09-26\",\"url\":\"https://gitee.com/x/BatchPrint-5.0.0.0.zip\",\"notes\":\"V5.0 首个商用版\",\"active\":true}," +
             "{\"version\":\"4.5.0.0\",\"date\":\"2026-09-25\",\"url\":\"https://gitee.com/x/v45.zip\",\"notes\":\"old\",\"active\":false}," +
@@ -132,7 +132,7 @@ public static partial class WpfTests
             parsed.Count == 4 && found != null && found.Version == "5.0.0.0" && found.Notes == "V5.0 首个商用版" &&
             none == null && higher == null && UpdateChecker.Parse("not json").Count == 0 && UpdateChecker.Parse(null).Count == 0);
 
-        // 修2：CheckAsync 三分支（断网不抛，入口注入桩替换清单读取）
+        // CheckAsync 三分支（断网不抛，入口注入桩替换清单读取）
         UpdateChecker.FetchOverride = _ => Task.FromResult(json);
         var rOk = UpdateChecker.CheckAsync(asmV).GetAwaiter().GetResult();
         // The stub throws synchronously instead of returning a faulted task, so CheckAsync must
@@ -149,7 +149,7 @@ public static partial class WpfTests
             rFail.Outcome == UpdateChecker.Outcome.Failed && rFail.Fail == UpdateChecker.FailKind.Network &&
             rNone.Outcome == UpdateChecker.Outcome.UpToDate);
 
-        // 修2：三种文案，中英各一遍（取实际渲染值）
+        // 三种文案，中英各一遍（取实际渲染值）
         foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
         {
             App.ApplyLanguage(lang);
@@ -167,7 +167,7 @@ public static partial class WpfTests
         }
         App.ApplyLanguage(AppLanguage.ZhCN);
 
-        // 48 号修2 四态：超时／网络错误／畸形清单各归其位；原文只进日志、不进界面。
+        // 四态：超时／网络错误／畸形清单各归其位；原文只进日志、不进界面。
         const string timeoutMsg = "The request was canceled due to the configured HttpClient.Timeout of 8 seconds elapsing.";
         const string connMsg = "No such host is known. (site.example:443)";
         const string http500 = "Response status code does not indicate success: 500 (Internal Server Error).";
@@ -229,7 +229,7 @@ public static partial class WpfTests
         Check(b, "48 号修2 异常原文一行都不上屏（弹窗文本 0 处出现 HttpClient/canceled/Exception/System. 字样）", fourNoRaw);
         Check(b, "48 号修2 原文仍进日志可诊断（FileLogger 近 40 行含\"检查更新请求失败\"/\"清单结构无法识别\"，且 Result.Error 保留原文）", fourLog);
 
-        // 48 号不改的既有文案：发现新版含版本/日期/说明、已是最新含当前版本号且不带"无法连接"
+        // 不改的既有文案：发现新版含版本/日期/说明、已是最新含当前版本号且不带"无法连接"
         UpdateChecker.FetchOverride = _ => Task.FromResult(json);
         var foundR = UpdateChecker.CheckAsync(asmV).GetAwaiter().GetResult();
         UpdateChecker.FetchOverride = _ => Task.FromResult("{\"versions\":[{\"version\":\"1.0.0.0\",\"date\":\"2026-01-01\",\"url\":\"https://gitee.com/x/a.zip\",\"notes\":\"old\",\"active\":true}]}");
@@ -256,7 +256,7 @@ public static partial class WpfTests
         Check(b, "V1.0.0·52 号：本线清单（空 entries）被客户端解析＝已是最新、不报错；请求地址＝本线清单专用路径；免费清单 4.9.2.0 条目打到商用线比较器后仍须被隔离",
             liveR.Outcome == UpdateChecker.Outcome.UpToDate && liveUrl.EndsWith("/updates/manifest-commercial.json", StringComparison.Ordinal));
 
-        // 52 号·验收缺陷回归钉子：检查更新按钮实际请求只打本线清单（免费清单 4.9.2.0 进不了比较器）
+        // 验收缺陷回归钉子：检查更新按钮实际请求只打本线清单（免费清单 4.9.2.0 进不了比较器）
         string requestedUrl = null!;
         UpdateChecker.FetchOverride = u => { requestedUrl = u; return Task.FromResult("{\"versions\":[]}"); };
         var split = UpdateChecker.CheckAsync(asmV).GetAwaiter().GetResult();
@@ -266,7 +266,7 @@ public static partial class WpfTests
             split.Outcome == UpdateChecker.Outcome.UpToDate &&
             requestedUrl is not null && requestedUrl.EndsWith("/updates/manifest-commercial.json", StringComparison.Ordinal));
 
-        // 修2：关于页上的「检查更新」行（就地文案区，最省事的落点）
+        // 关于页上的「检查更新」行（就地文案区，最省事的落点）
         var win = new MainWindow();
         win.ShowPanelForTest("about");
         win.UpdateLayoutForTest(1120, 700);
@@ -301,7 +301,7 @@ public static partial class WpfTests
         return b;
     }
 
-    /// <summary>49 号·版4：关于页内联结果区三态（超时/网络/已是最新）渲染自检，结论追加写入程序目录下的自检文本。</summary>
+    /// <summary>关于页内联结果区三态（超时/网络/已是最新）渲染自检，结论追加写入程序目录下的自检文本。</summary>
     internal static int V47UpdateNoticeRenders(bool dark)
     {
         int fail = 0;

@@ -16,7 +16,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    // ==================== 45 号·改3：打印预览（双击入口·范围联动·超界标注·缓存复用） ====================
+    // ==================== 打印预览（双击入口·范围联动·超界标注·缓存复用） ====================
     private static List<string> V492cPaging(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
@@ -87,7 +87,7 @@ public static partial class WpfTests
             Math.Abs(afterPage - z200) < 0.01 && afterPage == 200 && pv.LastRenderDpiForTest == PreviewWindow.RenderDpi(200));
         Check(fails, "修3 翻页时缩略图选中态同步切换（高亮那一格就是正在显示的那一页）",
             thumbAt1 == pv.ShownIndex && thumbAt0 >= 0 && thumbAt1 == thumbAt0 + 1);
-        // ④ 修1：非 Ctrl 滚轮取消翻页——页码不变、缩放不变、图不重出；Ctrl 滚轮仍只缩放
+        // ④ 非 Ctrl 滚轮取消翻页——页码不变、缩放不变、图不重出；Ctrl 滚轮仍只缩放
         int pageBefore = pv.ShownIndex;
         double zoomBefore = pv.ZoomPercentForTest;
         // The re-render counter is the baseline proving that non-Ctrl wheel turns redraw nothing.
@@ -108,7 +108,7 @@ public static partial class WpfTests
         // Zoom was 200 before, so any change proves the Ctrl wheel still zooms.
         Check(fails, "增1 与修1 合起来：按 Ctrl 的滚轮仍只缩放、不翻页",
             pageAfterCtrl == pageAfter && zoomAfterCtrl != zoomBefore);
-        // ⑤ O-MARK-1 增1 键盘：PgDn／PgUp 调同一段 GoToPage（键盘意图→一档）；Ctrl+0／Ctrl+1 原样保留
+        // ⑤ 键盘：PgDn／PgUp 调同一段 GoToPage（键盘意图→一档）；Ctrl+0／Ctrl+1 原样保留
         bool handlePgDn = pv.KeyForTest(false, Key.PageDown);
         int afterPgDn = pv.ShownIndex;
         bool handlePgUp = pv.KeyForTest(false, Key.PageUp);
@@ -219,7 +219,7 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
 
-            // 末页边界态（O-MARK-1 增1 / 修3 按钮置灰）：跳到末页，「下一页」应置灰、「上一页」可用，页码读数＝第 N / N 页
+            // 末页边界态（按钮置灰）：跳到末页，「下一页」应置灰、「上一页」可用，页码读数＝第 N / N 页
             var mwEnd = new MainWindow();
             mwEnd.ShowPanelForTest("print");
             var rowEnd = new PrintJob { FilePath = pdf, Kind = DocKind.Pdf };
@@ -251,7 +251,7 @@ public static partial class WpfTests
         return probeFails;
     }
 
-// ==================== 45 号·改1 P-2：扫描／状态列／日志摘要 ====================
+// ==================== 扫描／状态列／日志摘要 ====================
     internal static string V492Ui()
     {
         var txt = new StringBuilder();

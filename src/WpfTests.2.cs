@@ -127,11 +127,11 @@ public static partial class WpfTests
             // 7) 引擎探测 / 新文件默认勾选 / SQLite 建库 / 便携目录
             EngineDetector.Detect();
             sb.AppendLine($"F1 引擎探测: {EngineDetector.Describe()}（{string.Join("/", EngineDetector.DetectedIds())}）");
-            // F13：新发现的文件默认勾选
+            // 新发现的文件默认勾选
             var rowChecked = new RowVm(new PrintJob { FilePath = pdf, Kind = DocKind.Pdf }).Checked;
             sb.AppendLine($"F13 新文件默认勾选: {(rowChecked ? "通过" : "失败")}");
             ok &= rowChecked;
-            // F2：SQLite 建库冒烟——db 文件在位且可查询
+            // SQLite 建库冒烟——db 文件在位且可查询
             bool sqlOk = false;
             try
             {
@@ -143,21 +143,21 @@ public static partial class WpfTests
             catch { }
             sb.AppendLine($"F2 SQLite 建库: {(sqlOk ? "通过" : "失败")}");
             ok &= sqlOk;
-            // V4.1：便携目录布局——Root=程序目录、logs/data/tmp 都在场
+            // 便携目录布局——Root=程序目录、logs/data/tmp 都在场
             bool pathsOk = AppPaths.Root == AppContext.BaseDirectory
                 && Directory.Exists(AppPaths.LogsDir) && Directory.Exists(AppPaths.DataDir) && Directory.Exists(AppPaths.TmpDir);
             sb.AppendLine($"V4.1 便携目录: {(pathsOk ? "通过" : "失败")}（{AppPaths.Describe()}）");
             ok &= pathsOk;
-            // V4.1：SQLite 写读冒烟（在临时 db 上进行）
+            // SQLite 写读冒烟（在临时 db 上进行）
             string sqlSt = Phase("SQLite读写冒烟(V4.1)", () =>
                 SqliteStore.SelfTest(Path.Combine(Path.GetTempPath(), "BatchPrintCNSt-" + Guid.NewGuid().ToString("N"))));
             sb.AppendLine($"V4.1 SQLite 读写冒烟: {sqlSt}");
             ok = ok && sqlSt.StartsWith("通过");
-            // V4.1：历史页交互冒烟
+            // 历史页交互冒烟
             string histSt = Phase("历史页交互冒烟(V4.1)", () => HistoryPageSmoke());
             sb.AppendLine($"V4.1 历史页交互冒烟: {histSt}");
             ok = ok && histSt.StartsWith("通过");
-            // V4.2：folder 列检查与迁移冒烟
+            // folder 列检查与迁移冒烟
             string folderSt = SqliteStore.FolderColumnCheck();
             sb.AppendLine($"V4.2 folder 列检查: {folderSt}");
             ok = ok && folderSt.StartsWith("通过");
@@ -168,7 +168,7 @@ public static partial class WpfTests
             bool srch = TestSearchFilter();
             sb.AppendLine($"V4.2 搜索过滤冒烟: {(srch ? "通过（3 行命中 1 行）" : "失败")}");
             ok &= srch;
-            // V4.2 修整：历史上限归位历史页，设置页对应下拉已删
+            // 历史上限归位历史页，设置页对应下拉已删
             bool histLimitOk = false;
             // Any exception while constructing either page counts as failure.
             try { var sp1 = new SettingsPage(); var hp1 = new HistoryPage();
@@ -176,7 +176,7 @@ public static partial class WpfTests
             catch { }
             sb.AppendLine($"V4.2 档位归位: {(histLimitOk ? "通过（设置页无 HistoryLimitBox / 历史页有 LimitBox）" : "失败")}");
             ok &= histLimitOk;
-            // V4.2 修整二：模板控件归属
+            // 模板控件归属
             string tplMove = Phase("模板控件归属(V4.2修整二)", () => TemplateControlsMoved());
             sb.AppendLine($"V4.2 修整二·模板控件归属: {tplMove}");
             ok = ok && tplMove.StartsWith("通过");
@@ -184,35 +184,35 @@ public static partial class WpfTests
             string tplApp = Phase("模板套用冒烟(V4.2修整二)", () => TemplateApplySmoke());
             sb.AppendLine($"V4.2 修整二·模板套用冒烟: {tplApp}");
             ok = ok && tplApp.StartsWith("通过");
-            // V4.2 修整三：规划窗冒烟
+            // 规划窗冒烟
             string plan = Phase("规划窗冒烟(V4.2修整三)", () => TaskPlanSmoke());
             sb.AppendLine($"V4.2 修整三·规划窗冒烟: {plan}");
             ok = ok && plan.StartsWith("通过");
-            // V4.2 修整一：历史页工具栏
+            // 历史页工具栏
             string tb1 = Phase("历史页工具栏(V4.2修整一)", () => HistoryToolbarSmoke());
             sb.AppendLine($"V4.2 修整一·历史页工具栏: {tb1}");
             ok = ok && tb1.StartsWith("通过");
 
-            // V4.2.5 · U2 换骨冒烟
+            // 换骨冒烟
             string u2 = Phase("U2换骨冒烟(V4.2.5)", () => U2ShellSmoke());
             sb.AppendLine($"V4.2.5 U2 换骨冒烟: {u2}");
             ok = ok && u2.StartsWith("通过");
 
-            // V4.3 F6：页序计划
+            // 页序计划
             string f6s = Phase("F6页序计划(V4.3)", () => F6PlanSmoke());
             sb.AppendLine($"V4.3 F6 页序计划: {f6s}");
             ok = ok && f6s.StartsWith("通过");
-            // V4.3 F6：虚拟打印取证
+            // 虚拟打印取证
             string f6v = Phase("F6虚拟打印取证(V4.3)", () => V43PrintSmoke());
             sb.AppendLine($"V4.3 F6 虚拟打印取证: {f6v}");
             ok = ok && f6v.StartsWith("通过");
 
-            // V4.3 F15/F16：界面断言
+            // 界面断言
             string f1516 = Phase("F15/F16界面断言(V4.3)", () => F15F16Smoke());
             sb.AppendLine($"V4.3 F15/F16 界面断言: {f1516}");
             ok = ok && f1516.StartsWith("通过");
 
-            // V4.4 · F5 ① 生效参数解析矩阵
+            // ① 生效参数解析矩阵
             string v44r = Phase("F5①解析矩阵(V4.4)", () => V44ResolveMatrix());
             sb.AppendLine($"V4.4 F5 ① 生效参数解析矩阵: {v44r}");
             ok = ok && v44r.StartsWith("通过");
@@ -228,63 +228,54 @@ public static partial class WpfTests
             string v44u = Phase("F5④⑦参数弹窗(V4.4)", () => V44RowCardUi());
             sb.AppendLine($"V4.4 F5 ④⑦ 逐文件参数弹窗与置灰联动: {v44u}");
             ok = ok && v44u.StartsWith("通过");
-            // 修整9~15（V4.4 二批）
             string v44f2 = Phase("修整9~15(V4.4二批)", () => V44Fix2Ui());
             sb.AppendLine($"V4.4 二批 修整9~15（全选一次点到位/截断悬浮全名/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗）: {v44f2}");
             ok = ok && v44f2.StartsWith("通过");
-            // 深色缺陷A/B（V4.4 三批）
+            // 深色缺陷
             string v44f3 = Phase("深色缺陷A/B(V4.4三批)", () => V44Fix3Ui());
             sb.AppendLine($"V4.4 三批 深色缺陷A/B（数据行底色随主题·浅色零变化/两页样式对象一致/浅底按钮固定字色+对比度/实底按钮白字）: {v44f3}");
             ok = ok && v44f3.StartsWith("通过");
-            // 修整16/17（V4.4 四批）
             string v44f4 = Phase("修整16/17(V4.4四批)", () => V44Fix4Ui());
             sb.AppendLine($"V4.4 四批 修整16/17（状态列收窄·1120 参数按钮不滚/三态颜色只看结构化种类·浅深中英对比度≥4.5/份数输入框水平+垂直铺满）: {v44f4}");
             ok = ok && v44f4.StartsWith("通过");
-            // 修整18~23（V4.4 五批）
             string v44f5 = Phase("修整18~23(V4.4五批)", () => V44Fix5Ui());
             sb.AppendLine($"V4.4 五批 修整18~23（长列表补一拍不滚/打印中禁用清单全量+异常恢复/进度第X·N与剩余预估/历史页最小窗+气泡/目录行初始显示/日志去重）: {v44f5}");
             ok = ok && v44f5.StartsWith("通过");
-            // V4.5 四项
             string v45 = Phase("V4.5四项", () => V45Ui());
             sb.AppendLine($"V4.5 四项（按钮字色按主题分治/历史页状态列汉化/打印中锁交互不锁滚动/全选清除行上√即时消失；F7 监视文件夹已移出）: {v45}");
             ok = ok && v45.StartsWith("通过");
 
-            // V4.7 拆分 + V4.8
             string v47 = Phase("V4.7拆分+V4.8", () => V47Ui());
             sb.AppendLine($"V4.7 拆分（监视已移除/模板限 5/历史限 200/PolyForm 随包/措辞中性化）+ 版本内修整（设置页按钮右对齐/关于页检查更新）+ V4.8（后端地址写死生产常量、不可被 settings.json 改）+ 48 号（检查更新基址切 Pages 域、旧 Workers 域仅进下载白名单；失败文案分三类中文化，异常原文只进日志不上屏）: {v47}");
             ok = ok && v47.StartsWith("通过");
 
-            // V4.9 改进优化版
             string v49 = Phase("V4.9改进优化版", () => V49Ui());
             sb.AppendLine($"V4.9 改进优化版（关闭按钮行为三选/问题反馈/打印机属性 ArgumentList 加固；不含任何 PDF 功能）: {v49}");
             ok = ok && v49.StartsWith("通过");
 
-            // V4.9 版本内修整·打印范围反馈
+            // 打印范围反馈
             string v49r = Phase("V4.9范围反馈(40号)", () => V49RangeUi());
             sb.AppendLine($"V4.9 版本内修整·打印范围反馈（修1 全角归一化/修2 页数列三态联动/修3 聚焦气泡/修4 无效标红/修5 悬停提示/修6 状态列范围无效；行高锁死、打印行为零变化）: {v49r}");
             ok = ok && v49r.StartsWith("通过");
 
-            // V4.9 版本内修整第二批
             string v49b = Phase("V4.9第二批(41号)", () => V49bUi());
             sb.AppendLine($"V4.9 版本内修整第二批（修A 最小化到系统托盘/修B 单实例守卫/修C 反馈入口改跳官网/修D 设置页精简四块/修E 关于页精简标题块；打印引擎与 40 号成果零改动）: {v49b}");
             ok = ok && v49b.StartsWith("通过");
 
-            // V4.9 缺陷返修
             string v49c = Phase("V4.9缺陷返修(44号)", () => V49cUi());
             sb.AppendLine($"V4.9 缺陷返修（缺1 自检入口归一化+收尾释放托盘并交退出码+结论上 stdout+真子进程复现验收打法/缺2 关闭提示窗正文与托盘行为对齐；托盘等用户可见行为零改动）: {v49c}");
             ok = ok && v49c.StartsWith("通过");
 
-            // V4.9.2 三项
             string v492 = Phase("V4.9.2三项(45号)", () => V492Ui());
             sb.AppendLine($"V4.9.2 三项（改1 转换后超界检测与状态列黄警告/改2 逐文件作业摘要日志/改3 双击行打印预览；打印行为与 40、41、44 号成果零改动）: {v492}");
             ok = ok && v492.StartsWith("通过");
 
-            // V4.9.2 预览交互增强
+            // 预览交互增强
             string v492c = Phase("V4.9.2预览交互(46+47号)", () => V492cUi());
             sb.AppendLine($"V4.9.2 预览交互增强（增1 以指针为锚点的 Ctrl+滚轮缩放 25~400% 档位、按目标 DPI 重渲染、Ctrl+0/Ctrl+1 恢复口；47 号修订：非 Ctrl 滚轮不再翻页（滚动权交还 ScrollViewer＝页内连续滚动）、信息条补「−」「＋」缩放按钮、翻页改「上一页／第 x / N 页／下一页」按钮＋PgUp/PgDn 统一走 GoToPage（边界 no-op＋按钮置灰、缩放保留、缩略图同步）；45 号三项与打印行为零改动）: {v492c}");
             ok = ok && v492c.StartsWith("通过");
 
-            // V4.9.3 关于页改版
+            // 关于页改版
             string v493 = Phase("V4.9.3关于页(49号)", () => V493Ui());
             sb.AppendLine($"V4.9.3 关于页改版（版1 标题区与三枚按钮（官网/数据目录/日志，「日志位置」expander 由按钮承接）；版2 自动检查更新（默认开、24 小时一次、失败静默只写日志、发现新版出托盘气泡＋关于页内联同步、四项自检模式不起定时器）；版3 更新渠道 stable/preview 预发布解析矩阵；版4 立即检查内联六态（中英各一遍）＋白名单拒绝分支＋检查中防连点；48 号 UpdateChecker 判定/分类/白名单/文案原样复用，打印管线与 40~48 号成果零改动零回退）: {v493}");
             ok = ok && v493.StartsWith("通过");

@@ -8,10 +8,10 @@ using Media = System.Windows.Media;
 
 namespace BatchPrintCN;
 
-/// <summary>v4.9.2 三件（预览窗口 / 状态列 / 日志详细化）的可见行为。</summary>
+/// <summary>三件（预览窗口 / 状态列 / 日志详细化）的可见行为。</summary>
 public static partial class WpfTests
 {
-    #region V492Log（改1 / 改2：版心越界 + 作业日志详细化）
+    #region V492Log（版心越界 + 作业日志详细化）
 
     private static List<string> V492Log(System.Text.StringBuilder sb, string dir)
     {
@@ -78,7 +78,7 @@ public static partial class WpfTests
 
     #endregion
 
-    #region V492Preview（改1 / 改3：预览窗口）
+    #region V492Preview（预览窗口）
 
     private static List<string> V492Preview(System.Text.StringBuilder sb, string dir)
     {
@@ -157,7 +157,7 @@ public static partial class WpfTests
         App.ApplyLanguage(AppLanguage.ZhCN);
         viewEn.Close();
 
-        // 57 号·B 预览参数编辑条：改参数＝写该行独立覆盖、只动当前这一行、即时生效（页序/摘要/控件三处联动）。
+        // 预览参数编辑条：改参数＝写该行独立覆盖、只动当前这一行、即时生效（页序/摘要/控件三处联动）。
         var evCtl = view.PvEditorsForTest;
         // Exactly seven editors are expected, in the fixed order the casts below assume; a wrong
         // type at any index throws.
@@ -243,7 +243,7 @@ public static partial class WpfTests
         Check(fails, "57 号·B「重置为跟随全局」＝丢弃该行覆盖并即时生效（页序/摘要/控件三处同时回跟随全局）", resetOk);
         viewFour.Close();
 
-        // 点「加入打印队列」：写一行日志、勾选该行、关窗（改3：不强迫发）
+        // 点「加入打印队列」：写一行日志、勾选该行、关窗（不强迫发）
         view.PvResetForTest.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); // 先复位，验加入路径不受编辑态干扰
         PumpToLoaded();
         // Unchecked first, so Checked being true afterwards proves the queue action set it.

@@ -72,7 +72,7 @@ public static partial class WpfTests
     private static string K(string key)
         => System.Windows.Application.Current?.TryFindResource(key) as string ?? key;
 
-    // ============ V4.93 专测 ============
+    // ============ 专测 ============
 
     internal static string V493Ui()
     {
@@ -138,7 +138,7 @@ public static partial class WpfTests
     private static List<string> V493Pure(System.Text.StringBuilder sb)
     {
         var f = new List<string>();
-        // 版1 纯函数：哈希只取 8 位（40 位全哈希不上屏）、无 "+" 就不给加号、日期空就不留空括号、解析不出＝空行
+        // 纯函数：哈希只取 8 位（40 位全哈希不上屏）、无 "+" 就不给加号、日期空就不留空括号、解析不出＝空行
         var withHash = AboutPage.FormatBuildLine("4.9.3+af8a606a678b16c657da9d94913d55200ebb3ba3", "4.9.3.0", "2026-10-03");
         var noHash = AboutPage.FormatBuildLine("4.9.3", "4.9.3.0", "2026-10-03");
         var noDate = AboutPage.FormatBuildLine("4.9.3+abc123def", "4.9.3.0", "");
@@ -154,8 +154,8 @@ public static partial class WpfTests
               !noDate.Contains("（）") && noDate.Contains("abc123de") && !noDate.Contains("abc123def"));
         Check(f, "版1 解析失败（InformationalVersion 读不到／空白）→ 整行空，只剩标题区的版本号", fallback == "" && blank == "");
         Check(f, "版1 真读一遍本机构建行：不为空且含四段版本号", !string.IsNullOrWhiteSpace(real) && real.Contains(AppVersion.Full));
-        // V1.0.0 改判·版1 标题区文字：两边都从资源键取（不硬编码应用名）；只钉形状「{应用名} v主.次.修订」——
-        // 72 号起不再钉死字面版本号（正式版后字典值经 AppVersion.Display 随尾部而变，拿旧字面 .Contains 会误报）
+        // 标题区文字：两边都从资源键取（不硬编码应用名）；只钉形状「{应用名} v主.次.修订」——
+        // 不再钉死字面版本号（正式版后字典值经 AppVersion.Display 随尾部而变，拿旧字面 .Contains 会误报）
         string shown = AppVersion.Display;
         // Counts dots by length difference. For "v4.9.3", the length is 6 against 4 without dots,
         // so dots=2. That is the major.minor.patch shape checked below.
@@ -219,7 +219,7 @@ public static partial class WpfTests
                   page.LinkNoteShownForTest && page.LinkNoteForTest == noteSite);
             AboutLinks.OpenUrlOverride = null;
 
-            // 「打开日志」仍走资源管理器目录（修E 口径不倒退）
+            // 「打开日志」仍走资源管理器目录（口径不倒退）
             var seen = new List<string>();
             AboutLinks.OpenFolderOverride = dd => seen.Add(dd);
             string note = page.PressLog();
@@ -279,7 +279,7 @@ public static partial class WpfTests
         try { if (File.Exists(path)) orig = File.ReadAllText(path); } catch { }
         try
         {
-            // 版2/版3 默认值：老配置无键 ⇒ 与模板默认一致（开 / stable）
+            // 默认值：老配置无键 ⇒ 与模板默认一致（开 / stable）
             Check(f, "版2 老配置无 AutoCheckUpdate 键 → 按默认开（ParseAutoCheck(null)=true，关掉才 false）",
                   SettingsService.ParseAutoCheck(null) && SettingsService.ParseAutoCheck(true) && !SettingsService.ParseAutoCheck(false));
             Check(f, "版3 老配置无 UpdateChannel 键 → 正式版；未知值也回落正式版（大小写不敏感）",

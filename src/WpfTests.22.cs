@@ -12,7 +12,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    /// <summary>55 号·版2-1 自动检查分支自检。
+    /// <summary>自动检查分支自检。
     /// ① AutoUpdate.Due 单算例三路判定（正常、未到点、开关关）；② 超 24h → 发起一次静默检查并把时刻写回（网络计数 +1、LastAutoCheckUtc 写入）；
     /// ③ 发现新版本 → 气泡一条（走现有气泡通道，一字未改）；④ 24 小时内再跑一次 → 不触发（网络计数不动）；⑤ 关掉开关 → 即使超 24h 也不触发（网络计数不动、不写回）；
     /// ⑥ 检查失败 → 只写日志不抛异常、不出气泡、不做任何界面动作；⑦ 已是最新 → 不提示不打扰；⑧ 不启动定时器（GateMode/重复 Start 均不起校）。
@@ -172,7 +172,7 @@ public static partial class WpfTests
         try { return FileLogger.RecentLines(2000); } catch { return ""; }
     }
 
-    /// <summary>52 号改判 + 返修②：stable 口径下预发布与畸形版本条目一律跳过（解析函数做单元回归）；
+    /// <summary>stable 口径下预发布与畸形版本条目一律跳过（解析函数做单元回归）；
     /// 关于页不再有「更新渠道」卡片；存量 UpdateChannel 键读取兼容但行为锁定 stable；
     /// 注入时钟验证同日已查过不重复发起、隔日再查且发起即写回。</summary>
     private static List<string> V493Channel(StringBuilder sb)
@@ -180,14 +180,14 @@ public static partial class WpfTests
         var results = new List<string>();
         var url = UpdateChecker.ApiBase + "/dl/a.exe";
         var stableSample = $"{{\"versions\":[{{\"version\":\"4.9.3.0-beta1\",\"date\":\"2026-10-01\",\"url\":\"{url}\",\"active\":true}}]}}";
-        // 返修①：畸形输入（写进测试防回归）
+        // 畸形输入（写进测试防回归）
         var mixedSample =
             $"{{\"versions\":[{{\"version\":\"-beta\",\"date\":\"\",\"url\":\"{url}\",\"active\":true}},"
             + $"{{\"version\":\"beta1\",\"date\":\"\",\"url\":\"{url}\",\"active\":true}}]}}";
         var digitLiteral = $"{{\"versions\":[{{\"version\":\"4.9.9.9-not-a-number\",\"date\":\"\",\"url\":\"{url}\",\"active\":true}}]}}";
         var baseline = new Version(4, 9, 2, 0);
 
-        // —— 追补修 + 返修①：stable 口径硬隔离（预发布条目一律跳过）——
+        // —— stable 口径硬隔离（预发布条目一律跳过）——
         var strictStable = UpdateChecker.NewestUsable(stableSample, baseline, false);
         // Preview is true here, yet the result must still be null. Malformed versions are skipped
         // whatever the flag.
@@ -209,7 +209,7 @@ public static partial class WpfTests
             && !UpdateChecker.TryPrereleaseVersion("-beta", out _)
             && !UpdateChecker.TryPrereleaseVersion("", out _));
 
-        // —— 52 号·返修②：关于页不再有「更新渠道」卡片（ChannelBox 控件与「更新渠道」标题字样均不在可视树）——
+        // —— 关于页不再有「更新渠道」卡片（ChannelBox 控件与「更新渠道」标题字样均不在可视树）——
         // 临时改 ShutdownMode，量完归位
         var saveShutdown = Application.Current.ShutdownMode;
         // Restored at the end of this block.
@@ -227,7 +227,7 @@ public static partial class WpfTests
             cardGone);
         Application.Current.ShutdownMode = saveShutdown;
 
-        // —— 52 号·返修②：存量键读取兼容 + channel 锁定 stable（preview 条目隔离在后端）——
+        // —— 存量键读取兼容 + channel 锁定 stable（preview 条目隔离在后端）——
         var savedCfg = SnapshotCfg();
         // Replaces the settings file with a legacy preview channel value. RestoreCfg puts it back.
         WriteCfg("{\"Theme\":\"light\",\"UpdateChannel\":\"preview\",\"AutoCheckUpdate\":true}");
@@ -242,7 +242,7 @@ public static partial class WpfTests
         Check(results, "V1.0.0·52 号·返修②：UpdateChannel 键保留读取兼容（preview 读回枚举）但行为锁定 stable（预发布条目不参与、不崩）",
             readBackPreview && locked.Outcome == UpdateChecker.Outcome.UpToDate);
 
-        // —— 52 号·返修②：注入时钟，同日已查过不重复发起；隔日再查且发起即写回 ——
+        // —— 注入时钟，同日已查过不重复发起；隔日再查且发起即写回 ——
         var prevClock = AutoUpdate.Clock;
         var fixedNow = new FixedClock { Moment = new DateTime(2026, 10, 6, 10, 0, 0, DateTimeKind.Utc) };
         AutoUpdate.Clock = fixedNow;
@@ -284,7 +284,7 @@ public static partial class WpfTests
         return results;
     }
 
-    /// <summary>自检：VisualTree 里有没有含目标文字的 TextBlock（52 号返修②·撤下拉后证「更新渠道」标题没上屏）。</summary>
+    /// <summary>自检：VisualTree 里有没有含目标文字的 TextBlock（撤下拉后证「更新渠道」标题没上屏）。</summary>
     private static bool WpfTreeText(DependencyObject? root, string text)
     {
         if (root == null) return false;
@@ -314,7 +314,7 @@ public static partial class WpfTests
     private static bool Same(UpdateChecker.Entry? a, UpdateChecker.Entry? b)
         => a == null && b == null || a != null && b != null && a.Version == b.Version && a.Url == b.Url;
 
-    /// <summary>V1.0.0·第 49 号·版4 关于页内联区 + 六态自检：拦 UpdateChecker.FetchOverride／AboutLinks.OpenUrlOverride。
+    /// <summary>关于页内联区 + 六态自检：拦 UpdateChecker.FetchOverride／AboutLinks.OpenUrlOverride。
     /// ① 六态文案齐、中英齐备；② 失败两态与读不懂态里异常原文都不上屏（文案一字未改）；③ 白名单拒绝 + 放行两分支；
     /// ④ 主域失败换备用域、全部候选失败按超时分类；⑤ 点「立即检查」先写「检查中…」、不重入、结果回来按钮恢复；
     /// ⑥ 自动检查到新版本 → 关于页内联区同步＋「自动检查：」前缀。</summary>
@@ -398,7 +398,7 @@ public static partial class WpfTests
             // Leaves the app in Chinese after the two-language loop.
             App.ApplyLanguage(AppLanguage.ZhCN);
 
-            // 3) 自动检查到新版本 → 内联区同步（改动 B 的交付形态）：内联句＝NoticeFor＋「自动检查：」前缀（走 ShowInline，不经系统弹框）
+            // 3) 自动检查到新版本 → 内联区同步：内联句＝NoticeFor＋「自动检查：」前缀（走 ShowInline，不经系统弹框）
             var page2 = new BatchPrintCN.AboutPage();
             var auto = page2.ShowInline(Res(cases, "发现新版本"), cur, K("s.UpdateAutoPrefix"));
             Check(results, "版2/版4 自动检查发现新版本 → 关于页内联区同步，并多一句\"自动检查：\"前缀",
@@ -420,7 +420,7 @@ public static partial class WpfTests
                 openedUrls.Count == 0 && rejected == K("s.UpdateOpenFailed"));
             Check(results, "版4 白名单放行分支仍认官网域（48 号口径未回退）", UpdateChecker.IsAllowedUrl(goodUrl));
 
-            // 4b) 弱网抗抖（70 号·追补）：CheckAsync 主域失败自动换备用域重试。
+            // 4b) 弱网抗抖：CheckAsync 主域失败自动换备用域重试。
             //     主域抛 HttpRequestException，第二候选放行一份「已是最新」清单＝换域就通。
             var socketHits = 0;
             UpdateChecker.FetchOverride = u =>

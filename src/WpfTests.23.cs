@@ -86,7 +86,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// 修A：托盘图标与悬停文字、最小化进托盘、单击还原、右键菜单与「退出」请求、气泡入口的自检。
+    /// 托盘图标与悬停文字、最小化进托盘、单击还原、右键菜单与「退出」请求、气泡入口的自检。
     /// </summary>
     private static List<string> V49bTray(StringBuilder sb)
     {
@@ -215,7 +215,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// 修B：单实例 + 激活已有实例。
+    /// 单实例 + 激活已有实例。
     ///   1. 命名口径——名字不带 Global\ 前缀、按 exe 全路径派生（不同目录的同名副本互不阻塞）
     ///   2. 抢锁语义——第一次成功、第二次失败（后者即「第二实例退出」分支）
     ///   3. 跨进程实测——子进程带 --instance-probe 启动，父进程持锁时与释放后各跑一次，读退出码
@@ -340,7 +340,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// 修D：设置页精简后的自检——退役控件消失、保留控件在位、恰好五张卡片、退役资源键中英清零、
+    /// 设置页精简后的自检——退役控件消失、保留控件在位、恰好五张卡片、退役资源键中英清零、
     /// 老配置里的退役键读取即忽略且保存后消失、引擎选择与打印通道一致。自检只断言，不点按钮、不弹文件对话框。
     /// </summary>
     private static List<string> V49bSettings(StringBuilder sb)

@@ -25,16 +25,16 @@ using Brushes = System.Windows.Media.Brushes;
 
 namespace BatchPrintCN;
 
-/// <summary>V4.9 第二批退役自检（41 号）。
-///   · 修A — 托盘图标：随包 app.ico 能读出多尺寸、悬停文字取自资源键且未超长、HideToTray 后窗口真的藏住而图标在场、左键单击回到可见正常态且收回图标、右键菜单两项文字都取资源键、菜单「退出」把请求交回主窗口；离屏挂菜单量真菜单尺寸并出图。
-///   · 修B — 单实例：命名 Mutex 按 exe 全路径派生（不同目录副本不互相阻塞）、同进程二次抢锁必失败、真子进程探针 --instance-probe 持锁时退出码 3、释放后退出码 0、唤醒事件 NotifyExisting 触发回调、App.RestoreMainWindow 对托盘隐藏态能还原。
-///   · 修D — 设置页精简：退役控件全部消失、保留控件一个没丢、恰好五张卡无空卡；四组退役资源键中英各 0 枚残留；老配置退役键读取即忽略，再保存后自然消失；auto 引擎换算与打印通道一致。
-///   · 修E — 关于页（62 号·B 起品牌取 s.AppTitle）：可见文字里品牌串恰一处、旧自称 0 条、版本号只留构建行+检查更新说明行两处、s.AboutEngine 已删且两枚新键中英成对；日志入口保留。
+/// <summary>退役自检。
+///   · 托盘图标：随包 app.ico 能读出多尺寸、悬停文字取自资源键且未超长、HideToTray 后窗口真的藏住而图标在场、左键单击回到可见正常态且收回图标、右键菜单两项文字都取资源键、菜单「退出」把请求交回主窗口；离屏挂菜单量真菜单尺寸并出图。
+///   · 单实例：命名 Mutex 按 exe 全路径派生（不同目录副本不互相阻塞）、同进程二次抢锁必失败、真子进程探针 --instance-probe 持锁时退出码 3、释放后退出码 0、唤醒事件 NotifyExisting 触发回调、App.RestoreMainWindow 对托盘隐藏态能还原。
+///   · 设置页精简：退役控件全部消失、保留控件一个没丢、恰好五张卡无空卡；四组退役资源键中英各 0 枚残留；老配置退役键读取即忽略，再保存后自然消失；auto 引擎换算与打印通道一致。
+///   · 关于页（品牌取 s.AppTitle）：可见文字里品牌串恰一处、旧自称 0 条、版本号只留构建行+检查更新说明行两处、s.AboutEngine 已删且两枚新键中英成对；日志入口保留。
 ///  每处真跑一次并登 V49第二批定位.txt 逐条附数字。
 /// </summary>
 public static partial class WpfTests
 {
-    // --- 修E 关于页（62 号·B 起品牌＝PrintPile · 批量打印） ---
+    // --- 关于页（品牌＝PrintPile · 批量打印） ---
 
     static List<string> V49bAbout(StringBuilder sb)
     {
@@ -51,7 +51,7 @@ public static partial class WpfTests
         var texts = FindByType(about, typeof(TextBlock)).Cast<TextBlock>()
             .Where(t => t.ActualHeight > 0 && !string.IsNullOrWhiteSpace(t.Text)).Select(t => t.Text.Trim()).ToList();
         var brand = Res("s.AppTitle");
-        var legacyBrand = "\u6279\u91cf\u6253\u5370\u52a9\u624b";     // 旧自称符（修E→49 号→62 号·B）
+        var legacyBrand = "\u6279\u91cf\u6253\u5370\u52a9\u624b";     // 旧自称符
         // These count text blocks that contain the string, not occurrences. A block holding the
         // brand twice still counts once.
         int brandHits = texts.Count(t => t.Contains(brand));
@@ -83,7 +83,7 @@ public static partial class WpfTests
             string engName = d["s.AppTitle"] as string ?? "";
             // Non-string values are treated as empty and can never match the legacy brand.
             int legacyEngHits = d.Cast<System.Collections.DictionaryEntry>()
-                .Count(e => (e.Value as string ?? "").Contains(legacyBrand));  // 62 号·B：旧自称两端不遗留
+                .Count(e => (e.Value as string ?? "").Contains(legacyBrand));  // 旧自称两端不遗留
             sb.AppendLine($"— 修E {path}：s.AboutEngine 已删={engGone}；独立性卡标题键与\"当前版本\"键在位={newKeys}；62 号·B s.AppTitle=\"{engName}\"、旧自称残留值 {legacyEngHits} 枚");
             // These checks run once per dictionary, so one broken side adds one failure for that
             // side.
@@ -284,7 +284,7 @@ public static partial class WpfTests
         return fail;
     }
 
-    // --- V4.9 第五批补丁（44 号）：缺1 自检入口归一化 + 退出码真装配核验 + 缺2 关闭提示窗正文改口 ---
+    // --- 自检入口归一化 + 退出码真装配核验 + 关闭提示窗正文改口 ---
     internal static string V49cUi()
     {
         var sb = new StringBuilder(); var fails = new List<string>();

@@ -17,7 +17,7 @@ namespace BatchPrintCN
 {
     public static partial class WpfTests
     {
-        // ============ v49r 修2·修6｜页数自检：文案/标记/逐键联动/提示/气泡/红字/零有效 ============
+        // ============ 页数自检：文案/标记/逐键联动/提示/气泡/红字/零有效 ============
         private static List<string> V49RRows(AppTheme th, AppLanguage lang, StringBuilder sb)
         {
             // Runs the page-range self-check for one theme and language and returns the failed
@@ -114,7 +114,7 @@ namespace BatchPrintCN
             Check(fails, tag + " 修2 页数列文案在 60 DIP 列宽内不截断（列头不折行的同一预算；缩文案优先，不动列宽体系）", TextNeedWidth(probeTb, Res("s.RangeCountFmt").Replace("{0}", "8").Replace("{1}", "12")) <= cellW + 0.5 && TextNeedWidth(probeTb, Res("s.RangeBadShort")) <= cellW + 0.5);
             Check(fails, tag + " 修2 只有零有效页码的行置 IsRangeInvalid，其余行不误置位", rBad.IsRangeInvalid && !rOk.IsRangeInvalid && !rPart.IsRangeInvalid && !rNone.IsRangeInvalid && !rOfUnknown.IsRangeInvalid);
 
-            // ---- 修2 逐键：每改一次输入框就刷新一次页数列 ----
+            // ---- 逐键：每改一次输入框就刷新一次页数列 ----
             var hits = 0; var seq = "";
             // seq gets one "|"-prefixed entry per PagesText notification, so both the count and
             // the order of refreshes are asserted.
@@ -126,7 +126,7 @@ namespace BatchPrintCN
             Check(fails, tag + " 修2 逐键联动：打字两次→页数列通知两次（" + CountText(1, RangeTotal) + "→" + CountText(3, RangeTotal) + "），清空后回到现状文案\"" + RangeTotal + " 页\"",
                 hits == 3 && seq == "|" + CountText(1, RangeTotal) + "|" + CountText(3, RangeTotal) + "|" + RangeTotal + " 页");
 
-            // ---- 修5｜两处提示＝气泡同一份结论：页数列ToolTip 与 范围格ToolTip 和 RangeHint 同一文本 ----
+            // ---- 两处提示＝气泡同一份结论：页数列ToolTip 与 范围格ToolTip 和 RangeHint 同一文本 ----
             var tipOk = Tip("s.RangeTipOkFmt", new string[] { ListOf("1", RangeTotal), "1", "12" });
             var tipPart = Tip("s.RangeTipPartialFmt", new string[] { "8", ListOf("1-8,13", RangeTotal), "1" });
             var tipBad = Tip("s.RangeTipBadFmt", new string[] { "12" });
@@ -154,7 +154,7 @@ namespace BatchPrintCN
                     tbTip == cs.R.RangeHint && boxTip == cs.R.RangeHint && tbTip == cs.Want && tb != null && ToolTipService.GetInitialShowDelay(tb) == 1000);
             }
 
-            // ---- 修3｜浮层气泡：节点结构、聚焦/失焦事件方法体、朝上分支 ----
+            // ---- 浮层气泡：节点结构、聚焦/失焦事件方法体、朝上分支 ----
             var box = w.RangeBoxForTest(rOk);
             var bubble = MainWindow.RangeBubbleOf(box);
             var border = bubble == null ? null : bubble.Child as Border;
@@ -215,7 +215,7 @@ namespace BatchPrintCN
             // agree within 0.2.
             Check(fails, tag + " 铁律·行高锁死：六行行高只有一个值且落在 36~37.6（＝RowHeight+底边线，与修整10 同口径；上色/提示/气泡都是浮层，行内零撑高元素）", rows.Count >= 6 && rowHs.All(h => Math.Abs(h - rowHs[0]) < 0.2) && rowHs[0] >= gridRH && rowHs[0] <= gridRH + 1.6);
 
-            // ---- 修2｜Office 行由打印回写总页数 ----
+            // ---- Office 行由打印回写总页数 ----
             w.MergeOverrides(new List<RowVm> { rOfUnknown });
             w.PrintProgressForTest(new PrintProgress { Stage = PrintStage.LoadingDocument, FileName = rOfUnknown.Name, Pages = RangeTotal });
             w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
@@ -225,11 +225,11 @@ namespace BatchPrintCN
             Check(fails, tag + " 修2 Office 行由打印回写总页数后，页数列从\"—\"（两态）升级成\"" + CountText(1, RangeTotal) + "\"（三态·绿）",
                 rOfUnknown.PageTotal == RangeTotal && rOfUnknown.PagesText == CountText(1, RangeTotal) && rOfUnknown.RangeState == RangeMark.Ok && ofc.R == okC.R && ofc.G == okC.G && ofc.B == okC.B);
 
-            // 修4·范围无效红字
+            // 范围无效红字
             var badBox = w.RangeBoxForTest(rBad);
             var theBad = badBox == null ? System.Windows.Media.Colors.Black : V44Fix3Color(badBox.Foreground, System.Windows.Media.Colors.Black);
             var theOk = box == null ? System.Windows.Media.Colors.Black : V44Fix3Color(box.Foreground, System.Windows.Media.Colors.Black);
-            // 修4·尝试拿真实键盘焦点；拿不到就以下方 XAML 样式结构断言为准
+            // 尝试拿真实键盘焦点；拿不到就以下方 XAML 样式结构断言为准
             var focusOk = badBox != null && badBox.Focus(); PumpToLoaded();
             var thickness = badBox != null ? badBox.BorderThickness : new System.Windows.Thickness();
             // Focusing opens the bubble, so it is closed again before further checks.
@@ -247,7 +247,7 @@ namespace BatchPrintCN
             // "Not red" is judged on the R channel alone.
             Check(fails, tag + " 修4 改回有效页码即复原（不红），再改回无效又红（两态可来回）", recover.R != badC.R && recover2.R == badC.R && recover2.G == badC.G && recover2.B == badC.B && rBad.IsRangeInvalid);
 
-            // 修4 的结构性样式断言：红字=IsRangeInvalid 触发器，红框=无效+聚焦 多条件触发器
+            // 结构性样式断言：红字=IsRangeInvalid 触发器，红框=无效+聚焦 多条件触发器
             var style = Application.Current.TryFindResource("CellBoxRange") as Style;
             var triggerDump = style == null ? "(取不到 CellBoxRange 样式)" : string.Join(" / ", style.Triggers.Cast<TriggerBase>().Select(t => t.ToString()));
             // This inspects the CellBoxRange triggers directly, so the rule is verified even when
@@ -258,7 +258,7 @@ namespace BatchPrintCN
             sb.AppendLine("    修4 样式结构（" + triggerDump + "）：红字触发器认 IsRangeInvalid=" + invalidTrig + "；\"无效+聚焦\"多条件触发器加 BorderThickness/BorderBrush=" + focusTrig);
             Check(fails, tag + " 修4 红字与聚焦红框都挂在结构化布尔上（不解析文案），且红框只在聚焦时加", invalidTrig && focusTrig);
 
-            // 修6·范围无效打完：状态列两句、黄、单行不折行；部分忽略打完：只告警、状态列照常
+            // 范围无效打完：状态列两句、黄、单行不折行；部分忽略打完：只告警、状态列照常
             w.MergeOverrides(new List<RowVm> { rBad, rPart });
             w.PrintProgressForTest(new PrintProgress { Stage = PrintStage.LoadingDocument, FileName = rBad.Name, Pages = RangeTotal });
             w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
@@ -291,7 +291,7 @@ namespace BatchPrintCN
             // not have changed. The extra large-document row is only added after this check.
             Check(fails, tag + " 铁律·黄警告上屏后逐行行高与上屏前一致（状态列单行截断，不折行不撑高）", rowHw.Count == rowHs.Count && !rowHw.Where((h, i) => Math.Abs(h - rowHs[i]) >= 0.2).Any());
 
-            // ---- 修2 的退档实拍：三位数页数下自动退成短文，不撑宽 60 DIP 列 ----
+            // ---- 退档实拍：三位数页数下自动退成短文，不撑宽 60 DIP 列 ----
             var rBig = NewRangeRow(w, dir, "庚-厚册.pdf"); rBig.RangeText = "1-100"; rBig.SetTotalPages(120);
             w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
             var bigTb = PagesTextOf(root, grid, rBig);

@@ -17,7 +17,7 @@ namespace BatchPrintCN;
 /// </summary>
 public static partial class WpfTests
 {
-    /// <summary>32 号第二批二：用资源字典解析器对 4 个页面/2 个弹窗逐项核对"界面对当前语言键"。
+    /// <summary>用资源字典解析器对 4 个页面/2 个弹窗逐项核对"界面对当前语言键"。
     ///   1) 全部键中文与英文一一对应；2) 界面 0 处静态 s.键 残留。</summary>
     private static string ResourceKeysCheck()
     {
@@ -76,7 +76,7 @@ public static partial class WpfTests
         for (int i = 0; i < n; i++) ScanUnresolved(VisualTreeHelper.GetChild(node, i), bad);
     }
 
-    /// <summary>36 号批①举一反三·F6 核验：5 页 奇→(0,2,4)/偶→(1,3)；8 页小册子页序与输出页数
+    /// <summary>核验：5 页 奇→(0,2,4)/偶→(1,3)；8 页小册子页序与输出页数
     /// (8,1)(2,7)(4,5)(6,3)→4 页；9/16 版输出=1 排版页；默认参数与现状一致。不打印。</summary>
     private static string F6PlanSmoke()
     {
@@ -109,7 +109,7 @@ public static partial class WpfTests
         catch (Exception ex) { return "失败：" + ex.Message; }
     }
 
-    /// <summary>36 号批②举一反三·V4.3 打印回归：在临时目录内用 Microsoft Print to PDF 打印 5/8/9 页样本，
+    /// <summary>打印回归：在临时目录内用 Microsoft Print to PDF 打印 5/8/9 页样本，
     /// 断言输出页数：仅奇数=3、9 版=1、16 版=1、小册子=4、失效纸盒回退=5。</summary>
     private static string V43PrintSmoke()
     {
@@ -158,7 +158,7 @@ public static partial class WpfTests
         return f.PageCount;
     }
 
-    /// <summary>38 号实际打印机物理回归：用 Microsoft Print to PDF 打印到文件，
+    /// <summary>实际打印机物理回归：用 Microsoft Print to PDF 打印到文件，
     /// 真实光栅化 → 铺满页面 → 页尺寸 ≈A4（595x842pt，容差 20pt），结果以文字返回。</summary>
     private static string VirtualPrintRegression()
     {
@@ -295,7 +295,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// 用真实主窗口类做渲染自检（回归 33 号：以前 --formtest 渲染的是临时
+    /// 用真实主窗口类做渲染自检（回归：以前 --formtest 渲染的是临时
     /// “通过列表-…/V4官方样式-…”测试页，主窗口这个真实界面不会被自动截图，
     /// 所以“PrinterBox 被裁”这种架构语义的问题根本回归不到）。
     /// </summary>
@@ -342,41 +342,41 @@ public static partial class WpfTests
         code |= RenderWindow("浅色主窗口自检.txt", "浅色主窗口预览.png", light, DesignW, 820,
             new[] { "PrinterBox", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop", "Grid" });
         Mark("主窗口深/浅两遍渲染");
-        // 36 号批①：V4.4 折叠区与备选文件确认修整自检 + PNG 渲染；主题/语言保持不变
+        // 折叠区与备选文件确认修整自检 + PNG 渲染；主题/语言保持不变
         code |= PhaseCode("V4.4主列表", () => V44RowCardRender("主列表修整预览.png", "主列表修整自检.txt", AppLanguage.ZhCN));
         code |= PhaseCode("V4.4主列表", () => V44RowCardRender("主列表修整预览-英文.png", "主列表修整英文自检.txt", AppLanguage.EnUS));
         code |= PhaseCode("V4.4修整渲染", () => V44FixRender("V44修整渲染自检.txt"));
-        // 批②：在批①通过后再在同一 App 下追加二批自检/渲染，主题/语言仍保持批①校验后的默认状态
+        // 在同一 App 下追加自检/渲染，主题/语言仍保持前面校验后的默认状态
         code |= PhaseCode("V4.4二批渲染", () => V44Fix2Render("V44修整渲染自检.txt"));
-        // 批③：统计器明确换行缩放 + 主界面错字修正 + 24→25 位动态随版本 + 主界面宽高保持
+        // 统计器明确换行缩放 + 主界面错字修正 + 24→25 位动态随版本 + 主界面宽高保持
         code |= PhaseCode("V4.4三批渲染", () => V44Fix3Render("V44三批渲染自检.txt"));
         code |= PhaseCode("V4.4四批渲染", () => V44Fix4Render("V44四批渲染自检.txt"));
-        // 38 号第 5 批：举一反三全页扫描、语言/主题/隔离/验收镜子/关闭善后、内部状态行同口径
+        // 举一反三全页扫描、语言/主题/隔离/验收镜子/关闭善后、内部状态行同口径
         code |= PhaseCode("V4.4五批渲染", () => V44Fix5Render("V44五批渲染自检.txt"));
-        // 36 号批①：V4.5「通俗小白版」五处小白直觉——前三项只做一批，后两项只做二批；辅助体系全部复用预约总值
+        // 五处小白直觉；辅助体系全部复用预约总值
         code |= PhaseCode("V4.5渲染", () => V45Render("V45一批渲染自检.txt"));
-        // 36 号批②举一反三：V4.7 移除监视 Pill / StatusStrip / 网格列头表头连线 全页回归
+        // 移除监视 Pill / StatusStrip / 网格列头表头连线 全页回归
         code |= PhaseCode("V4.7渲染", () => V47Render("V47渲染自检.txt"));
         code |= PhaseCode("V4.9渲染", () => V49Render("V49改进版渲染自检.txt"));
-        // 40 号范围反馈批：相邻反馈区外部间距 ≤8px、备选文件与打开按钮左边缘同一竖线、不复用 Refresh 做登场
+        // 范围反馈：相邻反馈区外部间距 ≤8px、备选文件与打开按钮左边缘同一竖线、不复用 Refresh 做登场
         code |= PhaseCode("40号范围渲染", () => V49RangeRender("V49范围反馈渲染自检.txt"));
-        // 41 号第二批：16 行图形复用、同行备选文件连续左起、打印控制/监视文件夹两列页头高度一致
+        // 16 行图形复用、同行备选文件连续左起、打印控制/监视文件夹两列页头高度一致
         code |= PhaseCode("41号第二批渲染", () => V49bRender("V49b第二批渲染自检.txt"));
-        // 45 号第二批三项：列表分组 + 奇偶/成本损耗/统计末条数一级确认条；主窗口 800x600 一屏直达
+        // 列表分组 + 奇偶/成本损耗/统计末条数一级确认条；主窗口 800x600 一屏直达
         code |= PhaseCode("45号三项渲染", () => V492Render("V492三项渲染自检.txt"));
-        // 46 号补充：预览模式发票、用哪个操作器/方法的语意文字、模板默认设置同一保存流程
+        // 预览模式发票、用哪个操作器/方法的语意文字、模板默认设置同一保存流程
         code |= PhaseCode("46号预览交互渲染", () => V492cRender("V492c预览交互渲染自检.txt"));
-        // 49 号：开发者 README 外链 + 公司/邮箱/备案/版权四级文本追加在页面最底部
+        // 开发者 README 外链 + 公司/邮箱/备案/版权四级文本追加在页面最底部
         code |= PhaseCode("49号关于页渲染", () => V493Render("V493关于页渲染自检.txt"));
-        // 66 号第二批：主窗口右侧“检查更新”按钮走数据总值，无版本线/无静默后台
+        // 主窗口右侧“检查更新”按钮走数据总值，无版本线/无静默后台
         code |= PhaseCode("66号更新按钮渲染", () => V66Render("66号更新按钮渲染自检.txt"));
-        // 68 号第四批：主窗口右侧“检查更新”——四项改进 + 拒绝回归（详见 WpfTests.V68.cs）
+        // 主窗口右侧“检查更新”——四项改进 + 拒绝回归
         code |= PhaseCode("68号四项改进渲染", () => V68Render("68号四项改进渲染自检.txt"));
-        // 72 号：v1.1.0「监视文件夹」——源码结构/快照/InspectInbox/限次/排队/假集成（详见 WpfTests.V110.cs）
+        // 「监视文件夹」——源码结构/快照/InspectInbox/限次/排队/假集成
         code |= PhaseCode("72号监视文件夹渲染", () => V110Render("72号监视文件夹渲染自检.txt"));
-        // 73 号：v1.2.0 开源版——源码/执行语义/监视模板/开源文本/三渲染/禁用项屏蔽（详见 WpfTests.V120.cs）
+        // 开源版——源码/执行语义/监视模板/开源文本/三渲染/禁用项屏蔽
         code |= PhaseCode("73号开源版渲染", () => V120Render("73号开源版渲染自检.txt"));
-        // 80 号：v1.2.1「设置里开启软件开机自启动」——命令行/HKCU Run/沙箱级假集成（详见 WpfTests.V121.cs）
+        // 「设置里开启软件开机自启动」——命令行/HKCU Run/沙箱级假集成
         code |= PhaseCode("80号开机自启动渲染", () => V121Render("80号开机自启动渲染自检.txt"));
         // Language and theme are set to Chinese and dark here, regardless of what the earlier
         // phases left behind.
@@ -399,7 +399,7 @@ public static partial class WpfTests
         code |= RenderControl("历史页浅色自检.txt", "历史页预览-浅色.png", new HistoryPage(), 1400, 620);
         App.ApplyTheme(AppTheme.Dark);
         code |= RenderControl("历史页深色自检.txt", "历史页预览-深色.png", new HistoryPage(), 1400, 620);
-        // 38 号第 2 批主屏收口：历史页工具栏单排 + 空态文案
+        // 主屏收口：历史页工具栏单排 + 空态文案
         var historyOneRow = new HistoryPage();
         code |= RenderControl("历史页工具栏单排1120自检.txt", "历史页-工具栏单排-1120.png", historyOneRow, 1120, 620);
         var historyNarrow = new HistoryPage();
@@ -439,7 +439,7 @@ public static partial class WpfTests
         App.ApplyLanguage(AppLanguage.ZhCN);
         App.ApplyTheme(AppTheme.Light);
         Mark("检查更新弹窗渲染(48号·深色)");
-        // 48 号三批：检查更新弹窗 关键元素逐一核（详见 WpfTests.V47.cs::V47UpdateNoticeRenders）
+        // 检查更新弹窗 关键元素逐一核
         code |= V47UpdateNoticeRenders(true);
         App.ApplyTheme(AppTheme.Light);
         Mark("其余页面渲染(设置/关于/诊断/历史/规划/英文)");

@@ -10,17 +10,17 @@ public static partial class WpfTests
     {
         try
         {
-            // F15：主页不再有「打印机设置」按钮
+            // 主页不再有「打印机设置」按钮
             var win = new MainWindow();
             bool shellClean = win.FindName("BtnPrinterSetup") == null;
-            // F15：设置页打印机分组含第二打印机下拉与打开打印机属性按钮
+            // 设置页打印机分组含第二打印机下拉与打开打印机属性按钮
             var set = new SettingsPage();
             bool printerGroup = set.FindName("PrinterBox2") != null
                              && set.FindName("BtnOpenPrinterProps") != null;
-            // F15：打印设置面板「优先级说明」灰字留住
+            // 打印设置面板「优先级说明」灰字留住
             var panel = new PrintSettingsPanel(new PrintOptions(), "Microsoft Print to PDF");
             bool priorityNote = panel.FindName("PriorityNote") != null;
-            // F16：历史页打印机降为列头漏斗筛选，引擎列不出界面，文本列列头带排序提示
+            // 历史页打印机降为列头漏斗筛选，引擎列不出界面，文本列列头带排序提示
             var hist = new HistoryPage();
             bool histFilter = hist.PrinterFilterButtonForTest != null;
             // The engine column is found by binding path, not by header text, so renaming or

@@ -12,7 +12,7 @@ using System.Windows.Threading;
 namespace BatchPrintCN;
 
 
-// F7 自检补充段（72 号令·监视文件夹；73 号令部分改判）：
+// 自检补充段（监视文件夹）：
 //   规则 CRUD 往返与文件容错、时段矩阵 12 档、类型名单解析、稳定性判定纯函数＋真文件系统入队行为、
 //   同文件去重、目录保护五档（含嵌套并集）、逐文件模板的真正落地、监视可用性（启用中的规则一律起观察者）、
 //   对话框校验三态真跑、打印后移动零删除，再加版本号实升与监视页/对话框/关于页渲染回归。
@@ -98,7 +98,7 @@ public static partial class WpfTests
                 + "说一次，绝不崩也绝不静默覆盖", corruptOk && corrupted != null && corrupted.Count == 0
                 && File.Exists(WatchRuleStore.Path0 + ".bak"));
 
-            // ---- 72 号 键账：监视用它自己的规则文件、不是 settings.json 的一个键 ----
+            // ---- 键账：监视用它自己的规则文件、不是 settings.json 的一个键 ----
             var devSettings = typeof(SettingsService).GetNestedType("Persist",
                 System.Reflection.BindingFlags.NonPublic);
             // -1 when the nested Persist type cannot be found, which can never equal RangeTotal.
@@ -200,7 +200,7 @@ public static partial class WpfTests
             WatchEngine.ResetForTest();
             WatchEngine.Stop();
 
-            // ---- ⑥ 72 号 目录保护：空／不存在／程序自身目录（含 data 之下）／过长／与其他规则互为嵌套（并集）----
+            // ---- ⑥ 目录保护：空／不存在／程序自身目录（含 data 之下）／过长／与其他规则互为嵌套（并集）----
             string nestDir = V110TempDir("nested");
             string nestA = Path.Combine(nestDir, "p");
             string nestB = Path.Combine(nestA, "q");
@@ -340,7 +340,7 @@ public static partial class WpfTests
                 + "加序号、目标文件不在时静默不动也不抛（全程零删除）", movedOk && !File.Exists(again)
                 && File.Exists(movedTo2) && movedTo2.Contains(" (2)"));
 
-            // ---- ⑪ 版本实升（73 号令：1.1.0 就地改判 1.2.0.0；80 号令：1.2.0 进位 1.2.1）----
+            // ---- ⑪ 版本实升 ----
             string fileVer = null;
             try
             {
@@ -411,7 +411,7 @@ public static partial class WpfTests
             "%PDF-1.4\n%pp-72\n1 0 obj<</Type/Catalog>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
     }
 
-    // 72 号令取证段：监视页浅色/深色 + 规则对话框，三图。
+    // 取证段：监视页浅色/深色 + 规则对话框，三图。
     // 规则落临时目录、用完整个删掉。
     internal static int V110Render(string log)
     {

@@ -12,7 +12,7 @@ namespace BatchPrintCN;
 
 /// <summary>
 /// <para>
-/// 73 号令·开源改造自检：
+/// 开源改造自检：
 /// ① 类型清查——两个程序集里码制/验签/限时体验期/对话框那套（FeatureGate／Ed25519／
 ///    LicenseStore／TrialStore／TrialDialog／TrialFlow／ActivationDialog）名单为零＝通过；
 /// ② 老 settings.json（含遗留键的样本）读取不报错、回写后遗留键不在、主题/语言/档位照旧；
@@ -24,13 +24,13 @@ namespace BatchPrintCN;
 /// ⑥ 版本——FileVersion＝AssemblyVersion＝1.2.1.0（界面 v1.2.1）；
 /// ⑦ 注册表退场——预置 HKCU\Software\PrintPile 后 Run 删干净（且二次 Run 幂等不抛）；
 /// ⑧ 导航键——zh-CN「监视文件夹」/en-US「Watch Folders」；
-///    B1 对话框下拉——WatchRuleWindow 的打印机／模板两个 ComboBox，选中值与展开项一律单行、
+///    对话框下拉——WatchRuleWindow 的打印机／模板两个 ComboBox，选中值与展开项一律单行、
 ///    放不下时省略号收尾。
 /// </para>
 /// </summary>
 public static partial class WpfTests
 {
-    /// <summary>73 号令·开源改造界面自检；全部通过返回「通过…」，否则「失败：…」，明细落 73号开源改造定位.txt。</summary>
+    /// <summary>开源改造界面自检；全部通过返回「通过…」，否则「失败：…」，明细落 73号开源改造定位.txt。</summary>
     internal static string V120Ui()
     {
         var log = new System.Text.StringBuilder();
@@ -60,7 +60,7 @@ public static partial class WpfTests
             Check(failures, "73 号 结构守卫 (a)：码制/验签/限时体验期/对话框那套类型在两个程序集里都已不存在"
                 + "（要加回来必须先改这条断言并报备）", surviving.Count == 0);
 
-            // ---------- ② 老 settings.json 兼容句（73 号 a） ----------
+            // ---------- ② 老 settings.json 兼容句 ----------
             // 读老用户原文先存底，末尾写回。
             string settingsPath = AppPaths.SettingsPath;
             // Snapshot the user's settings before the sample overwrites them. It stays null when
@@ -165,7 +165,7 @@ public static partial class WpfTests
 
             // Switch to English for the second copy, then back at the end of the step. The
             // navigation check below assumes Chinese is active first.
-            App.ApplyLanguage(AppLanguage.EnUS);                      // (d) 英文态同形（78 号 d：英文界面零未解析键名）
+            App.ApplyLanguage(AppLanguage.EnUS);                      // (d) 英文态同形（英文界面零未解析键名）
             var aEn = new AboutPage();
             aEn.Measure(new Size(DesignH, 1200d)); aEn.Arrange(new Rect(0, 0, DesignH, 1200d)); aEn.UpdateLayout();
             var rowsEn = new List<StackPanel>(); CollectFeatRows(aEn, rowsEn);
@@ -194,7 +194,7 @@ public static partial class WpfTests
             log.AppendLine("— ⑤ 资源文案里被禁字样命中数=" + hitAll + "（词表：" + string.Join("/", BannedWords) + "）");
             Check(failures, "73 号 字样门槛：中英两本文案里那六个被禁字样 0 命中（词表见 BannedWords，字面量拆开以免自污染）", hitAll == 0);
 
-            // ---------- ⑥ 版本（73 号＋80 号改判·随主线 1.2.1.0） ----------
+            // ---------- ⑥ 版本（随主线 1.2.1.0） ----------
             string? fileVer = null, prodVer = null;
             try
             {
@@ -233,7 +233,7 @@ public static partial class WpfTests
                 planted && gone);
             Check(failures, "78 号 注册表退场 (b)：连跑两次幂等且不抛（键不存在＝无操作）", idempotent);
 
-            // ---------- ⑧ B2 导航键（79 号令中文 / 80 号令英文） ----------
+            // ---------- ⑧ 导航键（中文 / 英文） ----------
             bool navZh = K("s.NavWatch") == "监视文件夹";
             App.ApplyLanguage(AppLanguage.EnUS);
             bool navEn = K("s.NavWatch") == "Watch Folders";
@@ -243,7 +243,7 @@ public static partial class WpfTests
             Check(failures, "78 号 导航更名：s.NavWatch 中＝监视文件夹、英＝Watch Folders（改写不增删键）",
                 navZh && navEn);
 
-            // ---------- ⑨ B1 对话框下拉文字呈现（79 号令） ----------
+            // ---------- ⑨ 对话框下拉文字呈现 ----------
             bool ddOk = MeasureDialogComboClip(out string? ddDetail);
             log.AppendLine("— ⑧ B1 对话框下拉文字呈现合格=" + ddOk + "（" + ddDetail + "）");
             Check(failures, "78 号 下拉修复：监视规则对话框打印机/模板下拉，选中值与展开项一律单行、放不下时省略号收尾（浅/深各测）",
@@ -280,7 +280,7 @@ public static partial class WpfTests
     }
 
     /// <summary>
-    /// 78 号·B1 对话框下拉文字呈现自检（WPF 当面验）。
+    /// 对话框下拉文字呈现自检（WPF 当面验）。
     /// 真窗体（WatchRuleWindow，不 ShowDialog）装两格超长文字的选中值，展开再量每一项，
     /// 判据取呈现事实：单行（ActualHeight ≤ 一行高+0.75）、
     /// 省略号收尾（超宽时 TextTrimming≠None）。浅/深各测，各落一张区域取证 PNG。
@@ -370,7 +370,7 @@ public static partial class WpfTests
         return null;
     }
 
-    /// <summary>73 号令·关于页中文/英文两张取证图，说明写到 log。</summary>
+    /// <summary>关于页中文/英文两张取证图，说明写到 log。</summary>
     internal static int V120Render(string log)
     {
         // Results are merged with |=, so misses stays 0 only if every render call returned 0.

@@ -46,7 +46,7 @@ public static partial class WpfTests
             // this step.
             win.MergeOverrides(rows);
 
-            // 修整4 #81：异参文件强制拆任务——三份 PDF，一份用 Letter 覆盖
+            // 异参文件强制拆任务——三份 PDF，一份用 Letter 覆盖
             var groups = win.BuildTaskPlan(rows, "HP");
             // There are three files. The two that follow the global settings share one task, and
             // the Letter file gets its own, giving 2 groups that hold 3 files in total.
@@ -57,7 +57,7 @@ public static partial class WpfTests
                     && changed.Header.IndexOf(win.CustomMark(rows[2].Override), StringComparison.Ordinal) >= 0);
             Check(fails, "job 覆盖已合并", rows[2].Job.Override == rows[2].Override && rows[2].Job.Copies == 1);
 
-            // B-3：空纸盒不标自定义
+            // 空纸盒不标自定义
             rows[2].Override = new PerFileOverride { PaperSourceOverride = string.Empty };
             rows[2].NotifyOverrideChanged();
             var onlyEmptySource = win.BuildTaskPlan(rows, "HP");
@@ -127,7 +127,7 @@ public static partial class WpfTests
                 && MainWindow.NextPlanStep(TaskPlanOutcome.Cancelled) == MainWindow.PlanStep.AbortBackToStage
                 && MainWindow.NextPlanStep(TaskPlanOutcome.Confirmed) == MainWindow.PlanStep.Start);
 
-            // 修整6：分批续打的进度基线 = 本次勾选总数配已完成数，不重置为本批数；续打重取带上弹窗参数
+            // 分批续打的进度基线 = 本次勾选总数配已完成数，不重置为本批数；续打重取带上弹窗参数
             var win44b = new MainWindow();
             var rows6 = new List<RowVm>();
             for (var i = 0; i < 5; i++)
@@ -223,7 +223,7 @@ public static partial class WpfTests
             if (win.Content is not FrameworkElement root42)
                 return "失败：取不到主窗口内容根";
 
-            // C1：行下方参数卡片已删除
+            // 行下方参数卡片已删除
             Check(fails, "无 RowDetailsTemplate",
                 grid.RowDetailsTemplate == null && grid.RowDetailsVisibilityMode != DataGridRowDetailsVisibilityMode.Visible);
             Check(fails, "可视树里不再有参数卡片",
@@ -238,7 +238,7 @@ public static partial class WpfTests
                     editBtn1.HorizontalContentAlignment == HorizontalAlignment.Center && double.IsNaN(editBtn1.Height));
                 Check(fails, "按钮含铅笔图标+文字", HasIconAndText(editBtn1));
 
-                // 修整1f：自定义参数行用主色 #ECF5FF 浅底；跟随行白底
+                // 自定义参数行用主色 #ECF5FF 浅底；跟随行白底
                 var customBg = editBtn1.Background as SolidColorBrush;
                 // row2 has no override, so its edit button must use the plain white background.
                 var followBg = editBtn2 is not null ? editBtn2.Background as SolidColorBrush : null;
@@ -249,7 +249,7 @@ public static partial class WpfTests
                 Check(fails, "按钮 Tag 指向该行", ReferenceEquals(editBtn1.Tag, row1));
             }
 
-            // 修整2：份数列可编辑（TextBox 限窄宽）+ 入口唯一
+            // 份数列可编辑（TextBox 限窄宽）+ 入口唯一
             var copiesCol = grid.Columns.FirstOrDefault(c => Equals(c.Header, Res("s.ColCopies")));
             var typeCol = grid.Columns.FirstOrDefault(c => Equals(c.Header, Res("s.ColType")));
             var pagesCol = grid.Columns.FirstOrDefault(c => Equals(c.Header, Res("s.ColPages")));
@@ -268,17 +268,17 @@ public static partial class WpfTests
             // the watermark.
             Check(fails, "修整7 列头只到「页码范围」",
                 pagesCol42 is not null && Convert.ToString(pagesCol42.Header)!.IndexOf("空=", StringComparison.Ordinal) < 0);
-            // 修整7：空态页码范围显灰水印（不挡点击），有值态水印收起
+            // 空态页码范围显灰水印（不挡点击），有值态水印收起
             var wmEmpty = FindWatermark(root42, row2, grid);
             var wmSet = FindWatermark(root42, row1, grid);
             Check(fails, "修整7 空值显灰水印",
                 wmEmpty is not null && wmEmpty.Visibility == Visibility.Visible && !wmEmpty.IsHitTestVisible);
             Check(fails, "修整7 有值只显用户文字", wmSet is not null && wmSet.Visibility == Visibility.Collapsed);
-            // B-2：列表列是份数/页码唯一入口
+            // 列表列是份数/页码唯一入口
             var copiesBox42 = FindTextBoxInCell(root42, row1, grid);
             Check(fails, "B-2 份数/页码唯一入口=列表列", copiesBox42 is not null && copiesBox42.Text == "2");
 
-            // 修整3：主列表与历史页 0.5 细线外框
+            // 主列表与历史页 0.5 细线外框
             Check(fails, "修整3 主列表细黑线在位（0.5 外框 + 纯黑线色）",
                 grid.BorderThickness.Left == 0.5 && GridLineBrushColor() == (Color)ColorConverter.ConvertFromString("#FF000000"));
             var dark = CountHorizontalDarkLines(grid, (Color)ColorConverter.ConvertFromString("#000000"));
@@ -300,7 +300,7 @@ public static partial class WpfTests
             Check(fails, "修整5 列头不再有列宽把手",
                 VisibleGripperCount(root42) == 0 && grid.CanUserResizeColumns == false);
 
-            // C7：保存 → 写回列表；取消 → 丢弃不写回；重置 → 回到跟随全局
+            // 保存 → 写回列表；取消 → 丢弃不写回；重置 → 回到跟随全局
             var panel = new RowParamsPanel(win, row2);
             var duplexBox = panel.BoxForTest("RdDuplexBox") as ComboBox;
             panel.BoxForTest("RdColorBox");
@@ -317,7 +317,7 @@ public static partial class WpfTests
             if (duplexBox is null || paperBox is null || scaleBox is null
                 || paperSourceBox is null || okBtn is null || cancelBtn is null || resetBtn is null)
                 return "失败：弹窗面板控件不全";
-            // B-2：弹窗不含份数/页码
+            // 弹窗不含份数/页码
             Check(fails, "修整1c 弹窗不含份数/页码两项（B-2）",
                 panel.BoxForTest("RdCopiesBox") is null && panel.BoxForTest("RdRangeBox") is null);
 
@@ -331,10 +331,10 @@ public static partial class WpfTests
                 Equals(ItemText(bookletBox, 0), Res("s.FollowGlobal"))
                 && Equals(ItemText(bookletBox, 1), Res("s.ToggleOn"))
                 && Equals(ItemText(bookletBox, 2), Res("s.ToggleOff")));
-            // B-3：纸盒下拉不再有「自动」中间档
+            // 纸盒下拉不再有「自动」中间档
             Check(fails, "B-3 纸盒下拉无「自动」中间档",
                 ItemText(paperSourceBox, 1) == null || ItemText(paperSourceBox, 1) != Res("s.PsPaperSourceAuto"));
-            // 修整1d：先改控件再取消，列表参数与按钮状态都不应动
+            // 先改控件再取消，列表参数与按钮状态都不应动
             paperBox.SelectedIndex = 5;
             cancelBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Check(fails, "修整1d 取消不写回", row2.Override is null && !row2.IsCustom);
@@ -353,7 +353,7 @@ public static partial class WpfTests
             Check(fails, "修整1d 保存后生效参数=Letter", eff.Paper == System.Drawing.Printing.PaperKind.Letter);
             Check(fails, "修整1d 全局未被污染", win.ActiveOptions.Paper == System.Drawing.Printing.PaperKind.A4);
 
-            // B-6：百分比联动 + 空值语义
+            // 百分比联动 + 空值语义
             var panel43m = new RowParamsPanel(win, row2);
             scaleBox = panel43m.BoxForTest("RdScaleBox") as ComboBox;
             scalePctBox = panel43m.BoxForTest("RdScalePctBox") as NumBox;
@@ -406,7 +406,7 @@ public static partial class WpfTests
                 Check(fails, "B-3 保存跟随后行上不自定义", !noOverrideRowSample.IsCustom && noOverrideRowSample.Override is null);
             }
 
-            // C7 重置：行上有自定义时点「重置」→ 控件回到跟随全局
+            // 重置：行上有自定义时点「重置」→ 控件回到跟随全局
             var panel2 = new RowParamsPanel(win, row2);
             var resetBtn2 = panel2.BoxForTest("BtnRowReset") as Button;
             resetBtn2!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -436,7 +436,7 @@ public static partial class WpfTests
             panel7.RefreshForTest();
             Check(fails, "⑦ 全局关小册子后恢复可用", pagesBox.IsEnabled && parityBox.IsEnabled);
 
-            // B-5：纸盒枚举按打印机复用缓存（EnumPaperSourcesCalls 计量）
+            // 纸盒枚举按打印机复用缓存（EnumPaperSourcesCalls 计量）
             var activePrinter44 = win.ActivePrinterName;
             // A warm-up call fills the per-printer cache. The baseline is read after it, so any
             // later rise means the trays were enumerated again.
@@ -449,7 +449,7 @@ public static partial class WpfTests
                 new RowParamsPanel(win, row2);
             Check(fails, "B-5 同打印机不再重复枚举纸盒", PrintSettingsPanel.PaperSourceEnumCalls == baselineCalls44);
 
-            // 修整1g：参数列在列尾，列顺序不变
+            // 参数列在列尾，列顺序不变
             var colHeaders44 = grid.Columns.Cast<DataGridColumn>().Select(c =>
                 Convert.ToString(c.Header)!).ToList();
             // At least 7 columns, with the params column last. The first header is empty, and then
@@ -459,7 +459,7 @@ public static partial class WpfTests
             Check(fails, "修整1g 列顺序未动",
                 colHeaders44[0] == "" && colHeaders44[1] == Res("s.ColName") && colHeaders44[2] == Res("s.ColType"));
 
-            // F13：取消勾选后列表里仍能点到修改按钮
+            // 取消勾选后列表里仍能点到修改按钮
             row2.Checked = false;                                  // 取消勾选模拟
             win.UpdateLayoutForTest();
             var editBtn42c = FindEditButton(root42, row2);

@@ -14,9 +14,6 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    /// <summary>
-    /// v2.6 Init05 修整二轮（修整9/10/11/12/13/14/15/16）。
-    /// </summary>
     private static string V44Fix2Ui()
     {
         try
@@ -33,7 +30,7 @@ public static partial class WpfTests
             var errs = new List<string>();
             var diag = new StringBuilder();
 
-            // ---------- 修整9 全选勾选框：状态机四种情形一次点到位 ----------
+            // ---------- 全选勾选框：状态机四种情形一次点到位 ----------
             var win0 = new MainWindow();
             var grid0 = win0.FindName("Grid") as DataGrid;
             var root0 = win0.Content as FrameworkElement;
@@ -85,13 +82,13 @@ public static partial class WpfTests
             win0.UpdateStatusForTest();
             Check(errs, "修整9 取消到 0 行表头显未选", hdr.IsChecked == false);
 
-            // ---------- 例②：长文件名（修整10/11） ----------
+            // ---------- 例②：长文件名 ----------
             var longRow = NewRow(win0,
                 dir, "关于2026年度全校信息化设备采购与运维服务招标技术要求说明书-终稿第三版-含附件清单.pdf");
             longRow.RangeText = "1-3,5";
             win0.UpdateLayoutForTest();
 
-            // 修整11：大小列已删除（列头与资源都不再有）
+            // 大小列已删除（列头与资源都不再有）
             var cols = grid0.Columns.Cast<DataGridColumn>().ToList();
             // Eight columns remain after the size column was removed. The resource key is also
             // checked so a header in either language cannot slip through.
@@ -100,7 +97,7 @@ public static partial class WpfTests
                 c => Equals(c.Header, "大小") || Equals(c.Header, "Size")) == null
                 && Application.Current.TryFindResource("s.ColSize") == null);
 
-            // 修整10：文件名单元格文字 = 不折行 + 截断省略号 + 右下角 1s 显全名
+            // 文件名单元格文字 = 不折行 + 截断省略号 + 右下角 1s 显全名
             var nameCell = CellOf(root0, longRow, grid0, Res("s.ColName"));
             var tb = nameCell == null ? null
                 : FindByType(nameCell, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault();
@@ -120,7 +117,7 @@ public static partial class WpfTests
                   && ToolTipService.GetVerticalOffset(tb) == 14
                   && Equals(tb.ToolTip as string, longRow.Name));
 
-            // 修整10：固定行高——含长名行，全表所有行等高（不再被撑高）
+            // 固定行高——含长名行，全表所有行等高（不再被撑高）
             var rows = FindByType(root0, typeof(DataGridRow)).Cast<DataGridRow>().ToList();
             // Rows with zero height have not been laid out and would spoil the equal-height
             // comparison.
@@ -146,7 +143,7 @@ public static partial class WpfTests
             Check(errs, "修整10 纯文字单元格一律不折行（offender=" + string.Join("，", offenders.Take(4)) + "）",
                   offenders.Count == 0);
 
-            // 修整12：份数/页码输入框铺满列宽；水印继续回归收起
+            // 份数/页码输入框铺满列宽；水印继续回归收起
             var copiesCol = grid0.Columns.FirstOrDefault(c => Equals(c.Header, Res("s.ColCopies")));
             var rangeCol = grid0.Columns.FirstOrDefault(c => Equals(c.Header, Res("s.ColRange")));
             var copiesBox = FindTextBoxInCell(root0, rowA, grid0);
@@ -167,11 +164,11 @@ public static partial class WpfTests
             Check(errs, "修整12 两列输入框同口径（宽度随列宽递增）",
                   copiesBox != null && rangeBox != null
                   && rangeBox.ActualWidth > copiesBox.ActualWidth);
-            // 修整7 水印逻辑回归：有值时收起
+            // 水印逻辑回归：有值时收起
             var wmRule = FindWatermark(root0, longRow, grid0);
             Check(errs, "修整7 回归：有值时水印收起", wmRule != null && wmRule!.Visibility == Visibility.Collapsed);
 
-            // ---------- 修整15：列头居中 / 加粗 / 单行 ----------
+            // ---------- 列头居中 / 加粗 / 单行 ----------
             var mainHeaders = FindByType(root0, typeof(DataGridColumnHeader))
                 .Cast<DataGridColumnHeader>().Where(h => h.Content is string s && s.Length > 0).ToList();
             Check(errs, "修整15 主列表列头居中",
@@ -197,7 +194,7 @@ public static partial class WpfTests
                           || t.ActualWidth + 6 >= h.ActualWidth; // 列宽不足以容纳 → 撑满居中
                   }));
 
-            // ---------- 修整14（修正版）：边框 = 整行底边 + 单元格右边框，列对齐 ----------
+            // ---------- 边框 = 整行底边 + 单元格右边框，列对齐 ----------
             // ①主列表：关掉 DataGrid 自画网格线，改由行/格样式画线，外框 0.5，按像素对齐
             Check(errs, "修整14 主列表改为整行底边+单元格右边框",
                   grid0.GridLinesVisibility == DataGridGridLinesVisibility.None
@@ -239,7 +236,7 @@ public static partial class WpfTests
             var keepLines = grid0.GridLinesVisibility;
             if (tbRow != null && tbCell != null)
             {
-                // 修整16：模拟「星号列未铺满视口」的口径——
+                // 模拟「星号列未铺满视口」的口径——
                 // 把文件名列临时改回星号、不补列宽
                 var nameCol = grid0.Columns.FirstOrDefault(c => Equals(c.Header, Res("s.ColName")));
                 var savedW = nameCol == null ? default(DataGridLength?) : nameCol.Width;
@@ -314,7 +311,7 @@ public static partial class WpfTests
             diag.AppendLine("列头文字高度探针（一行≈17.6，>22 即折行）："
                 + string.Join(" | ", headerLines.Take(16)));
 
-            // ⑤定位出图（二批口径；两档 dpi 各一次）
+            // ⑤定位出图（两档 dpi 各一次）
             diag.AppendLine(GridLineProbe(grid0, 96, "二批口径（整行底边+单元格右边框+像素对齐）"));
             var gridLines = GridLineProbe(grid0, 120, "二批口径（整行底边+单元格右边框+像素对齐）");
             diag.AppendLine(gridLines);
@@ -324,7 +321,7 @@ public static partial class WpfTests
             Check(errs, "修整14 竖线连贯（列分隔线在行带内连续，覆盖≥0.9）",
                   gridLines.Contains("竖线判定：连贯"));
 
-            // ---------- 修整16：各档窗口宽度自适应 ----------
+            // ---------- 各档窗口宽度自适应 ----------
             var ms = "";
             // Three widths are laid out but only 960 is asserted. 960.5 absorbs floating error,
             // and 960 is the window MinWidth.
@@ -356,7 +353,7 @@ public static partial class WpfTests
                         tb0 != null && tb0.TextWrapping == TextWrapping.NoWrap);
                 }
             }
-            // 历史页（列头加粗+居中修整15、工具栏单排、表格同口径）
+            // 历史页（列头加粗+居中、工具栏单排、表格同口径）
             win0.ShowPanelForTest("history");
             foreach (var ww in new double[] { DesignW, 960 })
             {
@@ -385,7 +382,7 @@ public static partial class WpfTests
                 if (ww > 1200)
                 {
                     diag.AppendLine(GridLineProbe(histGrid, 120, "历史页（二批口径，与主列表同一份样式）"));
-                    // 修整15：历史页列头居中 + 加粗
+                    // 历史页列头居中 + 加粗
                     var hh = FindByType(hp, typeof(DataGridColumnHeader)).Cast<DataGridColumnHeader>()
                         .Where(h => h.Name != "PART_FillerColumnHeader").ToList();
                     Check(errs, "修整15 历史页列头居中+加粗（含 ⇅ 图标列头整体居中）",
@@ -453,7 +450,7 @@ public static partial class WpfTests
                     inHost == 6 && ys.Count == 1 && !offscreen);
             }
 
-            // ---------- 61 号令：空态文案 z 序 ----------
+            // ---------- 空态文案 z 序 ----------
             // 空态文案须与表格卡片同父面板、ZIndex 高于卡片，且不吃命中测试
             var emptyTb = hp == null ? null : hp.FindName("EmptyText") as FrameworkElement;
             var cardPanel = emptyTb == null ? null : (System.Windows.Media.VisualTreeHelper.GetParent(emptyTb) as Panel);

@@ -23,11 +23,11 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     /// <summary>
-    /// 80 号验收探针：开机自启动开关。
+    /// 验收探针：开机自启动开关。
     /// ①纯函数：路径一律带引号且空格不截断、空白剪净、null 不抛。
     /// ②真注册表往返：Apply(true) 后 ReadState=开且值＝带引号全路径；Apply(false) 后 ReadState=关（本机原值测毕还原）。
     /// ③幂等：连开两次值不变不抛；连关两次不抛。
-    /// ④settings.json：老配置无该键读作关、保存后一律带上；DTO 至此 12 枚（73 号 11 枚＋本令 1 枚）。
+    /// ④settings.json：老配置无该键读作关、保存后一律带上；DTO 至此 12 枚（原 11 枚＋开机自启动 1 枚）。
     /// ⑤设置页：开关在位、默认态=关、UI 翻动真的写／删注册表。
     /// ⑥版本：FileVersion／AssemblyVersion 均 1.2.1.0，界面显示 v1.2.1。
     /// </summary>
@@ -194,7 +194,7 @@ public static partial class WpfTests
         => typeof(SettingsService).GetNestedType("Persist", System.Reflection.BindingFlags.NonPublic)?
             .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Length ?? -1;
 
-    /// <summary>80 号启动实景：①设置页「关闭行为」卡底部第二行＝开机自启动（开关默认关，看图验 浅／深色＋英文卡片不撑破）。</summary>
+    /// <summary>启动实景：①设置页「关闭行为」卡底部第二行＝开机自启动（开关默认关，看图验 浅／深色＋英文卡片不撑破）。</summary>
     internal static int V121Render(string log)
     {
         // Each render's result is OR-ed in, so one failure makes the result nonzero while the
@@ -266,7 +266,7 @@ public static partial class WpfTests
     private static bool Near(SizeF size, double w, double h)
         => size.Width > 0 && Math.Abs(size.Width - w) <= 20 && Math.Abs(size.Height - h) <= 20;
 
-    /// <summary>44 号：逐文件覆盖解析矩阵（全局＋覆盖→生效参数）、B-3 纸盒两态、份数／页码合并、修整8 语言三情形、A-1 逐文件生效摘要。</summary>
+    /// <summary>逐文件覆盖解析矩阵（全局＋覆盖→生效参数）、纸盒两态、份数／页码合并、语言三情形、逐文件生效摘要。</summary>
     private static string V44ResolveMatrix()
     {
         try
@@ -362,7 +362,7 @@ public static partial class WpfTests
             // lookup k => k returns the raw field keys.
             Check(bad, "自定义字段清单", fields.Count == 2 && fields[0] == "s.PsDuplex" && fields[1] == "s.PsPagesPerSheet");
 
-            // ── 修整8：界面语言 ──
+            // ── 界面语言 ──
             AppLanguage? noSaved = null;
             Check(bad, "修整8 无设置+zh-CN→中文", SettingsService.ResolveEffective(noSaved, "zh") == AppLanguage.ZhCN);
             Check(bad, "修整8 无设置+en-US→英文", SettingsService.ResolveEffective(noSaved, "en") == AppLanguage.EnUS);
@@ -382,7 +382,7 @@ public static partial class WpfTests
                 && !SettingsService.ParseSavedLanguage("  ").HasValue
                 && !SettingsService.ParseSavedLanguage("fr").HasValue);
 
-            // ── A-1：逐文件日志写生效摘要，不污染全局 ──
+            // ── 逐文件日志写生效摘要，不污染全局 ──
             List<string> lines = new();
             PrintJob customJob = new()
             {
@@ -416,7 +416,7 @@ public static partial class WpfTests
         }
     }
 
-    /// <summary>44 号实打：同一次运行两份 PDF，自定义 Letter 的出 Letter、跟随全局的出 A4；顺带 B-4 图片缩放两档。</summary>
+    /// <summary>实打：同一次运行两份 PDF，自定义 Letter 的出 Letter、跟随全局的出 A4；顺带图片缩放两档。</summary>
     private static string V44TwoFilePaper()
     {
         try
@@ -481,7 +481,7 @@ public static partial class WpfTests
         }
     }
 
-    /// <summary>B-4：同一张图按「不缩放」与「适合页面」各打一份，量墨迹宽度比对。</summary>
+    /// <summary>同一张图按「不缩放」与「适合页面」各打一份，量墨迹宽度比对。</summary>
     private static List<string> V44ImageScale(string printer, string inDir, string workDir, string img)
     {
         List<string> bad = new();

@@ -279,7 +279,7 @@ public static partial class WpfTests
         finally { try { Directory.Delete(dir, true); } catch { } }
     }
 
-    /// <summary>V4.9-1 关闭按钮三选：ask（选最小化并记住）/ minimize / exit。</summary>
+    /// <summary>关闭按钮三选：ask（选最小化并记住）/ minimize / exit。</summary>
     private static List<string> V49Close(StringBuilder sb)
     {
         var fails = new List<string>();

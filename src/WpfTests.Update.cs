@@ -10,7 +10,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    /// <summary>66 号：PrintPile in-app update — UI probe (download progress / button colour & position)</summary>
+    /// <summary>PrintPile in-app update — UI probe (download progress / button colour & position)</summary>
     [SuppressMessage("Design", "CA1031", Justification = "Diagnostic probes may swallow exceptions")]
     internal static string V66Ui()
     {

@@ -9,12 +9,12 @@ using System.Windows.Controls;
 namespace BatchPrintCN
 {
     /// <summary>
-    /// V4.5 一批四项自检探针：按钮字色按主题分治、历史页状态列按语言出文案、
-    /// 打印中锁交互不锁滚动、全选/全取消四情形；另含 V4.7 监视功能拆出后的残留检查。
+    /// 四项自检探针：按钮字色按主题分治、历史页状态列按语言出文案、
+    /// 打印中锁交互不锁滚动、全选/全取消四情形；另含监视功能拆出后的残留检查。
     /// </summary>
     public static partial class WpfTests
     {
-        // ====== V4.5-4 全选/全取消 四情形取证 + 清除即时反映（决9b）======
+        // ====== 全选/全取消 四情形取证 + 清除即时反映 ======
         // 守恒量取逐行可视树 CheckBox.IsChecked（而非 VM 字段）；
         // 根因收口：RowVm.Checked 同值不通知、异值才通知。
         private static List<string> V45CheckAll(StringBuilder sb)
@@ -345,7 +345,7 @@ namespace BatchPrintCN
         }
 
         /// <summary>
-        /// V4.7-1 自检探针：监视功能整体拆出后——
+        /// 自检探针：监视功能整体拆出后——
         ///   ① 程序集里 0 个监视类型（MonitorPage/MonitorService/MonitorEngine/MonitorEntry）；
         ///   ② 程序集里再无任何名以 Monitor 开头的类型（含 XAML 代码隐藏）；
         ///   ③ 导航五项 print→history→watch→settings→about，均带图标，切换联动对应 Host；

@@ -20,7 +20,7 @@ public static partial class WpfTests
     {
         var r = new List<string>();
 
-        // 缺1 入口归一化：不带横线、大小写不同、斜杠的写法都归到同一个开关；探针开关与文件参数不当自检。
+        // 入口归一化：不带横线、大小写不同、斜杠的写法都归到同一个开关；探针开关与文件参数不当自检。
         var bare = App.SelfTestGate(new[] { "selftest" });
         var dash2 = App.SelfTestGate(new[] { "--selftest" });
         var upper = App.SelfTestGate(new[] { "--SelfTest" });
@@ -38,7 +38,7 @@ public static partial class WpfTests
             && App.HasFlag(new[] { "-instance-probe" }, "instance-probe")
             && !App.HasFlag(new[] { "instance-probe-x" }, "instance-probe"));
 
-        // 缺1 收尾结论行：把三样一次说清（结果／用时／退出码）。
+        // 收尾结论行：把三样一次说清（结果／用时／退出码）。
         var passLine = GateResultLine("selftest", 0);
         var failLine = GateResultLine("selftest", 1);
         var asciiLine = GateAsciiLine("selftest", 0);
@@ -51,7 +51,7 @@ public static partial class WpfTests
             && asciiLine.Contains(" build=")
             && BuildStamp().Length >= 7);
 
-        // 缺1 托盘图标要能被释放：先造一把不可见窗口让托盘图标在场→进托盘→Dispose→再 Dispose 一次（重复调用不抛）。
+        // 托盘图标要能被释放：先造一把不可见窗口让托盘图标在场→进托盘→Dispose→再 Dispose 一次（重复调用不抛）。
         Window? stub = null;
         try
         {
@@ -87,13 +87,13 @@ public static partial class WpfTests
             try { stub?.Close(); } catch { }
         }
 
-        // 缺1 分段耗时表（「跑多久」要有数据不要靠猜：头部按用时倒序；自检报告末尾另有全量顺序表）。
+        // 分段耗时表（「跑多久」要有数据不要靠猜：头部按用时倒序；自检报告末尾另有全量顺序表）。
         var gateTimings = GateTimings();
         sb.AppendLine($"— 分段耗时表（命令行直跑时随结论行一起打到 stdout）：{gateTimings}");
         Check(r, "缺1 「跑多久」要有数据不要靠猜：门禁自带分段耗时表，头部按秒数倒序（自检报告里另有全量顺序表）",
             gateTimings.Contains("阶段耗时") && gateTimings.Contains("合计") && gateTimings.Contains("s"));
 
-        // 缺1 看门狗口径自查（常量与说明对得上）。
+        // 看门狗口径自查（常量与说明对得上）。
         sb.AppendLine($"— 看门狗：上限={GateWatchdogSeconds}s（本机实测 --selftest ~{63}s、--themetest ~{61}s 的十倍余量）"
                       + $"超时退出码={8}，且会带着「最后完成段」出结论");
         Check(r, "缺1 门禁自己盯挂起：跑过硬上限就交一个不与通过/失败相混的退出码（不必人盯到 100 秒才发现没退出）",
@@ -157,7 +157,7 @@ public static partial class WpfTests
     {
         var r = new List<string>();
 
-        // 缺2 拍板文案原样（钉死）：哪一次改动把这一句冲掉了，就挖出来。
+        // 拍板文案原样（钉死）：哪一次改动把这一句冲掉了，就挖出来。
         var zhDict = new ResourceDictionary { Source = new Uri("Localization/zh-CN.xaml", UriKind.Relative) };
         var enDict = new ResourceDictionary { Source = new Uri("Localization/en-US.xaml", UriKind.Relative) };
         var zhBody = zhDict["s.ClosePromptBody"] as string;
@@ -170,7 +170,7 @@ public static partial class WpfTests
             zhBody != null && enBody != null
             && !zhBody.Contains("任务栏") && !enBody.ToLowerInvariant().Contains("taskbar"));
 
-        // 缺2 也要真显示出来（窗体读的是同一条键，不是只改了字典）。
+        // 正文也要真显示出来（窗体读的是同一条键，不是只改了字典）。
         App.ApplyLanguage(AppLanguage.ZhCN);
         var shownZh = Res("s.ClosePromptBody");
         var dialogTextZh = ClosePromptWindow.BodyText(false);
@@ -185,7 +185,7 @@ public static partial class WpfTests
             && winZh.ExitButton.Content as string == "退出程序"
             && winZh.RememberBox.Content as string == "不再提示，记住我的选择");
 
-        // 缺2 行为口径没擅动：只修正文，不动设置项。
+        // 行为口径没擅动：只修正文，不动设置项。
         Check(r, "缺2 CloseBehavior 三选文案一字未动（询问／最小化到托盘／直接退出）——本令只修正文，不动设置项",
             Res("s.CloseAsk") == "每次询问" && Res("s.CloseMinimize") == "最小化到托盘" && Res("s.CloseExit") == "直接退出");
 
@@ -205,7 +205,7 @@ public static partial class WpfTests
         return r;
     }
 
-    // -------------------- v49r 的夹具与读数（与主测试同口径）--------------------
+    // -------------------- 范围反馈的夹具与读数（与主测试同口径）--------------------
 
     private static RowVm NewRangeRow(MainWindow main, string dir, string name)
     {
@@ -284,10 +284,10 @@ public static partial class WpfTests
     }
 
     // =====================================================================
-    // V4.9 修整：范围解析、页码清单与打印计划
+    // 范围解析、页码清单与打印计划
     // =====================================================================
 
-    /// <summary>修1 范围记法归一化：全角数字与全角短横线也认；修3 页码清单连续段压缩与收尾省略。</summary>
+    /// <summary>范围记法归一化：全角数字与全角短横线也认；页码清单连续段压缩与收尾省略。</summary>
     private static List<string> V49RParse(StringBuilder sb)
     {
         var r = new List<string>();
@@ -330,7 +330,7 @@ public static partial class WpfTests
         return r;
     }
 
-    /// <summary>修6 打印计划零变化：空集回退「打印全部」的行为原样保留；呈现层结论与引擎同源。</summary>
+    /// <summary>打印计划零变化：空集回退「打印全部」的行为原样保留；呈现层结论与引擎同源。</summary>
     private static List<string> V49RPlan(StringBuilder sb)
     {
         var r = new List<string>();
