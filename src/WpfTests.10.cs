@@ -250,7 +250,7 @@ namespace BatchPrintCN
         }
 
         /// <summary>主页、历史页在多种窗口尺寸、深浅主题与中英文下出图并写自检记录</summary>
-        internal static int V44Fix2Render(string log)
+        internal static int RenderScaledWindows(string log)
         {
             // Results are combined with OR, so any failing step sets the return value to nonzero.
             int fail = 0;
@@ -395,7 +395,7 @@ namespace BatchPrintCN
         /// <summary>
         /// 把一块像素区域的不透明占比与颜色众数报成字符串。
         /// </summary>
-        private static string V44Fix3Facts(byte[] buf, int pw, int ph, System.Windows.Media.Color bg, int x0, int y0, int x1, int y1)
+        private static string RegionPixelFacts(byte[] buf, int pw, int ph, System.Windows.Media.Color bg, int x0, int y0, int x1, int y1)
         {
             var hist = new Dictionary<uint, int>();
             int opaque = 0, n = 0;
@@ -423,7 +423,7 @@ namespace BatchPrintCN
         /// <summary>
         /// 遍历可视树，逐个列出亮色实底的元素（按钮与复选框不计），返回个数。
         /// </summary>
-        private static int V44Fix3Walk(DependencyObject node, StringBuilder sb, string indent)
+        private static int CountLightBackgrounds(DependencyObject node, StringBuilder sb, string indent)
         {
             // Returning here also skips the subtrees of buttons and check boxes.
             if (node is System.Windows.Controls.Primitives.ButtonBase || node is CheckBox) return 0;
@@ -434,18 +434,18 @@ namespace BatchPrintCN
                 && (0.299 * s.Color.R + 0.587 * s.Color.G + 0.114 * s.Color.B) > 200)   // 亮色
             {
                 hit++;
-                sb.AppendLine($"{indent}{node.GetType().Name} 亮底={V44Fix3Brush(s)} 样式={V44Fix3Style(node as FrameworkElement)}");
+                sb.AppendLine($"{indent}{node.GetType().Name} 亮底={BrushName(s)} 样式={StyleSourceName(node as FrameworkElement)}");
             }
             int n = 0;
             // A node whose children cannot be read is treated as a leaf.
             try { n = VisualTreeHelper.GetChildrenCount(node); } catch { n = 0; }
             for (int i = 0; i < n; i++)
-                hit += V44Fix3Walk(VisualTreeHelper.GetChild(node, i), sb, indent + "  ");
+                hit += CountLightBackgrounds(VisualTreeHelper.GetChild(node, i), sb, indent + "  ");
             return hit;
         }
 
         /// <summary>一个样式落到哪条资源键（读不到就报原始值）</summary>
-        private static string V44Fix3Style(FrameworkElement? el)
+        private static string StyleSourceName(FrameworkElement? el)
         {
             var st = el?.Style;
             if (st == null) return "(无样式)";
@@ -458,7 +458,7 @@ namespace BatchPrintCN
         }
 
         /// <summary>给一画刷取个可读名</summary>
-        private static string V44Fix3Brush(System.Windows.Media.Brush? b)
+        private static string BrushName(System.Windows.Media.Brush? b)
         {
             if (b == null) return "(null)";
             if (b is SolidColorBrush s) return $"#{s.Color.R:X2}{s.Color.G:X2}{s.Color.B:X2}/a{s.Color.A}";
@@ -466,13 +466,13 @@ namespace BatchPrintCN
         }
 
         /// <summary>某个资源键在当前资源字典里解到哪个画刷（读不到就报原始值）</summary>
-        private static string V44Fix3Resolved(string key)
+        private static string ResolvedBrushName(string key)
         {
             try
             {
                 object? o = System.Windows.Application.Current == null ? null
                     : System.Windows.Application.Current.TryFindResource(key);
-                return V44Fix3Brush(o as System.Windows.Media.Brush) + (o == null ? "(未找到)" : "");
+                return BrushName(o as System.Windows.Media.Brush) + (o == null ? "(未找到)" : "");
             }
             catch (Exception ex) { return "(取失败:" + ex.GetType().Name + ")"; }
         }

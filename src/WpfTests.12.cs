@@ -18,7 +18,7 @@ public static partial class WpfTests
 {
     /// <summary>自检：深色、浅色两种主题下渲染带数据行的主列表，
     /// 输出按钮区/工具栏按钮 3 倍特写与表格边框特写，判定结果写入 log。</summary>
-    internal static int V44Fix3Render(string log)
+    internal static int RenderMainListButtonCloseUps(string log)
     {
         var sb = new System.Text.StringBuilder();
         int ok = 0;
@@ -48,7 +48,7 @@ public static partial class WpfTests
                     new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear",
                             "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150, null);
                 // 按钮区与工具栏按钮近景，按 3 倍出图
-                var layout = V44Fix3Relayout(w, DesignW, 820);
+                var layout = RelayoutWindowRoot(w, DesignW, 820);
                 sb.AppendLine("按钮区特写-" + tName + "（3 倍）：" + SnapFlatGroup(layout,
                     new[] { "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" }
                       .Select(n => w.FindName(n) as FrameworkElement).ToArray(),
@@ -83,7 +83,7 @@ public static partial class WpfTests
     /// (3) 失败行状态文字截断与「重试」按钮在位、行高一致；
     /// (5)(6) 份数输入框铺满单元格、绑定链路、透明底与极简模板；
     /// 另含中英文列头单行与页码范围输入框回归。返回说明文字与判定清单。</summary>
-    private static Tuple<string, List<string>> V44Fix4Layout()
+    private static Tuple<string, List<string>> ProbeMainGridColumnLayout()
     {
         var sb = new System.Text.StringBuilder();
         var checks = new List<string>();
@@ -136,7 +136,7 @@ public static partial class WpfTests
             double viewport = so == null ? 0 : so.ViewportWidth;
             // -1 marks that no ScrollViewer was found.
             double scrollable = so == null ? -1 : so.ScrollableWidth;
-            var edit = V44Fix4EditButton(layout);
+            var edit = FindRowEditButton(layout);
             // The right edge is taken relative to the scroll viewer so it can be compared with
             // ViewportWidth. It is -1 when either element is missing.
             double editR = edit != null && so != null
@@ -144,7 +144,7 @@ public static partial class WpfTests
             // Width over 4 rules out a collapsed button. The 0.5 slack absorbs sub-pixel rounding.
             bool editWhole = edit != null && edit.ActualWidth > 4 && editR <= viewport + 0.5 && editR > 0;
             var cellS = CellOf(layout, rows[1], grid, Res("s.ColStatus"));
-            var txtS = V44Fix4StatusText(cellS);
+            var txtS = FindStatusTextBlock(cellS);
             sb.AppendLine("视口 " + vw + "x660（16 行，纵向滚动条在位）：列合计 " + sum.ToString("0.#") + " / 表格宽 "
                 + grid.ActualWidth.ToString("0.#") + " / 内层可视 " + viewport.ToString("0.#")
                 + "（ScrollableWidth=" + scrollable.ToString("0.#") + "）→ 横向滚动 "
@@ -153,7 +153,7 @@ public static partial class WpfTests
                 + "；参数「修改」按钮右缘=" + editR.ToString("0.#") + " → 完整可见=" + (editWhole ? "是" : "否")
                 + "；状态文字实占=" + (txtS == null ? "—" : (txtS.ActualWidth.ToString("0.#") + "/"
                 + (cellS == null ? "?" : cellS.ActualWidth.ToString("0.#"))))
-                + "；重试按钮宽=" + V44Fix4RetryWidth(layout, grid, rows[0]).ToString("0.#")
+                + "；重试按钮宽=" + RetryButtonWidth(layout, grid, rows[0]).ToString("0.#")
                 + " 参数按钮宽=" + (edit == null ? 0 : edit.ActualWidth).ToString("0.#"));
             // Viewport sizes are doubles, so each tier is picked with a half-pixel margin instead
             // of exact equality.
@@ -187,7 +187,7 @@ public static partial class WpfTests
         // (2) 失败态：状态文字截断仍正确；(3) 失败详情过长仍截断不挤按钮
         w.UpdateLayoutForTest(1120, 660);
         var cellF = CellOf(layout, rows[0], grid, Res("s.ColStatus"));
-        var txtF = V44Fix4StatusText(cellF);
+        var txtF = FindStatusTextBlock(cellF);
         var retry = cellF == null ? null
             : FindByType(cellF, typeof(Button)).Cast<Button>().FirstOrDefault();
         Check(checks, "修整16a② 失败态状态文字仍不折行+省略号截断",
@@ -239,7 +239,7 @@ public static partial class WpfTests
         // 份数输入框不写死底色（透明底＝随行底，天然随主题）
         Check(checks, "修整17d 份数输入框不写死底色（透明底＝随行底，天然随主题）",
             boxC != null && (boxC.Background == null
-                || V44Fix3Color(boxC.Background, Colors.Black).A == 0));
+                || SolidColorOr(boxC.Background, Colors.Black).A == 0));
         // 份数输入框走极简模板（CellBoxFill：0 边框）
         Check(checks, "修整17a 份数输入框走极简模板（CellBoxFill，铺满后不再露库模板那圈圆角内框）",
             boxC != null && Equals(boxC.Style, Application.Current.TryFindResource("CellBoxFill"))
@@ -305,7 +305,7 @@ public static partial class WpfTests
     }
 
     /// <summary>参数「修改」按钮（样式 BtnEdit）。</summary>
-    private static Button? V44Fix4EditButton(DependencyObject root)
+    private static Button? FindRowEditButton(DependencyObject root)
         => FindByType(root, typeof(Button)).Cast<Button>().FirstOrDefault(
             b => b.Style != null && Equals(b.Style, Application.Current.TryFindResource("BtnEdit")));
 }

@@ -12,7 +12,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    private static TextBlock V44Fix4StatusText(DataGridCell cell)
+    private static TextBlock FindStatusTextBlock(DataGridCell cell)
     {
         if (cell == null) return null;
         var row = cell.DataContext as RowVm;
@@ -22,7 +22,7 @@ public static partial class WpfTests
         return FindByType(cell, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault(t => row != null && t.Text == row.Status);
     }
 
-    private static double V44Fix4RetryWidth(DependencyObject root, DataGrid grid, RowVm row)
+    private static double RetryButtonWidth(DependencyObject root, DataGrid grid, RowVm row)
     {
         var cell = CellOf(root, row, grid, Res("s.ColStatus"));
         var retry = cell == null ? null : FindByType(cell, typeof(Button)).Cast<Button>().FirstOrDefault();
@@ -31,7 +31,7 @@ public static partial class WpfTests
         return retry != null ? retry.ActualWidth : 0;
     }
 
-    private static Tuple<string, List<string>> V44Fix4Colors(AppTheme theme, AppLanguage lang)
+    private static Tuple<string, List<string>> ProbeStatusKindColors(AppTheme theme, AppLanguage lang)
     {
         var sb = new StringBuilder();
         var failures = new List<string>();
@@ -59,14 +59,14 @@ public static partial class WpfTests
         w.UpdateLayoutForTest(DesignW, 820);
         // Magenta stands for a missing resource key. The check below fails when either status
         // brush does not resolve in the current theme dictionary.
-        var okColor = V44Fix3Color((Brush)Application.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
-        var failColor = V44Fix3Color((Brush)Application.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
-        var textColor = V44Fix3Color((Brush)Application.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
-        sb.AppendLine("— 主题键（" + tag + "）StatusOkTextBrush=" + V44Fix3Resolved("StatusOkTextBrush") + " StatusFailTextBrush=" + V44Fix3Resolved("StatusFailTextBrush") + " TextPrimaryBrush=" + V44Fix3Resolved("TextPrimaryBrush"));
+        var okColor = SolidColorOr((Brush)Application.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
+        var failColor = SolidColorOr((Brush)Application.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
+        var textColor = SolidColorOr((Brush)Application.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
+        sb.AppendLine("— 主题键（" + tag + "）StatusOkTextBrush=" + ResolvedBrushName("StatusOkTextBrush") + " StatusFailTextBrush=" + ResolvedBrushName("StatusFailTextBrush") + " TextPrimaryBrush=" + ResolvedBrushName("TextPrimaryBrush"));
         Check(failures, tag + " 两个状态色键在本主题字典都有定义（浅深两份都要有，GridRowBgBrush 教训）", okColor != Colors.Magenta && failColor != Colors.Magenta);
         // A background key that does not resolve is treated as black for the contrast math.
         var backgrounds = new[] { "GridRowBgBrush", "GridRowHoverBrush", "GridRowSelectedBrush" }
-            .Select(k => new { k, c = V44Fix3Color((Brush)Application.Current.TryFindResource(k), Colors.Black) })
+            .Select(k => new { k, c = SolidColorOr((Brush)Application.Current.TryFindResource(k), Colors.Black) })
             .ToList();
 
         static double Luminance(Color c)
@@ -102,14 +102,14 @@ public static partial class WpfTests
         };
         foreach (var x in cases)
         {
-            var tb = V44Fix4StatusText(CellOf(content, x.R, grid, Res("s.ColStatus")));
-            var got = tb == null ? Colors.Black : V44Fix3Color(tb.Foreground, Colors.Black);
+            var tb = FindStatusTextBlock(CellOf(content, x.R, grid, Res("s.ColStatus")));
+            var got = tb == null ? Colors.Black : SolidColorOr(tb.Foreground, Colors.Black);
             // Contrast is measured for the expected color, not the rendered one. Each status must
             // stay readable on the row, hover and selected backgrounds, so only the lowest of the
             // three counts.
             var worst = backgrounds.Min(bg => Contrast(x.Want, bg.c));
-            sb.AppendLine("    " + x.N + "（" + x.Label + "）文案=\"" + x.R.Status + "\" 种类=" + x.R.StatusKind.ToString() + " 前景=" + V44Fix3Brush(tb != null ? tb.Foreground : null) + " 样式=" + V44Fix3Style(tb) + " 对比度 " + string.Join(" ", backgrounds.Select(bg => bg.k + "=" + Contrast(x.Want, bg.c).ToString("0.00"))) + "（最差 " + worst.ToString("0.00") + "）");
-            Check(failures, tag + " " + x.N + "＝" + x.Label + "（期望 " + V44Fix3Hex(x.Want) + "，实得 " + V44Fix3Hex(got) + "）", got.R == x.Want.R && got.G == x.Want.G && got.B == x.Want.B);
+            sb.AppendLine("    " + x.N + "（" + x.Label + "）文案=\"" + x.R.Status + "\" 种类=" + x.R.StatusKind.ToString() + " 前景=" + BrushName(tb != null ? tb.Foreground : null) + " 样式=" + StyleSourceName(tb) + " 对比度 " + string.Join(" ", backgrounds.Select(bg => bg.k + "=" + Contrast(x.Want, bg.c).ToString("0.00"))) + "（最差 " + worst.ToString("0.00") + "）");
+            Check(failures, tag + " " + x.N + "＝" + x.Label + "（期望 " + HexRgb(x.Want) + "，实得 " + HexRgb(got) + "）", got.R == x.Want.R && got.G == x.Want.G && got.B == x.Want.B);
             Check(failures, tag + " " + x.N + " 三档底色对比度最差 " + worst.ToString("0.00") + " ≥4.5", worst >= 4.5);
             // The style must be CellTextStatus on the TextBlock itself. A color inherited from the
             // cell would pass the color check but fail here.
@@ -120,27 +120,27 @@ public static partial class WpfTests
         // green, the trigger reads StatusKind and not the text.
         done.SetStatus(Res("s.StatusFailedRow"), false, RowStatusKind.Done);
         w.UpdateLayoutForTest(DesignW, 820);
-        var relabeled = V44Fix4StatusText(CellOf(content, done, grid, Res("s.ColStatus")));
-        var doneColor = relabeled == null ? Colors.Black : V44Fix3Color(relabeled.Foreground, Colors.Black);
-        Check(failures, tag + " 上色只认 StatusKind：文案写成「" + done.Status + "」的 Done 行仍是绿 " + V44Fix3Hex(doneColor), doneColor.R == okColor.R && doneColor.G == okColor.G && doneColor.B == okColor.B);
+        var relabeled = FindStatusTextBlock(CellOf(content, done, grid, Res("s.ColStatus")));
+        var doneColor = relabeled == null ? Colors.Black : SolidColorOr(relabeled.Foreground, Colors.Black);
+        Check(failures, tag + " 上色只认 StatusKind：文案写成「" + done.Status + "」的 Done 行仍是绿 " + HexRgb(doneColor), doneColor.R == okColor.R && doneColor.G == okColor.G && doneColor.B == okColor.B);
 
         // The same wording, now with kind Plain, must fall back to the primary text color. This
         // completes the proof that no string matching is involved.
         done.SetStatus(Res("s.StatusFailedRow"), false, RowStatusKind.Plain);
         w.UpdateLayoutForTest(DesignW, 820);
-        relabeled = V44Fix4StatusText(CellOf(content, done, grid, Res("s.ColStatus")));
-        var plainColor = relabeled == null ? Colors.Black : V44Fix3Color(relabeled.Foreground, Colors.Black);
-        Check(failures, tag + " 同文案改判种类即掉色（Plain 拿回正常字色 " + V44Fix3Hex(plainColor) + "），证明不是字符串匹配", plainColor.R == textColor.R && plainColor.G == textColor.G && plainColor.B == textColor.B);
+        relabeled = FindStatusTextBlock(CellOf(content, done, grid, Res("s.ColStatus")));
+        var plainColor = relabeled == null ? Colors.Black : SolidColorOr(relabeled.Foreground, Colors.Black);
+        Check(failures, tag + " 同文案改判种类即掉色（Plain 拿回正常字色 " + HexRgb(plainColor) + "），证明不是字符串匹配", plainColor.R == textColor.R && plainColor.G == textColor.G && plainColor.B == textColor.B);
         return Tuple.Create(sb.ToString(), failures);
     }
 
-    internal static string V44Fix4Ui()
+    internal static string StatusAndCopiesColumnsUi()
     {
         var sb = new StringBuilder();
         var failures = new List<string>();
         try
         {
-            var layout = V44Fix4Layout();
+            var layout = ProbeMainGridColumnLayout();
             sb.AppendLine("======== 列宽与视口（浅色·中文，16 行） ========").Append(layout.Item1);
             failures.AddRange(layout.Item2);
             foreach (var theme in new[] { AppTheme.Light, AppTheme.Dark })
@@ -148,7 +148,7 @@ public static partial class WpfTests
                 foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
                 {
                     sb.AppendLine("======== 状态色 " + (theme == AppTheme.Dark ? "深色" : "浅色") + "·" + (lang == AppLanguage.EnUS ? "英文" : "中文") + " ========");
-                    var colors = V44Fix4Colors(theme, lang);
+                    var colors = ProbeStatusKindColors(theme, lang);
                     sb.Append(colors.Item1);
                     failures.AddRange(colors.Item2);
                 }
@@ -177,7 +177,7 @@ public static partial class WpfTests
         return "通过（状态列已收窄且 1120 无横向滚动·参数按钮完整可见 / 三态颜色映射只看结构化 StatusKind（浅深中英四组、文案改判不影响上色）/ 绿红两色在行底·悬停底·选中底三档上对比度均 ≥4.5 / 份数输入框水平+垂直铺满且链路零改动；逐条数字见 V44四批状态列与份数列定位.txt）";
     }
 
-    private static MainWindow V44Fix4Seed(string dir, out RowVm done, out RowVm printing, out RowVm fail, out RowVm skip)
+    private static MainWindow SeedStatusRowsWindow(string dir, out RowVm done, out RowVm printing, out RowVm fail, out RowVm skip)
     {
         var w = new MainWindow();
         var grid = w.FindName("Grid") as DataGrid;
@@ -197,7 +197,7 @@ public static partial class WpfTests
         return w;
     }
 
-    internal static int V44Fix4Render(string log)
+    internal static int RenderStatusAndCopiesColumns(string log)
     {
         var sb = new StringBuilder();
         int rc = 0;
@@ -214,7 +214,7 @@ public static partial class WpfTests
                     var langTag = lang == AppLanguage.EnUS ? "英文" : "中文";
                     App.ApplyTheme(theme);
                     App.ApplyLanguage(lang);
-                    var w = V44Fix4Seed(dir, out var done, out var printing, out var fail, out var skip);
+                    var w = SeedStatusRowsWindow(dir, out var done, out var printing, out var fail, out var skip);
                     var grid = w.FindName("Grid") as DataGrid;
                     // The window is resized to 1120, the star column is refilled, and layout runs
                     // again so the filled width is in place before the render.
@@ -222,7 +222,7 @@ public static partial class WpfTests
                     MainWindow.FillStarColumn(grid, w.ColName);
                     w.UpdateLayoutForTest(1120, 700);
                     rc |= RenderWindow("四批主页默认宽" + themeTag + langTag + "自检.txt", "四批主页-默认宽-" + themeTag + langTag + ".png", w, 1120, 700, new[] { "Grid", "BtnAddFiles", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" }, 150, null);
-                    var top = V44Fix3Relayout(w, 1120, 700);
+                    var top = RelayoutWindowRoot(w, 1120, 700);
                     var statusCells = new FrameworkElement[]
                     {
                         CellOf(top, done, grid, Res("s.ColStatus")),
@@ -239,7 +239,7 @@ public static partial class WpfTests
                         .ToArray();
                     sb.AppendLine("状态三态特写-" + themeTag + langTag + "（3 倍，从上到下：已完成/打印中/失败＋重试/已跳过）：" + SnapFlatGroup(top, statusCells, "状态三态特写-" + themeTag + langTag + "-3倍.png", 360));
                     sb.AppendLine("份数格铺满特写-" + themeTag + langTag + "（3 倍）：" + SnapFlatGroup(top, copiesCells, "份数格铺满特写-" + themeTag + langTag + "-3倍.png", 360));
-                    var narrow = V44Fix4Seed(dir, out done, out printing, out fail, out skip);
+                    var narrow = SeedStatusRowsWindow(dir, out done, out printing, out fail, out skip);
                     var narrowGrid = narrow.FindName("Grid") as DataGrid;
                     narrow.UpdateLayoutForTest(960, 700);
                     MainWindow.FillStarColumn(narrowGrid, narrow.ColName);
@@ -271,7 +271,7 @@ public static partial class WpfTests
         Application.Current.Dispatcher.Invoke(() => { }, DispatcherPriority.Loaded);
     }
 
-    private static double V44Fix5Scrollable(DataGrid grid, out double extent, out double viewport)
+    private static double GridScrollableWidth(DataGrid grid, out double extent, out double viewport)
     {
         extent = 0;
         viewport = 0;
@@ -287,7 +287,7 @@ public static partial class WpfTests
         return sv.ScrollableWidth;
     }
 
-    private static List<string> V44Fix5Star(StringBuilder sb)
+    private static List<string> ProbeLongListHorizontalScroll(StringBuilder sb)
     {
         var failures = new List<string>();
         var dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV44Fix5S-" + Guid.NewGuid().ToString("N"));
@@ -309,11 +309,11 @@ public static partial class WpfTests
                 w.UpdateLayoutForTest(width, 660);
                 // The width is sampled before and after pumping to show whether deferred
                 // Loaded-time work changes the column total. Only the later value is checked.
-                var before = V44Fix5Scrollable(grid, out var extentBefore, out var viewportBefore);
+                var before = GridScrollableWidth(grid, out var extentBefore, out var viewportBefore);
                 PumpToLoaded();
                 w.UpdateLayoutForTest(width, 660);
-                var after = V44Fix5Scrollable(grid, out var extentAfter, out var viewportAfter);
-                var editBtn = V44Fix4EditButton(content);
+                var after = GridScrollableWidth(grid, out var extentAfter, out var viewportAfter);
+                var editBtn = FindRowEditButton(content);
                 // This is the edit button's right edge in grid coordinates, or -1 when the button
                 // is missing.
                 double editRight = editBtn == null ? -1 : editBtn.TransformToAncestor(grid).Transform(new Point(0, 0)).X + editBtn.ActualWidth;
@@ -338,7 +338,7 @@ public static partial class WpfTests
         shortWindow.UpdateLayoutForTest(1120, 660);
         PumpToLoaded();
         shortWindow.UpdateLayoutForTest(1120, 660);
-        var scrollable = V44Fix5Scrollable(shortGrid, out var extent, out var viewport);
+        var scrollable = GridScrollableWidth(shortGrid, out var extent, out var viewport);
         sb.AppendLine($"短列表（3 行，无纵向滚动条）：列合计 {extent:0.#} / 内层可视 {viewport:0.#} → ScrollableWidth={scrollable:0.#}（星号列仍铺满，不留 filler 空条）");
         // With no vertical scrollbar, the column total must still reach the viewport within 1 DIP.
         // Otherwise the star column has left an empty filler strip.

@@ -22,7 +22,7 @@ public static partial class WpfTests
     /// (5) 恢复态与「停止」收尾一条出口：全部控件 / 行内交互 / 拖拽
     ///     都回到可操作（先落一行完成态让停止有东西恢复——没踩到也要确认）。
     /// </summary>
-    private static List<string> V44Fix5Busy(StringBuilder sb)
+    private static List<string> ProbePrintBusyLockdown(StringBuilder sb)
     {
         var f = new List<string>();
         string root = Path.Combine(Path.GetTempPath(),
@@ -40,16 +40,16 @@ public static partial class WpfTests
 
         // BtnStop is checked separately. Names that resolve to no element are skipped, and Length
         // == 9 keeps the list itself from shrinking.
-        var bad = V44Fix5Names.Where(n => n != "BtnStop" &&
+        var bad = PrintLockControlNames.Where(n => n != "BtnStop" &&
             byName(n) != null && !byName(n)!.IsEnabled).ToList();
         Check(f, "修整19 空闲态清单控件全可用（异常项=" + string.Join(",", bad) + "）",
-            bad.Count == 0 && V44Fix5Names.Length == 9);
+            bad.Count == 0 && PrintLockControlNames.Length == 9);
         Check(f, "修整19 空闲态「停止」不可用（打印中才放开）",
             byName("BtnStop") != null && !byName("BtnStop")!.IsEnabled);
 
         w.SetControlsBusyForTest(true);
         w.UpdateLayoutForTest(1120, 660);
-        var stillOn = V44Fix5Names.Where(n => n != "BtnStop" &&
+        var stillOn = PrintLockControlNames.Where(n => n != "BtnStop" &&
             byName(n) != null && byName(n)!.IsEnabled).ToList();
         Check(f, "修整19 打印中点名+同类入口全部禁用（漏网=" + string.Join(",", stillOn) + "）",
             stillOn.Count == 0);
@@ -63,7 +63,7 @@ public static partial class WpfTests
             PrintLock.Instance.Busy && !PrintLock.Instance.Idle);
 
         var input = FindTextBoxInCell(page, row, grid);
-        var editBtn = V44Fix4EditButton(page);
+        var editBtn = FindRowEditButton(page);
         var hdr = FindHeaderCheck(page);
         // A null counts as a failure, so the cell editor, the edit button and the header check box
         // must all be realized at this layout size.
@@ -94,7 +94,7 @@ public static partial class WpfTests
         w.UpdateLayoutForTest(1120, 660);
         // This list collects controls still disabled after release. BtnStart is checked on its own
         // below.
-        var ok = V44Fix5Names.Where(n => !(n == "BtnStart" || n == "BtnStop") &&
+        var ok = PrintLockControlNames.Where(n => !(n == "BtnStart" || n == "BtnStop") &&
             byName(n) != null && !byName(n)!.IsEnabled).ToList();
         Check(f, "修整19 恢复态清单控件全可用（异常项=" + string.Join(",", ok) + "）",
             ok.Count == 0 && byName("BtnStart") != null && byName("BtnStart")!.IsEnabled);
@@ -117,14 +117,14 @@ public static partial class WpfTests
         w.UpdateLayoutForTest(1120, 660);
         // The test is inverted per name: BtnStop is flagged while still enabled, every other name
         // while still disabled.
-        var stillLocked = V44Fix5Names.Where(n => n == "BtnStop"
+        var stillLocked = PrintLockControlNames.Where(n => n == "BtnStop"
             ? byName(n) != null && byName(n)!.IsEnabled
             : byName(n) != null && !byName(n)!.IsEnabled).ToList();
         Check(f, "修整19 停止/异常收尾（FinishPrint 同一出口）后全部恢复（异常项=" + string.Join(",", stillLocked) + "）",
             stillLocked.Count == 0 && !w.PrintBusyForTest);
 
         sb.AppendLine("打印中禁用清单（点名四项＋同类入口）：" +
-            string.Join("、", V44Fix5Names) +
+            string.Join("、", PrintLockControlNames) +
             "；另整表 IsEnabled=false 覆盖行内输入/勾选/表头全选/参数「修改」/重试，" +
             "设置页 PrinterBox2+BtnOpenPrinterProps，窗口 AllowDrop，AddFiles 收口拒绝。");
         // The list holds failure messages; an empty list means every check passed.
@@ -137,7 +137,7 @@ public static partial class WpfTests
     /// (b) 剩余预估：样本 ≥2 且方差不过大才显示；
     ///     一条失败后失败段出现且用状态红。
     /// </summary>
-    private static List<string> V44Fix5Progress(StringBuilder sb)
+    private static List<string> ProbeProgressCountAndEstimate(StringBuilder sb)
     {
         var f = new List<string>();
         // The estimate check below matches the Chinese wording for remaining time, so the language
@@ -211,7 +211,7 @@ public static partial class WpfTests
             withFail.Contains(Res("s.ProgFail").Replace("{0}", "1")) &&
             w.ProgressFailColorForTest.HasValue &&
             w.ProgressFailColorForTest!.Value ==
-                V44Fix3Color(System.Windows.Application.Current.TryFindResource(
+                SolidColorOr(System.Windows.Application.Current.TryFindResource(
                     "StatusFailTextBrush") as System.Windows.Media.Brush,
                     System.Windows.Media.Colors.Black));
 
@@ -226,7 +226,7 @@ public static partial class WpfTests
     /// 历史页最小窗 960 下固定列合计 + 文件名保底不超内层可视而不横滚；
     /// 时间列 134 够显 yyyy-MM-dd HH:mm；中英文列头都单行且不被裁。
     /// </summary>
-    private static List<string> V44Fix5History(StringBuilder sb)
+    private static List<string> ProbeHistoryColumnsAndTooltips(StringBuilder sb)
     {
         var f = new List<string>();
         App.ApplyLanguage(AppLanguage.ZhCN);
@@ -264,7 +264,7 @@ public static partial class WpfTests
             " → 最坏合计 " + (fixedSum + ((System.Windows.Controls.DataGridColumn)hp!.ColName!).MinWidth).ToString("0.#") +
             "（预算 " + budget + "）");
         sb.AppendLine("    各列：" + string.Join(" | ", cols.Select(c =>
-            V44Fix5ColName(c) + "=" + (ReferenceEquals(c, hp!.ColName) ? "*" : c.Width.Value.ToString("0.#")))));
+            ColumnHeaderText(c) + "=" + (ReferenceEquals(c, hp!.ColName) ? "*" : c.Width.Value.ToString("0.#")))));
         Check(f, "修整21a 历史页固定列合计 + 文件名保底 ≤ 960 档内层可视（" +
             (fixedSum + ((System.Windows.Controls.DataGridColumn)hp!.ColName!).MinWidth).ToString("0.#") +
             " ≤ " + budget + "）", fixedSum + ((System.Windows.Controls.DataGridColumn)hp.ColName!).MinWidth <= budget);
@@ -323,7 +323,7 @@ public static partial class WpfTests
         // The time column is found only by a width of exactly 134. With no such column timeNat
         // stays -1, and the check below fails because it needs timeNat > 0.
         double timeNat = cols.FirstOrDefault(c => c.Width.Value == 134)
-            == null ? -1 : V44Fix5TextWidth(grid, "2026-09-23 12:34", false);
+            == null ? -1 : MeasureTextWidth(grid, "2026-09-23 12:34", false);
         sb.AppendLine("    时间列实测文本宽（" + (timeNat < 0 ? "列宽不是 134" : "2026-09-23 12:34") + "）=" +
             timeNat.ToString("0.#") + " + 单元格内边距 12 = " + (timeNat + 12).ToString("0.#") + " ≤ 134 ?");
         // Text width plus 12 of cell padding must fit 134, so the formatted time may take at most
@@ -335,12 +335,12 @@ public static partial class WpfTests
         string worstCol = "";
         foreach (var wc in fixedCols)
         {
-            var hdr = V44Fix5ColName(wc);
+            var hdr = ColumnHeaderText(wc);
             // Headers not yet created, or with empty text, are left out of the estimate.
             if (hdr == "(表头未实例化)" || hdr.Length == 0) continue;
             // This is only logged, never checked. For example, bold text of 60 needs 60 + 16 + 12
             // = 88, or 118 when the header panel also holds a button.
-            double hdrW = V44Fix5TextWidth(grid, hdr, bold: true) + 16 + 12;
+            double hdrW = MeasureTextWidth(grid, hdr, bold: true) + 16 + 12;
             bool sortable = wc.Header is System.Windows.Controls.StackPanel sp &&
                 sp.Children.OfType<System.Windows.Controls.Button>().Any();
             double need = hdrW + (sortable ? 30 : 0);
@@ -402,7 +402,7 @@ public static partial class WpfTests
             .Cast<System.Windows.Controls.DataGridRow>().Count(r => r.ActualWidth > 0);
         var innerSV = FindDerived(grid, typeof(System.Windows.Controls.ScrollViewer))
             .Cast<System.Windows.Controls.ScrollViewer>().OrderByDescending(s => s.ActualWidth).FirstOrDefault();
-        double scrollR = V44Fix5Scrollable(grid, out double sumFixed, out double viewInner);
+        double scrollR = GridScrollableWidth(grid, out double sumFixed, out double viewInner);
         sb.AppendLine("— 历史页布局实测（灌 " + seeded + " 行 / 已生成行 " + rowsGen +
             "，纵向滚动条=" + (innerSV != null && innerSV.ScrollableHeight > 0.5 ? "占位" : "未占位") +
             "）：列合计 " + sumFixed.ToString("0.#") + " / 内层可视 " + viewInner.ToString("0.#") +

@@ -27,7 +27,7 @@ public static partial class WpfTests {
         return false;
     }
     /// <summary>取表头文字：StackPanel 标题里的 TextBlock.Text（留字号气泡不占位），退路取 header 字符串。</summary>
-    private static string V44Fix5ColName(System.Windows.Controls.DataGridColumn c) {
+    private static string ColumnHeaderText(System.Windows.Controls.DataGridColumn c) {
         // Only the first TextBlock in a StackPanel header is the title, so any later children are
         // ignored. An empty title is reported explicitly instead of as a blank name.
         if (c.Header is System.Windows.Controls.StackPanel sp && sp.Children.OfType<System.Windows.Controls.TextBlock>().FirstOrDefault() is System.Windows.Controls.TextBlock tb)
@@ -36,10 +36,10 @@ public static partial class WpfTests {
         return c.Header as string ?? c.GetType().Name;
     }
     /// <summary>按探针传进来的字体测量单行文字渲染宽度。</summary>
-    private static double V44Fix5TextWidth(System.Windows.Controls.Control fontSource, string text, bool bold = false)
+    private static double MeasureTextWidth(System.Windows.Controls.Control fontSource, string text, bool bold = false)
         => new System.Windows.Media.FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(fontSource.FontFamily, fontSource.FontStyle, bold ? System.Windows.FontWeights.Bold : fontSource.FontWeight, fontSource.FontStretch), fontSource.FontSize, System.Windows.Media.Brushes.Black, 1.25).WidthIncludingTrailingWhitespace;
     /// <summary>设置页与日志位置：目录三行退役后默认值仍解析为绝对路径；关于页是唯一位置入口。</summary>
-    private static List<string> V44Fix5Settings(System.Text.StringBuilder sb) {
+    private static List<string> ProbeRetiredDirRowsAndLogEntry(System.Text.StringBuilder sb) {
         var errs = new List<string>();
         var sp = new SettingsPage();
         // Read once so that the logged paths and the checked paths are the same values.
@@ -65,7 +65,7 @@ public static partial class WpfTests {
         sb.AppendLine("    日志目录=\"" + AboutLinks.LogDirectory + "\"　旧路径行在位=" + (pathTb != null) + "　旧卡内按钮在位=" + (openBtn != null) + "　承接按钮「打开日志」在位且可用=" + (aboutBtn is { IsEnabled: true }));
         return errs;
     }
-    internal static string V44Fix5Ui() {
+    internal static string LongListBusyProgressUi() {
         var sb = new System.Text.StringBuilder();
         var errs = new List<string>();
         try {
@@ -73,15 +73,15 @@ public static partial class WpfTests {
             // known state.
             App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== 修整18 长列表横向滚动条（补一拍重算） ========");
-            errs.AddRange(V44Fix5Star(sb));
+            errs.AddRange(ProbeLongListHorizontalScroll(sb));
             sb.AppendLine("======== 修整19 打印中禁用清单 ========");
-            errs.AddRange(V44Fix5Busy(sb));
+            errs.AddRange(ProbePrintBusyLockdown(sb));
             sb.AppendLine("======== 修整20 进度计数与剩余时间预估 ========");
-            errs.AddRange(V44Fix5Progress(sb));
+            errs.AddRange(ProbeProgressCountAndEstimate(sb));
             sb.AppendLine("======== 修整21 历史页列宽与单元格悬浮提示 ========");
-            errs.AddRange(V44Fix5History(sb));
+            errs.AddRange(ProbeHistoryColumnsAndTooltips(sb));
             sb.AppendLine("======== 修整22/23 设置页目录行与日志位置去重 ========");
-            errs.AddRange(V44Fix5Settings(sb));
+            errs.AddRange(ProbeRetiredDirRowsAndLogEntry(sb));
             // Restore the default state so later probes do not inherit whatever theme or language
             // the last section set.
             App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
@@ -92,7 +92,7 @@ public static partial class WpfTests {
         return errs.Count == 0 ? "通过（50 行长列表 1120/960×中英补一拍后 ScrollableWidth=0·参数按钮一页可见 / 打印中点名四项+同类入口+设置页两处+拖拽与粘贴收口全禁且停止后全恢复 / 「第 X / N 个」含停止前基线·预估样本不足或方差过大不显示·失败数用状态红 / 历史页固定列合计进 960 预算·五个文本列气泡挂齐·时间列实测够显 / 设置页三目录行加载即显当前生效绝对路径·日志位置只在关于页；逐条数字见 V44五批滚动条打印锁与进度定位.txt）" : "失败：" + string.Join("；", errs);
     }
     /// <summary>造 N 行长列表，在 1120×660 下布局并补一拍星列重算。</summary>
-    private static MainWindow V44Fix5SeedLong(string dir, int n) {
+    private static MainWindow SeedLongListWindow(string dir, int n) {
         var mw = new MainWindow();
         for (int i = 0; i < n; i++) {
             // Every fourth row (i = 0, 4, …, 48) gets the long name. With n = 50 that is 13 long
@@ -112,16 +112,16 @@ public static partial class WpfTests {
         return mw;
     }
     /// <summary>实生成行数、列合计、内层可视宽与 ScrollableWidth，拼成单行回报。</summary>
-    private static string V44Fix5ScrollNote(System.Windows.Controls.DataGrid g) {
+    private static string GridScrollSummary(System.Windows.Controls.DataGrid g) {
         if (g == null) return "取不到表格";
-        double na = V44Fix5Scrollable(g, out double sum, out double view);
+        double na = GridScrollableWidth(g, out double sum, out double view);
         // Only row containers that were realized and laid out (ActualHeight > 0) are counted, so
         // the number can be lower than the bound item count.
         int rows = FindDerived(g, typeof(System.Windows.Controls.DataGridRow)).Cast<System.Windows.Controls.DataGridRow>().Count(r => r.ActualHeight > 0);
         return "实生成行 " + rows + " 列合计 " + sum.ToString("0.#") + " / 内层可视 " + view.ToString("0.#") + " → ScrollableWidth=" + na.ToString("0.#");
     }
     /// <summary>把名为 ContentPresenterBorder 且未显示的内容区改成 Visible，返回改动个数。</summary>
-    private static int V44Fix5ExpandSites(DependencyObject host) {
+    private static int ForceExpanderContentVisible(DependencyObject host) {
         int n = 0;
         // The matches are snapshotted with ToList before any Visibility is changed, so the tree
         // walk finishes before the layout is touched.
@@ -129,13 +129,13 @@ public static partial class WpfTests {
         return n;
     }
     /// <summary>逐张 CardExpander 报告展开状态、内容区可见性与卡高。</summary>
-    private static string V44Fix5ExpanderProbe(FrameworkElement page) {
+    private static string DescribeCardExpanders(FrameworkElement page) {
         var cards = FindByType(page, typeof(CardExpander)).Cast<CardExpander>().ToList();
         return string.Join(" ;; ", cards.Select((ex, i) => { var z = FindDerived(ex, typeof(FrameworkElement)).Cast<FrameworkElement>().FirstOrDefault(f => f.Name == "ContentPresenterBorder");
             return "#" + i + " 展开=" + ex.IsExpanded + " 站点=" + (z == null ? "(无)" : z.Visibility.ToString()) + " 卡高=" + ex.ActualHeight.ToString("0.#"); }));
     }
     /// <summary>长列表 50 行在 1120/960 两档下的滚动条、打印中禁用清单（双主题）、进度计数（双主题）、停止恢复、历史页最小窗（双主题）、设置页（双主题）与关于页。</summary>
-    internal static int V44Fix5Render(string log) {
+    internal static int RenderLongListBusyAndPages(string log) {
         var sb = new System.Text.StringBuilder(); int fail = 0;
         try {
             // A fresh GUID-named folder ("N" format, 32 hex digits) keeps the seeded files of
@@ -145,12 +145,12 @@ public static partial class WpfTests {
             // 注：一张窗口只能渲染一次；下面各节都是「新窗口 + 目标操作 + 截图」。
             foreach (var w in new double[] { 1120.0, 960.0 }) {
                 App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
-                var mw = V44Fix5SeedLong(root, 50); mw.UpdateLayoutForTest(w, 660);
+                var mw = SeedLongListWindow(root, 50); mw.UpdateLayoutForTest(w, 660);
                 // The seed was laid out at 1120. After resizing to w, the star fill is requested
                 // and pumped again so the 960 pass is measured against refitted columns rather
                 // than the 1120 widths.
                 mw.RequestStarFill(); PumpToLoaded(); mw.UpdateLayoutForTest(w, 660);
-                string note = V44Fix5ScrollNote(mw.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string note = GridScrollSummary(mw.FindName("Grid") as System.Windows.Controls.DataGrid);
                 // fail accumulates with OR, so one nonzero render result keeps the whole run
                 // failed.
                 fail |= RenderWindow("五批长列表" + (int)w + "自检.txt", "五批长列表-" + (int)w + "-浅色中文.png", mw, w, 660, new[] { "Grid", "BtnAddFiles", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnStart", "BtnStop" });
@@ -160,7 +160,7 @@ public static partial class WpfTests {
             foreach (var th in new[] { AppTheme.Light, AppTheme.Dark }) {
                 string tag = th == AppTheme.Dark ? "深色" : "浅色";
                 App.ApplyTheme(th); App.ApplyLanguage(AppLanguage.ZhCN);
-                var mw = V44Fix5SeedLong(root, 14);
+                var mw = SeedLongListWindow(root, 14);
                 var rows = mw.RowsForTest;
                 rows[0].SetStatus(Res("s.StatusDoneRow"), false, RowStatusKind.Done);
                 rows[1].SetStatus(Res("s.StatusDoneRow"), false, RowStatusKind.Done);
@@ -168,11 +168,11 @@ public static partial class WpfTests {
                 mw.SetProgressForTest(14, 4, 1); mw.AddFileSampleForTest(8.0); mw.AddFileSampleForTest(9.0);
                 mw.PrintProgressForTest(new PrintProgress { Stage = PrintStage.Processing, FileName = rows[2].Name, Reason = Res("s.QueuePaperOut") });
                 mw.SetControlsBusyForTest(true); mw.UpdateLayoutForTest(1120, 660);
-                string note = V44Fix5ScrollNote(mw.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string note = GridScrollSummary(mw.FindName("Grid") as System.Windows.Controls.DataGrid);
                 fail |= RenderWindow("五批打印中" + tag + "自检.txt", "五批打印中-1120-" + tag + "中文.png", mw, 1120, 660,
                     new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnClear", "BtnRemove", "PrinterBox", "BtnPrintSetup", "BtnStart" });
                 // 进度计数区取一张特写
-                var pbar = FindDerived(V44Fix3Relayout(mw, 1120, 660), typeof(System.Windows.Controls.ProgressBar)).Cast<System.Windows.Controls.ProgressBar>().FirstOrDefault();
+                var pbar = FindDerived(RelayoutWindowRoot(mw, 1120, 660), typeof(System.Windows.Controls.ProgressBar)).Cast<System.Windows.Controls.ProgressBar>().FirstOrDefault();
                 // The progress panel is taken as the direct parent of the first ProgressBar found.
                 // If there is no bar, the close-up is skipped.
                 var progPanel = pbar == null ? null : pbar.Parent as FrameworkElement;
@@ -182,7 +182,7 @@ public static partial class WpfTests {
             // —— 停止恢复：渲染后逐项读恢复态
             App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
             {
-                var mw = V44Fix5SeedLong(root, 14);
+                var mw = SeedLongListWindow(root, 14);
                 var rows = mw.RowsForTest;
                 rows[0].SetStatus(Res("s.StatusDoneRow"), false, RowStatusKind.Done);
                 rows[1].SetStatus(Res("s.StatusDoneRow"), false, RowStatusKind.Done);
@@ -192,7 +192,7 @@ public static partial class WpfTests {
                 mw.SetControlsBusyForTest(false);
                 mw.SetProgressForTest(0, 0, 0);
                 mw.UpdateLayoutForTest(1120, 660);
-                string note = V44Fix5ScrollNote(mw.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string note = GridScrollSummary(mw.FindName("Grid") as System.Windows.Controls.DataGrid);
                 fail |= RenderWindow("五批停止后恢复自检.txt", "五批停止后恢复-1120-浅色中文.png", mw, 1120, 660,
                     new[] { "Grid", "BtnAddFiles", "BtnAddFolder", "BtnClear", "BtnRemove", "PrinterBox", "BtnPrintSetup", "BtnStart" });
                 Func<string, System.Windows.FrameworkElement> byName = n => mw.FindName(n) as System.Windows.FrameworkElement;
@@ -216,7 +216,7 @@ public static partial class WpfTests {
                 hp?.SeedRowsForTest(40);
                 mw.UpdateLayoutForTest(960, 660);
                 hp?.RequestStarFill(); PumpToLoaded(); mw.UpdateLayoutForTest(960, 660);
-                string note = V44Fix5ScrollNote(hp?.FindName("Grid") as System.Windows.Controls.DataGrid);
+                string note = GridScrollSummary(hp?.FindName("Grid") as System.Windows.Controls.DataGrid);
                 fail |= RenderWindow("五批历史页最小窗" + tag + "自检.txt", "五批历史页-最小窗960-" + tag + "中文.png", mw, 960, 660, new string[0]);
                 sb.AppendLine("历史页 960×660 × 40 行（" + tag + "）：" + note + "；列头/行数按自检同口径（截断列的悬停气泡要真实鼠标停留 1 秒才出，无窗口渲染不出这层 → 列入需求方真机复验）");
             }
@@ -232,9 +232,9 @@ public static partial class WpfTests {
                 mw.UpdateLayoutForTest(1120, 660);
                 // The probe runs twice, once after only setting IsExpanded and once after forcing
                 // the content sites visible, so the report shows what each step alone changed.
-                string probe = sp == null ? "" : V44Fix5ExpanderProbe(sp);
-                int siteN = sp == null ? 0 : V44Fix5ExpandSites(sp);
-                string destProbe = sp == null ? "" : V44Fix5ExpanderProbe(sp);
+                string probe = sp == null ? "" : DescribeCardExpanders(sp);
+                int siteN = sp == null ? 0 : ForceExpanderContentVisible(sp);
+                string destProbe = sp == null ? "" : DescribeCardExpanders(sp);
                 mw.UpdateLayoutForTest(1120, 660);
                 string diag = sp == null ? "(取不到设置页)" : "退役控件在位=" + string.Join("/", new[] { "PrintoutDirText", "ConvertDirText", "ReportDirText", "DataDirText" }.Select(n => n + (sp.FindName(n) == null ? "无" : "仍在!")));
                 fail |= RenderWindow("五批设置页" + tag + "自检.txt", "五批设置页-展开-1120-" + tag + "中文.png", mw, 1120, 760, new string[0], 0);
@@ -253,7 +253,7 @@ public static partial class WpfTests {
                 var openBtn = ap == null ? null : ap.FindName("BtnOpenLog") as System.Windows.Controls.Button;
                 // openBtn is read before the sites are forced visible. LogPathText is looked up
                 // again afterwards.
-                int siteN = ap == null ? 0 : V44Fix5ExpandSites(ap);
+                int siteN = ap == null ? 0 : ForceExpanderContentVisible(ap);
                 mw.UpdateLayoutForTest(1120, 660);
                 pathTb = ap == null ? null : ap.FindName("LogPathText") as System.Windows.Controls.TextBlock;
                 fail |= RenderWindow("五批关于页自检.txt", "五批关于页-展开-1120-浅色中文.png", mw, 1120, 760, new string[0], 0);
@@ -273,7 +273,7 @@ public static partial class WpfTests {
         } catch (Exception ex) { return FailWith(log, ex); }
     }
     /// <summary>按钮文字画刷在各主题下的期望色。</summary>
-    private static System.Windows.Media.Color V45Want(string key, AppTheme th) {
+    private static System.Windows.Media.Color ExpectedButtonTextColor(string key, AppTheme th) {
         bool dark = th == AppTheme.Dark;
         switch (key) {
             case "BtnLightAreaTextBrush": return dark ? System.Windows.Media.Color.FromRgb(96, 98, 102) : System.Windows.Media.Color.FromRgb(32, 31, 30);
@@ -285,6 +285,6 @@ public static partial class WpfTests {
         }
     }
     /// <summary>取应用资源里画刷的颜色，取不到时为透明。</summary>
-    private static System.Windows.Media.Color V45BrushColor(string key)
-        => V44Fix3Color(Application.Current.TryFindResource(key) as System.Windows.Media.Brush, System.Windows.Media.Colors.Transparent);
+    private static System.Windows.Media.Color ResourceBrushColor(string key)
+        => SolidColorOr(Application.Current.TryFindResource(key) as System.Windows.Media.Brush, System.Windows.Media.Colors.Transparent);
 }

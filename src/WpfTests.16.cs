@@ -16,7 +16,7 @@ public static partial class WpfTests
 {
     // ---------- 原生按钮的内容字样色（读真引擎予 TextBlock.Foreground）----------
 
-    private static TextBlock? V45BtnText(Button b)
+    private static TextBlock? ButtonCaptionTextBlock(Button b)
     {
         if (b == null) return null;
         var tbs = FindByType(b, typeof(TextBlock)).Cast<TextBlock>()
@@ -30,20 +30,20 @@ public static partial class WpfTests
         return match;
     }
 
-    private static void V45Btn(Button? b, string bn, AppTheme th, bool assert, StringBuilder sb, List<string> bad)
+    private static void CheckButtonTextColor(Button? b, string bn, AppTheme th, bool assert, StringBuilder sb, List<string> bad)
     {
         string tn = th == AppTheme.Dark ? "深色" : "浅色";
         // A missing button is always logged but is only a failure when assert is set.
         if (b == null) { sb.AppendLine($"    {tn} 按钮 {bn} 未找到"); if (assert) bad.Add($"{tn} 按钮 {bn} 未找到"); return; }
-        string bgK = V44Fix3Hex(V44Fix3Color(b.Background, Colors.White));
-        string fgK = V44Fix3Hex(V44Fix3Color(b.Foreground, Colors.Black));
-        var tb = V45BtnText(b);
-        string cH = V44Fix3Hex(V44Fix3Color(tb?.Foreground ?? b.Foreground, Colors.Black));
-        double cr = V44Fix3Contrast(V44Fix3Color(b.Background, Colors.White), V44Fix3Color(tb?.Foreground ?? b.Foreground, Colors.Black));
+        string bgK = HexRgb(SolidColorOr(b.Background, Colors.White));
+        string fgK = HexRgb(SolidColorOr(b.Foreground, Colors.Black));
+        var tb = ButtonCaptionTextBlock(b);
+        string cH = HexRgb(SolidColorOr(tb?.Foreground ?? b.Foreground, Colors.Black));
+        double cr = ContrastRatio(SolidColorOr(b.Background, Colors.White), SolidColorOr(tb?.Foreground ?? b.Foreground, Colors.Black));
         // A background counts as light only when nearly opaque (alpha above 200) and its weighted
         // brightness 0.299R + 0.587G + 0.114B is above 200. For example, #ECF5FF gives 70.6 +
         // 143.8 + 29.1 = 243.4, so it is light.
-        bool light = V44Fix3Color(b.Background, Colors.White) is { A: > 200 } bg
+        bool light = SolidColorOr(b.Background, Colors.White) is { A: > 200 } bg
                      && (0.299 * bg.R + 0.587 * bg.G + 0.114 * bg.B) > 200;
         sb.AppendLine($"    {tn} {bn} 启用={b.IsEnabled} 底={bgK} 样式前景={fgK} 内容字色={cH} 对比度={cr:0.00}{(light ? "（浅底）" : "（实底）")}");
         if (!assert) return;
@@ -58,20 +58,20 @@ public static partial class WpfTests
         if (bn == "BtnRemove")
         { Check(bad, $"{tn} BtnRemove 朴素红字色仍＝拍板 #F56C6C（白底红字配对，V4.5-1 明确不动）", cH == "#F56C6C"); return; }
         string want = light ? "BtnLightAreaTextBrush" : "BtnSolidTextBrush";
-        var expect = V45Want(want, th);
-        Check(bad, $"{tn} {bn} {(light ? "浅底" : "实底")}字色＝{want}（期望 {V44Fix3Hex(expect)} 实测 {cH}）",
-              cH == V44Fix3Hex(expect));
+        var expect = ExpectedButtonTextColor(want, th);
+        Check(bad, $"{tn} {bn} {(light ? "浅底" : "实底")}字色＝{want}（期望 {HexRgb(expect)} 实测 {cH}）",
+              cH == HexRgb(expect));
         // The 4.5 contrast floor applies on light backgrounds or in the light theme. Dark solid
         // buttons must instead keep text with every channel at 250 or above.
         if (light || th == AppTheme.Light)
             Check(bad, $"{tn} {bn} 对比度≥4.5（实测 {cr:0.00}，字 {cH} 底 {bgK}）", cr >= 4.5);
         else
             Check(bad, $"{tn} {bn} 深色实底＝三批白字零回退（对比度 {cr:0.00} 与三批同值：白字压拍板底色，底色层本批未动）",
-                  V44Fix3Color(tb?.Foreground ?? b.Foreground, Colors.Black) is { R: >= 250, G: >= 250, B: >= 250 });
+                  SolidColorOr(tb?.Foreground ?? b.Foreground, Colors.Black) is { R: >= 250, G: >= 250, B: >= 250 });
     }
 
     // 按钮样式：主页与历史页工具栏的原生按钮字色＋悬停态，浅色/深色两主题各走一遍。
-    private static List<string> V45BtnColors(StringBuilder sb)
+    private static List<string> ProbeButtonTextColors(StringBuilder sb)
     {
         var bad = new List<string>();
         foreach (var th in new[] { AppTheme.Light, AppTheme.Dark })
@@ -82,9 +82,9 @@ public static partial class WpfTests
             sb.AppendLine($"— 主题键（{tn}）");
             foreach (var key in new[] { "BtnLightAreaTextBrush", "BtnSolidTextBrush", "BtnAccentTextBrush" })
             {
-                var cur = V45BrushColor(key); var wantc = V45Want(key, th);
-                sb.AppendLine($"    键 {key} = {V44Fix3Hex(cur)}（期望 {V44Fix3Hex(wantc)}）");
-                Check(bad, $"{tn} 主题键 {key} 值正确（{V44Fix3Hex(cur)}）", V44Fix3Hex(cur) == V44Fix3Hex(wantc));
+                var cur = ResourceBrushColor(key); var wantc = ExpectedButtonTextColor(key, th);
+                sb.AppendLine($"    键 {key} = {HexRgb(cur)}（期望 {HexRgb(wantc)}）");
+                Check(bad, $"{tn} 主题键 {key} 值正确（{HexRgb(cur)}）", HexRgb(cur) == HexRgb(wantc));
             }
 
             var w = new MainWindow();
@@ -92,7 +92,7 @@ public static partial class WpfTests
             sb.AppendLine($"— 主页真按钮（{tn}）");
             foreach (var bn in new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear",
                                        "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop" })
-                V45Btn(w.FindName(bn) as Button, bn, th, true, sb, bad);
+                CheckButtonTextColor(w.FindName(bn) as Button, bn, th, true, sb, bad);
 
             // 历史页工具栏两只按钮
             w.ShowPanelForTest("history");
@@ -100,7 +100,7 @@ public static partial class WpfTests
             var hp = FindByType(w.Content as FrameworkElement, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
             sb.AppendLine($"— 历史页工具栏（{tn}）");
             foreach (var bn in new[] { "BtnRefresh", "BtnExport" })
-                V45Btn(hp?.FindName(bn) as Button, "历史页 " + bn, th, true, sb, bad);
+                CheckButtonTextColor(hp?.FindName(bn) as Button, "历史页 " + bn, th, true, sb, bad);
 
             // 悬停态：样式 IsMouseOver 触发器改前景，解析值＝键值
             var addf = w.FindName("BtnAddFolder") as Button;
@@ -116,21 +116,21 @@ public static partial class WpfTests
                     if (fg == null) break;
                     // The setter holds a DynamicResourceExtension rather than a brush, so it is
                     // resolved through its key.
-                    if (V45Resolve(fg.Value) is not SolidColorBrush hb) break;
-                    hoverShown = V44Fix3Hex(hb.Color); break;
+                    if (ResolveSetterBrush(fg.Value) is not SolidColorBrush hb) break;
+                    hoverShown = HexRgb(hb.Color); break;
                 }
             }
-            var wantA = V45Want("BtnAccentTextBrush", th);
-            sb.AppendLine($"    {tn} 悬停字色（样式触发器解析值）={hoverShown}；键={V44Fix3Hex(wantA)} 配浅蓝底 #ECF5FF 对比度=" +
-                          $"{V44Fix3Contrast(wantA, Color.FromRgb(0xEC, 0xF5, 0xFF)):0.00}（Element Plus 拍板蓝字属底色/边框层，本批未动；数字随本批如实报需求方）");
-            Check(bad, $"{tn} 悬停态解析出的字色＝键值（{V44Fix3Hex(wantA)}，两主题同值）", hoverShown == V44Fix3Hex(wantA));
+            var wantA = ExpectedButtonTextColor("BtnAccentTextBrush", th);
+            sb.AppendLine($"    {tn} 悬停字色（样式触发器解析值）={hoverShown}；键={HexRgb(wantA)} 配浅蓝底 #ECF5FF 对比度=" +
+                          $"{ContrastRatio(wantA, Color.FromRgb(0xEC, 0xF5, 0xFF)):0.00}（Element Plus 拍板蓝字属底色/边框层，本批未动；数字随本批如实报需求方）");
+            Check(bad, $"{tn} 悬停态解析出的字色＝键值（{HexRgb(wantA)}，两主题同值）", hoverShown == HexRgb(wantA));
         }
         // The light theme is restored so later checks start from the default.
         App.ApplyTheme(AppTheme.Light);
         return bad;
     }
 
-    private static System.Windows.Media.Brush? V45Resolve(object v) // Setter.Value 是 DynamicResourceExtension
+    private static System.Windows.Media.Brush? ResolveSetterBrush(object v) // Setter.Value 是 DynamicResourceExtension
     {
         if (v is System.Windows.Media.Brush b) return b;
         // Only string keys are looked up. Any other key, or an unresolved one, yields null.
@@ -139,42 +139,42 @@ public static partial class WpfTests
     }
 
     // ---------- 历史页状态列：文案取自资源键，上色与主页同键 ----------
-    private static List<DataGridCell> V45Cells(DataGridRow row) =>
+    private static List<DataGridCell> CellsOfRow(DataGridRow row) =>
         FindDerived(row, typeof(DataGridCell)).Cast<DataGridCell>().ToList();
 
-    private static FrameworkElement? V45Root(MainWindow w, double wid = 1120, double hei = 700)
+    private static FrameworkElement? LayoutAndGetContent(MainWindow w, double wid = 1120, double hei = 700)
     { w.UpdateLayoutForTest(wid, hei); return w.Content as FrameworkElement; }
 
     // 取视口高度大于 0 的内层滚动容器
-    private static ScrollViewer? V45InnerScroll(DataGrid grid) =>
+    private static ScrollViewer? GridInnerScrollViewer(DataGrid grid) =>
         FindDerived(grid, typeof(ScrollViewer)).Cast<ScrollViewer>().FirstOrDefault(sv => sv.ViewportHeight > 0);
 
-    private static List<CheckBox> V45RowBoxes(DataGrid grid) =>
+    private static List<CheckBox> RealizedRowCheckBoxes(DataGrid grid) =>
         FindDerived(grid, typeof(DataGridRow)).Cast<DataGridRow>().Where(r => r.ActualHeight > 0)
             .SelectMany(r => FindDerived(r, typeof(CheckBox)).Cast<CheckBox>()).ToList();
 
-    private static List<T> V45RowCells<T>(DataGrid grid) where T : FrameworkElement =>
+    private static List<T> RealizedRowElements<T>(DataGrid grid) where T : FrameworkElement =>
         FindDerived(grid, typeof(DataGridRow)).Cast<DataGridRow>().Where(r => r.ActualHeight > 0)
             .SelectMany(r => FindDerived(r, typeof(T)).Cast<T>()).ToList();
 
     /// <summary>
     /// Unnamed elements are listed by type name, with duplicates removed.
     /// </summary>
-    private static string V45Names<T>(List<T> els) where T : FrameworkElement =>
+    private static string ElementNameList<T>(List<T> els) where T : FrameworkElement =>
         string.Join(",", els.Select(e => string.IsNullOrEmpty(e.Name) ? e.GetType().Name : e.Name).Distinct());
 
     // 向表头全选框发一次 Click 路由事件
-    private static void V45ClickHeader(CheckBox hcb)
+    private static void ClickHeaderCheckBox(CheckBox hcb)
     {
         hcb.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
     }
 
-    private static List<string> V45HistStatus(StringBuilder sb)
+    private static List<string> ProbeHistoryStatusColumn(StringBuilder sb)
     {
         var bad = new List<string>();
         var w = new MainWindow();
         w.ShowPanelForTest("history");
-        var hp = FindByType(V45Root(w), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
+        var hp = FindByType(LayoutAndGetContent(w), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
         if (hp == null) { bad.Add("历史页未找到"); return bad; }
         var grid = hp.FindName("Grid") as DataGrid;
 
@@ -196,14 +196,14 @@ public static partial class WpfTests
             int failIdx = 0;
             foreach (var row in rows)
             {
-                var cells = V45Cells(row);
+                var cells = CellsOfRow(row);
                 // A skipped row still advances failIdx, so the one-in-five pattern stays aligned
                 // with the row order.
                 if (cells.Count < 5) { failIdx++; continue; }
                 var tb = FindByType(cells[4], typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault();
                 if (tb == null) { failIdx++; continue; }
                 okVals.Add(tb.Text);
-                var fg = V44Fix3Color(tb.Foreground, Colors.Black);
+                var fg = SolidColorOr(tb.Foreground, Colors.Black);
                 // Only the last colour seen for each kind is kept. Rows 0, 5, 10 and so on count
                 // as failures because the seeded sample fails one row in five. This assumes the
                 // first realized row is seed row 0.
@@ -216,8 +216,8 @@ public static partial class WpfTests
                 okVals.Count > 0 && okVals.All(t => t == wantOk || t == wantFail));
             if (lang == AppLanguage.EnUS)
                 Check(bad, "英文界面状态列不再出现中文「成功/失败」", okVals.All(t => !t.Contains("成功") && !t.Contains("失败")));
-            Color want_ok = V45BrushColor("StatusOkTextBrush"), want_fail = V45BrushColor("StatusFailTextBrush");
-            Check(bad, $"{tag} 状态列上色与主页修整16 同键（成功 {(okC == null ? "(无量)" : V44Fix3Hex(okC.Value))} 期望 {V44Fix3Hex(want_ok)}／失败 {(failC == null ? "(无量)" : V44Fix3Hex(failC.Value))} 期望 {V44Fix3Hex(want_fail)}）",
+            Color want_ok = ResourceBrushColor("StatusOkTextBrush"), want_fail = ResourceBrushColor("StatusFailTextBrush");
+            Check(bad, $"{tag} 状态列上色与主页修整16 同键（成功 {(okC == null ? "(无量)" : HexRgb(okC.Value))} 期望 {HexRgb(want_ok)}／失败 {(failC == null ? "(无量)" : HexRgb(failC.Value))} 期望 {HexRgb(want_fail)}）",
                 okC != null && failC != null && okC == want_ok && failC == want_fail);
         }
         // The Chinese language is restored for later checks.
@@ -228,7 +228,7 @@ public static partial class WpfTests
 
     // ---------- 打印中滚动仍可用：行内控件禁用，表格本体仍可滚 ----------
     // 直采 DataGrid→内层 ScrollViewer→ScrollableHeight→ScrollToVerticalOffset→VerticalOffset。
-    private static List<string> V45ScrollLock(StringBuilder sb)
+    private static List<string> ProbeScrollWhileBusy(StringBuilder sb)
     {
         var bad = new List<string>();
         // A GUID in "N" format gives each run its own temp folder.
@@ -240,16 +240,16 @@ public static partial class WpfTests
         for (int i = 0; i < 40; i++)
             NewRow(w, dir, "可滚动取证" + (i + 1) + ".pdf");
         // A 620-pixel height, shorter than the usual 700, keeps 40 rows taller than the viewport.
-        var root = V45Root(w, 1120, 620);
+        var root = LayoutAndGetContent(w, 1120, 620);
         var grid = (DataGrid)w.FindName("Grid")!;
-        var sv = V45InnerScroll(grid);
+        var sv = GridInnerScrollViewer(grid);
         // -1 marks a missing scroll viewer so the > 0 check fails.
         double hv0 = sv == null ? -1 : sv.ScrollableHeight;
         sb.AppendLine($"— 取证环境：内层 ScrollViewer ScrollableHeight={hv0:0.#}（无窗口渲染下虚拟化只按已生成行估 extent，行数灌 40 也只有这一截；判定看的是「能滚＋偏移真的变」，不是绝对高度）");
         Check(bad, $"V4.5-3 取证环境：确实有可滚高度（ScrollableHeight {hv0:0.#} > 0）", hv0 > 0);
 
         // This re-queries on every call, because realized rows change after each layout pass.
-        Func<List<CheckBox>> rowBoxes = () => V45RowBoxes(grid);
+        Func<List<CheckBox>> rowBoxes = () => RealizedRowCheckBoxes(grid);
         // —— 空闲态：先要有基线（证明这个环境的表格本来是可操作的）——
         sb.AppendLine($"— 空闲态：表格可用={grid.IsEnabled} 行勾选框可用数={rowBoxes().Count(c => c.IsEnabled)}/{rowBoxes().Count}");
         Check(bad, "V4.5-3 空闲态：表格可用 + 行内勾选框/输入框/参数按钮都可用",
@@ -260,13 +260,13 @@ public static partial class WpfTests
         w.SetControlsBusyForTest(true);
         w.UpdateLayoutForTest(1120, 620);
         // The scroll viewer is fetched again after the busy-state layout.
-        sv = V45InnerScroll(grid);
+        sv = GridInnerScrollViewer(grid);
         var brows = rowBoxes();
         int cbN = brows.Count, cbOff = brows.Count(c => !c.IsEnabled);
-        var tbs = V45RowCells<TextBox>(grid); int tbN = tbs.Count, tbOff = tbs.Count(t => !t.IsEnabled);
-        var btns = V45RowCells<Button>(grid); int bN = btns.Count, bOff = btns.Count(b => !b.IsEnabled);
+        var tbs = RealizedRowElements<TextBox>(grid); int tbN = tbs.Count, tbOff = tbs.Count(t => !t.IsEnabled);
+        var btns = RealizedRowElements<Button>(grid); int bN = btns.Count, bOff = btns.Count(b => !b.IsEnabled);
         var hcb = FindHeaderCheck(root);
-        sb.AppendLine($"— 打印态实取：DataGrid IsEnabled={grid.IsEnabled}；行勾选框禁用 {cbOff}/{cbN}；格内输入框禁用 {tbOff}/{tbN}；参数/重试按钮禁用 {bOff}/{bN}；表头全选框可用={(hcb == null ? "(无)" : hcb.IsEnabled.ToString())}；输入框={V45Names(tbs)} 按钮={V45Names(btns)}");
+        sb.AppendLine($"— 打印态实取：DataGrid IsEnabled={grid.IsEnabled}；行勾选框禁用 {cbOff}/{cbN}；格内输入框禁用 {tbOff}/{tbN}；参数/重试按钮禁用 {bOff}/{bN}；表头全选框可用={(hcb == null ? "(无)" : hcb.IsEnabled.ToString())}；输入框={ElementNameList(tbs)} 按钮={ElementNameList(btns)}");
         Check(bad, "V4.5-3 打印态：DataGrid 本体保持 IsEnabled=true（滚动与选中不受影响）", grid.IsEnabled);
         Check(bad, "V4.5-3 打印态：PrintLock.Busy=true 且 Idle=false（行内控件绑的就是它）",
               PrintLock.Instance.Busy && !PrintLock.Instance.Idle);

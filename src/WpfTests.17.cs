@@ -24,7 +24,7 @@ public static partial class WpfTests {
     }
 
     /// <summary>模板数量不限——第 6、7 枚照常存进库；主界面照常枚举并套用已有模板。</summary>
-    private static List<string> V47Templates(StringBuilder sb) {
+    private static List<string> ProbeUnlimitedTemplates(StringBuilder sb) {
         var fails = new List<string>();
         var added = new List<string>();
         try {
@@ -93,7 +93,7 @@ public static partial class WpfTests {
     }
 
     /// <summary>历史下拉五项含「无限制」，老设置读回 Unlimited 仍生效且不封顶。</summary>
-    private static List<string> V47History(StringBuilder sb) {
+    private static List<string> ProbeHistoryLimitOptions(StringBuilder sb) {
         var fails = new List<string>();
         var saved = SnapshotCfg();
         WriteCfg("{\"Theme\":\"light\"}"); // 未解锁
@@ -131,7 +131,7 @@ public static partial class WpfTests {
     }
 
     /// <summary>合规：GPLv3 许可全文与 NOTICE 随包、旧 PolyForm 文本不再随包、程序集描述口径。</summary>
-    private static List<string> V47License(StringBuilder sb) {
+    private static List<string> ProbeLicenseAndNotice(StringBuilder sb) {
         var fails = new List<string>();
         // The app root is tried before the licenses subfolder; the first existing file wins.
         var licPath = new[] {
@@ -174,7 +174,7 @@ public static partial class WpfTests {
     }
 
     /// <summary>求元素在指定祖先坐标系里的 [x0,y0,x1,y1]。</summary>
-    private static double[] V47Box(FrameworkElement e, FrameworkElement root) {
+    private static double[] BoxInAncestor(FrameworkElement e, FrameworkElement root) {
         // root must be a visual ancestor of e, or TransformToAncestor throws. At (10,20) with size
         // 100×30 the box is [10,20,110,50].
         var p = e.TransformToAncestor(root).Transform(new Point(0, 0));
@@ -182,7 +182,7 @@ public static partial class WpfTests {
     }
 
     /// <summary>向上找最近的指定类型祖先（含自身）。</summary>
-    private static FrameworkElement? V47Ancestor(DependencyObject? d, Type t) {
+    private static FrameworkElement? NearestAncestorOfType(DependencyObject? d, Type t) {
         // The start node itself counts. Returns null when nothing matches or the match isn't a
         // FrameworkElement.
         while (d is not null && !t.IsInstanceOfType(d)) {
@@ -192,7 +192,7 @@ public static partial class WpfTests {
     }
 
     /// <summary>打开「设置」页，量按钮与所在行容器、卡片右缘及同行文字的几何关系，写进自检记录。</summary>
-    private static List<string> V47SettingsButtons(StringBuilder sb) {
+    private static List<string> ProbeSettingsButtonGeometry(StringBuilder sb) {
         var fails = new List<string>();
         var panel = new MainWindow();
         panel.ShowPanelForTest("settings");
@@ -204,10 +204,10 @@ public static partial class WpfTests {
         }
         // 展开所有 CardExpander，让折叠内容参与布局后再量。
         foreach (var exp in FindByType(sp, typeof(Wpf.Ui.Controls.CardExpander)).Cast<Wpf.Ui.Controls.CardExpander>()) exp.IsExpanded = true;
-        // Expanded content only takes part after another layout pass; V44Fix5ExpandSites needs one
+        // Expanded content only takes part after another layout pass; ForceExpanderContentVisible needs one
         // more before measuring.
         panel.UpdateLayoutForTest(1120, 700);
-        V44Fix5ExpandSites(sp);
+        ForceExpanderContentVisible(sp);
         panel.UpdateLayoutForTest(1120, 700);
         PumpToLoaded();
         sp.UpdateLayout();
@@ -222,21 +222,21 @@ public static partial class WpfTests {
             var rowHost = VisualTreeHelper.GetParent(btn) as FrameworkElement;
             // The inner lookup returns the button itself, since a Button is a FrameworkElement. So
             // this finds the nearest CardControl and falls back to a CardExpander.
-            var card = V47Ancestor(V47Ancestor(btn, typeof(FrameworkElement)), typeof(Wpf.Ui.Controls.CardControl))
-                ?? V47Ancestor(btn, typeof(Wpf.Ui.Controls.CardExpander));
-            var bb = V47Box(btn, sp);
+            var card = NearestAncestorOfType(NearestAncestorOfType(btn, typeof(FrameworkElement)), typeof(Wpf.Ui.Controls.CardControl))
+                ?? NearestAncestorOfType(btn, typeof(Wpf.Ui.Controls.CardExpander));
+            var bb = BoxInAncestor(btn, sp);
             // Without a row host the button's own box is used, so the row-edge difference is 0 and
             // passes.
-            var rr = rowHost is null ? bb : V47Box(rowHost, sp);
+            var rr = rowHost is null ? bb : BoxInAncestor(rowHost, sp);
             // A missing card gives an all-zero box; the card check still fails through card is not
             // null.
-            var cc = card is null ? new double[4] : V47Box(card, sp);
+            var cc = card is null ? new double[4] : BoxInAncestor(card, sp);
             var items = rowHost is null
                 ? new List<TextBlock>()
                 : FindByType(rowHost, typeof(TextBlock)).Cast<TextBlock>()
-                    .Where(t => t.ActualWidth > 0 && V47Ancestor(t, typeof(Button)) != btn)
+                    .Where(t => t.ActualWidth > 0 && NearestAncestorOfType(t, typeof(Button)) != btn)
                     .ToList();
-            double itW = items.Count == 0 ? 0 : items.Max(t => V47Box(t, sp)[2]);
+            double itW = items.Count == 0 ? 0 : items.Max(t => BoxInAncestor(t, sp)[2]);
             sb.AppendLine("— 行 " + probe + "：按钮 [" + bb[0].ToString("0.#") + " → " + bb[2].ToString("0.#") + "] 行容器右缘 " + rr[2].ToString("0.#") + " 卡片右缘 " + cc[2].ToString("0.#") + "（按钮距卡片右 " + (cc[2] - bb[2]).ToString("0.#") + "）；同行 " + items.Count + " 段文字，最右到 " + itW.ToString("0.#"));
             // Difference is row right edge minus button right edge: row 500, button 499.5 gives
             // 0.5, inside [-1.5, 1].

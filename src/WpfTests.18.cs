@@ -18,7 +18,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     // ════════════════════════ 更新 ════════════════════════
-    private static List<string> V47Update(StringBuilder sb)
+    private static List<string> ProbeUpdateCheckFlow(StringBuilder sb)
     {
         var b = new List<string>();
         var asmV = typeof(AboutPage).Assembly.GetName().Version!;
@@ -281,12 +281,12 @@ public static partial class WpfTests
         else
         {
             // 检查更新卡片（布局数字复核）：标题在位，按钮贴卡片右缘
-            var card = V47Ancestor(btn, typeof(Wpf.Ui.Controls.CardControl));
+            var card = NearestAncestorOfType(btn, typeof(Wpf.Ui.Controls.CardControl));
             FrameworkElement anchor = about!;
-            var btnBox = V47Box(btn, anchor);
+            var btnBox = BoxInAncestor(btn, anchor);
             // With no card the box is all zeros, so the right-edge gap goes negative and the
             // layout check fails rather than throwing.
-            var cardBox = card == null ? new double[4] : V47Box(card, anchor);
+            var cardBox = card == null ? new double[4] : BoxInAncestor(card, anchor);
             // Without a card the title is searched across the whole page, so a misplaced title
             // still counts as present.
             var title = FindByType(card ?? (FrameworkElement)about!, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault(t => t.Text == Res("s.AboutUpdateTitle"));
@@ -302,7 +302,7 @@ public static partial class WpfTests
     }
 
     /// <summary>关于页内联结果区三态（超时/网络/已是最新）渲染自检，结论追加写入程序目录下的自检文本。</summary>
-    internal static int V47UpdateNoticeRenders(bool dark)
+    internal static int CheckAboutInlineUpdateNotices(bool dark)
     {
         int fail = 0;
         var asmV = typeof(AboutPage).Assembly.GetName().Version!;

@@ -17,7 +17,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     // ==================== 打印预览（双击入口·范围联动·超界标注·缓存复用） ====================
-    private static List<string> V492cPaging(StringBuilder sb, string dir)
+    private static List<string> ProbePreviewPaging(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         // 三页贴边样张——翻页据点对整个文档算
@@ -177,7 +177,7 @@ public static partial class WpfTests
         return sv.HorizontalOffset;
     }
 
-    internal static int V492cRender(string log)
+    internal static int RenderPreviewZoomAndLastPage(string log)
     {
         var txt = new StringBuilder();
         int probeFails = 0;
@@ -252,7 +252,7 @@ public static partial class WpfTests
     }
 
 // ==================== 扫描／状态列／日志摘要 ====================
-    internal static string V492Ui()
+    internal static string OverflowLogAndPreviewUi()
     {
         var txt = new StringBuilder();
         var fails = new List<string>();
@@ -268,17 +268,17 @@ public static partial class WpfTests
             App.ApplyLanguage(AppLanguage.ZhCN);
 
             txt.AppendLine("======== 45 号·改1 B 口径：PDF 墨迹体检（真越界 / 进入页边不可打印带）========");
-            fails.AddRange(V492Scan(txt, tmp));
+            fails.AddRange(ProbeInkOverflowScan(txt, tmp));
             txt.AppendLine("======== 45 号·改1 A 口径：源文档版面体检（docx 版心 vs 表格栅格）========");
-            fails.AddRange(V492Source(txt, tmp));
+            fails.AddRange(ProbeDocxSourceLayout(txt, tmp));
             txt.AppendLine("======== 45 号·改1 状态列「内容超界」黄警告（行高不动）========");
-            fails.AddRange(V492Status(txt, tmp));
+            fails.AddRange(ProbeOverflowStatusText(txt, tmp));
             txt.AppendLine("======== 45 号·改2 逐文件作业摘要行与转换行字段 ======== ");
-            fails.AddRange(V492Log(txt, tmp));
+            fails.AddRange(ProbeJobLogLines(txt, tmp));
             txt.AppendLine("======== 45 号·改3 打印预览（双击入口·范围联动·超界标注·缓存复用）========");
-            fails.AddRange(V492Preview(txt, tmp));
+            fails.AddRange(ProbePreviewWindowFeatures(txt, tmp));
 
-            // V492Status switches the language to English partway through. Resetting here leaves
+            // ProbeOverflowStatusText switches the language to English partway through. Resetting here leaves
             // the shared theme and language at their defaults for whatever runs next.
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
@@ -298,7 +298,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", fails);
     }
 
-    private static List<string> V492Scan(StringBuilder sb, string dir)
+    private static List<string> ProbeInkOverflowScan(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         string ok = Path.Combine(dir, "ok.pdf");               // 四周 20mm＞不可打印带 → 干净
@@ -336,14 +336,14 @@ public static partial class WpfTests
         sb.AppendLine($"— 只读复核：扫描前后字节 {len1}→{fi2.Length} 修改时间不变={(wtime1 == fi2.LastWriteTimeUtc)}");
         Check(fails, "改1 扫描全程只读（不 Save、不落盘：文件字节数与修改时间一字不变）", fi2.Length == len1 && fi2.LastWriteTimeUtc == wtime1);
         // A missing file must come back as Scanned=false with a reason. If it threw, the whole
-        // V492Ui run would end in its catch and skip the later groups.
+        // OverflowLogAndPreviewUi run would end in its catch and skip the later groups.
         var brokenFind = PageOverflowScanner.Scan(Path.Combine(dir, "没有这个文件.pdf"));
         sb.AppendLine($"— 打不开时如实回报：Scanned={brokenFind.Scanned} err={brokenFind.Error}");
         Check(fails, "改1 扫不成时不谎报\"没有超界\"（Scanned=false 且带原因）", !brokenFind.Scanned && !brokenFind.HasOverflow && !string.IsNullOrEmpty(brokenFind.Error));
         return fails;
     }
 
-    private static List<string> V492Source(StringBuilder sb, string dir)
+    private static List<string> ProbeDocxSourceLayout(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         // A4 竖版、左右页边各 720 DXA，版心 11906-720-720=10466 DXA(184.6mm)；超宽样张的表格栅格合计 10750 DXA(189.6mm)；刚好放得下的合计 10466 DXA
@@ -382,7 +382,7 @@ public static partial class WpfTests
         return fails;
     }
 
-    private static List<string> V492Status(StringBuilder sb, string dir)
+    private static List<string> ProbeOverflowStatusText(StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         string onePage = Path.Combine(dir, "one.pdf");   BuildInkPdf(onePage, 1, inset: 10, edge: 209.5);
@@ -459,7 +459,7 @@ public static partial class WpfTests
                 // A row that has not been generated returns null and is skipped. That is why the
                 // check accepts as few as 4 measured rows.
                 var c = grid.ItemContainerGenerator.ContainerFromItem(vm);
-                var r = c as DataGridRow ?? V47Ancestor(c, typeof(DataGridRow)) as DataGridRow;
+                var r = c as DataGridRow ?? NearestAncestorOfType(c, typeof(DataGridRow)) as DataGridRow;
                 if (r != null && r.ActualHeight > 0) heights.Add(r.ActualHeight);
             }
         }

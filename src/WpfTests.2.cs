@@ -194,113 +194,113 @@ public static partial class WpfTests
             ok = ok && tb1.StartsWith("通过");
 
             // 换骨冒烟
-            string u2 = Phase("U2换骨冒烟(V4.2.5)", () => U2ShellSmoke());
+            string u2 = Phase("U2换骨冒烟(V4.2.5)", () => MainShellSmoke());
             sb.AppendLine($"V4.2.5 U2 换骨冒烟: {u2}");
             ok = ok && u2.StartsWith("通过");
 
             // 页序计划
-            string f6s = Phase("F6页序计划(V4.3)", () => F6PlanSmoke());
+            string f6s = Phase("F6页序计划(V4.3)", () => PageSequencePlanSmoke());
             sb.AppendLine($"V4.3 F6 页序计划: {f6s}");
             ok = ok && f6s.StartsWith("通过");
             // 虚拟打印取证
-            string f6v = Phase("F6虚拟打印取证(V4.3)", () => V43PrintSmoke());
+            string f6v = Phase("F6虚拟打印取证(V4.3)", () => PrintedPageCountSmoke());
             sb.AppendLine($"V4.3 F6 虚拟打印取证: {f6v}");
             ok = ok && f6v.StartsWith("通过");
 
             // 界面断言
-            string f1516 = Phase("F15/F16界面断言(V4.3)", () => F15F16Smoke());
+            string f1516 = Phase("F15/F16界面断言(V4.3)", () => PrinterGroupAndHistoryHeadersSmoke());
             sb.AppendLine($"V4.3 F15/F16 界面断言: {f1516}");
             ok = ok && f1516.StartsWith("通过");
 
             // ① 生效参数解析矩阵
-            string v44r = Phase("F5①解析矩阵(V4.4)", () => V44ResolveMatrix());
+            string v44r = Phase("F5①解析矩阵(V4.4)", () => PerFileOverrideResolveMatrix());
             sb.AppendLine($"V4.4 F5 ① 生效参数解析矩阵: {v44r}");
             ok = ok && v44r.StartsWith("通过");
             // ② 双文件不同纸张虚拟打印
-            string v44x = Phase("F5②双纸虚拟打印(V4.4)", () => V44TwoFilePaper());
+            string v44x = Phase("F5②双纸虚拟打印(V4.4)", () => PerFilePaperVirtualPrint());
             sb.AppendLine($"V4.4 F5 ② 双文件不同纸张虚拟打印: {v44x}");
             ok = ok && v44x.StartsWith("通过");
             // ③ 任务规划按生效参数分组
-            string v44g = Phase("F5③规划分组(V4.4)", () => V44PlanGrouping());
+            string v44g = Phase("F5③规划分组(V4.4)", () => PlanGroupingAndResumeUi());
             sb.AppendLine($"V4.4 F5 ③ 任务规划按生效参数分组: {v44g}");
             ok = ok && v44g.StartsWith("通过");
             // ④⑦ 逐文件参数弹窗与置灰联动
-            string v44u = Phase("F5④⑦参数弹窗(V4.4)", () => V44RowCardUi());
+            string v44u = Phase("F5④⑦参数弹窗(V4.4)", () => RowParamsDialogUi());
             sb.AppendLine($"V4.4 F5 ④⑦ 逐文件参数弹窗与置灰联动: {v44u}");
             ok = ok && v44u.StartsWith("通过");
-            string v44f2 = Phase("修整9~15(V4.4二批)", () => V44Fix2Ui());
+            string v44f2 = Phase("修整9~15(V4.4二批)", () => FileGridLayoutUi());
             sb.AppendLine($"V4.4 二批 修整9~15（全选一次点到位/截断悬浮全名/删大小列/输入框铺满/缩放自适应/边框连贯/列头居中加粗）: {v44f2}");
             ok = ok && v44f2.StartsWith("通过");
             // 深色缺陷
-            string v44f3 = Phase("深色缺陷A/B(V4.4三批)", () => V44Fix3Ui());
+            string v44f3 = Phase("深色缺陷A/B(V4.4三批)", () => DarkThemeColorsUi());
             sb.AppendLine($"V4.4 三批 深色缺陷A/B（数据行底色随主题·浅色零变化/两页样式对象一致/浅底按钮固定字色+对比度/实底按钮白字）: {v44f3}");
             ok = ok && v44f3.StartsWith("通过");
-            string v44f4 = Phase("修整16/17(V4.4四批)", () => V44Fix4Ui());
+            string v44f4 = Phase("修整16/17(V4.4四批)", () => StatusAndCopiesColumnsUi());
             sb.AppendLine($"V4.4 四批 修整16/17（状态列收窄·1120 参数按钮不滚/三态颜色只看结构化种类·浅深中英对比度≥4.5/份数输入框水平+垂直铺满）: {v44f4}");
             ok = ok && v44f4.StartsWith("通过");
-            string v44f5 = Phase("修整18~23(V4.4五批)", () => V44Fix5Ui());
+            string v44f5 = Phase("修整18~23(V4.4五批)", () => LongListBusyProgressUi());
             sb.AppendLine($"V4.4 五批 修整18~23（长列表补一拍不滚/打印中禁用清单全量+异常恢复/进度第X·N与剩余预估/历史页最小窗+气泡/目录行初始显示/日志去重）: {v44f5}");
             ok = ok && v44f5.StartsWith("通过");
-            string v45 = Phase("V4.5四项", () => V45Ui());
+            string v45 = Phase("V4.5四项", () => ButtonColorsHistoryScrollCheckAllUi());
             sb.AppendLine($"V4.5 四项（按钮字色按主题分治/历史页状态列汉化/打印中锁交互不锁滚动/全选清除行上√即时消失；F7 监视文件夹已移出）: {v45}");
             ok = ok && v45.StartsWith("通过");
 
-            string v47 = Phase("V4.7拆分+V4.8", () => V47Ui());
+            string v47 = Phase("V4.7拆分+V4.8", () => TemplatesHistoryLicenseUi());
             sb.AppendLine($"V4.7 拆分（监视已移除/模板限 5/历史限 200/PolyForm 随包/措辞中性化）+ 版本内修整（设置页按钮右对齐/关于页检查更新）+ V4.8（后端地址写死生产常量、不可被 settings.json 改）+ 48 号（检查更新基址切 Pages 域、旧 Workers 域仅进下载白名单；失败文案分三类中文化，异常原文只进日志不上屏）: {v47}");
             ok = ok && v47.StartsWith("通过");
 
-            string v49 = Phase("V4.9改进优化版", () => V49Ui());
+            string v49 = Phase("V4.9改进优化版", () => CloseFeedbackPrinterPropsUi());
             sb.AppendLine($"V4.9 改进优化版（关闭按钮行为三选/问题反馈/打印机属性 ArgumentList 加固；不含任何 PDF 功能）: {v49}");
             ok = ok && v49.StartsWith("通过");
 
             // 打印范围反馈
-            string v49r = Phase("V4.9范围反馈(40号)", () => V49RangeUi());
+            string v49r = Phase("V4.9范围反馈(40号)", () => PageRangeFeedbackUi());
             sb.AppendLine($"V4.9 版本内修整·打印范围反馈（修1 全角归一化/修2 页数列三态联动/修3 聚焦气泡/修4 无效标红/修5 悬停提示/修6 状态列范围无效；行高锁死、打印行为零变化）: {v49r}");
             ok = ok && v49r.StartsWith("通过");
 
-            string v49b = Phase("V4.9第二批(41号)", () => V49bUi());
+            string v49b = Phase("V4.9第二批(41号)", () => TrayAndTrimmedPagesUi());
             sb.AppendLine($"V4.9 版本内修整第二批（修A 最小化到系统托盘/修B 单实例守卫/修C 反馈入口改跳官网/修D 设置页精简四块/修E 关于页精简标题块；打印引擎与 40 号成果零改动）: {v49b}");
             ok = ok && v49b.StartsWith("通过");
 
-            string v49c = Phase("V4.9缺陷返修(44号)", () => V49cUi());
+            string v49c = Phase("V4.9缺陷返修(44号)", () => GateSwitchAndClosePromptUi());
             sb.AppendLine($"V4.9 缺陷返修（缺1 自检入口归一化+收尾释放托盘并交退出码+结论上 stdout+真子进程复现验收打法/缺2 关闭提示窗正文与托盘行为对齐；托盘等用户可见行为零改动）: {v49c}");
             ok = ok && v49c.StartsWith("通过");
 
-            string v492 = Phase("V4.9.2三项(45号)", () => V492Ui());
+            string v492 = Phase("V4.9.2三项(45号)", () => OverflowLogAndPreviewUi());
             sb.AppendLine($"V4.9.2 三项（改1 转换后超界检测与状态列黄警告/改2 逐文件作业摘要日志/改3 双击行打印预览；打印行为与 40、41、44 号成果零改动）: {v492}");
             ok = ok && v492.StartsWith("通过");
 
             // 预览交互增强
-            string v492c = Phase("V4.9.2预览交互(46+47号)", () => V492cUi());
+            string v492c = Phase("V4.9.2预览交互(46+47号)", () => PreviewInteractionUi());
             sb.AppendLine($"V4.9.2 预览交互增强（增1 以指针为锚点的 Ctrl+滚轮缩放 25~400% 档位、按目标 DPI 重渲染、Ctrl+0/Ctrl+1 恢复口；47 号修订：非 Ctrl 滚轮不再翻页（滚动权交还 ScrollViewer＝页内连续滚动）、信息条补「−」「＋」缩放按钮、翻页改「上一页／第 x / N 页／下一页」按钮＋PgUp/PgDn 统一走 GoToPage（边界 no-op＋按钮置灰、缩放保留、缩略图同步）；45 号三项与打印行为零改动）: {v492c}");
             ok = ok && v492c.StartsWith("通过");
 
             // 关于页改版
-            string v493 = Phase("V4.9.3关于页(49号)", () => V493Ui());
+            string v493 = Phase("V4.9.3关于页(49号)", () => AboutPageAndUpdateUi());
             sb.AppendLine($"V4.9.3 关于页改版（版1 标题区与三枚按钮（官网/数据目录/日志，「日志位置」expander 由按钮承接）；版2 自动检查更新（默认开、24 小时一次、失败静默只写日志、发现新版出托盘气泡＋关于页内联同步、四项自检模式不起定时器）；版3 更新渠道 stable/preview 预发布解析矩阵；版4 立即检查内联六态（中英各一遍）＋白名单拒绝分支＋检查中防连点；48 号 UpdateChecker 判定/分类/白名单/文案原样复用，打印管线与 40~48 号成果零改动零回退）: {v493}");
             ok = ok && v493.StartsWith("通过");
 
-            string v100 = Phase("52号主题引擎", () => V100Ui());
+            string v100 = Phase("52号主题引擎", () => ThemeEngineUi());
             sb.AppendLine($"52 号 主题引擎（12 令牌·内置主题·.bptheme 导入·设置页色卡·深浅基座联动）: {v100}");
             ok = ok && v100.StartsWith("通过");
 
-            string v66 = Phase("66号更新按钮", () => V66Ui());
+            string v66 = Phase("66号更新按钮", () => UpdateButtonAndDialogUi());
             sb.AppendLine($"66 号 更新体验（左下角橙色按钮→弹窗确认→下载到 %TEMP%→安装版交棒 Setup／便携版解压提示；白名单与取消语义）: {v66}");
             ok = ok && v66.StartsWith("通过");
 
-            string vDefTpl = Phase("68号模板与更新卡", () => V68Ui());
+            string vDefTpl = Phase("68号模板与更新卡", () => BuiltinTemplatesAndUpdateCardUi());
             sb.AppendLine($"68 号 剩余两项（四枚内置默认模板＋「恢复默认模板」入口／检查更新 found 态三档窗宽×中英不竖排；限时体验弹窗与机器码两组断言随 73 号令功能删除一并退场）: {vDefTpl}");
             ok = ok && vDefTpl.StartsWith("通过");
 
-            string v72 = Phase("72号监视文件夹", () => V110Ui());
+            string v72 = Phase("72号监视文件夹", () => WatchFolderUi());
             sb.AppendLine($"72 号 监视文件夹 F7（规则 CRUD 与 watch-rules.json 往返、稳定性判定（半写入不入队／写完入队）、时段过滤纯函数矩阵（含跨零点）、目录保护五档、同文件去重、模板→逐文件覆盖（生效参数与全局无关）、监视在任意状态下工作（73 号令取消门控，原三态就地改判）、版本随主线（80 号起 1.2.1.0）；打印执行链路零改动、settings.json 键账零新增）: {v72}");
             ok = ok && v72.StartsWith("通过");
 
-            string v73 = Phase("73号开源改造", () => V120Ui());
+            string v73 = Phase("73号开源改造", () => OpenSourceEditionUi());
             sb.AppendLine($"73 号 free & open 改造（D-36 推翻 D-24）：码制／验签／限时体验／功能上限整体拆除——①解锁体系类型在两程序集里全部不在场 ②老 settings.json 的遗留键读取忽略、回写不再带、其余键零丢失 ③导出 CSV 常亮＋历史五档含无限制且不截断＋监视随时可用 ④关于页解锁区与功能一览整块消失、只留 GNU GPLv3 声明＋仓库双按钮（78 号改判）⑤中英本文案被禁六词 0 命中 ⑥FileVersion 三处一致（80 号改判随主线 1.2.1.0）: {v73}");
             ok = ok && v73.StartsWith("通过");
 
-            string v80 = Phase("80号开机自启动", () => V121Ui());
+            string v80 = Phase("80号开机自启动", () => AutoStartUi());
             sb.AppendLine($"80 号 开机自启动（V1.2.1）：设置页「关闭行为」卡底部第二行开关（默认关，中英各加 2 枚键）——①BuildRunKeyValue 带引号全路径三例 ②真实 HKCU 开→读到→关→读不到（本机原值测毕还原，不抹别人已开的自启动）③连开两次值不变·连关两次不抛 ④老配置缺该键读作 false 且回写带上·settings DTO 11→12 枚 ⑤设置页开关实取在位·默认关·翻动真的写删注册表 ⑥FileVersion=1.2.1.0: {v80}");
             ok = ok && v80.StartsWith("通过");
             sb.AppendLine($"V4.2 修整·历史页交互冒烟: {histSt}");

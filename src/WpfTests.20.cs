@@ -11,9 +11,9 @@ namespace BatchPrintCN;
 /// <summary>三件（预览窗口 / 状态列 / 日志详细化）的可见行为。</summary>
 public static partial class WpfTests
 {
-    #region V492Log（版心越界 + 作业日志详细化）
+    #region ProbeJobLogLines（版心越界 + 作业日志详细化）
 
-    private static List<string> V492Log(System.Text.StringBuilder sb, string dir)
+    private static List<string> ProbeJobLogLines(System.Text.StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         var a4 = new PrintOptions
@@ -78,9 +78,9 @@ public static partial class WpfTests
 
     #endregion
 
-    #region V492Preview（预览窗口）
+    #region ProbePreviewWindowFeatures（预览窗口）
 
-    private static List<string> V492Preview(System.Text.StringBuilder sb, string dir)
+    private static List<string> ProbePreviewWindowFeatures(System.Text.StringBuilder sb, string dir)
     {
         var fails = new List<string>();
         var nine = System.IO.Path.Combine(dir, "near-edge.pdf");
@@ -282,9 +282,9 @@ public static partial class WpfTests
 
     #endregion
 
-    #region V492Render（渲染自检 PNG：预览窗口两套 + 状态列超界行）
+    #region RenderPreviewAndOverflowRows（渲染自检 PNG：预览窗口两套 + 状态列超界行）
 
-    internal static int V492Render(string log)
+    internal static int RenderPreviewAndOverflowRows(string log)
     {
         var lines = new System.Text.StringBuilder();
         // Failures are OR-ed in, so one nonzero render result makes the whole run nonzero.

@@ -74,7 +74,7 @@ public static partial class WpfTests
 
     // ============ 专测 ============
 
-    internal static string V493Ui()
+    internal static string AboutPageAndUpdateUi()
     {
         var sb = new System.Text.StringBuilder();
         var failures = new List<string>();
@@ -94,22 +94,22 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
 
             sb.AppendLine("======== 49 号·版1 标题区与构建行（纯函数逐数核对）+ 域名常量清单 ========");
-            failures.AddRange(V493Pure(sb));
+            failures.AddRange(ProbeBuildLineAndTitle(sb));
 
             sb.AppendLine("======== 49 号·版1 关于页窗口：三枚按钮在位、注入启动器断 URL、目录两条分支 ========");
-            failures.AddRange(V493Page(sb, tmp));
+            failures.AddRange(ProbeAboutPageButtons(sb, tmp));
 
             sb.AppendLine("======== 49 号·版2/版3 设置三枚新键：默认值、真文件往返、老配置无键 ========");
-            failures.AddRange(V493Settings(sb));
+            failures.AddRange(ProbeUpdateSettingsRoundTrip(sb));
 
             sb.AppendLine("======== 49 号·版2 自动检查：注入时钟三例、写回时刻、失败静默、气泡内容、自检不起表 ========");
-            failures.AddRange(V493Auto(sb));
+            failures.AddRange(ProbeAutoUpdateCheck(sb));
 
             sb.AppendLine("======== 49 号·版3 更新渠道：预发布解析矩阵（stable 跳过／preview 参与／畸形不崩）========");
-            failures.AddRange(V493Channel(sb));
+            failures.AddRange(ProbeStableChannel(sb));
 
             sb.AppendLine("======== 49 号·版4 立即检查：内联六态中英各一遍、白名单拒绝、检查中防连点 ========");
-            failures.AddRange(V493Inline(sb));
+            failures.AddRange(ProbeAboutPageInlineUpdate(sb));
             // Later sections switch language and theme, so the baseline is reapplied before the
             // settings are restored.
             App.ApplyTheme(AppTheme.Light); App.ApplyLanguage(AppLanguage.ZhCN);
@@ -135,7 +135,7 @@ public static partial class WpfTests
                           : "失败：" + string.Join("；", failures);
     }
 
-    private static List<string> V493Pure(System.Text.StringBuilder sb)
+    private static List<string> ProbeBuildLineAndTitle(System.Text.StringBuilder sb)
     {
         var f = new List<string>();
         // 纯函数：哈希只取 8 位（40 位全哈希不上屏）、无 "+" 就不给加号、日期空就不留空括号、解析不出＝空行
@@ -187,7 +187,7 @@ public static partial class WpfTests
         return f;
     }
 
-    private static List<string> V493Page(System.Text.StringBuilder sb, string dir)
+    private static List<string> ProbeAboutPageButtons(System.Text.StringBuilder sb, string dir)
     {
         var f = new List<string>();
         var w = new MainWindow();
@@ -269,7 +269,7 @@ public static partial class WpfTests
         return n;
     }
 
-    private static List<string> V493Settings(System.Text.StringBuilder sb)
+    private static List<string> ProbeUpdateSettingsRoundTrip(System.Text.StringBuilder sb)
     {
         var f = new List<string>();
         string path = AppPaths.SettingsPath;
@@ -320,7 +320,7 @@ public static partial class WpfTests
         finally
         {
             // The original file is written back first and then reloaded, so the in-memory settings
-            // match the disk again before V493Ui restores its own captured values.
+            // match the disk again before AboutPageAndUpdateUi restores its own captured values.
             try { if (orig != null) File.WriteAllText(path, orig); SettingsService.Load(); } catch { }
         }
         return f;

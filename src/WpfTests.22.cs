@@ -17,7 +17,7 @@ public static partial class WpfTests
     /// ③ 发现新版本 → 气泡一条（走现有气泡通道，一字未改）；④ 24 小时内再跑一次 → 不触发（网络计数不动）；⑤ 关掉开关 → 即使超 24h 也不触发（网络计数不动、不写回）；
     /// ⑥ 检查失败 → 只写日志不抛异常、不出气泡、不做任何界面动作；⑦ 已是最新 → 不提示不打扰；⑧ 不启动定时器（GateMode/重复 Start 均不起校）。
     /// 全程注入时钟与网络，settings.json 落盘前备份、结后写回。</summary>
-    private static List<string> V493Auto(StringBuilder sb)
+    private static List<string> ProbeAutoUpdateCheck(StringBuilder sb)
     {
         var fails = new List<string>();
         var settingsPath = AppPaths.SettingsPath;
@@ -175,7 +175,7 @@ public static partial class WpfTests
     /// <summary>stable 口径下预发布与畸形版本条目一律跳过（解析函数做单元回归）；
     /// 关于页不再有「更新渠道」卡片；存量 UpdateChannel 键读取兼容但行为锁定 stable；
     /// 注入时钟验证同日已查过不重复发起、隔日再查且发起即写回。</summary>
-    private static List<string> V493Channel(StringBuilder sb)
+    private static List<string> ProbeStableChannel(StringBuilder sb)
     {
         var results = new List<string>();
         var url = UpdateChecker.ApiBase + "/dl/a.exe";
@@ -191,11 +191,11 @@ public static partial class WpfTests
         var strictStable = UpdateChecker.NewestUsable(stableSample, baseline, false);
         // Preview is true here, yet the result must still be null. Malformed versions are skipped
         // whatever the flag.
-        var mixedPreview = SafeNewest(mixedSample, baseline, true);
-        var third = SafeNewest(mixedSample, baseline, false);
+        var mixedPreview = NewestUsableWithCrashLog(mixedSample, baseline, true);
+        var third = NewestUsableWithCrashLog(mixedSample, baseline, false);
         // The suffix does not need to be numeric. Any text after the dash makes the entry a
         // prerelease.
-        var fourth = SafeNewest(digitLiteral, baseline, false);
+        var fourth = NewestUsableWithCrashLog(digitLiteral, baseline, false);
         sb.AppendLine($"— 52 号改判后矩阵（只保 stable 口径）：本地 4.9.2.0 见 4.9.3.0-beta1 → {Name(strictStable)}；畸形清单两例 → {Name(mixedPreview)}/{Name(third)}；4.9.9.9-not-a-number → {Name(fourth)}");
         Check(results, "V1.0.0·52 号改判·版3 stable 口径：预发布条目一律跳过（4.9.3.0-beta1 → 判已是最新）",
             strictStable == null);
@@ -220,7 +220,7 @@ public static partial class WpfTests
         App.ApplyLanguage(AppLanguage.ZhCN);
         var chanPage = new AboutPage();
         var channelBox = chanPage.FindName("ChannelBox") as ComboBox;
-        var hasZhTitle = WpfTreeText(chanPage, "更新渠道");
+        var hasZhTitle = VisualTreeContainsText(chanPage, "更新渠道");
         var cardGone = channelBox == null && !hasZhTitle;
         sb.AppendLine($"— 52 号·返修②：关于页 ChannelBox={(channelBox == null ? "不存在" : "仍在！")}；渠道标题文字在页内={(channelBox != null || hasZhTitle)}");
         Check(results, "V1.0.0·52 号·返修②：关于页不再有「更新渠道」卡片（ChannelBox 控件与「更新渠道」标题字样均不在可视树）",
@@ -285,7 +285,7 @@ public static partial class WpfTests
     }
 
     /// <summary>自检：VisualTree 里有没有含目标文字的 TextBlock（撤下拉后证「更新渠道」标题没上屏）。</summary>
-    private static bool WpfTreeText(DependencyObject? root, string text)
+    private static bool VisualTreeContainsText(DependencyObject? root, string text)
     {
         if (root == null) return false;
         var count = VisualTreeHelper.GetChildrenCount(root);
@@ -293,7 +293,7 @@ public static partial class WpfTests
         {
             var child = VisualTreeHelper.GetChild(root, i);
             if (child is TextBlock tb && (tb.Text ?? "").Contains(text)) return true;
-            if (WpfTreeText(child, text)) return true;
+            if (VisualTreeContainsText(child, text)) return true;
         }
         return false;
     }
@@ -302,7 +302,7 @@ public static partial class WpfTests
     /// Logs the parse failure and rethrows with the original stack, so the crash is both recorded
     /// and reported.
     /// </summary>
-    private static UpdateChecker.Entry? SafeNewest(string json, Version cur, bool preview)
+    private static UpdateChecker.Entry? NewestUsableWithCrashLog(string json, Version cur, bool preview)
     {
         try { return UpdateChecker.NewestUsable(json, cur, preview); }
         catch (Exception ex) { FileLogger.Write("V493Channel 解析崩了：" + ex.Message); throw; }
@@ -318,7 +318,7 @@ public static partial class WpfTests
     /// ① 六态文案齐、中英齐备；② 失败两态与读不懂态里异常原文都不上屏（文案一字未改）；③ 白名单拒绝 + 放行两分支；
     /// ④ 主域失败换备用域、全部候选失败按超时分类；⑤ 点「立即检查」先写「检查中…」、不重入、结果回来按钮恢复；
     /// ⑥ 自动检查到新版本 → 关于页内联区同步＋「自动检查：」前缀。</summary>
-    private static List<string> V493Inline(StringBuilder sb)
+    private static List<string> ProbeAboutPageInlineUpdate(StringBuilder sb)
     {
         var results = new List<string>();
         var cur = typeof(BatchPrintCN.AboutPage).Assembly.GetName().Version!;

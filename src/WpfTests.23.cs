@@ -16,7 +16,7 @@ public static partial class WpfTests
     /// 同时写「V493关于页渲染自检.txt」，把三态关键文案与可见性记下来。
     /// 返回值按位汇总各图的出图结果，出现异常时置 1；内部异常不抛。
     /// </summary>
-    internal static int V493Render(string log)
+    internal static int RenderAboutPageAndUpdateCard(string log)
     {
         var sb = new StringBuilder();
         int ret = 0;
@@ -88,7 +88,7 @@ public static partial class WpfTests
     /// <summary>
     /// 托盘图标与悬停文字、最小化进托盘、单击还原、右键菜单与「退出」请求、气泡入口的自检。
     /// </summary>
-    private static List<string> V49bTray(StringBuilder sb)
+    private static List<string> ProbeTrayIcon(StringBuilder sb)
     {
         var list = new List<string>();
         // 隐藏窗口期间不让应用按窗口关闭规则退出；测完由 finally 复原。
@@ -222,7 +222,7 @@ public static partial class WpfTests
     ///   4. 通知——拿锁的实例注册回调 → NotifyExisting() → 回调被唤醒
     ///   5. 还原入口——App.RestoreMainWindow() 对「托盘隐藏」「最小化」两种状态都把窗口带回来
     /// </summary>
-    private static List<string> V49bSingle(StringBuilder sb)
+    private static List<string> ProbeSingleInstance(StringBuilder sb)
     {
         var list = new List<string>();
         string exe = SingleInstance.CurrentExePath;
@@ -343,7 +343,7 @@ public static partial class WpfTests
     /// 设置页精简后的自检——退役控件消失、保留控件在位、恰好五张卡片、退役资源键中英清零、
     /// 老配置里的退役键读取即忽略且保存后消失、引擎选择与打印通道一致。自检只断言，不点按钮、不弹文件对话框。
     /// </summary>
-    private static List<string> V49bSettings(StringBuilder sb)
+    private static List<string> ProbeSettingsPageTrim(StringBuilder sb)
     {
         var list = new List<string>();
         // Snapshot the config before the old config is written over it. It is restored on both

@@ -36,7 +36,7 @@ public static partial class WpfTests
 {
     // --- 关于页（品牌＝PrintPile · 批量打印） ---
 
-    static List<string> V49bAbout(StringBuilder sb)
+    static List<string> ProbeAboutPageBrandAndVersion(StringBuilder sb)
     {
         var f = new List<string>();
         var win = new MainWindow();
@@ -103,7 +103,7 @@ public static partial class WpfTests
 
     // --- 主驱动 + 出图 ---
 
-    internal static string V49bUi()
+    internal static string TrayAndTrimmedPagesUi()
     {
         var sb = new StringBuilder();
         var fails = new List<string>();
@@ -112,13 +112,13 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== 41 号·修A 最小化到系统托盘（Hide + NotifyIcon + WPF 主题菜单） ========");
-            fails.AddRange(V49bTray(sb));
+            fails.AddRange(ProbeTrayIcon(sb));
             sb.AppendLine("======== 41 号·修B 单实例守卫（命名 Mutex + 事件唤醒 + 真跨进程探针） ========");
-            fails.AddRange(V49bSingle(sb));
+            fails.AddRange(ProbeSingleInstance(sb));
             sb.AppendLine("======== 41 号·修D 设置页精简（四块整体移除，旧键读取即忽略） ========");
-            fails.AddRange(V49bSettings(sb));
+            fails.AddRange(ProbeSettingsPageTrim(sb));
             sb.AppendLine("======== 41 号·修E 关于页精简（顶部标题卡移除，界面不再出现应用名） ========");
-            fails.AddRange(V49bAbout(sb));
+            fails.AddRange(ProbeAboutPageBrandAndVersion(sb));
             // Light theme and Chinese are restored so the following self-tests start from the same
             // state as this one.
             App.ApplyTheme(AppTheme.Light);
@@ -135,7 +135,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", fails);
     }
 
-    internal static int V49bRender(string log)
+    internal static int RenderTrayAndTrimmedPages(string log)
     {
         var sb = new StringBuilder(); var fail = 0;
         try
@@ -285,7 +285,7 @@ public static partial class WpfTests
     }
 
     // --- 自检入口归一化 + 退出码真装配核验 + 关闭提示窗正文改口 ---
-    internal static string V49cUi()
+    internal static string GateSwitchAndClosePromptUi()
     {
         var sb = new StringBuilder(); var fails = new List<string>();
         // The mode is saved before the try so the finally can restore it whichever section throws.
@@ -296,11 +296,11 @@ public static partial class WpfTests
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
             sb.AppendLine("======== 44 号·缺1 自检入口归一化（带不带前导横线都算同一个开关）+ 收尾三件事 ========");
-            fails.AddRange(V49cGate(sb));
+            fails.AddRange(ProbeSelfTestGate(sb));
             sb.AppendLine("======== 44 号·缺1 真跨进程复现验收打法（子进程裸写 dialogtest）========");
-            fails.AddRange(V49cChild(sb));
+            fails.AddRange(ProbeDialogTestChildProcess(sb));
             sb.AppendLine("======== 44 号·缺2 关闭提示窗正文改口为「最小化到系统托盘」========");
-            fails.AddRange(V49cBody(sb));
+            fails.AddRange(ProbeClosePromptBody(sb));
             App.ApplyLanguage(AppLanguage.ZhCN);
         }
         catch (Exception ex) { fails.Add("V4.9c 异常 " + ex.Message); sb.AppendLine(ex.ToString()); }

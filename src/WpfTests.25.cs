@@ -18,7 +18,7 @@ namespace BatchPrintCN
     public static partial class WpfTests
     {
         // ============ 页数自检：文案/标记/逐键联动/提示/气泡/红字/零有效 ============
-        private static List<string> V49RRows(AppTheme th, AppLanguage lang, StringBuilder sb)
+        private static List<string> ProbeRangeRows(AppTheme th, AppLanguage lang, StringBuilder sb)
         {
             // Runs the page-range self-check for one theme and language and returns the failed
             // check descriptions. Detail for every case goes into sb, so a failure can be read
@@ -51,23 +51,23 @@ namespace BatchPrintCN
             w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded(); w.UpdateLayoutForTest(DesignW, 820);
             // Magenta is the fallback for a missing key. It marks an undefined brush, which is
             // what the check after the log line tests for the warning key.
-            var okC = V44Fix3Color(Application.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
-            var warnC = V44Fix3Color(Application.Current.TryFindResource("StatusWarnTextBrush"), Colors.Magenta);
-            var badC = V44Fix3Color(Application.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
-            var grayC = V44Fix3Color(Application.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
+            var okC = SolidColorOr(Application.Current.TryFindResource("StatusOkTextBrush"), Colors.Magenta);
+            var warnC = SolidColorOr(Application.Current.TryFindResource("StatusWarnTextBrush"), Colors.Magenta);
+            var badC = SolidColorOr(Application.Current.TryFindResource("StatusFailTextBrush"), Colors.Magenta);
+            var grayC = SolidColorOr(Application.Current.TryFindResource("TextPrimaryBrush"), Colors.Magenta);
 
             sb.AppendLine("======== " + tag + " ========");
-            sb.AppendLine("— 主题键：黄=" + V44Fix3Resolved("StatusWarnTextBrush") + " 绿=" + V44Fix3Resolved("StatusOkTextBrush") + " 红=" + V44Fix3Resolved("StatusFailTextBrush"));
+            sb.AppendLine("— 主题键：黄=" + ResolvedBrushName("StatusWarnTextBrush") + " 绿=" + ResolvedBrushName("StatusOkTextBrush") + " 红=" + ResolvedBrushName("StatusFailTextBrush"));
             Check(fails, tag + " 黄键在当前主题字典有定义（浅深两份都要有＝GridRowBgBrush 教训）", warnC != Colors.Magenta);
 
             // ---- 三档底色上量黄字对比度 ----
             var layersByth = new[] { "GridRowBgBrush", "GridRowHoverBrush", "GridRowSelectedBrush" }.Select(k =>
-                new { k, c = V44Fix3Color(Application.Current.TryFindResource(k), Colors.Black) }).ToList();
+                new { k, c = SolidColorOr(Application.Current.TryFindResource(k), Colors.Black) }).ToList();
             // Min over the three backgrounds keeps the worst case. The text must stay readable on
             // normal, hover and selected rows alike. A missing background key falls back to black.
-            var worstRow = layersByth.Min(b => V44Fix3Contrast(warnC, b.c));
-            var worstOk = layersByth.Min(b => V44Fix3Contrast(okC, b.c));
-            sb.AppendLine("    黄字对比度 " + string.Join(" ", layersByth.Select(b => b.k + " " + V44Fix3Contrast(warnC, b.c).ToString("0.00"))) + "（最差 " + worstRow.ToString("0.00") + "；同批绿 " + worstOk.ToString("0.00") + "）");
+            var worstRow = layersByth.Min(b => ContrastRatio(warnC, b.c));
+            var worstOk = layersByth.Min(b => ContrastRatio(okC, b.c));
+            sb.AppendLine("    黄字对比度 " + string.Join(" ", layersByth.Select(b => b.k + " " + ContrastRatio(warnC, b.c).ToString("0.00"))) + "（最差 " + worstRow.ToString("0.00") + "；同批绿 " + worstOk.ToString("0.00") + "）");
             // 4.5 is the WCAG AA contrast ratio for normal-size text.
             Check(fails, tag + " 页数列/状态列的黄字在三档底色上对比度最差 " + worstRow.ToString("0.00") + " ≥4.5", worstRow >= 4.5);
 
@@ -88,14 +88,14 @@ namespace BatchPrintCN
                 var tb = PagesTextOf(root, grid, cs.R);
                 // A missing cell falls back to black, so the case is logged as a failure instead
                 // of throwing.
-                var fc = tb == null ? System.Windows.Media.Colors.Black : V44Fix3Color(tb.Foreground, System.Windows.Media.Colors.Black);
+                var fc = tb == null ? System.Windows.Media.Colors.Black : SolidColorOr(tb.Foreground, System.Windows.Media.Colors.Black);
                 var need = TextNeedWidth(tb, cs.R.PagesText);
                 var avail = tb == null ? 0 : tb.ActualWidth;
-                sb.AppendLine("    " + cs.N + "：范围=\"" + cs.R.RangeText + "\" 页数列=\"" + cs.R.PagesText + "\"（前景 " + V44Fix3Hex(fc) + "，期望 " + V44Fix3Hex(cs.Want) + "）种类=" + cs.R.RangeState + " 样式=" + V44Fix3Style(tb) + " 文案需宽=" + need.ToString("0.#") + " 实得=" + avail.ToString("0.#") + "/" + ColW(grid, Res("s.ColPages")).ToString("0.#"));
+                sb.AppendLine("    " + cs.N + "：范围=\"" + cs.R.RangeText + "\" 页数列=\"" + cs.R.PagesText + "\"（前景 " + HexRgb(fc) + "，期望 " + HexRgb(cs.Want) + "）种类=" + cs.R.RangeState + " 样式=" + StyleSourceName(tb) + " 文案需宽=" + need.ToString("0.#") + " 实得=" + avail.ToString("0.#") + "/" + ColW(grid, Res("s.ColPages")).ToString("0.#"));
                 Check(fails, tag + " " + cs.N + "（范围 \"" + cs.R.RangeText + "\"）→ 页数列=\"" + cs.Text + "\"、种类=" + cs.Mark, cs.R.PagesText == cs.Text && cs.R.RangeState == cs.Mark);
                 // Only RGB is compared. A brush that differs only in alpha still counts as the
                 // same colour.
-                Check(fails, tag + " " + cs.N + " 上色只认结构化种类（期望 " + V44Fix3Hex(cs.Want) + "，实得 " + V44Fix3Hex(fc) + "）",
+                Check(fails, tag + " " + cs.N + " 上色只认结构化种类（期望 " + HexRgb(cs.Want) + "，实得 " + HexRgb(fc) + "）",
                     fc.R == cs.Want.R && fc.G == cs.Want.G && fc.B == cs.Want.B);
                 Check(fails, tag + " " + cs.N + " 上色走内容元素自身（CellTextPages 触发器，不是父级继承＝缺陷B 教训）",
                     tb != null && tb.Style != null && Equals(tb.Style, Application.Current.TryFindResource("CellTextPages")));
@@ -220,30 +220,30 @@ namespace BatchPrintCN
             w.PrintProgressForTest(new PrintProgress { Stage = PrintStage.LoadingDocument, FileName = rOfUnknown.Name, Pages = RangeTotal });
             w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
             var kv = PagesTextOf(root, grid, rOfUnknown);
-            var ofc = kv == null ? System.Windows.Media.Colors.Black : V44Fix3Color(kv.Foreground, System.Windows.Media.Colors.Black);
-            sb.AppendLine("    修2 Office 回填：总页数 0→" + rOfUnknown.PageTotal + "，页数列=\"" + rOfUnknown.PagesText + "\"（" + V44Fix3Hex(ofc) + "）种类=" + rOfUnknown.RangeState);
+            var ofc = kv == null ? System.Windows.Media.Colors.Black : SolidColorOr(kv.Foreground, System.Windows.Media.Colors.Black);
+            sb.AppendLine("    修2 Office 回填：总页数 0→" + rOfUnknown.PageTotal + "，页数列=\"" + rOfUnknown.PagesText + "\"（" + HexRgb(ofc) + "）种类=" + rOfUnknown.RangeState);
             Check(fails, tag + " 修2 Office 行由打印回写总页数后，页数列从\"—\"（两态）升级成\"" + CountText(1, RangeTotal) + "\"（三态·绿）",
                 rOfUnknown.PageTotal == RangeTotal && rOfUnknown.PagesText == CountText(1, RangeTotal) && rOfUnknown.RangeState == RangeMark.Ok && ofc.R == okC.R && ofc.G == okC.G && ofc.B == okC.B);
 
             // 范围无效红字
             var badBox = w.RangeBoxForTest(rBad);
-            var theBad = badBox == null ? System.Windows.Media.Colors.Black : V44Fix3Color(badBox.Foreground, System.Windows.Media.Colors.Black);
-            var theOk = box == null ? System.Windows.Media.Colors.Black : V44Fix3Color(box.Foreground, System.Windows.Media.Colors.Black);
+            var theBad = badBox == null ? System.Windows.Media.Colors.Black : SolidColorOr(badBox.Foreground, System.Windows.Media.Colors.Black);
+            var theOk = box == null ? System.Windows.Media.Colors.Black : SolidColorOr(box.Foreground, System.Windows.Media.Colors.Black);
             // 尝试拿真实键盘焦点；拿不到就以下方 XAML 样式结构断言为准
             var focusOk = badBox != null && badBox.Focus(); PumpToLoaded();
             var thickness = badBox != null ? badBox.BorderThickness : new System.Windows.Thickness();
             // Focusing opens the bubble, so it is closed again before further checks.
             if (focusOk) MainWindow.CloseRangeBubble(badBox);
-            sb.AppendLine("    修4 红字：无效行 " + V44Fix3Hex(theBad) + "（期望 " + V44Fix3Hex(badC) + "）、有效行 " + V44Fix3Hex(theOk) + "；尝试真实键盘焦点=" + (focusOk ? "成功（聚焦红框实测 BorderThickness=" + thickness.Top + "）" : "失败（无头窗口不合焦，红框改断样式结构）"));
+            sb.AppendLine("    修4 红字：无效行 " + HexRgb(theBad) + "（期望 " + HexRgb(badC) + "）、有效行 " + HexRgb(theOk) + "；尝试真实键盘焦点=" + (focusOk ? "成功（聚焦红框实测 BorderThickness=" + thickness.Top + "）" : "失败（无头窗口不合焦，红框改断样式结构）"));
             Check(fails, tag + " 修4 聚焦红框（本次真机式焦点" + (focusOk ? "已拿到" : "拿不到，以下面那条样式结构断言为准") + "）：拿到时红框宽度为 1", !focusOk || thickness.Top >= 1);
             // Switching to "3" and back to "99", with layout after each change, proves the red
             // foreground follows IsRangeInvalid in both directions.
             rBad.RangeText = "3"; w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
-            var recover = badBox == null ? System.Windows.Media.Colors.Black : V44Fix3Color(badBox.Foreground, System.Windows.Media.Colors.Black);
+            var recover = badBox == null ? System.Windows.Media.Colors.Black : SolidColorOr(badBox.Foreground, System.Windows.Media.Colors.Black);
             rBad.RangeText = "99"; w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
-            var recover2 = badBox == null ? System.Windows.Media.Colors.Black : V44Fix3Color(badBox.Foreground, System.Windows.Media.Colors.Black);
-            sb.AppendLine("    修4 复原：改成 \"3\" 后 " + V44Fix3Hex(recover) + "（不再红＝" + (recover.R != badC.R) + "），改回 \"99\" 又红＝" + (recover2.R == badC.R && recover2.G == badC.G && recover2.B == badC.B));
-            Check(fails, tag + " 修4 零有效页码→范围格文字红 " + V44Fix3Hex(badC) + "，有效行不红", theBad.R == badC.R && theBad.G == badC.G && theBad.B == badC.B && theOk.R != badC.R);
+            var recover2 = badBox == null ? System.Windows.Media.Colors.Black : SolidColorOr(badBox.Foreground, System.Windows.Media.Colors.Black);
+            sb.AppendLine("    修4 复原：改成 \"3\" 后 " + HexRgb(recover) + "（不再红＝" + (recover.R != badC.R) + "），改回 \"99\" 又红＝" + (recover2.R == badC.R && recover2.G == badC.G && recover2.B == badC.B));
+            Check(fails, tag + " 修4 零有效页码→范围格文字红 " + HexRgb(badC) + "，有效行不红", theBad.R == badC.R && theBad.G == badC.G && theBad.B == badC.B && theOk.R != badC.R);
             // "Not red" is judged on the R channel alone.
             Check(fails, tag + " 修4 改回有效页码即复原（不红），再改回无效又红（两态可来回）", recover.R != badC.R && recover2.R == badC.R && recover2.G == badC.G && recover2.B == badC.B && rBad.IsRangeInvalid);
 
@@ -264,9 +264,9 @@ namespace BatchPrintCN
             w.UpdateLayoutForTest(DesignW, 820); PumpToLoaded();
             var statusCellBad = CellOf(root, rBad, grid, Res("s.ColStatus"));
             var tb2 = statusCellBad == null ? null : FindByType(statusCellBad, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault(t => t.Text == rBad.Status);
-            var blkC = tb2 == null ? System.Windows.Media.Colors.Black : V44Fix3Color(tb2.Foreground, System.Windows.Media.Colors.Black);
+            var blkC = tb2 == null ? System.Windows.Media.Colors.Black : SolidColorOr(tb2.Foreground, System.Windows.Media.Colors.Black);
             var tipBadN = Tip("s.StatusRangeInvalidFmt", new string[] { "12" });
-            sb.AppendLine("    修6 无效行：状态=\"" + rBad.Status + "\" 种类=" + rBad.StatusKind + " 前景=" + V44Fix3Hex(blkC) + " 样式=" + V44Fix3Style(tb2) + " 文字宽/列宽=" + (tb2 == null ? 0 : tb2.ActualWidth).ToString("0.#") + "/" + ColW(grid, Res("s.ColStatus")).ToString("0.#") + "（超宽靠截断，不折行）");
+            sb.AppendLine("    修6 无效行：状态=\"" + rBad.Status + "\" 种类=" + rBad.StatusKind + " 前景=" + HexRgb(blkC) + " 样式=" + StyleSourceName(tb2) + " 文字宽/列宽=" + (tb2 == null ? 0 : tb2.ActualWidth).ToString("0.#") + "/" + ColW(grid, Res("s.ColStatus")).ToString("0.#") + "（超宽靠截断，不折行）");
             Check(fails, tag + " 修6 范围无效打完→状态列\"" + tipBadN + "\"（黄、单行、走现有截断），不是静默绿勾",
                 rBad.StatusKind == RowStatusKind.RangeInvalid && rBad.Status == tipBadN && blkC.R == warnC.R && blkC.G == warnC.G && blkC.B == warnC.B && tb2 != null && Equals(tb2.Style, Application.Current.TryFindResource("CellTextStatus")) && tb2.TextWrapping == TextWrapping.NoWrap && tb2.TextTrimming == TextTrimming.CharacterEllipsis);
 

@@ -35,7 +35,7 @@ namespace BatchPrintCN
         //   ③ 关于页：反馈行仍在（标题+右侧按钮）→ ShowFeedbackJump 按状态文字正确
         //   ④ 退役巡检：zh/en 里 "s.Fb" 开头键恰好只剩入口三枚 + 跳转状态三枚 + 自动打包四枚
         // ═══════════════════════════════════════════════════════════════════════
-        private static List<string> V49Jump(StringBuilder sb)
+        private static List<string> ProbeFeedbackJump(StringBuilder sb)
         {
             List<string> fails = new List<string>();
             // Holds the user's clipboard text so the finally block can put it back. Reading the
@@ -150,11 +150,11 @@ namespace BatchPrintCN
                 }
                 else
                 {
-                    FrameworkElement card = V47Ancestor(btn, typeof(CardControl));
-                    double[] btnBox = V47Box(btn, about);
+                    FrameworkElement card = NearestAncestorOfType(btn, typeof(CardControl));
+                    double[] btnBox = BoxInAncestor(btn, about);
                     // Without a card the box is four zeros, so the right-edge comparison below
                     // fails on its own.
-                    double[] cardBox = card == null ? new double[4] : V47Box(card, about);
+                    double[] cardBox = card == null ? new double[4] : BoxInAncestor(card, about);
                     TextBlock title = card == null ? null : FindByType(card, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault(t => t.Text == Res("s.FbEntryTitle"));
                     string noteBefore = about.FeedbackNoteForTest;
                     // Reuses the jump from step two, so the expected note follows whatever the
@@ -216,7 +216,7 @@ namespace BatchPrintCN
         // ═══════════════════════════════════════════════════════════════════════
         // UI 检查 + 出图
         // ═══════════════════════════════════════════════════════════════════════
-        internal static string V49Ui()
+        internal static string CloseFeedbackPrinterPropsUi()
         {
             StringBuilder sb = new StringBuilder();
             List<string> fails = new List<string>();
@@ -227,9 +227,9 @@ namespace BatchPrintCN
                 App.ApplyTheme(AppTheme.Light);
                 App.ApplyLanguage(AppLanguage.ZhCN);
                 sb.AppendLine("======== V4.9-1 关闭按钮行为三选（ask / minimize〔修A 升级为托盘〕 / exit） ========");
-                fails.AddRange(V49Close(sb));
+                fails.AddRange(ProbeCloseBehavior(sb));
                 sb.AppendLine("======== V4.9-2 → 41 号·修C：反馈入口改跳官网（客户端直发已退役） ========");
-                fails.AddRange(V49Jump(sb));
+                fails.AddRange(ProbeFeedbackJump(sb));
                 sb.AppendLine("======== V4.9-3 打开打印机属性加固（拼接写法消除） ========");
                 MainWindow mw = new MainWindow();
                 mw.ShowPanelForTest("settings");
@@ -280,7 +280,7 @@ namespace BatchPrintCN
             return "通过（V4.9-1 关闭行为三设置各一条实测：ask 弹窗选「最小化」后不关窗而是**窗口隐藏 + 托盘图标在场**＋勾选记忆写进 settings.json / minimize 不弹窗直接进托盘（任务栏无按钮）/ exit 直接走既有退出流程且退出后不留死图标；任务中同一扇窗追加「将中断」警示、正文与按钮同一口径（44 号·缺2 起改口为「最小化到系统托盘继续运行」）；设置页三选改选即时生效＋反向回显＋第二项文案已是「最小化到托盘」 / 修C 反馈改跳官网：地址＝官网基址+?from=app&v=版本（唯一字面量、不含 workers.dev）、注入式跳转收到同一 URL、日志目录实测进了剪贴板（取完还原用户原内容）、关于页那一行在位贴右缘、点完出状态文字且浏览器失败时改口不谎报、退役后 s.Fb* 中英各只剩入口 3 枚 / V4.9-3 打印机属性 ArgumentList 逐参数照旧，入口与打印中禁用回归通过；逐条数字见 V49改进版定位.txt）";
         }
 
-        internal static int V49Render(string log)
+        internal static int RenderClosePromptAndFeedback(string log)
         {
             StringBuilder sb = new StringBuilder();
             // Each snapshot helper returns 0 or 1 and they are OR-ed together, so one bad image

@@ -19,12 +19,12 @@ namespace BatchPrintCN
         private static readonly Stopwatch _gateWatch = new Stopwatch();
         private static readonly List<string> _phaseMs = new List<string>();
         private static string _gateMode = "gate";
-        private static readonly DateTime V110T0 = new DateTime(2026, 10, 13, 9, 0, 0, DateTimeKind.Local);
+        private static readonly DateTime WatchWindowBaseTime = new DateTime(2026, 10, 13, 9, 0, 0, DateTimeKind.Local);
         private static readonly string[] BannedWords = new[] { "商业", "授权", "激活", "试用", "购买", "付费" };
         private static string _headerDiag = "";
-        private static readonly string[] V44Fix5Names = new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnRefresh", "BtnStart", "BtnStop" };
-        private static readonly string[] V68TplKeys = new[] { "s.TplBuiltinA4MonoSimplex", "s.TplBuiltinA4MonoDuplex", "s.TplBuiltinA4ColorSimplex", "s.TplBuiltinA4ColorDuplex" };
-        private static readonly string[] V68Keys = new[] { "s.TplBuiltinA4MonoSimplex", "s.TplBuiltinA4MonoDuplex", "s.TplBuiltinA4ColorSimplex", "s.TplBuiltinA4ColorDuplex", "s.TplRestoreBuiltin", "s.TplRestoredFmt", "s.TplBuiltinHint" };
+        private static readonly string[] PrintLockControlNames = new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear", "PrinterBox", "BtnPrintSetup", "BtnRefresh", "BtnStart", "BtnStop" };
+        private static readonly string[] BuiltinTemplateNameKeys = new[] { "s.TplBuiltinA4MonoSimplex", "s.TplBuiltinA4MonoDuplex", "s.TplBuiltinA4ColorSimplex", "s.TplBuiltinA4ColorDuplex" };
+        private static readonly string[] TemplateTextKeys = new[] { "s.TplBuiltinA4MonoSimplex", "s.TplBuiltinA4MonoDuplex", "s.TplBuiltinA4ColorSimplex", "s.TplBuiltinA4ColorDuplex", "s.TplRestoreBuiltin", "s.TplRestoredFmt", "s.TplBuiltinHint" };
 
         private sealed class FixedClock : IClock
         {
@@ -37,7 +37,7 @@ namespace BatchPrintCN
         /// ② v1.0.1 更新弹窗三态（确认 / 安装版安装态 / 便携版安装态），文案含版本与改动要点。
         /// 下载本体用替身（UpdateDownloader.FetchOverride，不碰网络），退出回调改存根；结束后一并复原。
         /// </summary>
-        internal static int V66Render(string log)
+        internal static int RenderUpdateButtonAndDialog(string log)
         {
             int globalRc = 0;
             StringBuilder sbErr = new StringBuilder();
@@ -133,7 +133,7 @@ namespace BatchPrintCN
             return RenderControl(logName, pngName, host, 460, 260);
         }
 
-        private static void V68Layout(FrameworkElement el, double width)
+        private static void LayoutAtWidth(FrameworkElement el, double width)
         {
             // Height is capped at 1400 for measuring. The arrange then uses the desired height,
             // clamped to at least 1 so an empty element is not arranged at zero height.
@@ -147,7 +147,7 @@ namespace BatchPrintCN
         /// A4 打印模板（黑白/彩色 × 单面/双面-长边，其余走默认值）；库结构带 print_templates.builtin 字段 + app_meta；
         /// 空库预置、幂等（重复点击跳过已有同名）、内置模板不占自建名额；另测检查更新 found 态在三档窗宽×中英双语下的布局。
         /// </summary>
-        internal static string V68Ui()
+        internal static string BuiltinTemplatesAndUpdateCardUi()
         {
             var sb = new StringBuilder();
             var fail = new List<string>();
@@ -275,7 +275,7 @@ namespace BatchPrintCN
                         double titleW = title == null ? 0 : title.ActualWidth, titleH = title == null ? 0 : title.ActualHeight;
                         double resW = result == null ? 0 : result.ActualWidth, resH = result == null ? 0 : result.ActualHeight;
                         double cardW = card == null ? 0 : card.ActualWidth;
-                        double resRight = result == null ? 0 : V47Box(result, card)[2];
+                        double resRight = result == null ? 0 : BoxInAncestor(result, card)[2];
                         double cardRight = card == null ? 0 : card.ActualWidth;
                         // A height of 26 or less counts as one line. A taller title means it has
                         // wrapped into vertical text.
@@ -306,14 +306,14 @@ namespace BatchPrintCN
 
                 // ——④/⑥ 文案键：清单里的每一键在当前语言都取到值。
                 var missKeys = new List<string>();
-                foreach (var k in V68Keys)
+                foreach (var k in TemplateTextKeys)
                 {
                     string v = K(k);
                     // A lookup that returns the key itself is treated as missing, the same as an
                     // empty value.
                     if (string.IsNullOrEmpty(v) || v == k) missKeys.Add(k);
                 }
-                sb.AppendLine("— 68 号 在位文案键：" + V68Keys.Length + " 枚，取不到值的=" + missKeys.Count
+                sb.AppendLine("— 68 号 在位文案键：" + TemplateTextKeys.Length + " 枚，取不到值的=" + missKeys.Count
                     + (missKeys.Count == 0 ? "" : "：" + string.Join(",", missKeys)));
                 Check(fail, "68 号 剩余 7 枚模板文案键在当前语言全部取到值（中英成对由资源键守护那条核统一管）", missKeys.Count == 0);
             }
@@ -358,7 +358,7 @@ namespace BatchPrintCN
         /// 内联更新说明在卡片内换行）；② 打印设置模板行（四枚默认模板 + 五枚临时自建同列 + 恢复默认模板入口；模板数量不限）。
         /// 临时自建的五枚模板渲染后删掉。
         /// </summary>
-        internal static int V68Render(string log)
+        internal static int RenderUpdateCardAndTemplateRow(string log)
         {
             int globalRc = 0;
             StringBuilder sbErr = new StringBuilder();
@@ -392,7 +392,7 @@ namespace BatchPrintCN
                 // The restore runs before layout, so the four built-ins appear in the row next to
                 // the five user templates.
                 p68.PressRestoreTemplates();
-                V68Layout(p68, 860);
+                LayoutAtWidth(p68, 860);
                 globalRc |= RenderPadded(p68, "68号模板行态.txt", "68号打印设置-模板行.png", 860, 620);
                 sbErr.AppendLine("② 打印设置模板行：四枚默认模板在位＋五枚自建、「恢复默认模板」入口在位（73 号令起模板数量不限）");
 

@@ -78,7 +78,7 @@ public static partial class WpfTests
 
     /// <summary>核验：5 页 奇→(0,2,4)/偶→(1,3)；8 页小册子页序与输出页数
     /// (8,1)(2,7)(4,5)(6,3)→4 页；9/16 版输出=1 排版页；默认参数与现状一致。不打印。</summary>
-    private static string F6PlanSmoke()
+    private static string PageSequencePlanSmoke()
     {
         try
         {
@@ -111,7 +111,7 @@ public static partial class WpfTests
 
     /// <summary>打印回归：在临时目录内用 Microsoft Print to PDF 打印 5/8/9 页样本，
     /// 断言输出页数：仅奇数=3、9 版=1、16 版=1、小册子=4、失效纸盒回退=5。</summary>
-    private static string V43PrintSmoke()
+    private static string PrintedPageCountSmoke()
     {
         try
         {
@@ -291,7 +291,7 @@ public static partial class WpfTests
             new[] { "BtnOk", "BtnCancel", "Preview", "TemplateBox", "BtnSaveTemplate", "BtnDeleteTemplate" });
         Mark("检查更新弹窗渲染(48号·浅色)");
         // Exit codes are OR-ed together, so a failure in either check gives a nonzero result.
-        return code | V47UpdateNoticeRenders(false);
+        return code | CheckAboutInlineUpdateNotices(false);
     }
 
     /// <summary>
@@ -343,41 +343,41 @@ public static partial class WpfTests
             new[] { "PrinterBox", "BtnRefresh", "BtnPrintSetup", "BtnStart", "BtnStop", "Grid" });
         Mark("主窗口深/浅两遍渲染");
         // 折叠区与备选文件确认修整自检 + PNG 渲染；主题/语言保持不变
-        code |= PhaseCode("V4.4主列表", () => V44RowCardRender("主列表修整预览.png", "主列表修整自检.txt", AppLanguage.ZhCN));
-        code |= PhaseCode("V4.4主列表", () => V44RowCardRender("主列表修整预览-英文.png", "主列表修整英文自检.txt", AppLanguage.EnUS));
-        code |= PhaseCode("V4.4修整渲染", () => V44FixRender("V44修整渲染自检.txt"));
+        code |= PhaseCode("V4.4主列表", () => RenderMainListPreview("主列表修整预览.png", "主列表修整自检.txt", AppLanguage.ZhCN));
+        code |= PhaseCode("V4.4主列表", () => RenderMainListPreview("主列表修整预览-英文.png", "主列表修整英文自检.txt", AppLanguage.EnUS));
+        code |= PhaseCode("V4.4修整渲染", () => RenderMainPageSampleRows("V44修整渲染自检.txt"));
         // 在同一 App 下追加自检/渲染，主题/语言仍保持前面校验后的默认状态
-        code |= PhaseCode("V4.4二批渲染", () => V44Fix2Render("V44修整渲染自检.txt"));
+        code |= PhaseCode("V4.4二批渲染", () => RenderScaledWindows("V44修整渲染自检.txt"));
         // 统计器明确换行缩放 + 主界面错字修正 + 24→25 位动态随版本 + 主界面宽高保持
-        code |= PhaseCode("V4.4三批渲染", () => V44Fix3Render("V44三批渲染自检.txt"));
-        code |= PhaseCode("V4.4四批渲染", () => V44Fix4Render("V44四批渲染自检.txt"));
+        code |= PhaseCode("V4.4三批渲染", () => RenderMainListButtonCloseUps("V44三批渲染自检.txt"));
+        code |= PhaseCode("V4.4四批渲染", () => RenderStatusAndCopiesColumns("V44四批渲染自检.txt"));
         // 举一反三全页扫描、语言/主题/隔离/验收镜子/关闭善后、内部状态行同口径
-        code |= PhaseCode("V4.4五批渲染", () => V44Fix5Render("V44五批渲染自检.txt"));
+        code |= PhaseCode("V4.4五批渲染", () => RenderLongListBusyAndPages("V44五批渲染自检.txt"));
         // 五处小白直觉；辅助体系全部复用预约总值
-        code |= PhaseCode("V4.5渲染", () => V45Render("V45一批渲染自检.txt"));
+        code |= PhaseCode("V4.5渲染", () => RenderButtonColorsHistoryScrollCheckAll("V45一批渲染自检.txt"));
         // 移除监视 Pill / StatusStrip / 网格列头表头连线 全页回归
-        code |= PhaseCode("V4.7渲染", () => V47Render("V47渲染自检.txt"));
-        code |= PhaseCode("V4.9渲染", () => V49Render("V49改进版渲染自检.txt"));
+        code |= PhaseCode("V4.7渲染", () => RenderFullPageRegression("V47渲染自检.txt"));
+        code |= PhaseCode("V4.9渲染", () => RenderClosePromptAndFeedback("V49改进版渲染自检.txt"));
         // 范围反馈：相邻反馈区外部间距 ≤8px、备选文件与打开按钮左边缘同一竖线、不复用 Refresh 做登场
-        code |= PhaseCode("40号范围渲染", () => V49RangeRender("V49范围反馈渲染自检.txt"));
+        code |= PhaseCode("40号范围渲染", () => RenderPageRangeFeedback("V49范围反馈渲染自检.txt"));
         // 16 行图形复用、同行备选文件连续左起、打印控制/监视文件夹两列页头高度一致
-        code |= PhaseCode("41号第二批渲染", () => V49bRender("V49b第二批渲染自检.txt"));
+        code |= PhaseCode("41号第二批渲染", () => RenderTrayAndTrimmedPages("V49b第二批渲染自检.txt"));
         // 列表分组 + 奇偶/成本损耗/统计末条数一级确认条；主窗口 800x600 一屏直达
-        code |= PhaseCode("45号三项渲染", () => V492Render("V492三项渲染自检.txt"));
+        code |= PhaseCode("45号三项渲染", () => RenderPreviewAndOverflowRows("V492三项渲染自检.txt"));
         // 预览模式发票、用哪个操作器/方法的语意文字、模板默认设置同一保存流程
-        code |= PhaseCode("46号预览交互渲染", () => V492cRender("V492c预览交互渲染自检.txt"));
+        code |= PhaseCode("46号预览交互渲染", () => RenderPreviewZoomAndLastPage("V492c预览交互渲染自检.txt"));
         // 开发者 README 外链 + 公司/邮箱/备案/版权四级文本追加在页面最底部
-        code |= PhaseCode("49号关于页渲染", () => V493Render("V493关于页渲染自检.txt"));
+        code |= PhaseCode("49号关于页渲染", () => RenderAboutPageAndUpdateCard("V493关于页渲染自检.txt"));
         // 主窗口右侧“检查更新”按钮走数据总值，无版本线/无静默后台
-        code |= PhaseCode("66号更新按钮渲染", () => V66Render("66号更新按钮渲染自检.txt"));
+        code |= PhaseCode("66号更新按钮渲染", () => RenderUpdateButtonAndDialog("66号更新按钮渲染自检.txt"));
         // 主窗口右侧“检查更新”——四项改进 + 拒绝回归
-        code |= PhaseCode("68号四项改进渲染", () => V68Render("68号四项改进渲染自检.txt"));
+        code |= PhaseCode("68号四项改进渲染", () => RenderUpdateCardAndTemplateRow("68号四项改进渲染自检.txt"));
         // 「监视文件夹」——源码结构/快照/InspectInbox/限次/排队/假集成
-        code |= PhaseCode("72号监视文件夹渲染", () => V110Render("72号监视文件夹渲染自检.txt"));
+        code |= PhaseCode("72号监视文件夹渲染", () => RenderWatchFolderPages("72号监视文件夹渲染自检.txt"));
         // 开源版——源码/执行语义/监视模板/开源文本/三渲染/禁用项屏蔽
-        code |= PhaseCode("73号开源版渲染", () => V120Render("73号开源版渲染自检.txt"));
+        code |= PhaseCode("73号开源版渲染", () => RenderAboutPageLanguages("73号开源版渲染自检.txt"));
         // 「设置里开启软件开机自启动」——命令行/HKCU Run/沙箱级假集成
-        code |= PhaseCode("80号开机自启动渲染", () => V121Render("80号开机自启动渲染自检.txt"));
+        code |= PhaseCode("80号开机自启动渲染", () => RenderAutoStart("80号开机自启动渲染自检.txt"));
         // Language and theme are set to Chinese and dark here, regardless of what the earlier
         // phases left behind.
         App.ApplyLanguage(AppLanguage.ZhCN);
@@ -440,7 +440,7 @@ public static partial class WpfTests
         App.ApplyTheme(AppTheme.Light);
         Mark("检查更新弹窗渲染(48号·深色)");
         // 检查更新弹窗 关键元素逐一核
-        code |= V47UpdateNoticeRenders(true);
+        code |= CheckAboutInlineUpdateNotices(true);
         App.ApplyTheme(AppTheme.Light);
         Mark("其余页面渲染(设置/关于/诊断/历史/规划/英文)");
         // The method always ends with Chinese language and light theme.

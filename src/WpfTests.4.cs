@@ -424,7 +424,7 @@ namespace BatchPrintCN
 
         /// <summary>外壳冒烟：主窗体外壳三件套（导航 + Toast 宿主 + ContentDialog 宿主）齐备，
         /// 两个面板的关键控件可达，缩放改用 NumberBox，主面板存在。</summary>
-        private static string U2ShellSmoke()
+        private static string MainShellSmoke()
         {
             try
             {

@@ -6,7 +6,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    static string F15F16Smoke()
+    static string PrinterGroupAndHistoryHeadersSmoke()
     {
         try
         {
@@ -146,11 +146,11 @@ public static partial class WpfTests
     /// <summary>主题引擎与色卡选择器自检，定位明细落盘到程序目录；自检后复原用户主题设置。
     /// 覆盖：内置主题清单与令牌格式、mode 联动、.bptheme 解析守卫（拒非法包 + 缺键回退 + 合法解析）、
     /// 安全边界（主题数据仅 12 枚颜色令牌）、设置页 ≥8 枚色卡、872 单排与窄窗折行裁切。</summary>
-    internal static string V100Ui()
+    internal static string ThemeEngineUi()
     {
         var sb = new StringBuilder();
         var errs = new System.Collections.Generic.List<string>();
-        errs.AddRange(V100ThemeEngine(sb));
+        errs.AddRange(ProbeThemeEngine(sb));
         // The report is written with a UTF-8 BOM so the Chinese text opens with the right
         // encoding. A failed write is ignored and does not change the result.
         try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "52号主题引擎定位.txt"), sb.ToString(), new UTF8Encoding(true)); } catch { }
@@ -159,7 +159,7 @@ public static partial class WpfTests
             : "失败：" + string.Join("；", errs);
     }
 
-    static System.Collections.Generic.List<string> V100ThemeEngine(StringBuilder sb)
+    static System.Collections.Generic.List<string> ProbeThemeEngine(StringBuilder sb)
     {
         var errs = new System.Collections.Generic.List<string>();
         var prevMode = Application.Current.ShutdownMode;
@@ -379,7 +379,7 @@ public static partial class WpfTests
         return ms.ToArray();
     }
 
-    static string V110TempDir(string tag)
+    static string WatchTestTempDir(string tag)
     {
         // The name uses the process id, so calls with the same tag in one run get the same folder.
         // A failed create is ignored and the path is still returned.

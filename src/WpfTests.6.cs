@@ -24,7 +24,7 @@ public static partial class WpfTests
     /// Runs the watch-folder sections in order, collecting a message for each failed check. Returns
     /// a pass summary or the joined failures.
     /// </summary>
-    internal static string V110Ui()
+    internal static string WatchFolderUi()
     {
         var sb = new StringBuilder();
         var fails = new List<string>();
@@ -38,7 +38,7 @@ public static partial class WpfTests
         {
             App.ApplyTheme(AppTheme.Light);
             App.ApplyLanguage(AppLanguage.ZhCN);
-            workDir = V110TempDir("rules");
+            workDir = WatchTestTempDir("rules");
             // The rules file goes into the temp folder, so Save and Load never touch the user's
             // real rules.
             WatchRuleStore.PathOverride = () => Path.Combine(workDir, "watch-rules.json");
@@ -110,20 +110,20 @@ public static partial class WpfTests
                 devK == RangeTotal);
 
             // ---- ② 时段矩阵 12 档（起点含、终点不含、全天恒真、跨零点取补集、坏格式放行）----
-            bool allDay = WatchRules.InWindow(V110T0, true, "08:00", "18:00");
-            bool inside = WatchRules.InWindow(V110T0.AddHours(1), false, "08:00", "18:00");
-            bool atStart = WatchRules.InWindow(V110T0.AddHours(-1), false, "08:00", "18:00");
-            bool atEnd = WatchRules.InWindow(V110T0.AddHours(9), false, "08:00", "18:00");
-            bool after = WatchRules.InWindow(V110T0.AddHours(12), false, "08:00", "18:00");
-            bool ovNight = WatchRules.InWindow(V110T0.AddHours(13), false, "22:00", "06:00");
-            bool ovNight2 = WatchRules.InWindow(V110T0.AddHours(-8), false, "22:00", "06:00");
-            bool daytime = !WatchRules.InWindow(V110T0.AddHours(-3), false, "22:00", "06:00");
+            bool allDay = WatchRules.InWindow(WatchWindowBaseTime, true, "08:00", "18:00");
+            bool inside = WatchRules.InWindow(WatchWindowBaseTime.AddHours(1), false, "08:00", "18:00");
+            bool atStart = WatchRules.InWindow(WatchWindowBaseTime.AddHours(-1), false, "08:00", "18:00");
+            bool atEnd = WatchRules.InWindow(WatchWindowBaseTime.AddHours(9), false, "08:00", "18:00");
+            bool after = WatchRules.InWindow(WatchWindowBaseTime.AddHours(12), false, "08:00", "18:00");
+            bool ovNight = WatchRules.InWindow(WatchWindowBaseTime.AddHours(13), false, "22:00", "06:00");
+            bool ovNight2 = WatchRules.InWindow(WatchWindowBaseTime.AddHours(-8), false, "22:00", "06:00");
+            bool daytime = !WatchRules.InWindow(WatchWindowBaseTime.AddHours(-3), false, "22:00", "06:00");
             // When start equals end the window counts as open. The same goes for bad or missing
             // times: an unreadable window lets files through instead of swallowing them.
-            bool zeroLen = WatchRules.InWindow(V110T0, false, "09:00", "09:00");
-            bool badFmt = WatchRules.InWindow(V110T0, false, "不是时间", "18:00");
-            bool noTime = WatchRules.InWindow(V110T0, false, "", null);
-            bool halfHour = WatchRules.InWindow(V110T0.AddMinutes(30), false, "08:00", "18:00");
+            bool zeroLen = WatchRules.InWindow(WatchWindowBaseTime, false, "09:00", "09:00");
+            bool badFmt = WatchRules.InWindow(WatchWindowBaseTime, false, "不是时间", "18:00");
+            bool noTime = WatchRules.InWindow(WatchWindowBaseTime, false, "", null);
+            bool halfHour = WatchRules.InWindow(WatchWindowBaseTime.AddMinutes(30), false, "08:00", "18:00");
             bool winOk = allDay && inside && atStart && !atEnd && !after && ovNight
                 && ovNight2 && daytime && zeroLen && badFmt && noTime && halfHour;
             sb.AppendLine("— 72 号 时段矩阵 12 档：全天=" + allDay + " 档内=" + inside + " 起含=" + atStart
@@ -149,7 +149,7 @@ public static partial class WpfTests
                 + "才入队（红线：绝不打印写了一半的文件）", notSettled && notQuiet && notOpen && ready);
 
             // ---- ⑤ 稳定性真跑·真文件系统（真造文件、真开观察者、入队交给注入的钩子）----
-            string liveDir = V110TempDir("live");
+            string liveDir = WatchTestTempDir("live");
             var liveRule = WatchRule.New(liveDir);
             liveRule.Name = "真跑";
             // Reset at the start so candidates or handled entries left by an earlier section
@@ -201,7 +201,7 @@ public static partial class WpfTests
             WatchEngine.Stop();
 
             // ---- ⑥ 目录保护：空／不存在／程序自身目录（含 data 之下）／过长／与其他规则互为嵌套（并集）----
-            string nestDir = V110TempDir("nested");
+            string nestDir = WatchTestTempDir("nested");
             string nestA = Path.Combine(nestDir, "p");
             string nestB = Path.Combine(nestA, "q");
             Directory.CreateDirectory(nestB);
@@ -317,7 +317,7 @@ public static partial class WpfTests
                 && committed.MoveAfterPrint);
 
             // ---- ⑩ 打印后移动：移到规则目录的「已完成」子文件夹；大小一字不变；目标不在时静默不动也不抛 ----
-            string moveDir = V110TempDir("move");
+            string moveDir = WatchTestTempDir("move");
             string moveFile = Path.Combine(moveDir, "a.pdf");
             File.WriteAllBytes(moveFile, pdf);
             long movedSize = new FileInfo(moveFile).Length;
@@ -413,7 +413,7 @@ public static partial class WpfTests
 
     // 取证段：监视页浅色/深色 + 规则对话框，三图。
     // 规则落临时目录、用完整个删掉。
-    internal static int V110Render(string log)
+    internal static int RenderWatchFolderPages(string log)
     {
         int fail = 0;
         var sb = new StringBuilder();
@@ -421,7 +421,7 @@ public static partial class WpfTests
         string workDir = null;
         try
         {
-            workDir = V110TempDir("render");
+            workDir = WatchTestTempDir("render");
             // 规则文件落临时目录＝取证不往用户真实 data\ 里写任何东西。
             WatchRuleStore.PathOverride = () => Path.Combine(workDir, "watch-rules.json");
             // 两条规则（一条上午票据、一条晚间报表）

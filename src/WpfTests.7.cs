@@ -31,7 +31,7 @@ namespace BatchPrintCN;
 public static partial class WpfTests
 {
     /// <summary>开源改造界面自检；全部通过返回「通过…」，否则「失败：…」，明细落 73号开源改造定位.txt。</summary>
-    internal static string V120Ui()
+    internal static string OpenSourceEditionUi()
     {
         var log = new System.Text.StringBuilder();
         var failures = new List<string>();
@@ -371,7 +371,7 @@ public static partial class WpfTests
     }
 
     /// <summary>关于页中文/英文两张取证图，说明写到 log。</summary>
-    internal static int V120Render(string log)
+    internal static int RenderAboutPageLanguages(string log)
     {
         // Results are merged with |=, so misses stays 0 only if every render call returned 0.
         int misses = 0;

@@ -18,7 +18,7 @@ public static partial class WpfTests
     /// starting with 通过 when every check passes, or 失败 followed by the failed checks. Exceptions
     /// become a failure text instead of propagating.
     /// </summary>
-    private static string V44PlanGrouping()
+    private static string PlanGroupingAndResumeUi()
     {
         try
         {
@@ -193,7 +193,7 @@ public static partial class WpfTests
     /// settings dialog's save, cancel and reset behaviour. It uses the light theme and Chinese
     /// resources so that resource headers and colours match.
     /// </summary>
-    private static string V44RowCardUi()
+    private static string RowParamsDialogUi()
     {
         try
         {
@@ -475,7 +475,7 @@ public static partial class WpfTests
         catch (Exception ex)
         {
             // Includes the full exception and the header diagnostics, not just the message.
-            return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + V44HeaderDiagLog();
+            return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + HeaderResourceDiagLog();
         }
     }
 

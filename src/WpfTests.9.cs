@@ -14,7 +14,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    private static string V44Fix2Ui()
+    private static string FileGridLayoutUi()
     {
         try
         {
@@ -484,6 +484,6 @@ public static partial class WpfTests
             if (errs.Count > 0) return "失败：" + string.Join(" | ", errs);
             return "通过（修整9 全选四种情形一次点到位 + 修整10 固定行高/截断/悬浮全名 + 修整11 大小列删除 + 修整12 输入框铺满 + 修整13 窄窗口固定单排与控件不被裁（61 号起工具栏不折行） + 修整14 两页边框连贯 + 修整15 列头居中加粗）";
         }
-        catch (Exception ex) { return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + V44HeaderDiagLog(); }
+        catch (Exception ex) { return "失败：" + ex + "\r\n--- 列头诊断 ---\r\n" + HeaderResourceDiagLog(); }
     }
 }

@@ -31,7 +31,7 @@ public static partial class WpfTests
     /// ⑤设置页：开关在位、默认态=关、UI 翻动真的写／删注册表。
     /// ⑥版本：FileVersion／AssemblyVersion 均 1.2.1.0，界面显示 v1.2.1。
     /// </summary>
-    internal static string V121Ui()
+    internal static string AutoStartUi()
     {
         StringBuilder diag = new();
         List<string> bad = new();
@@ -195,7 +195,7 @@ public static partial class WpfTests
             .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Length ?? -1;
 
     /// <summary>启动实景：①设置页「关闭行为」卡底部第二行＝开机自启动（开关默认关，看图验 浅／深色＋英文卡片不撑破）。</summary>
-    internal static int V121Render(string log)
+    internal static int RenderAutoStart(string log)
     {
         // Each render's result is OR-ed in, so one failure makes the result nonzero while the
         // later shots still run.
@@ -267,7 +267,7 @@ public static partial class WpfTests
         => size.Width > 0 && Math.Abs(size.Width - w) <= 20 && Math.Abs(size.Height - h) <= 20;
 
     /// <summary>逐文件覆盖解析矩阵（全局＋覆盖→生效参数）、纸盒两态、份数／页码合并、语言三情形、逐文件生效摘要。</summary>
-    private static string V44ResolveMatrix()
+    private static string PerFileOverrideResolveMatrix()
     {
         try
         {
@@ -417,7 +417,7 @@ public static partial class WpfTests
     }
 
     /// <summary>实打：同一次运行两份 PDF，自定义 Letter 的出 Letter、跟随全局的出 A4；顺带图片缩放两档。</summary>
-    private static string V44TwoFilePaper()
+    private static string PerFilePaperVirtualPrint()
     {
         try
         {
@@ -464,7 +464,7 @@ public static partial class WpfTests
             // 200×100 px at 96 dpi is 200/96×72 = 150 pt by 75 pt. This is the width the "no
             // scaling" check expects.
             BuildSamplePng(png, 200, 100);
-            bad.AddRange(V44ImageScale(printer, inDir, Path.Combine(work, "img"), png));
+            bad.AddRange(ImageScaleVirtualPrint(printer, inDir, Path.Combine(work, "img"), png));
             if (bad.Count > 0)
             {
                 return "失败：" + string.Join(" | ", bad)
@@ -482,7 +482,7 @@ public static partial class WpfTests
     }
 
     /// <summary>同一张图按「不缩放」与「适合页面」各打一份，量墨迹宽度比对。</summary>
-    private static List<string> V44ImageScale(string printer, string inDir, string workDir, string img)
+    private static List<string> ImageScaleVirtualPrint(string printer, string inDir, string workDir, string img)
     {
         List<string> bad = new();
         string noneDir = Path.Combine(workDir, "none");

@@ -175,7 +175,7 @@ public static partial class WpfTests
     }
 
     /// <summary>列头诊断：合并字典、列头样式与线色键的解析结果。</summary>
-    private static string V44HeaderDiagLog()
+    private static string HeaderResourceDiagLog()
     {
         var sb = new StringBuilder();
         try
@@ -241,30 +241,30 @@ public static partial class WpfTests
         return fails.Count == 0 ? "通过（" + summary + "；逐条见 " + file + "）" : "失败：" + string.Join("；", fails);
     }
 
-    internal static string V47Ui() => RunProbes("V47拆分定位.txt", "模板限 5、历史限 200、许可声明随包、设置页按钮、检查更新、监视入口已移除", sb =>
+    internal static string TemplatesHistoryLicenseUi() => RunProbes("V47拆分定位.txt", "模板限 5、历史限 200、许可声明随包、设置页按钮、检查更新、监视入口已移除", sb =>
     {
         var f = new List<string>();
-        sb.AppendLine("======== V4.7 模板 ========"); f.AddRange(V47Templates(sb));
-        sb.AppendLine("======== V4.7 历史 ========"); f.AddRange(V47History(sb));
-        sb.AppendLine("======== V4.7 许可 ========"); f.AddRange(V47License(sb));
-        sb.AppendLine("======== V4.7 设置页按钮 ========"); f.AddRange(V47SettingsButtons(sb));
-        sb.AppendLine("======== V4.8 检查更新 ========"); f.AddRange(V47Update(sb));
-        sb.AppendLine("======== V4.7 监视入口 ========"); f.AddRange(V47NoMonitor(sb));
+        sb.AppendLine("======== V4.7 模板 ========"); f.AddRange(ProbeUnlimitedTemplates(sb));
+        sb.AppendLine("======== V4.7 历史 ========"); f.AddRange(ProbeHistoryLimitOptions(sb));
+        sb.AppendLine("======== V4.7 许可 ========"); f.AddRange(ProbeLicenseAndNotice(sb));
+        sb.AppendLine("======== V4.7 设置页按钮 ========"); f.AddRange(ProbeSettingsButtonGeometry(sb));
+        sb.AppendLine("======== V4.8 检查更新 ========"); f.AddRange(ProbeUpdateCheckFlow(sb));
+        sb.AppendLine("======== V4.7 监视入口 ========"); f.AddRange(ProbeMonitorRemoval(sb));
         return f;
     });
 
-    internal static string V49RangeUi() => RunProbes("V49范围反馈定位.txt", "范围记法归一化、页码清单、打印计划、页数列与状态列深浅中英四遍", sb =>
+    internal static string PageRangeFeedbackUi() => RunProbes("V49范围反馈定位.txt", "范围记法归一化、页码清单、打印计划、页数列与状态列深浅中英四遍", sb =>
     {
         var f = new List<string>();
-        sb.AppendLine("======== 修1 范围解析 ========"); f.AddRange(V49RParse(sb));
-        sb.AppendLine("======== 打印计划 ========"); f.AddRange(V49RPlan(sb));
+        sb.AppendLine("======== 修1 范围解析 ========"); f.AddRange(ProbeRangeParse(sb));
+        sb.AppendLine("======== 打印计划 ========"); f.AddRange(ProbeRangePrintPlan(sb));
         foreach (var th in new[] { AppTheme.Light, AppTheme.Dark })
             foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
-                f.AddRange(V49RRows(th, lang, sb));
+                f.AddRange(ProbeRangeRows(th, lang, sb));
         return f;
     });
 
-    internal static string V492cUi()
+    internal static string PreviewInteractionUi()
     {
         string dir = Path.Combine(Path.GetTempPath(), "BatchPrintCNV492c-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -273,14 +273,14 @@ public static partial class WpfTests
             return RunProbes("V492c预览交互定位.txt", "预览翻页、缩放、滚轮与重渲染", sb =>
             {
                 sb.AppendLine("======== 46/47 号 预览交互 ========");
-                return V492cPaging(sb, dir);
+                return ProbePreviewPaging(sb, dir);
             });
         }
         finally { try { Directory.Delete(dir, true); } catch { } }
     }
 
     /// <summary>关闭按钮三选：ask（选最小化并记住）/ minimize / exit。</summary>
-    private static List<string> V49Close(StringBuilder sb)
+    private static List<string> ProbeCloseBehavior(StringBuilder sb)
     {
         var fails = new List<string>();
         var keep = SettingsService.CloseBehavior;
@@ -360,7 +360,7 @@ public static partial class WpfTests
         return w;
     }
 
-    internal static int V44RowCardRender(string png, string log, AppLanguage lang)
+    internal static int RenderMainListPreview(string png, string log, AppLanguage lang)
     {
         App.ApplyLanguage(lang);
         try
@@ -371,10 +371,10 @@ public static partial class WpfTests
         finally { App.ApplyLanguage(AppLanguage.ZhCN); }
     }
 
-    internal static int V44FixRender(string log) => RenderMainRows(log, "V44修整主页", dir => MainWithRows(dir, "甲.pdf", "乙.pdf", "丙.pdf"));
+    internal static int RenderMainPageSampleRows(string log) => RenderMainRows(log, "V44修整主页", dir => MainWithRows(dir, "甲.pdf", "乙.pdf", "丙.pdf"));
 
-    internal static int V47Render(string log) => RenderMainRows(log, "V47全页回归", dir => MainWithRows(dir, "甲.pdf"));
+    internal static int RenderFullPageRegression(string log) => RenderMainRows(log, "V47全页回归", dir => MainWithRows(dir, "甲.pdf"));
 
-    internal static int V49RangeRender(string log) => RenderMainRows(log, "V49范围反馈",
+    internal static int RenderPageRangeFeedback(string log) => RenderMainRows(log, "V49范围反馈",
         dir => SeedRangeRows(dir, out _, out _, out _, out _, out _, out _), 820);
 }

@@ -12,7 +12,7 @@ public static partial class WpfTests
 {
     /// <summary>PrintPile in-app update — UI probe (download progress / button colour & position)</summary>
     [SuppressMessage("Design", "CA1031", Justification = "Diagnostic probes may swallow exceptions")]
-    internal static string V66Ui()
+    internal static string UpdateButtonAndDialogUi()
     {
         var sb = new StringBuilder();
         var errs = new List<string>();

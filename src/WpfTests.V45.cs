@@ -17,7 +17,7 @@ namespace BatchPrintCN
         // ====== 全选/全取消 四情形取证 + 清除即时反映 ======
         // 守恒量取逐行可视树 CheckBox.IsChecked（而非 VM 字段）；
         // 根因收口：RowVm.Checked 同值不通知、异值才通知。
-        private static List<string> V45CheckAll(StringBuilder sb)
+        private static List<string> ProbeCheckAllHeader(StringBuilder sb)
         {
             // Each case reads CheckBox.IsChecked from the rendered row boxes, not the view-model
             // field, so a row whose √ is still drawn counts as not cleared. The header is
@@ -27,22 +27,22 @@ namespace BatchPrintCN
             Directory.CreateDirectory(staging);
             var win = new MainWindow();
             var grid = ((FrameworkElement)win).FindName("Grid") as DataGrid;
-            var head = FindHeaderCheck(V45Root(win, 1120, 700));
+            var head = FindHeaderCheck(LayoutAndGetContent(win, 1120, 700));
             Check(checks, "V4.5-4 取证环境：表头全选框已呈现", head != null);
             // Every later case clicks the header, so without one the probe returns after this
             // single check.
             if (head == null) return checks;
             // Clicking the header on an empty list must leave it unchecked (false) and must not
             // add rows.
-            V45ClickHeader(head);                                  // 空列表点表头：不崩、无凭空行
+            ClickHeaderCheckBox(head);                                  // 空列表点表头：不崩、无凭空行
             win.UpdateLayoutForTest(1120, 700);
             Check(checks, "V4.5-4 情形① 空列表点表头：不崩、表头仍为未选中、没有凭空多出行",
                 head!.IsChecked == false && win.RowTotalForTest == 0);
 
             for (int i = 0; i < 8; i++) NewRow(win, staging, $"全选清除{i + 1}.pdf");
             // Looked up again after import so the later clicks use the header in the current tree.
-            head = FindHeaderCheck(V45Root(win, 1120, 700));
-            var boxes = V45RowBoxes(grid);
+            head = FindHeaderCheck(LayoutAndGetContent(win, 1120, 700));
+            var boxes = RealizedRowCheckBoxes(grid);
             sb.AppendLine($"— 导入后：已呈现行勾选框 {boxes.Count} 个，勾上 {boxes.Count(b => b.IsChecked == true)} 个；表头={head!.IsChecked}");
             var pre = checks;
             const string preFix = "V4.5-4 前提：新导入的行默认全勾、表头为全选态";
@@ -51,9 +51,9 @@ namespace BatchPrintCN
             Check(pre, preFix, boxes.Count >= 5 && boxes.All(b => b.IsChecked == true) && head!.IsChecked == true);
 
             // 情形②：全勾后点表头 → 全取消，行上 √ 须立即消失
-            V45ClickHeader(head);
+            ClickHeaderCheckBox(head);
             win.UpdateLayoutForTest(1120, 700);
-            boxes = V45RowBoxes(grid);
+            boxes = RealizedRowCheckBoxes(grid);
             // "!= false" counts both true and null as not cleared.
             int notOff0 = boxes.Count(b => b.IsChecked != false);
             sb.AppendLine($"— 全取消后可视树实取：{boxes.Count} 个行勾选框，未清除 {notOff0} 个；VM Checked 全 false={win.RowsForTest.All(r => !r.Checked)}");
@@ -65,26 +65,26 @@ namespace BatchPrintCN
             win.RowsForTest[0].Checked = true;
             win.UpdateStatusForTest();
             win.UpdateLayoutForTest(1120, 700);
-            boxes = V45RowBoxes(grid);
+            boxes = RealizedRowCheckBoxes(grid);
             // Assumes the first rendered box belongs to RowsForTest[0].
             Check(checks, "V4.5-4 情形③a 行手改一个 → 表头变半选(null) 且那一行的 √ 出现在可视树里",
                 head!.IsChecked == null && boxes.Count > 0 && boxes[0].IsChecked == true);
-            V45ClickHeader(head);
+            ClickHeaderCheckBox(head);
             win.UpdateLayoutForTest(1120, 700);
-            boxes = V45RowBoxes(grid);
+            boxes = RealizedRowCheckBoxes(grid);
             Check(checks, $"V4.5-4 情形③b 半选点表头 → 全部补齐（可视树实取 {boxes.Count(b => b.IsChecked == true)}/{boxes.Count}）",
                 boxes.Count > 0 && boxes.All(b => b.IsChecked == true) && head!.IsChecked == true);
 
             // Clicks again from the all-checked state reached in ③b, repeating the clear-all on a
             // second round.
-            V45ClickHeader(head);                                  // 情形④ 第二轮
+            ClickHeaderCheckBox(head);                                  // 情形④ 第二轮
             win.UpdateLayoutForTest(1120, 700);
-            boxes = V45RowBoxes(grid);
+            boxes = RealizedRowCheckBoxes(grid);
             Check(checks, $"V4.5-4 情形④ 第二轮全取消仍然干净（未清除={boxes.Count(b => b.IsChecked != false)}）",
                 boxes.All(b => b.IsChecked == false));
 
             // 根因收口：RowVm.Checked 发 PropertyChanged（同值不通知、异值才通知）
-            Check(checks, "V4.5-4 根因收口：RowVm.Checked 确实发 PropertyChanged（同值不通知，异值才通知）", V45CheckedNotifies());
+            Check(checks, "V4.5-4 根因收口：RowVm.Checked 确实发 PropertyChanged（同值不通知，异值才通知）", RowCheckedNotifiesOnChange());
             return checks;
         }
 
@@ -94,7 +94,7 @@ namespace BatchPrintCN
         /// fire, and true fires again. If the sample PDF yields no job, this returns false, so that
         /// case also shows up as a notification failure.
         /// </summary>
-        private static bool V45CheckedNotifies()
+        private static bool RowCheckedNotifiesOnChange()
         {
             var staging = Path.Combine(Path.GetTempPath(), "BatchPrintCNV45T-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
@@ -116,7 +116,7 @@ namespace BatchPrintCN
         /// from the same state. An exception becomes a single failure entry, and the full stack
         /// goes to the log.
         /// </summary>
-        internal static string V45Ui()
+        internal static string ButtonColorsHistoryScrollCheckAllUi()
         {
             var sb = new StringBuilder();
             var fails = new List<string>();
@@ -125,13 +125,13 @@ namespace BatchPrintCN
                 App.ApplyTheme(AppTheme.Light);
                 App.ApplyLanguage(AppLanguage.ZhCN);
                 sb.AppendLine("======== V4.5-1 按钮字色按主题分治（决1：浅色回旧观感） ========");
-                fails.AddRange(V45BtnColors(sb));
+                fails.AddRange(ProbeButtonTextColors(sb));
                 sb.AppendLine("======== V4.5-2 历史页状态列按语言出文案 + 状态上色（决2） ========");
-                fails.AddRange(V45HistStatus(sb));
+                fails.AddRange(ProbeHistoryStatusColumn(sb));
                 sb.AppendLine("======== V4.5-3 打印中锁交互不锁滚动（决9a） ========");
-                fails.AddRange(V45ScrollLock(sb));
+                fails.AddRange(ProbeScrollWhileBusy(sb));
                 sb.AppendLine("======== V4.5-4 全选四情形 + 全取消后行上 √ 即时消失（决9b） ========");
-                fails.AddRange(V45CheckAll(sb));
+                fails.AddRange(ProbeCheckAllHeader(sb));
                 App.ApplyTheme(AppTheme.Light);
                 App.ApplyLanguage(AppLanguage.ZhCN);
             }
@@ -157,7 +157,7 @@ namespace BatchPrintCN
         /// Returns nonzero if any RenderWindow call failed or an exception occurred. The pass
         /// verdict appended to the log also requires that no line contains "失败".
         /// </summary>
-        internal static int V45Render(string log)
+        internal static int RenderButtonColorsHistoryScrollCheckAll(string log)
         {
             var sb = new StringBuilder();
             int fail = 0;
@@ -179,7 +179,7 @@ namespace BatchPrintCN
                     // is the root relaid out. Snapshots are taken from that root.
                     win.RequestStarFill();
                     PumpToLoaded();
-                    FrameworkElement root = V44Fix3Relayout(win, 1120, 700);
+                    FrameworkElement root = RelayoutWindowRoot(win, 1120, 700);
                     var shootBtns = new[] { "BtnAddFiles", "BtnAddFolder", "BtnRemove", "BtnClear" }
                         .Select(n => ((FrameworkElement)win).FindName(n) as FrameworkElement)
                         .Where(x => x != null).ToArray();
@@ -194,7 +194,7 @@ namespace BatchPrintCN
                     win.SetControlsBusyForTest(true);
                     win.UpdateLayoutForTest(1120, 700);
                     var grid = ((FrameworkElement)win).FindName("Grid") as DataGrid;
-                    var scroll = V45InnerScroll(grid);
+                    var scroll = GridInnerScrollViewer(grid);
                     // -1 marks a grid without an inner ScrollViewer. Both offsets are only logged
                     // here, not asserted.
                     double off1 = scroll?.VerticalOffset ?? -1;
@@ -216,12 +216,12 @@ namespace BatchPrintCN
                     string tag = theme == AppTheme.Dark ? "深色" : "浅色";
                     var hwin = new MainWindow();
                     hwin.ShowPanelForTest("history");
-                    FrameworkElement hroot = V45Root(hwin, 1120, 700);
+                    FrameworkElement hroot = LayoutAndGetContent(hwin, 1120, 700);
                     var hist = FindByType(hroot, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
                     hist!.SeedRowsForTest(RangeTotal);
                     hwin.UpdateLayoutForTest(1120, 700);
                     PumpToLoaded();
-                    hroot = V44Fix3Relayout(hwin, 1120, 700);
+                    hroot = RelayoutWindowRoot(hwin, 1120, 700);
                     var hBtns = new[] { "BtnRefresh", "BtnExport" }
                         .Select(n => ((FrameworkElement)hist).FindName(n) as FrameworkElement)
                         .Where(x => x != null).ToArray();
@@ -236,7 +236,7 @@ namespace BatchPrintCN
                     string tag = lang == AppLanguage.EnUS ? "英文" : "中文";
                     var win = new MainWindow();
                     win.ShowPanelForTest("history");
-                    var hist = FindByType(V45Root(win, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
+                    var hist = FindByType(LayoutAndGetContent(win, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
                     hist!.SeedRowsForTest(RangeTotal);
                     win.UpdateLayoutForTest(1120, 700);
                     PumpToLoaded();
@@ -246,7 +246,7 @@ namespace BatchPrintCN
                     // from the one used for the column close-up.
                     var win2 = new MainWindow();
                     win2.ShowPanelForTest("history");
-                    FindByType(V45Root(win2, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(RangeTotal);
+                    FindByType(LayoutAndGetContent(win2, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(RangeTotal);
                     win2.UpdateLayoutForTest(1120, 700);
                     PumpToLoaded();
                     fail |= RenderWindow($"V45历史页{tag}自检.txt", $"V45历史页状态列整窗-{tag}.png", win2, 1120, 700, new string[0], 0, null);
@@ -257,16 +257,16 @@ namespace BatchPrintCN
                 App.ApplyLanguage(AppLanguage.ZhCN);
                 var cwin = new MainWindow();
                 for (int i = 0; i < 6; i++) NewRow(cwin, staging, $"全选特写{i + 1}.pdf");
-                FrameworkElement croot = V45Root(cwin, 1120, 700);
+                FrameworkElement croot = LayoutAndGetContent(cwin, 1120, 700);
                 var cgrid = ((FrameworkElement)cwin).FindName("Grid") as DataGrid;
-                V45ClickHeader(FindHeaderCheck(croot));
+                ClickHeaderCheckBox(FindHeaderCheck(croot));
                 cwin.UpdateLayoutForTest(1120, 700);
-                croot = V44Fix3Relayout(cwin, 1120, 700);
-                int notOff = V45RowBoxes(cgrid).Count(b => b.IsChecked != false);
+                croot = RelayoutWindowRoot(cwin, 1120, 700);
+                int notOff = RealizedRowCheckBoxes(cgrid).Count(b => b.IsChecked != false);
                 sb.AppendLine($"全取消后可视树未清除勾选框={notOff}：" + SnapFlat(cgrid, "V45全选清除后-行上√消失.png", 240));
                 // If the header is not found under croot, the search falls back to the window
                 // content.
-                V45ClickHeader(FindHeaderCheck(croot) ?? FindHeaderCheck(cwin.Content as FrameworkElement));
+                ClickHeaderCheckBox(FindHeaderCheck(croot) ?? FindHeaderCheck(cwin.Content as FrameworkElement));
                 cwin.UpdateLayoutForTest(1120, 700);
                 sb.AppendLine("再点全选后：" + SnapFlat(cgrid, "V45全选后-行上√在位.png", 240));
                 App.ApplyTheme(AppTheme.Light);
@@ -352,7 +352,7 @@ namespace BatchPrintCN
         ///   ④ 老设置文件里的 MonitorEnabled / MonitorEntries 字段被忽略，回写后文件不含 Monitor 字样；
         ///   ⑤ 中英资源里 0 个监视资源键。
         /// </summary>
-        private static List<string> V47NoMonitor(StringBuilder sb)
+        private static List<string> ProbeMonitorRemoval(StringBuilder sb)
         {
             var checks = new List<string>();
             var asm = typeof(WpfTests).Assembly;

@@ -16,7 +16,7 @@ namespace BatchPrintCN;
 
 public static partial class WpfTests
 {
-    private static List<string> V49cGate(StringBuilder sb)
+    private static List<string> ProbeSelfTestGate(StringBuilder sb)
     {
         var r = new List<string>();
 
@@ -102,7 +102,7 @@ public static partial class WpfTests
         return r;
     }
 
-    private static List<string> V49cChild(StringBuilder sb)
+    private static List<string> ProbeDialogTestChildProcess(StringBuilder sb)
     {
         var r = new List<string>();
 
@@ -153,7 +153,7 @@ public static partial class WpfTests
         return r;
     }
 
-    private static List<string> V49cBody(StringBuilder sb)
+    private static List<string> ProbeClosePromptBody(StringBuilder sb)
     {
         var r = new List<string>();
 
@@ -288,7 +288,7 @@ public static partial class WpfTests
     // =====================================================================
 
     /// <summary>范围记法归一化：全角数字与全角短横线也认；页码清单连续段压缩与收尾省略。</summary>
-    private static List<string> V49RParse(StringBuilder sb)
+    private static List<string> ProbeRangeParse(StringBuilder sb)
     {
         var r = new List<string>();
         // ParseRange returns 0-based page indexes, so page 1 comes back as 0.
@@ -331,7 +331,7 @@ public static partial class WpfTests
     }
 
     /// <summary>打印计划零变化：空集回退「打印全部」的行为原样保留；呈现层结论与引擎同源。</summary>
-    private static List<string> V49RPlan(StringBuilder sb)
+    private static List<string> ProbeRangePrintPlan(StringBuilder sb)
     {
         var r = new List<string>();
         var opt = new PrintOptions();
