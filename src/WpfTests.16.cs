@@ -181,7 +181,7 @@ public static partial class WpfTests
         foreach (var lang in new[] { AppLanguage.ZhCN, AppLanguage.EnUS })
         {
             App.ApplyLanguage(lang);
-            hp.SeedRowsForTest(RangeTotal);
+            hp.SeedRowsForTest(12);
             grid!.UpdateLayout();
             // Viewport virtualization creates rows only after the dispatcher pumps to Loaded, so a
             // second layout pass follows.

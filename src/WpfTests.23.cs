@@ -40,7 +40,7 @@ public static partial class WpfTests
                     + "「日志位置」expander 已移除）");
                 // Results are OR-ed together, so a bit once set stays set.
                 ret |= RenderControl("V493关于页" + want.Item1 + "自检.txt",
-                    "V493关于页-" + want.Item1 + ".png", ab, DesignH, 860);
+                    "V493关于页-" + want.Item1 + ".png", ab, 900, 860);
             }
             // Theme and language are app-wide, so reset them to light and Chinese before the card
             // renders.

@@ -383,12 +383,12 @@ public static partial class WpfTests
         App.ApplyLanguage(AppLanguage.ZhCN);
         App.ApplyTheme(AppTheme.Dark);
         var settings = new SettingsPage();
-        code |= RenderControl("设置页自检.txt", "设置页预览.png", settings, DesignH, 600);
+        code |= RenderControl("设置页自检.txt", "设置页预览.png", settings, 900, 600);
         App.ApplyTheme(AppTheme.Light);
         var settingsLight = new SettingsPage();
-        code |= RenderControl("设置页浅色自检.txt", "设置页浅色预览.png", settingsLight, DesignH, 600);
+        code |= RenderControl("设置页浅色自检.txt", "设置页浅色预览.png", settingsLight, 900, 600);
         var about = new AboutPage();
-        code |= RenderControl("关于页自检.txt", "关于页预览.png", about, DesignH, 1010);
+        code |= RenderControl("关于页自检.txt", "关于页预览.png", about, 900, 1010);
         App.ApplyTheme(AppTheme.Light);
         var diag = new DiagnosticWindow("自检诊断测试\n版本: 3.0.0.0\n日志目录: " + FileLogger.LogDirectory + "\n最近日志: (自检无实际异常)");
         code |= RenderWindow("诊断弹窗自检.txt", "诊断弹窗预览.png", diag, 720, 560, new string[0]);

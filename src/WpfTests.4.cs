@@ -74,7 +74,7 @@ namespace BatchPrintCN
                         // different opacities can count as separate entries.
                         colors.Add(r << 16 | g << 8 | b);
                         if (r < 245 || g < 245 || b < 245) nonWhite++;
-                        if (Math.Abs(r - g) > RangeTotal || Math.Abs(g - b) > RangeTotal || Math.Abs(r - b) > RangeTotal) colorful++;
+                        if (Math.Abs(r - g) > 12 || Math.Abs(g - b) > 12 || Math.Abs(r - b) > 12) colorful++;
                         if (r < 130 && g < 130 && b < 130) dark++;
                     }
                 }
@@ -188,7 +188,7 @@ namespace BatchPrintCN
                         if (px[i + 3] < 10) continue;
                         colors.Add(r << 16 | g << 8 | b);
                         if (r < 245 || g < 245 || b < 245) nonWhite++;
-                        if (Math.Abs(r - g) > RangeTotal || Math.Abs(g - b) > RangeTotal || Math.Abs(r - b) > RangeTotal) colorful++;
+                        if (Math.Abs(r - g) > 12 || Math.Abs(g - b) > 12 || Math.Abs(r - b) > 12) colorful++;
                         if (r < 130 && g < 130 && b < 130) dark++;
                     }
                 }
@@ -318,7 +318,7 @@ namespace BatchPrintCN
                         if (px[i + 3] < 10) continue;
                         colors.Add(r << 16 | g << 8 | b);
                         if (r < 245 || g < 245 || b < 245) nonWhite++;
-                        if (Math.Abs(r - g) > RangeTotal || Math.Abs(g - b) > RangeTotal || Math.Abs(r - b) > RangeTotal) colorful++;
+                        if (Math.Abs(r - g) > 12 || Math.Abs(g - b) > 12 || Math.Abs(r - b) > 12) colorful++;
                         if (r < 130 && g < 130 && b < 130) dark++;
                     }
                 }

@@ -181,7 +181,7 @@ public static partial class WpfTests
             // order of names and darks.
             for (int i = 0; i < 8 && builtinOk; i++)
                 builtinOk = ThemeService.Builtin[i].Name == names[i] && ThemeService.Builtin[i].IsDark == darks[i]
-                         && ThemeService.Builtin[i].Tokens.Count == RangeTotal;
+                         && ThemeService.Builtin[i].Tokens.Count == ThemeService.TokenKeys.Count;
             sb.AppendLine("内置主题数=" + ThemeService.Builtin.Count + "、名单与深浅档=" + (builtinOk ? "与原型逐字一致 ✓" : "失败！"));
             if (!builtinOk) errs.Add("内置主题名单/令牌");
             bool hexOk = ThemeService.Builtin.All(b => b.Tokens.Values.All(v => ThemeService.NormalizeHex(v) != null));
@@ -222,7 +222,7 @@ public static partial class WpfTests
             if (!goodOk) errs.Add(".bptheme 合法解析");
 
             // ── 安全边界：主题数据仅 12 枚颜色令牌（复扫）──
-            bool safe = ThemeService.All().All(t => t.Tokens.Count == RangeTotal && t.Tokens.Keys.All(k => ThemeService.TokenKeys.Contains(k)));
+            bool safe = ThemeService.All().All(t => t.Tokens.Count == ThemeService.TokenKeys.Count && t.Tokens.Keys.All(k => ThemeService.TokenKeys.Contains(k)));
             sb.AppendLine("安全边界（主题数据仅 12 颜色令牌）: " + (safe ? "✓" : "失败！"));
             if (!safe) errs.Add("主题安全边界");
 

@@ -101,13 +101,13 @@ public static partial class WpfTests
             // ---- 键账：监视用它自己的规则文件、不是 settings.json 的一个键 ----
             var devSettings = typeof(SettingsService).GetNestedType("Persist",
                 System.Reflection.BindingFlags.NonPublic);
-            // -1 when the nested Persist type cannot be found, which can never equal RangeTotal.
+            // -1 when the nested Persist type cannot be found, which can never equal 12.
             // The watch rules must not add a public property to this settings DTO.
             int devK = devSettings == null ? -1 : devSettings.GetProperties(
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Length;
             Check(fails, "72 号 键账对账（73 号改判 13→11；80 号改判 11→12）：settings.json 持久化 DTO 现 "
                 + devK + " 枚（72 号那枚规则文件仍在 data\\watch-rules.json，不进设置）",
-                devK == RangeTotal);
+                devK == 12);
 
             // ---- ② 时段矩阵 12 档（起点含、终点不含、全天恒真、跨零点取补集、坏格式放行）----
             bool allDay = WatchRules.InWindow(WatchWindowBaseTime, true, "08:00", "18:00");

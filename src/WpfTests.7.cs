@@ -146,7 +146,7 @@ public static partial class WpfTests
                 && about.FindName("LicenseStatusText") == null;
             // The page is never shown, so layout is forced by hand to build the visual tree that
             // CollectFeatRows walks.
-            about.Measure(new Size(DesignH, 1200d)); about.Arrange(new Rect(0, 0, DesignH, 1200d)); about.UpdateLayout();
+            about.Measure(new Size(900d, 1200d)); about.Arrange(new Rect(0, 0, 900d, 1200d)); about.UpdateLayout();
             var rows = new List<StackPanel>(); CollectFeatRows(about, rows);
             string licenseLine = K("s.AboutLicenseLine");
             var gitHub = about.GitHubButtonForTest;
@@ -167,7 +167,7 @@ public static partial class WpfTests
             // navigation check below assumes Chinese is active first.
             App.ApplyLanguage(AppLanguage.EnUS);                      // (d) 英文态同形（英文界面零未解析键名）
             var aEn = new AboutPage();
-            aEn.Measure(new Size(DesignH, 1200d)); aEn.Arrange(new Rect(0, 0, DesignH, 1200d)); aEn.UpdateLayout();
+            aEn.Measure(new Size(900d, 1200d)); aEn.Arrange(new Rect(0, 0, 900d, 1200d)); aEn.UpdateLayout();
             var rowsEn = new List<StackPanel>(); CollectFeatRows(aEn, rowsEn);
             bool envOk = rowsEn.Count == 0 && !K("s.AboutLicenseLine").Contains("s.About");
             log.AppendLine("— ④ 英文态：功能一览行=0 且开源声明取到英文值=" + envOk);
@@ -382,12 +382,12 @@ public static partial class WpfTests
             App.ApplyLanguage(AppLanguage.ZhCN);
             var aboutZh = new AboutPage();
             // The render height here is 1010, not the 1200 used for the layout checks.
-            misses |= RenderControl("73号关于页中文.txt", "73号关于页-功能一览与开源声明.png", aboutZh, DesignH, 1010d);   // 区域取证：只框关于页
+            misses |= RenderControl("73号关于页中文.txt", "73号关于页-功能一览与开源声明.png", aboutZh, 900d, 1010d);   // 区域取证：只框关于页
             report.AppendLine("① 关于页·中文：解锁区与功能一览均已消失，只留一行 GNU GPLv3 开源声明＋GitHub/Gitee 仓库双按钮");
 
             App.ApplyLanguage(AppLanguage.EnUS);
             var aboutEn = new AboutPage();
-            misses |= RenderControl("73号关于页英文.txt", "73号关于页-英文-功能一览.png", aboutEn, DesignH, 1010d);
+            misses |= RenderControl("73号关于页英文.txt", "73号关于页-英文-功能一览.png", aboutEn, 900d, 1010d);
             report.AppendLine("② 关于页·英文：同一张卡的英文态（开源声明取英文值，双按钮文字为品牌名原文）");
 
             // Restore Chinese and the light theme for whatever runs next.

@@ -442,7 +442,7 @@ public static partial class WpfTests
             // later rise means the trays were enumerated again.
             PrintSettingsPanel.PaperSourceNames(activePrinter44);           // 预热
             var baselineCalls44 = PrintSettingsPanel.PaperSourceEnumCalls;
-            for (var i = 0; i < RangeTotal; i++)                            // 同打印机反复调用
+            for (var i = 0; i < 12; i++)                            // 同打印机反复调用
                 PrintSettingsPanel.PaperSourceNames(activePrinter44);
             // Building a panel must not enumerate trays again for the same printer.
             for (var i = 0; i < 4; i++)                                     // 模拟 N 个 RowParamsPanel 构造

@@ -218,7 +218,7 @@ namespace BatchPrintCN
                     hwin.ShowPanelForTest("history");
                     FrameworkElement hroot = LayoutAndGetContent(hwin, 1120, 700);
                     var hist = FindByType(hroot, typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
-                    hist!.SeedRowsForTest(RangeTotal);
+                    hist!.SeedRowsForTest(12);
                     hwin.UpdateLayoutForTest(1120, 700);
                     PumpToLoaded();
                     hroot = RelayoutWindowRoot(hwin, 1120, 700);
@@ -237,7 +237,7 @@ namespace BatchPrintCN
                     var win = new MainWindow();
                     win.ShowPanelForTest("history");
                     var hist = FindByType(LayoutAndGetContent(win, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault();
-                    hist!.SeedRowsForTest(RangeTotal);
+                    hist!.SeedRowsForTest(12);
                     win.UpdateLayoutForTest(1120, 700);
                     PumpToLoaded();
                     sb.AppendLine($"历史页状态列（{tag}）：" + SnapFlat(((FrameworkElement)hist).FindName("Grid") as DataGrid, $"V45历史页状态列-{tag}.png", 240));
@@ -246,7 +246,7 @@ namespace BatchPrintCN
                     // from the one used for the column close-up.
                     var win2 = new MainWindow();
                     win2.ShowPanelForTest("history");
-                    FindByType(LayoutAndGetContent(win2, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(RangeTotal);
+                    FindByType(LayoutAndGetContent(win2, 1120, 700), typeof(HistoryPage)).Cast<HistoryPage>().FirstOrDefault()!.SeedRowsForTest(12);
                     win2.UpdateLayoutForTest(1120, 700);
                     PumpToLoaded();
                     fail |= RenderWindow($"V45历史页{tag}自检.txt", $"V45历史页状态列整窗-{tag}.png", win2, 1120, 700, new string[0], 0, null);

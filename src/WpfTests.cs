@@ -29,7 +29,7 @@ public static partial class WpfTests
     private const string ZhBody = "关闭窗口后，程序将最小化到系统托盘继续运行，还是完全退出？";
     private const string EnBody = "After closing this window, minimize the program to the system tray and keep it running, or quit completely?";
 
-    /// <summary>阶段耗时 Top 名额。</summary>
+    /// <summary>范围自检样本文档的总页数。</summary>
     private const int RangeTotal = 12;
 
     /// <summary>自检·打印模板套用：save → reload → 下拉选中 → 12 项参数一致 → 手动改动回未选 → 清理。</summary>
@@ -178,7 +178,7 @@ public static partial class WpfTests
         // get -1 and sink to the bottom.
         var top = _phaseMs
             .OrderByDescending(s => { var i = s.LastIndexOf('＝'); return i < 0 || !double.TryParse(s[(i + 1)..].TrimEnd('s'), out var v) ? -1 : v; })
-            .Take(RangeTotal).ToArray();
+            .Take(12).ToArray();
         return "阶段耗时 Top" + top.Length + "（本轮门禁合计 " + Sec(_gateWatch.ElapsedMilliseconds) + "，共 " + _phaseMs.Count + " 段）：" + string.Join("　", top);
     }
 
