@@ -260,14 +260,14 @@ public static partial class WpfTests
             c is System.Windows.Controls.DataGridTextColumn tc &&
             ReferenceEquals(tc.ElementStyle, textStyle)).ToList();
         sb.AppendLine("— 历史页列宽：列数=" + cols.Count + " 固定列合计=" + fixedSum.ToString("0.#") +
-            " 文件名保底=" + ((System.Windows.Controls.DataGridColumn)hp!.ColName!).MinWidth.ToString("0.#") +
-            " → 最坏合计 " + (fixedSum + ((System.Windows.Controls.DataGridColumn)hp!.ColName!).MinWidth).ToString("0.#") +
+            " 文件名保底=" + hp!.ColName!.MinWidth.ToString("0.#") +
+            " → 最坏合计 " + (fixedSum + hp!.ColName!.MinWidth).ToString("0.#") +
             "（预算 " + budget + "）");
         sb.AppendLine("    各列：" + string.Join(" | ", cols.Select(c =>
             ColumnHeaderText(c) + "=" + (ReferenceEquals(c, hp!.ColName) ? "*" : c.Width.Value.ToString("0.#")))));
         Check(f, "修整21a 历史页固定列合计 + 文件名保底 ≤ 960 档内层可视（" +
-            (fixedSum + ((System.Windows.Controls.DataGridColumn)hp!.ColName!).MinWidth).ToString("0.#") +
-            " ≤ " + budget + "）", fixedSum + ((System.Windows.Controls.DataGridColumn)hp.ColName!).MinWidth <= budget);
+            (fixedSum + hp!.ColName!.MinWidth).ToString("0.#") +
+            " ≤ " + budget + "）", fixedSum + hp.ColName!.MinWidth <= budget);
         Check(f, "修整21a 挂气泡的五列都是 DataGridTextColumn（数字列走 CellText）",
             cols.All(c => c is System.Windows.Controls.DataGridTextColumn));
         Check(f, "修整21b 会截断的文本列五列都挂 CellTextTip（实挂 " + textCols.Count + "）",
@@ -407,14 +407,14 @@ public static partial class WpfTests
             "，纵向滚动条=" + (innerSV != null && innerSV.ScrollableHeight > 0.5 ? "占位" : "未占位") +
             "）：列合计 " + sumFixed.ToString("0.#") + " / 内层可视 " + viewInner.ToString("0.#") +
             " → ScrollableWidth=" + scrollR.ToString("0.#") + "；文件名列实得 " +
-            ((System.Windows.Controls.DataGridColumn)hp.ColName!).ActualWidth.ToString("0.#"));
+            hp.ColName!.ActualWidth.ToString("0.#"));
         // The 0.5 allows for layout rounding; any real horizontal scroll range fails.
         Check(f, "修整21a 历史页最小窗 960 + 长列表实测不滚（ScrollableWidth=" +
             scrollR.ToString("0.#") + "，内层可视 " + viewInner.ToString("0.#") + "）", scrollR <= 0.5);
         // 119.5 is the 120 floor less the same rounding allowance.
         Check(f, "修整21a 文件名星号列实得宽度 ≥ 保底 120（实得 " +
-            ((System.Windows.Controls.DataGridColumn)hp.ColName!).ActualWidth.ToString("0.#") + "）",
-            ((System.Windows.Controls.DataGridColumn)hp.ColName!).ActualWidth >= 119.5);
+            hp.ColName!.ActualWidth.ToString("0.#") + "）",
+            hp.ColName!.ActualWidth >= 119.5);
         return f;
     }
 

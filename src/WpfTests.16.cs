@@ -24,10 +24,9 @@ public static partial class WpfTests
         // The text block whose text equals string content wins. Otherwise the first one with no
         // Private Use Area characters (U+E000 to U+F8FF) is taken, which skips icon glyphs.
         // Otherwise the first non-empty one is taken.
-        var match = tbs.FirstOrDefault(t => b.Content is string s && t.Text == s)
-                    ?? tbs.FirstOrDefault(t => !t.Text.Any(c => c >= '\uE000' && c <= '\uF8FF'))
-                    ?? tbs.FirstOrDefault();
-        return match;
+        return tbs.FirstOrDefault(t => b.Content is string s && t.Text == s)
+               ?? tbs.FirstOrDefault(t => !t.Text.Any(c => c >= '\uE000' && c <= '\uF8FF'))
+               ?? tbs.FirstOrDefault();
     }
 
     private static void CheckButtonTextColor(Button? b, string bn, AppTheme th, bool assert, StringBuilder sb, List<string> bad)

@@ -63,9 +63,9 @@ public static partial class WpfTests {
             for (int i = 0; i < 5 && tplBox is not null; i++) {
                 // IndexOf looks up the template name itself, so TemplateBox items must be the
                 // plain name strings; otherwise idx stays -1 and applied stays below 5.
-                var idx = ((ItemsControl)tplBox).Items.IndexOf(added[i]);
+                var idx = tplBox.Items.IndexOf(added[i]);
                 if (idx >= 0) {
-                    ((Selector)tplBox).SelectedIndex = idx;
+                    tplBox.SelectedIndex = idx;
                     // AppliedTemplateForTest is read right after SelectedIndex changes, so the
                     // template has to be applied during the selection change, not deferred.
                     if (panel.AppliedTemplateForTest == added[i]) {
@@ -107,7 +107,7 @@ public static partial class WpfTests {
         var box = page.FindName("LimitBox") as ComboBox;
         var items = box is null
             ? new List<string>()
-            : ((ItemsControl)box).Items.Cast<object>().Select(o => o as string).ToList();
+            : box.Items.Cast<object>().Select(o => o as string).ToList();
         var unlimitedLabel = Res("s.HistoryLimitUnlimited");
         var zhUnlimited = CountKeysWithPrefix("Localization/zh-CN.xaml", "s.HistoryLimitUnlimited");
         var enUnlimited = CountKeysWithPrefix("Localization/en-US.xaml", "s.HistoryLimitUnlimited");

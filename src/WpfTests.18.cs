@@ -26,7 +26,7 @@ public static partial class WpfTests
         // Snapshot taken before WriteCfg overwrites settings.json, restored once the ApiBase
         // checks are done.
         var cfgSave = SnapshotCfg();
-        sb.AppendLine("— ① 唯一基址常量=" + apiSave + " 清单地址=" + UpdateChecker.ManifestUrl() + " 请求超时=" + (10).ToString("F0") + "s");
+        sb.AppendLine("— ① 唯一基址常量=" + apiSave + " 清单地址=" + UpdateChecker.ManifestUrl() + " 请求超时=" + UpdateChecker.TimeoutSeconds.ToString("F0") + "s");
         Check(b, "V4.8-1 清单地址＝唯一常量 + /updates/manifest.json（http/https 绝对地址、结尾不带斜杠，无第二处硬编码地址；54 号放宽 scheme）",
             UpdateChecker.ManifestUrl() == apiSave + UpdateChecker.ManifestPath &&
             IsHttpAbsolute(apiSave) && !apiSave.EndsWith("/"));
@@ -289,7 +289,7 @@ public static partial class WpfTests
             var cardBox = card == null ? new double[4] : BoxInAncestor(card, anchor);
             // Without a card the title is searched across the whole page, so a misplaced title
             // still counts as present.
-            var title = FindByType(card ?? (FrameworkElement)about!, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault(t => t.Text == Res("s.AboutUpdateTitle"));
+            var title = FindByType(card ?? about!, typeof(TextBlock)).Cast<TextBlock>().FirstOrDefault(t => t.Text == Res("s.AboutUpdateTitle"));
             sb.AppendLine("— ⑥ 关于页：按钮=\"" + btn.Content + "\" 高=" + btn.ActualHeight.ToString("0.#") + " 标题在位=" + (title != null) +
                 " 按钮右缘 " + btnBox[2].ToString("0.#") + " 卡片右缘 " + cardBox[2].ToString("0.#"));
             // Index 2 is the right edge. The button may sit up to 0.5 past the card edge or up to

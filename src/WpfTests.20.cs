@@ -133,14 +133,14 @@ public static partial class WpfTests
         var report = PageOverflowScanner.Scan(nine).Pages[0];
         // A 5 mm band width. Ink touching only the right edge must yield a single full-height
         // strip starting at page width minus 5.
-        var rects = PreviewWindow.HatchRects(report, report.WidthMm, report.HeightMm, 5);
+        var rects = PreviewWindow.HatchRects(report, report.WidthMm, report.HeightMm, PageOverflowScanner.BandMm);
         sb.AppendLine("— 叠加层：版心带宽=5mm 红斜纹条 " + rects.Count + " 条 第一条 X="
                       + (rects.Count > 0 ? rects[0].Xmm.ToString("0.0") : "-")
                       + " 宽=" + (rects.Count > 0 ? rects[0].Wmm.ToString("0.0") : "-")
                       + " 页宽=" + report.WidthMm.ToString("0.0"));
         Check(fails, "改3 超界标注与改1 同源：贴到右缘就只在右侧画一条带（起点＝页宽−带宽，宽度＝带宽），不画满页",
-            rects.Count == 1 && System.Math.Abs(rects[0].Xmm - (report.WidthMm - 5.0)) < 0.2
-            && System.Math.Abs(rects[0].Wmm - 5.0) < 0.01 && System.Math.Abs(rects[0].Hmm - report.HeightMm) < 0.01);
+            rects.Count == 1 && System.Math.Abs(rects[0].Xmm - (report.WidthMm - PageOverflowScanner.BandMm)) < 0.2
+            && System.Math.Abs(rects[0].Wmm - PageOverflowScanner.BandMm) < 0.01 && System.Math.Abs(rects[0].Hmm - report.HeightMm) < 0.01);
 
         // 英文态：信息条 / 警告条双语（取不到键时会出现 "s.Pv*" 原样键名，本条即反证）
         App.ApplyLanguage(AppLanguage.EnUS);

@@ -248,7 +248,7 @@ public static partial class WpfTests
             Check(f, "V1.0.0·52 号改判：版2 自动检查开关在位（初值取自 settings）；版3 渠道下拉已按拍板移除（ChannelBox 不在名域）",
                   page.AutoSwitchForTest != null
                   && page.AutoCheckOnForTest == SettingsService.AutoCheckUpdate
-                  && ((System.Windows.FrameworkElement)page).FindName("ChannelBox") == null);
+                  && page.FindName("ChannelBox") == null);
         }
         catch (Exception ex) { f.Add("版1 窗口异常 " + ex.Message); sb.AppendLine(ex.ToString()); }
         finally { AboutLinks.OpenUrlOverride = null; AboutLinks.OpenFolderOverride = null; }

@@ -204,9 +204,7 @@ public static partial class WpfTests
                         MinWidth = Math.Max(140, menu.ActualWidth)
                     };
                     var cp = new StackPanel();
-                    // Casting to a nullable sequence lets a missing open or quit item be skipped
-                    // instead of failing the render.
-                    foreach (var hit in (IEnumerable<System.Windows.Controls.MenuItem?>)new[] { open, quit })
+                    foreach (var hit in new[] { open, quit })
                     {
                         if (hit is null) continue;
                         cp.Children.Add(new TextBlock

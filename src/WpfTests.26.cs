@@ -111,9 +111,9 @@ namespace BatchPrintCN
                     return "feedback-logs/20261006/v100-selftest.zip";
                 };
                 FeedbackSite.Jump packed = FeedbackSite.Open(true);
-                // 10L * 1024 * 1024 = 10,485,760 bytes is the accepted zip ceiling. The zip must
+                // LogPackager.MaxBytes (10,485,760 bytes) is the accepted zip ceiling. The zip must
                 // also be non-empty.
-                bool packedOk = packed.AutoLogAttempted && packed.LogPackageKey != null && packed.Url.Contains("logpkg=") && gotBytes > 0L && gotBytes <= 10L * 1024 * 1024;
+                bool packedOk = packed.AutoLogAttempted && packed.LogPackageKey != null && packed.Url.Contains("logpkg=") && gotBytes > 0L && gotBytes <= LogPackager.MaxBytes;
                 // A thrown exception stands in for a failed upload. Open(true) must still produce
                 // a usable jump.
                 LogPackager.UploadOverride = z => throw new IOException("HTTP 503");
@@ -237,8 +237,7 @@ namespace BatchPrintCN
                 PumpToLoaded();
                 SettingsPage settings = FindByType(mw.Content as FrameworkElement, typeof(SettingsPage)).Cast<SettingsPage>().FirstOrDefault();
                 Button propsBtn = settings == null ? null : settings.FindName("BtnOpenPrinterProps") as Button;
-                // Casting to object lets both ternary branches share one type before ToString.
-                sb.AppendLine("— 按钮在位=" + (propsBtn != null) + " 文案=\"" + (propsBtn == null ? (object)"" : propsBtn.Content)?.ToString() + "\" 空闲态可用=" + (propsBtn != null && propsBtn.IsEnabled));
+                sb.AppendLine("— 按钮在位=" + (propsBtn != null) + " 文案=\"" + (propsBtn == null ? "" : propsBtn.Content)?.ToString() + "\" 空闲态可用=" + (propsBtn != null && propsBtn.IsEnabled));
                 if (propsBtn != null)
                 {
                     // Starts from idle, sets busy, and returns to idle. The final IsEnabled in the

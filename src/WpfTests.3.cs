@@ -117,7 +117,7 @@ public static partial class WpfTests
         {
             // The printer is matched case-insensitively by substring, and the first match is used.
             string printer = System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>()
-                .ToArray().FirstOrDefault(p => p.IndexOf("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase) >= 0);
+                .FirstOrDefault(p => p.IndexOf("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase) >= 0);
             if (printer is null) return "跳过（未安装 Microsoft Print to PDF）";
             // A GUID in the folder name keeps runs from sharing or overwriting outputs.
             string root = Path.Combine(Path.GetTempPath(), "BatchPrintCNV43-" + Guid.NewGuid().ToString("N"));
@@ -165,7 +165,7 @@ public static partial class WpfTests
         try
         {
             var printerName = System.Drawing.Printing.PrinterSettings.InstalledPrinters
-                .Cast<string>().ToArray()
+                .Cast<string>()
                 .FirstOrDefault(p => p.IndexOf("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase) >= 0);
             if (printerName is null) return "跳过（未安装 Microsoft Print to PDF）";
 

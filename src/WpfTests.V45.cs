@@ -358,10 +358,10 @@ namespace BatchPrintCN
             var asm = typeof(WpfTests).Assembly;
 
             // ① 按全名查找，为 null 即该类型已不在程序集里
-            var tMonitorPage = typeof(WpfTests).Assembly.GetType("BatchPrintCN.MonitorPage", false);
-            var tMonitorSvc = typeof(WpfTests).Assembly.GetType("BatchPrintCN.MonitorService", false);
-            var tEntry = typeof(WpfTests).Assembly.GetType("BatchPrintCN.MonitorEntry", false);
-            var tEngine = typeof(WpfTests).Assembly.GetType("BatchPrintCN.MonitorEngine", false);
+            var tMonitorPage = asm.GetType("BatchPrintCN.MonitorPage", false);
+            var tMonitorSvc = asm.GetType("BatchPrintCN.MonitorService", false);
+            var tEntry = asm.GetType("BatchPrintCN.MonitorEntry", false);
+            var tEngine = asm.GetType("BatchPrintCN.MonitorEngine", false);
             sb.AppendLine($"— ① 程序集类型：MonitorPage=" + (tMonitorPage == null ? "无" : "仍在！") +
                 $" MonitorEntry=" + (tEntry == null ? "无" : "仍在！") +
                 $" MonitorEngine=" + (tEngine == null ? "无" : "仍在！") +

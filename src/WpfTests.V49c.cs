@@ -95,7 +95,7 @@ public static partial class WpfTests
 
         // 看门狗口径自查（常量与说明对得上）。
         sb.AppendLine($"— 看门狗：上限={GateWatchdogSeconds}s（本机实测 --selftest ~{63}s、--themetest ~{61}s 的十倍余量）"
-                      + $"超时退出码={8}，且会带着「最后完成段」出结论");
+                      + $"超时退出码={GateExitTimeout}，且会带着「最后完成段」出结论");
         Check(r, "缺1 门禁自己盯挂起：跑过硬上限就交一个不与通过/失败相混的退出码（不必人盯到 100 秒才发现没退出）",
             GateWatchdogSeconds == 900);
 
