@@ -6,7 +6,7 @@ using System.Windows.Data;
 
 namespace BatchPrintCN
 {
-    /// <summary>档2.2-M：印本份数文本框（string"1"）→ 上下箭头 NumericUpDown（double）的双向转换。
+    /// <summary>印本份数文本框（string"1"）→ 上下箭头 NumericUpDown（double）的双向转换。
     /// 解析失败 / 小于 1 一律回落 1。</summary>
     public class CopiesTextToNumberConverter : IValueConverter
     {

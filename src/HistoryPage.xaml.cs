@@ -20,7 +20,7 @@ using MsUserControl = System.Windows.Controls.UserControl;
 namespace BatchPrintCN
 {
     /// <summary>
-    /// 打印历史页：大表格平铺最近打印（镜像 WinForms 页 5 + 页 6）。
+    /// 打印历史页：大表格平铺最近打印。
     /// 顶部有打印机/时间范围筛选、条数预设、关键词搜索与 CSV 导出；
     /// 打印机列标题带下拉筛选。
     /// </summary>
@@ -35,7 +35,7 @@ namespace BatchPrintCN
         // 记录是否正在刷新，避免 ComboBox 赋值时触发 OnLimitChanged → Refresh → 再触发的互相递归
         private bool _refreshing;
         // 查询版本号：筛选条很密（下拉/条数/搜索框都会触发），只认最后一次，
-        // 前面被取代的查询结果直接丢弃（spec §10.6）。
+        // 前面被取代的查询结果直接丢弃。
         private int _queryVersion;
         // 筛选视图：搜索框输入只刷新这个视图、不重建表（纯本地过滤）
         private ICollectionView? _view;
@@ -57,7 +57,7 @@ namespace BatchPrintCN
             // that is not a HistoryRow still passes.
             _view.Filter = obj => SearchMatch(obj as SqliteStore.HistoryRow, SearchBox?.Text);
 
-            // 打印历史设置改成全局驱动（spec-history-collection-core.md §6.8.2）：
+            // 打印历史设置改成全局驱动：
             // 页可见 → 重查；关掉再打开也要按当前设置查，不吃旧缓存
             IsVisibleChanged += (_, __) => { if (IsVisible) Refresh(); };
 
@@ -94,7 +94,7 @@ namespace BatchPrintCN
 
         /// <summary>
         /// 自测/排障专用：把本页刷新直接冻住——冻住后连 Window 的
-        /// IsVisibleChanged（窗口首次显示触发）都不能清栏（spec §10.12）。
+        /// IsVisibleChanged（窗口首次显示触发）都不能清栏。
         /// </summary>
         internal void FreezeRefreshForTest() => _freezeRefresh = true;
 
@@ -130,7 +130,7 @@ namespace BatchPrintCN
 
         private bool _starQueued;
         // 自测冻结开关（FreezeRefreshForTest）：冻住后 Refresh 直接返回，
-        // 种子数据不会被刷新清掉（spec-download-unified-outcome.md §10.12）
+        // 种子数据不会被刷新清掉
         private bool _freezeRefresh;
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace BatchPrintCN
         }
 
         /// <summary>
-        /// 条数预设（与下载选项的通用五档互不影响，spec-history-entry.md）。
+        /// 条数预设（与下载选项的通用五档互不影响）。
         /// </summary>
         internal void RebuildLimitItems()
         {
@@ -212,7 +212,7 @@ namespace BatchPrintCN
             try
             {
                 // 全局选项 Hidden：不查库、清空表格，计数槽换成隐藏说明，
-                // 条数预设留在页上方可随时改回（spec §6.8.6）。
+                // 条数预设留在页上方可随时改回。
                 if (SettingsService.HistoryLimit == HistoryLimit.Hidden)
                 {
                     // Bumping the version here stops a query that is still running from refilling
@@ -415,7 +415,6 @@ namespace BatchPrintCN
                 // placeholder cannot throw.
                 var countText = L("s.HistoryCount").Replace("{0}", total.ToString());
                 // 封顶提示：打到条数上限时说明还有更老的，避免用户误以为这就是全部
-                // （spec-history-entry.md §4.4）
                 if (total >= 200 && SettingsService.HistoryLimit == HistoryLimit.R200)
                     countText += L("s.HistoryCapHint");
                 CountText.Text = countText;
@@ -431,13 +430,13 @@ namespace BatchPrintCN
             }
         }
 
-        // ---------- 导出 CSV（页 6 复刻） ----------
+        // ---------- 导出 CSV ----------
 
         private void OnExport(object sender, RoutedEventArgs e)
         {
             try
             {
-                // 导出按当前搜索关键词过滤：有关键词导出匹配部分，无关键词导出全部（与页 6 一致）
+                // 导出按当前搜索关键词过滤：有关键词导出匹配部分，无关键词导出全部
                 var kw = SearchBox?.Text;
                 // Rows are taken in collection order with the same SearchMatch. Export equals the
                 // visible set, but a column sort in the grid does not carry into the file.

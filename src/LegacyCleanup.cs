@@ -3,7 +3,7 @@ namespace BatchPrintCN;
 using Microsoft.Win32;
 
 /// <summary>
-/// 既往版本写的 HKCU\Software\PrintPile 旧键的清理（spec-single-board-boot.md §8.1）：
+/// 既往版本写的 HKCU\Software\PrintPile 旧键的清理：
 /// 找得到就整棵删掉，找不到什么也不做；出错一律当作没清。
 /// </summary>
 internal static class LegacyCleanup

@@ -5,7 +5,7 @@ using Wpf.Ui.Controls;
 namespace BatchPrintCN
 {
     /// <summary>
-    /// ToastAlert：浮动 Toast 提示（3.5.0 弹窗治理，V35-02）。
+    /// ToastAlert：浮动 Toast 提示。
     /// 用 WPF-UI 官方 Snackbar 组件 + SnackbarPresenter 宿主，Appearance 区分 Info/Success/Error 三档。
     /// </summary>
     public static class ToastAlert

@@ -25,7 +25,7 @@ namespace BatchPrintCN
         public static bool IsVisible => _icon != null && _icon.Visible;
         public static string TipText => L("s.TrayTip");
 
-        /// <summary>V21-05：静默到托盘 —— 隐藏主窗口，托盘可见。</summary>
+        /// <summary>静默到托盘 —— 隐藏主窗口，托盘可见。</summary>
         public static void HideToTray(Window w)
         {
             if (w == null) return;

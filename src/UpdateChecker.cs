@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace BatchPrintCN
 {
     /// <summary>
-    /// 手动检查更新（V35-11）+ 免费/商业版清单分流。
+    /// 手动检查更新 + 免费/商业版清单分流。
     ///   - 免费版读 /updates/manifest.json，商业版读 /updates/manifest-commercial.json。
     ///   - 安全：下载链接仅放行 http(s) 且主机在更新域名或 gitee.com（含子域）内；链接交给默认浏览器打开，不自动下载。
     /// </summary>
@@ -165,7 +165,7 @@ namespace BatchPrintCN
         }
 
         /// <summary>
-        /// v2.1.2：判定“清单结构无法识别”——空内容、JSON 非法、根节点不是对象、versions 数组缺失或类型不对。
+        /// 判定“清单结构无法识别”——空内容、JSON 非法、根节点不是对象、versions 数组缺失或类型不对。
         /// 区别于“已是最新版”：这里属于未知态，由调用方单独提示；其它情况返回 false。</summary>
         internal static bool MalformedManifest(string json)
         {
@@ -207,7 +207,7 @@ namespace BatchPrintCN
             public Entry Latest;
             public string Error;
             public FailKind Fail;
-            /// <summary>v2.1.2：清单结构无法识别 → 用户可见的提示，与“已是最新版”文案区别开。</summary>
+            /// <summary>清单结构无法识别 → 用户可见的提示，与“已是最新版”文案区别开。</summary>
             public bool Unrecognized;
             Result(Outcome o, Entry e, string err, FailKind k, bool unrec) { Outcome = o; Latest = e; Error = err; Fail = k; Unrecognized = unrec; }
             public static Result UpToDate() => new Result(Outcome.UpToDate, null, null, FailKind.None, false);
@@ -317,7 +317,7 @@ namespace BatchPrintCN
 
         static Result ProcessManifest(string json, Version current, bool previewChannel)
         {
-            // v2.1.2 兜底：清单返回了内容但结构无法识别时，不笼统当成“已是最新版”，
+            // 兜底：清单返回了内容但结构无法识别时，不笼统当成“已是最新版”，
             // 而是带上 Unrecognized 标记和正文前 200 个字符，让用户看到真实状态并能主动反馈。
             if (MalformedManifest(json))
             {
