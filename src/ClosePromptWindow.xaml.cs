@@ -51,14 +51,14 @@ namespace BatchPrintCN
             ShowInTaskbar = false;
             Background = bg;
 
-            // Despite its name, this is a Grid. Rows 0–2 hold the body, the busy line and the
-            // buttons; a fourth row is added further down for the checkbox.
-            var stack = new Grid { Margin = new Thickness(18, 16, 18, 16) };
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            // Rows 0–2 hold the body, the busy line and the buttons; a fourth row is added further
+            // down for the checkbox.
+            var grid = new Grid { Margin = new Thickness(18, 16, 18, 16) };
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            var body = new TextBlock
+            _body = new TextBlock
             {
                 Text = L("s.ClosePromptBody"),
                 Foreground = fg,
@@ -66,11 +66,10 @@ namespace BatchPrintCN
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 0, 0, 6)
             };
-            _body = body;
-            stack.Children.Add(body);
+            grid.Children.Add(_body);
             Grid.SetRow(_body, 0);
 
-            var warn = new TextBlock
+            _warn = new TextBlock
             {
                 Text = busy ? L("s.ClosePromptBusy") : "",
                 Foreground = sub,
@@ -79,9 +78,8 @@ namespace BatchPrintCN
                 Margin = new Thickness(0, 0, 0, 8),
                 Visibility = busy ? Visibility.Visible : Visibility.Collapsed
             };
-            _warn = warn;
             Grid.SetRow(_warn, 1);
-            stack.Children.Add(_warn);
+            grid.Children.Add(_warn);
 
             // 按钮行
             var rowBtns = new StackPanel { Orientation = Orientation.Horizontal,
@@ -104,9 +102,9 @@ namespace BatchPrintCN
             rowBtns.Children.Add(keep);
             rowBtns.Children.Add(exit);
             Grid.SetRow(rowBtns, 2);
-            stack.Children.Add(rowBtns);
+            grid.Children.Add(rowBtns);
 
-            var remember = new CheckBox
+            _remember = new CheckBox
             {
                 Content = L("s.CloseRemember"),
                 FontSize = 12.5,
@@ -114,14 +112,13 @@ namespace BatchPrintCN
                 Margin = new Thickness(0, 14, 0, 0),
                 IsChecked = false
             };
-            _remember = remember;
             Grid.SetRow(_remember, 3);
             // The row is added before the checkbox joins the grid. Without it, row 3 would clamp
             // to row 2 and overlap the buttons.
-            stack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            stack.Children.Add(_remember);
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.Children.Add(_remember);
 
-            Content = stack;
+            Content = grid;
 
             // Ask means nothing was picked. Show treats it as cancel, the same as closing via the
             // title bar.

@@ -26,7 +26,6 @@ namespace BatchPrintCN
 			// TryFindResource returns null for a missing key, so each brush falls back to a fixed
 			// colour.
 			var textBrush = (Brush?)appRes.TryFindResource("TextPrimaryBrush") ?? Brushes.Black;
-			_ = (Brush?)appRes.TryFindResource("TextSecondaryBrush") ?? Brushes.Gray;
 			var bgBrush = (Brush?)appRes.TryFindResource("WindowBgBrush") ?? Brushes.White;
 
 			Title = title;

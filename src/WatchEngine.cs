@@ -76,7 +76,7 @@ namespace BatchPrintCN
         internal static Func<DateTime> Clock;
 
         /// <summary>打印后移动文件的方法：参数 = 规则 + 源文件绝对路径。测试用来模拟"文件被占用"，运行时为空（用文件系统 MOVE）。</summary>
-        internal static Action<WatchRule, string> MoveProbe;
+        internal static Action<WatchRule, string> MoveOverride;
 
         /// <summary>泵是否在运行。</summary>
         internal static bool IsRunning
@@ -305,7 +305,7 @@ namespace BatchPrintCN
 
                         // 大小连续 700ms 不变且能独占打开才算写完
                         if (!WatchRules.VerdictReady(c.Size, sz, now - c.LastChangeMs,
-                                                     700,
+                                                     WatchRules.QuietMilliseconds,
                                                      WatchRules.CanOpenExclusive(c.Path)))
                         {
                             // The wait is counted from first registration, not from the last size
@@ -456,9 +456,9 @@ namespace BatchPrintCN
         {
             string stamp;
             if (!Handled.TryGetValue(path, out stamp)) return false;
-            string now = HandledIdentity(null, path);
+            string current = HandledIdentity(null, path);
             // A file that has vanished or can't be read never counts as handled.
-            return now != null && string.Equals(stamp, now, StringComparison.Ordinal);
+            return current != null && string.Equals(stamp, current, StringComparison.Ordinal);
         }
 
         private static void MarkHandled(string path, long size)
@@ -535,9 +535,9 @@ namespace BatchPrintCN
         {
             try
             {
-                Action<WatchRule, string> probe = MoveProbe;
-                // The probe replaces the real move entirely, and the path is reported unchanged.
-                if (probe != null) { probe(r, path); return path; }
+                Action<WatchRule, string> move = MoveOverride;
+                // The override replaces the real move entirely, and the path is reported unchanged.
+                if (move != null) { move(r, path); return path; }
 
                 string dest = Path.Combine(r.Folder, "已完成");
                 Directory.CreateDirectory(dest);
@@ -597,7 +597,7 @@ namespace BatchPrintCN
                 Busy = null;
                 Fire = null;
                 Clock = null;
-                MoveProbe = null;
+                MoveOverride = null;
             }
         }
     }

@@ -34,14 +34,13 @@ namespace Wpf.Ui.Controls
         public NavigationView()
         {
             Template = _template;
-            var root = _pane;
             DockPanel.SetDock(_footerMenu, Dock.Bottom);
             DockPanel.SetDock(_paneFooter, Dock.Bottom);
-            root.Children.Add(_footerMenu);
-            root.Children.Add(_paneFooter);
-            root.Children.Add(_menu);
-            AddLogicalChild(root);
-            SetValue(PaneProperty, root);
+            _pane.Children.Add(_footerMenu);
+            _pane.Children.Add(_paneFooter);
+            _pane.Children.Add(_menu);
+            AddLogicalChild(_pane);
+            SetValue(PaneProperty, _pane);
             AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnItemClick));
         }
 
