@@ -125,10 +125,10 @@ public partial class AboutPage : UserControl
         }
         // A non-blank fourPart always wins. The leading v/V is trimmed only in the fallback.
         var ver = string.IsNullOrWhiteSpace(fourPart) ? s.TrimStart('v', 'V') : fourPart;
-        var date2 = string.IsNullOrEmpty(date) ? "" : "（" + date + "）";
+        var dateSuffix = string.IsNullOrEmpty(date) ? "" : "（" + date + "）";
         // Only {0} is substituted. The date is appended after the formatted text in full-width
         // parentheses.
-        return L("s.AboutBuildFmt").Replace("{0}", ver + (hash.Length == 0 ? "" : "+" + hash)) + date2;
+        return L("s.AboutBuildFmt").Replace("{0}", ver + (hash.Length == 0 ? "" : "+" + hash)) + dateSuffix;
     }
 
     private static string VersionedDesc() =>

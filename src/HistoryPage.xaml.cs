@@ -233,7 +233,7 @@ namespace BatchPrintCN
 
                 // The "all" entry is item 0 (its text stays in the language it was built in). A
                 // null or empty selection also means no printer filter.
-                var tag = FilterPrinter.SelectedIndex <= 0 || string.IsNullOrEmpty(printerFilter)
+                var printer = FilterPrinter.SelectedIndex <= 0 || string.IsNullOrEmpty(printerFilter)
                     ? null
                     : printerFilter;
                 // The ten-day preset overrides the range dropdown. n is 0 for ten days and
@@ -253,7 +253,7 @@ namespace BatchPrintCN
                 catch { ui = System.Threading.Tasks.TaskScheduler.Default; }
 
                 System.Threading.Tasks.Task
-                    .Run(() => SqliteStore.QueryHistory(tag, range, n))
+                    .Run(() => SqliteStore.QueryHistory(printer, range, n))
                     .ContinueWith(t =>
                     {
                         try

@@ -169,12 +169,12 @@ namespace BatchPrintCN
             if (!resp.IsSuccessStatusCode)
                 throw new IOException($"HTTP {(int)resp.StatusCode}");
             // 简易 JSON 解析：手工 scan 两个字段。
-            var ok = ExtractString(body, "key");
+            var key = ExtractString(body, "key");
             // Success needs both the exact text "ok":true in the body and a non-blank key.
             if (body.IndexOf("\"ok\":true", StringComparison.Ordinal) < 0 ||
-                string.IsNullOrWhiteSpace(ok))
+                string.IsNullOrWhiteSpace(key))
                 throw new IOException("响应缺少 key");
-            return ok;
+            return key;
         }
 
         /// <summary>从 JSON 字符串里取一个顶层字符串字段的值。错误格式返回 null。</summary>

@@ -954,9 +954,9 @@ namespace BatchPrintCN
         /// Results over six hours are hidden. 125 s shows as 2 min 5 s, and 3725 s shows as 1 h 2
         /// min.
         /// </summary>
-        private string EtaText(int doneIdx)
+        private string EtaText(int done)
         {
-            int left = _progressTotal - doneIdx;
+            int left = _progressTotal - done;
             if (left <= 0 || _fileSeconds.Count < 2) return null;
             var recent = _fileSeconds.Skip(Math.Max(0, _fileSeconds.Count - EtaSampleWindow)).ToList();
             double avg = recent.Average();
@@ -1270,8 +1270,8 @@ namespace BatchPrintCN
                 // Names must match exactly after the rule's name is trimmed. A miss yields a
                 // default tuple with a null name, which maps to no template; load errors also give
                 // null.
-                var hit = SqliteStore.LoadTemplates().FirstOrDefault(t => string.Equals(t.Item1, rule.TemplateName.Trim(), StringComparison.Ordinal));
-                return hit.Item1 == null ? null : hit.Item2;
+                var hit = SqliteStore.LoadTemplates().FirstOrDefault(t => string.Equals(t.Name, rule.TemplateName.Trim(), StringComparison.Ordinal));
+                return hit.Name == null ? null : hit.Opt;
             }
             catch { return null; }
         }

@@ -80,8 +80,8 @@ namespace BatchPrintCN
             if (landscape) mm = new Size(mm.Height, mm.Width);
 
             // The sheet fits the box above a two-line caption, leaving room for the back sheet.
-            double caption = 40, pad = 16, back = _duplex == DuplexMode.Simplex ? 0 : 14;
-            double availW = w - 2 * pad - back, availH = h - caption - 2 * pad - back;
+            double captionHeight = 40, pad = 16, back = _duplex == DuplexMode.Simplex ? 0 : 14;
+            double availW = w - 2 * pad - back, availH = h - captionHeight - 2 * pad - back;
             if (availW <= 10 || availH <= 10) return;
             double k = Math.Min(availW / mm.Width, availH / mm.Height);
             double sw = mm.Width * k, sh = mm.Height * k;
@@ -126,9 +126,9 @@ namespace BatchPrintCN
 
             // 底部说明：纸张 · 缩放 · 双面方式
             string duplex = _duplex == DuplexMode.LongEdge ? "双面-长边" : _duplex == DuplexMode.ShortEdge ? "双面-短边" : "单面";
-            string caption1 = _paperName + (landscape ? " 横向" : " 纵向") + " · " + duplex;
-            DrawCentered(dc, caption1, text, 13, w, h - caption + 2);
-            DrawCentered(dc, _scaleText + (_pagesPerSheet > 1 ? " · 每页" + _pagesPerSheet + "版" : ""), sec, 12, w, h - caption + 20);
+            string paperLine = _paperName + (landscape ? " 横向" : " 纵向") + " · " + duplex;
+            DrawCentered(dc, paperLine, text, 13, w, h - captionHeight + 2);
+            DrawCentered(dc, _scaleText + (_pagesPerSheet > 1 ? " · 每页" + _pagesPerSheet + "版" : ""), sec, 12, w, h - captionHeight + 20);
         }
 
         private void DrawCentered(DrawingContext dc, string s, Brush brush, double size, double w, double y)

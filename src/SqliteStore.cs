@@ -580,7 +580,7 @@ CREATE INDEX IF NOT EXISTS idx_history_printer ON print_history(printer);";
         /// 自检：folder 列迁移 + 兼容。旧库 ALTER 成功 / 再跑幂等 / 旧行空串兜底 / 新行读写回显。
         /// 用临时 sqlite 自检库，失败返回「失败：原因」。
         /// </summary>
-        public static string SelfTestV42(string tempDir)
+        public static string SelfTestFolderMigration(string tempDir)
         {
             try
             {

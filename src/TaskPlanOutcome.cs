@@ -3,7 +3,7 @@ using BatchPrintCN.Core;
 namespace BatchPrintCN;
 
 /// <summary>
-/// <c>TaskPlanAsync</c> 的显式三态返回值。
+/// <c>TaskPlanPanel.ShowPlanAsync</c> 的显式三态返回值。
 /// </summary>
 public enum TaskPlanOutcome
 {

@@ -51,7 +51,7 @@ namespace BatchPrintCN
         public const int TimeoutSeconds = 10;
         static readonly TimeSpan TimeoutSpan = TimeSpan.FromSeconds(TimeoutSeconds);
 
-        /// <summary>测试挂点：internal，仅 RunTests 的 InternalsVisibleTo 可见。
+        /// <summary>测试挂点：internal，仅 InternalsVisibleTo 的测试程序集可见。
         /// 设置后 CheckAsync 不发真实网络请求，直接用返回值作为清单；主程序运行时永远为 null。</summary>
         internal static Func<string, Task<string>> FetchOverride;
 

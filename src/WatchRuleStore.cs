@@ -13,7 +13,7 @@ namespace BatchPrintCN
         /// <summary>测试钩子。</summary>
         internal static Func<string> PathOverride = null;
 
-        internal static string Path0 => PathOverride != null ? PathOverride() : Path.Combine(AppPaths.DataDir, "watch-rules.json");
+        internal static string FilePath => PathOverride != null ? PathOverride() : Path.Combine(AppPaths.DataDir, "watch-rules.json");
         private static readonly object Sync = new object();
 
         /// <summary>取当前规则表。文件没有就返回个空表 —— 首次使用本来就是空的，不是故障；
@@ -26,15 +26,15 @@ namespace BatchPrintCN
             {
                 try
                 {
-                    string path = Path0;
+                    string path = FilePath;
                     if (!File.Exists(path)) return new List<WatchRule>();
-                    var file = JsonSerializer.Deserialize<File0>(File.ReadAllText(path, Encoding.UTF8));
+                    var file = JsonSerializer.Deserialize<RuleFile>(File.ReadAllText(path, Encoding.UTF8));
                     if (file == null || file.Rules == null) return new List<WatchRule>();
-                    var outv = new List<WatchRule>();
+                    var rules = new List<WatchRule>();
                     // Null entries and rules with a blank Folder are dropped on every load, so
                     // they are gone from the file after the next Save.
-                    foreach (var r in file.Rules) if (r != null && !string.IsNullOrWhiteSpace(r.Folder)) outv.Add(r);
-                    return outv;
+                    foreach (var r in file.Rules) if (r != null && !string.IsNullOrWhiteSpace(r.Folder)) rules.Add(r);
+                    return rules;
                 }
                 catch (Exception ex)
                 {
@@ -54,10 +54,10 @@ namespace BatchPrintCN
             {
                 try
                 {
-                    string path = Path0;
+                    string path = FilePath;
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     // Version is always written as 1; Load does not read it.
-                    var f = new File0 { Version = 1, Rules = rules ?? new List<WatchRule>() };
+                    var f = new RuleFile { Version = 1, Rules = rules ?? new List<WatchRule>() };
                     string tmp = path + ".tmp";
                     File.WriteAllText(tmp, JsonSerializer.Serialize(f, new JsonSerializerOptions { WriteIndented = true }),
                         new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
@@ -79,14 +79,14 @@ namespace BatchPrintCN
         {
             try
             {
-                string path = Path0;
+                string path = FilePath;
                 string bak = path + ".bak";
                 if (File.Exists(path)) File.Copy(path, bak, overwrite: true);
             }
             catch { }
         }
 
-        private sealed class File0
+        private sealed class RuleFile
         {
             public int Version { get; set; }
             public List<WatchRule> Rules { get; set; }

@@ -162,7 +162,7 @@ public static partial class WpfTests
             sb.AppendLine($"V4.2 folder 列检查: {folderSt}");
             ok = ok && folderSt.StartsWith("通过");
             string f42 = Phase("folder迁移冒烟(V4.2)", () =>
-                SqliteStore.SelfTestV42(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
+                SqliteStore.SelfTestFolderMigration(Path.Combine(Path.GetTempPath(), "BatchPrintCNV42-" + Guid.NewGuid().ToString("N"))));
             sb.AppendLine($"V4.2 folder 迁移冒烟: {f42}");
             ok = ok && f42.StartsWith("通过");
             bool srch = TestSearchFilter();

@@ -70,7 +70,7 @@ public static partial class WpfTests
                 && back.Printer == "FakePrinter-A" && back.TemplateName == "A4 黑白双面"
                 && back.MoveAfterPrint && back.Enabled && !loaded.First(r => r.Id == r2.Id).Enabled;
             sb.AppendLine("— 72 号 规则往返：存 3 条读回 " + loaded.Count + " 条、逐字段一致＝" + rtOk
-                + "（文件在临时目录：" + WatchRuleStore.Path0 + "）");
+                + "（文件在临时目录：" + WatchRuleStore.FilePath + "）");
             Check(fails, "72 号 规则 CRUD·持久化往返：三条规则存进 watch-rules.json 再读回，八个字段逐条"
                 + "一致（含停用态与默认值）", rtOk);
             WatchRule blank = loaded.First(r => r.Id == r3.Id);
@@ -88,7 +88,7 @@ public static partial class WpfTests
                 && afterDel.First(r => r.Id == r1.Id).TemplateName == "A4 黑白双面");
 
             // 规则文件损坏＝当空＋留.bak。
-            File.WriteAllText(WatchRuleStore.Path0, "{ 这不是 JSON");
+            File.WriteAllText(WatchRuleStore.FilePath, "{ 这不是 JSON");
             List<WatchRule> corrupted = null;
             bool corruptOk = true;
             // Load must not throw on a corrupt file. A throw is caught here and counted as a
@@ -96,7 +96,7 @@ public static partial class WpfTests
             try { corrupted = WatchRuleStore.Load(); } catch { corruptOk = false; }
             Check(fails, "72 号 规则文件损坏＝当作\"还没有规则\"＋原文备份成 watch-rules.json.bak＋日志"
                 + "说一次，绝不崩也绝不静默覆盖", corruptOk && corrupted != null && corrupted.Count == 0
-                && File.Exists(WatchRuleStore.Path0 + ".bak"));
+                && File.Exists(WatchRuleStore.FilePath + ".bak"));
 
             // ---- 键账：监视用它自己的规则文件、不是 settings.json 的一个键 ----
             var devSettings = typeof(SettingsService).GetNestedType("Persist",

@@ -5,21 +5,21 @@ namespace BatchPrintCN.Tests;
 [Collection("Settings")]
 public class SettingsServiceTests : IDisposable
 {
-    private static string Path_ => AppPaths.SettingsPath;
+    private static string SettingsFile => AppPaths.SettingsPath;
     private readonly string _saved = File.Exists(AppPaths.SettingsPath) ? File.ReadAllText(AppPaths.SettingsPath) : null;
 
     public void Dispose()
     {
         SettingsService.SetTheme(AppTheme.Light);    // Load never turns Dark back to Light
-        File.WriteAllText(Path_, _saved ?? "{}");
+        File.WriteAllText(SettingsFile, _saved ?? "{}");
         SettingsService.Load();
-        if (_saved == null) File.Delete(Path_);
+        if (_saved == null) File.Delete(SettingsFile);
     }
 
     private static void LoadFrom(string json)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path_)!);
-        File.WriteAllText(Path_, json);
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+        File.WriteAllText(SettingsFile, json);
         SettingsService.Load();
     }
 
@@ -48,7 +48,7 @@ public class SettingsServiceTests : IDisposable
         AssertLoaded();
 
         SettingsService.Save();
-        string json = File.ReadAllText(Path_);
+        string json = File.ReadAllText(SettingsFile);
         foreach (var pair in new[] { "\"Theme\":\"dark\"", "\"Language\":\"en\"", "\"HistoryLimit\":\"tendays\"",
                                      "\"CloseBehavior\":\"minimize\"", "\"UpdateChannel\":\"preview\"", "\"LastPrinter\":\"P1\"" })
             Assert.Contains(pair, json);
@@ -66,14 +66,14 @@ public class SettingsServiceTests : IDisposable
         try
         {
             SettingsService.SetLastPrinter(" P2 ");
-            File.Delete(Path_);
+            File.Delete(SettingsFile);
             SettingsService.SetLastPrinter("P2");              // same after trimming: no write, no event
-            Assert.False(File.Exists(Path_));
+            Assert.False(File.Exists(SettingsFile));
             Assert.Equal(1, changed);
 
             SettingsService.SetLastAutoCheckUtc(new DateTime(2026, 3, 1, 16, 0, 0, DateTimeKind.Utc).ToLocalTime());
             Assert.Equal(new DateTime(2026, 3, 1, 16, 0, 0, DateTimeKind.Utc), SettingsService.LastAutoCheckUtc);
-            Assert.Contains("\"LastPrinter\":\"P2\"", File.ReadAllText(Path_));
+            Assert.Contains("\"LastPrinter\":\"P2\"", File.ReadAllText(SettingsFile));
         }
         finally { SettingsService.LastPrinterChanged -= count; }
     }
@@ -92,7 +92,7 @@ public class SettingsServiceTests : IDisposable
         Assert.Equal(AppPaths.PrintoutDir, SettingsService.ConvertOutputDirectory);
 
         SettingsService.Save();
-        string json = File.ReadAllText(Path_);
+        string json = File.ReadAllText(SettingsFile);
         Assert.Contains("\"Theme\":\"light\"", json);
         foreach (var retired in new[] { "Engine", "ReportDirectory", "KeepConvertedPdf", "ConvertOutputDirectory", "PrintoutDirectory" })
             Assert.DoesNotContain("\"" + retired + "\"", json);
