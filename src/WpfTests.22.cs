@@ -196,7 +196,7 @@ public static partial class WpfTests
         // The suffix does not need to be numeric. Any text after the dash makes the entry a
         // prerelease.
         var fourth = NewestUsableWithCrashLog(digitLiteral, baseline, false);
-        sb.AppendLine($"— 52 号改判后矩阵（只保 stable 口径）：本地 4.9.2.0 见 4.9.3.0-beta1 → {Name(strictStable)}；畸形清单两例 → {Name(mixedPreview)}/{Name(third)}；4.9.9.9-not-a-number → {Name(fourth)}");
+        sb.AppendLine($"— 52 号改判后矩阵（只保 stable 口径）：本地 4.9.2.0 见 4.9.3.0-beta1 → {VersionOrLatest(strictStable)}；畸形清单两例 → {VersionOrLatest(mixedPreview)}/{VersionOrLatest(third)}；4.9.9.9-not-a-number → {VersionOrLatest(fourth)}");
         Check(results, "V1.0.0·52 号改判·版3 stable 口径：预发布条目一律跳过（4.9.3.0-beta1 → 判已是最新）",
             strictStable == null);
         Check(results, "V1.0.0·52 号改判·版3 畸形串两例（\"-beta\"／\"beta1\"）跳过且不崩",
@@ -307,7 +307,7 @@ public static partial class WpfTests
         try { return UpdateChecker.NewestUsable(json, cur, preview); }
         catch (Exception ex) { FileLogger.Write("V493Channel 解析崩了：" + ex.Message); throw; }
     }
-    private static string Name(UpdateChecker.Entry? e) => e == null ? "已是最新" : e.Version;
+    private static string VersionOrLatest(UpdateChecker.Entry? e) => e == null ? "已是最新" : e.Version;
     /// <summary>
     /// Two nulls count as equal. Entries otherwise match on Version and Url only.
     /// </summary>
@@ -378,20 +378,20 @@ public static partial class WpfTests
                     && !netErr.Contains("Exception") && !netErr.Contains("443") && !netErr.Contains("update-host.example")
                     && !parseErr.Contains("JSON") && !parseErr.Contains("Json"));
                 Check(results, $"版4 {tag}：除「发现新版本」之外三态内联句逐字等于 48 号 NoticeFor（文案一字未改）",
-                    timeout == AboutPage.NoticeFor(Res(cases, "超时"), cur)
-                    && latest == AboutPage.NoticeFor(Res(cases, "已是最新"), cur)
-                    && parseErr == AboutPage.NoticeFor(Res(cases, "读不懂"), cur)
+                    timeout == AboutPage.NoticeFor(ResultNamed(cases, "超时"), cur)
+                    && latest == AboutPage.NoticeFor(ResultNamed(cases, "已是最新"), cur)
+                    && parseErr == AboutPage.NoticeFor(ResultNamed(cases, "读不懂"), cur)
                     && emptyErr == AboutPage.NoticeFor(null, cur));
                 // The found-version line must equal NoticeFor with the trailing blank line and
                 // download question removed.
                 Check(results, $"版4 {tag}：「发现新版本」那句去掉弹窗时代的 YesNo 问句（内联区下面就是「打开下载页」按钮），版本与日期仍在",
                     found.Contains("4.9.4.0") && !found.Contains(K("s.UpdateAskDownload"))
-                    && found == AboutPage.NoticeFor(Res(cases, "发现新版本"), cur).Replace("\n\n" + K("s.UpdateAskDownload"), ""));
+                    && found == AboutPage.NoticeFor(ResultNamed(cases, "发现新版本"), cur).Replace("\n\n" + K("s.UpdateAskDownload"), ""));
 
                 // 2) 只有「发现新版本」态出内联下载小按钮；「已是最新」不出
-                page.ShowInline(Res(cases, "已是最新"), cur, "");
+                page.ShowInline(ResultNamed(cases, "已是最新"), cur, "");
                 var noBtnOnLatest = page.UpdateResultShownForTest && !page.DownloadButtonShownForTest;
-                page.ShowInline(Res(cases, "发现新版本"), cur, "");
+                page.ShowInline(ResultNamed(cases, "发现新版本"), cur, "");
                 Check(results, $"版4 {tag}：只有「发现新版本」才出现「打开下载页」内联小按钮，「已是最新」不出现",
                     noBtnOnLatest && page.DownloadButtonShownForTest);
             }
@@ -400,7 +400,7 @@ public static partial class WpfTests
 
             // 3) 自动检查到新版本 → 内联区同步：内联句＝NoticeFor＋「自动检查：」前缀（走 ShowInline，不经系统弹框）
             var page2 = new BatchPrintCN.AboutPage();
-            var auto = page2.ShowInline(Res(cases, "发现新版本"), cur, K("s.UpdateAutoPrefix"));
+            var auto = page2.ShowInline(ResultNamed(cases, "发现新版本"), cur, K("s.UpdateAutoPrefix"));
             Check(results, "版2/版4 自动检查发现新版本 → 关于页内联区同步，并多一句\"自动检查：\"前缀",
                 auto.StartsWith(K("s.UpdateAutoPrefix")) && auto.Contains("4.9.4.0"));
 
@@ -494,7 +494,7 @@ public static partial class WpfTests
     /// A missing name gives the default pair, whose Value is null. That is indistinguishable from
     /// the "空结果" case.
     /// </summary>
-    private static UpdateChecker.Result? Res(List<KeyValuePair<string, UpdateChecker.Result?>> states, string name)
+    private static UpdateChecker.Result? ResultNamed(List<KeyValuePair<string, UpdateChecker.Result?>> states, string name)
         => states.Find(kv => kv.Key == name).Value;
 
     /// <summary>用注入的网络替换拼一份「返了新版本」的清单走 CheckAsync，返回检查结果。</summary>
