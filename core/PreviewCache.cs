@@ -10,7 +10,7 @@ using System.Text;
 /// </summary>
 public static class PreviewCache
 {
-    public static string Directory4Test => Path.Combine(AppPaths.TmpDir, "preview");
+    public static string CacheDirectory => Path.Combine(AppPaths.TmpDir, "preview");
 
     public static string KeyOf(PrintJob job)
     {
@@ -26,13 +26,13 @@ public static class PreviewCache
         error = null;
         try
         {
-            string pdf = Path.Combine(Directory4Test, KeyOf(job) + ".pdf");
+            string pdf = Path.Combine(CacheDirectory, KeyOf(job) + ".pdf");
             if (File.Exists(pdf))
             {
                 fromCache = true;
                 return pdf;
             }
-            Directory.CreateDirectory(Directory4Test);
+            Directory.CreateDirectory(CacheDirectory);
             return OfficeConverter.Convert(job.FilePath, engine, pdf, out error);
         }
         catch (Exception ex)

@@ -1033,7 +1033,7 @@ namespace BatchPrintCN
                     }
                     if (prompt.Remember) SettingsService.SetCloseBehavior(prompt.Choice);
                     // The settings page reads the behaviour only when built; show the remembered one.
-                    if (prompt.Remember) PageSettings.RefreshCloseBoxForTest();
+                    if (prompt.Remember) PageSettings.RefreshCloseBox();
                     if (prompt.Choice == CloseBehavior.Minimize)
                     {
                         e.Cancel = true;

@@ -147,7 +147,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         SettingsService.SetCloseBehavior(CloseBehaviorAt(CloseBox.SelectedIndex));
     }
 
-    internal void RefreshCloseBoxForTest() => CloseBox.SelectedIndex = CloseIndexOf(SettingsService.CloseBehavior);
+    internal void RefreshCloseBox() => CloseBox.SelectedIndex = CloseIndexOf(SettingsService.CloseBehavior);
 
     /// <summary>设置打印机下拉与「管理本机打印机」按钮的可用状态（打印进行中由调用方禁用）。</summary>
     internal void SetPrintBusy(bool enabled)

@@ -60,7 +60,7 @@ public static partial class WpfTests
     }
 
     private static string PreviewCacheKeyOf(PrintJob job) => PreviewCache.KeyOf(job);
-    private static string PreviewCacheDir() => PreviewCache.Directory4Test;
+    private static string PreviewCacheDir() => PreviewCache.CacheDirectory;
 
     private static string PreviewCacheEnsure(PrintJob job, out bool fromCache, out string error)
         => PreviewCache.EnsurePdf(job, null, out fromCache, out error);

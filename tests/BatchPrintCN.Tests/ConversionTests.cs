@@ -56,8 +56,8 @@ public class ConversionTests : IDisposable
     {
         var job = new PrintJob { FilePath = Docx("cached.docx", new[] { "x" }) };
         string key1 = PreviewCache.KeyOf(job);
-        string cached = Path.Combine(PreviewCache.Directory4Test, key1 + ".pdf");
-        Directory.CreateDirectory(PreviewCache.Directory4Test);
+        string cached = Path.Combine(PreviewCache.CacheDirectory, key1 + ".pdf");
+        Directory.CreateDirectory(PreviewCache.CacheDirectory);
         File.WriteAllText(cached, "%PDF-1.4");
         try
         {
