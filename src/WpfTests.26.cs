@@ -240,13 +240,14 @@ namespace BatchPrintCN
                 sb.AppendLine("— 按钮在位=" + (propsBtn != null) + " 文案=\"" + (propsBtn == null ? "" : propsBtn.Content)?.ToString() + "\" 空闲态可用=" + (propsBtn != null && propsBtn.IsEnabled));
                 if (propsBtn != null)
                 {
-                    // Starts from idle, sets busy, and returns to idle. The final IsEnabled in the
-                    // check therefore also proves the button recovers after printing.
-                    settings.SetPrintBusy(false);
-                    bool idleEnabled = propsBtn.IsEnabled;
+                    // SetPrintBusy takes the enabled state, as MainWindow passes !busy. Starts from
+                    // idle, sets busy, and returns to idle. The final IsEnabled in the check
+                    // therefore also proves the button recovers after printing.
                     settings.SetPrintBusy(true);
-                    bool busyEnabled = propsBtn.IsEnabled;
+                    bool idleEnabled = propsBtn.IsEnabled;
                     settings.SetPrintBusy(false);
+                    bool busyEnabled = propsBtn.IsEnabled;
+                    settings.SetPrintBusy(true);
                     sb.AppendLine("— 打印中禁用回归：空闲可用=" + idleEnabled + " 打印中=" + busyEnabled);
                     Check(fails, "V4.9-3 加固后入口未丢：按钮在位、空闲可用、打印中仍按修整19 置灰", propsBtn.IsEnabled && idleEnabled && !busyEnabled);
                 }
