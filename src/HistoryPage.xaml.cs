@@ -72,6 +72,12 @@ namespace BatchPrintCN
             // LanguageChanged is a static event. Unsubscribing on Unload stops it from keeping
             // this page alive.
             Unloaded += (_, __) => SettingsService.LanguageChanged -= OnLanguageChangedForStatus;
+            Loaded += (_, __) =>
+            {
+                // A Loaded after Unloaded subscribes again; removing first keeps a single handler.
+                SettingsService.LanguageChanged -= OnLanguageChangedForStatus;
+                SettingsService.LanguageChanged += OnLanguageChangedForStatus;
+            };
 
             Refresh(); // 页面实例化时先灌一次数据
         }

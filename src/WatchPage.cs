@@ -35,10 +35,13 @@ namespace BatchPrintCN
             Unloaded += (s, e) => { SettingsService.LanguageChanged -= OnLanguageChanged; StopTick(); };
             Loaded += (s, e) =>
             {
-                // Only the first Loaded starts the timer.
+                // Every Loaded restores what Unloaded stopped; removing before adding keeps a
+                // single handler. Only the first Loaded refreshes here.
+                SettingsService.LanguageChanged -= OnLanguageChanged;
+                SettingsService.LanguageChanged += OnLanguageChanged;
+                StartTick();
                 if (_loadedOnce) return;
                 _loadedOnce = true;
-                StartTick();
                 Refresh();
             };
             // The constructor fills the grid once, so rows exist before the first layout.

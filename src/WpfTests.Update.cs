@@ -151,7 +151,7 @@ public static partial class WpfTests
 
             double upFont = btnUp == null ? 0.0 : btnUp.FontSize;
             double lblFont = lblVer == null ? 0.0 : lblVer.FontSize;
-            string upText = K("") ?? "";
+            string upText = K("s.UpdateAvailable") ?? "";
             sb.AppendLine("— 66 号 主窗左下角：按钮在位=" + (btnUp != null) + " 初始隐藏=" + (uiCollapsed ? "是" : "否")
                 + " 报更新后显示=" + (uiShown ? "是" : "否") + " 下载中置灰=" + (busyDisabled ? "是" : "否")
                 + " 清状态后隐藏=" + (uiGone ? "是" : "否") + "；样式＝BtnWarning 同一份=" + (styleSame ? "是" : "否")
@@ -164,7 +164,7 @@ public static partial class WpfTests
             Check(errs, "66 号 按钮与版本字样同字号量级（一行内、垂直居中，不抢主操作位置）",
                 upFont > 0 && Math.Abs(upFont - lblFont) <= 2.0);
             Check(errs, "66 号 按钮文案四字以内（实测「" + upText + "」" + upText.Length + " 字）",
-                upText.Length >= 1 && upText.Length <= 5 && upText != "s.UpBtn");
+                upText.Length >= 1 && upText.Length <= 5 && upText != "s.UpdateAvailable");
 
             // ---- 4 弹窗三段（Override，不弹真框、不起真进程；弹窗就地测试构造）----
             string? launched = null;
